@@ -1,0 +1,30 @@
+using System;
+using APIConnectorInterfaces.Interfaces.Connector_Services;
+using APIConnectorInterfaces.RawResponse;
+
+namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2
+{
+    /// <summary>
+    /// Where the access token is sent on each request.
+    /// </summary>
+    public enum eOAuth2AccessTokenPlacement
+    {
+        InUrlAs_access_token,
+        BearerHeader,
+        tokenHeader
+    }
+
+    public interface IOAuth2APIHelper
+    {
+        event EventHandler<HttpHelperBeforeRequestEventArgs> ConfigureRequest;
+        IHttpHelperBasicResponse GetWithAccessToken(string url, string accessToken, TrackingInfo trackingInfo);
+        IHttpHelperBasicResponse RequestWithAccessToken(eHTTPMethod method, string url, string accessToken, object enclosedEntity, Object state, TrackingInfo trackingInfo);
+        IHttpHelperBasicResponse RequestWithAccessToken(eHTTPMethod method, string url, string accessToken, TrackingInfo trackingInfo);
+        /// <summary>
+        /// The parameter name is used only for the URL placement.
+        /// </summary>
+        void SetAccessTokenMode(eOAuth2AccessTokenPlacement accessTokenMode, string parameterNameForUrl = "access_token");
+
+        IHttpHelper UnderlyingHttpHelper { get; }
+    }
+}

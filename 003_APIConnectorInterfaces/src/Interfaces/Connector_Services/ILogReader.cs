@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace APIConnectorInterfaces.Interfaces.Connector_Services
+{
+    /// <summary>
+    /// Lists, reads and deletes stored logs by id.
+    /// </summary>
+    public interface ILogReader
+    {
+        IEnumerable<LogFile> GetIDs();
+        string GetContents(string id);
+        void Delete(string id);
+    }
+}

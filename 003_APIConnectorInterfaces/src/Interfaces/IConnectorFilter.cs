@@ -1,0 +1,10 @@
+namespace APIConnectorInterfaces.Interfaces
+{
+    /// <summary>
+    /// Decides whether a connector id is exposed.
+    /// </summary>
+    public interface IConnectorFilter
+    {
+        bool Allow(string connectorId);
+    }
+}

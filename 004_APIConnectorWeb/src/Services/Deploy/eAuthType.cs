@@ -1,0 +1,14 @@
+using APIConnectorWeb.ApiTypes.InputParameters;
+
+namespace APIConnectorWeb.Services.Deploy
+{
+    /// <summary>
+    /// Sign-in modes for the web front end: none, forms-based users, or Windows accounts.
+    /// </summary>
+    public enum eAuthType
+    {
+        None,
+        FormsAuthentication,
+        WindowsAuthentication
+    }
+}

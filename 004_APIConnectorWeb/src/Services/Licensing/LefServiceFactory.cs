@@ -1,0 +1,16 @@
+using System;
+using APIConnectorInterfaces.Interfaces.Connector_Services;
+
+namespace APIConnectorWeb.Services.Licensing
+{
+    /// <summary>
+    /// Lets tests substitute the LefService used by LicenceManager.
+    /// </summary>
+    internal class LefServiceFactory : ILefServiceFactory
+    {
+        public LefService Create(DateTime releaseDate, IQwcLogger logger)
+        {
+            return new LefService(releaseDate, logger);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using APIConnectorInterfaces.Tables_and_Data.Sels;
+using System.Collections.Generic;
+
+namespace TwitterConnector
+{
+    partial class TwitterConnector
+    {
+        /// <summary>
+        /// Column selectors for the user timeline table.
+        /// </summary>
+        private static readonly List<Selector>
+            SELS_UserTimeline = new List<Selector>();
+    }
+}
