@@ -34,7 +34,7 @@ namespace AmazonS3Connector
         private readonly String _sseHeader;
         private readonly Action<DateTime, TrackingInfo> _trackApiCall;
         private readonly String _tableName;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         private String _uploadId;
         /// <summary>
@@ -51,7 +51,7 @@ namespace AmazonS3Connector
         public PartHandler(String region, String bucketName, String objectKey, 
             String accessKey, String secretKey, 
             String sseHeader,
-            String tableName, Action<DateTime, TrackingInfo> trackApiCall, IQwcLogger logger)
+            String tableName, Action<DateTime, TrackingInfo> trackApiCall, ILogger logger)
         {
             // Buffer size 10 * 1024 * 1024 = 10485760 bytes per full part. With the 10000-part cap
             // this allows about 100 GB (10000 * 10 MB).

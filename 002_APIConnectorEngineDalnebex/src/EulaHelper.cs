@@ -10,17 +10,17 @@ namespace APIConnectorEngine.Dalnebex
 
 		public static readonly int LatestBetaEulaVersion = 1;
 
-		public static bool IsValidMainEula(IDalnebexLogger logger, string? eulaVersionAsString)
+		public static bool IsValidMainEula(ILogger logger, string? eulaVersionAsString)
 			=> IsValidVersion(logger, eulaVersionAsString, LatestMainEulaVersion);
 
-		public static bool IsValidBetaEula(IDalnebexLogger logger, string? eulaVersionAsString)
+		public static bool IsValidBetaEula(ILogger logger, string? eulaVersionAsString)
 			=> IsValidVersion(logger, eulaVersionAsString, LatestBetaEulaVersion);
 
 		/// <summary>
 		/// Accepts only a whole number at or above the latest version after trimming, so " 3 "
 		/// passes for main (latest 2) while null, empty, "1" or "2.0" return false.
 		/// </summary>
-		private static bool IsValidVersion(IDalnebexLogger logger, string? eulaVersionAsString, int latestEulaVersion)
+		private static bool IsValidVersion(ILogger logger, string? eulaVersionAsString, int latestEulaVersion)
 		{
 			try
 			{

@@ -17,7 +17,7 @@ namespace APIConnectorEngine.Dalnebex
 	/// </summary>
 	public class HttpHelper : IHttpHelper
 	{
-		private readonly IDalnebexLogger _logger;
+		private readonly ILogger _logger;
 		private readonly HttpCallConfig _defaultCallConfig;
 		/// <summary>
 		/// Upper bound on attempts whatever the strategy says: at most 6 requests, the last of
@@ -34,7 +34,7 @@ namespace APIConnectorEngine.Dalnebex
 		/// { MakeRequest(.., callConfig: new HttpCallConfig {LogFinalErrorInternally = true}) }
 		///
 		/// </param>
-		public HttpHelper(IDalnebexLogger logger, bool logFinalErrorInternally)
+		public HttpHelper(ILogger logger, bool logFinalErrorInternally)
 		{
 			_logger = logger;
 			_defaultCallConfig = new HttpCallConfig(logFinalErrorInternally);

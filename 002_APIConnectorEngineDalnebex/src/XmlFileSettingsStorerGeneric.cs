@@ -23,7 +23,7 @@ namespace APIConnectorEngine.Dalnebex
 			Indent = true
 		};
 
-		protected readonly IDalnebexLogger Logger;
+		protected readonly ILogger Logger;
 
 		protected readonly string SettingsFilePath;
 
@@ -31,7 +31,7 @@ namespace APIConnectorEngine.Dalnebex
 		/// Throws on a null or empty path and creates the parent directory up front so the first
 		/// save does not fail on a missing folder.
 		/// </summary>
-		protected XmlFileSettingsStorerGeneric(string settingsFilePath, IDalnebexLogger logger)
+		protected XmlFileSettingsStorerGeneric(string settingsFilePath, ILogger logger)
 		{
 			if (string.IsNullOrEmpty(settingsFilePath))
 				throw new ArgumentNullException(nameof(settingsFilePath));

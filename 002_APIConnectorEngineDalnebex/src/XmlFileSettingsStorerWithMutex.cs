@@ -15,7 +15,7 @@ namespace APIConnectorEngine.Dalnebex
 
 		private readonly Mutex _mutex;
 
-		public XmlFileSettingsStorerWithMutex(string settingsFilePath, IDalnebexLogger logger) : base(settingsFilePath, logger)
+		public XmlFileSettingsStorerWithMutex(string settingsFilePath, ILogger logger) : base(settingsFilePath, logger)
 		{
 			// The mutex name comes from a hash of the path, so every process using the same path
 			// string shares one lock while other files stay independent.

@@ -21,7 +21,7 @@ namespace AzureStorageConnector
         private readonly string _clientSecret;
         private readonly Func<ClientDetails> _getClientDetails;
         private readonly IAPIUsageTracker _tracker;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         /// <summary>
         /// The shared Qlik redirect URL; it must match exactly in the authorize request and the
@@ -57,7 +57,7 @@ namespace AzureStorageConnector
             public string scope { get; set; }
         }
 
-        public AzureStorageOAuth2(string clientId, string clientSecret, Func<ClientDetails> getClientDetailsFunc, IAPIUsageTracker tracker, IQwcLogger logger)
+        public AzureStorageOAuth2(string clientId, string clientSecret, Func<ClientDetails> getClientDetailsFunc, IAPIUsageTracker tracker, ILogger logger)
         {
             _clientId = clientId;
             _clientSecret = clientSecret;

@@ -24,7 +24,7 @@ namespace AzureStorageConnector
         private readonly string _refreshToken;
         private readonly string _blobPath;
         private readonly string _tableName;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
         private readonly Part _block;
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace AzureStorageConnector
         private int _blockCounter = 1;
         private readonly List<string> _blockIds = new List<string>();
 
-        public BlockHandler(IOAuth2WithRefreshTokenAPIHelper httpApi, string refreshToken, string blobPath, string tableName, IQwcLogger logger)
+        public BlockHandler(IOAuth2WithRefreshTokenAPIHelper httpApi, string refreshToken, string blobPath, string tableName, ILogger logger)
         {
             _httpApi = httpApi;
             _refreshToken = refreshToken;

@@ -17,13 +17,13 @@ namespace DropboxConnector {
         private readonly string _accessToken;
         private readonly string _dropboxUploadPath;
         private readonly string _tableName;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
         private bool _firstTime = true;
         private string _sessionId;
         private long _totalBytesSent;
         private int _requestNumber = 1;
         public UploadSessionHandler(IOAuth2APIHelper httpApi, IDataHelper dataHelper, string accessToken,
-            string dropboxUploadPath, string tableName, IQwcLogger logger) {
+            string dropboxUploadPath, string tableName, ILogger logger) {
             var mb = 10;
 
             // Every part except the last is exactly 10 × 1024 × 1024 = 10,485,760 bytes.

@@ -8,7 +8,7 @@ namespace MailboxIMAPConnector
     /// </summary>
     class RebexLogger : Rebex.ILogWriter
     {
-        private readonly APIConnectorInterfaces.Interfaces.Connector_Services.IQwcLogger _logger;
+        private readonly APIConnectorInterfaces.Interfaces.Connector_Services.ILogger _logger;
         /// <summary>
         /// Explicit implementation: the level is readable only through an ILogWriter reference.
         /// </summary>

@@ -13,7 +13,7 @@ namespace MailboxPOP3Connector
     /// </summary>
     class RebexLogger : ILogWriter
     {
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         /// <summary>
         /// Nothing in this class filters by Level, so every message Rebex hands over is traced.

@@ -22,12 +22,12 @@ namespace Office365Connector
         private static readonly string _scope = "user_impersonation";
         private readonly Func<ClientDetails> _getClientDetails;
         private readonly IAPIUsageTracker _tracker;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         public Office365OAuth2(string clientId, string clientSecret,
             Func<ClientDetails> getClientDetailsFunc,
             IAPIUsageTracker tracker,
-            IQwcLogger logger)
+            ILogger logger)
         {
             _clientId = clientId;
             _clientSecret = clientSecret;

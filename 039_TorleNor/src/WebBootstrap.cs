@@ -52,7 +52,7 @@ namespace TorleNor
 	    private readonly string _appRoot;
 	    private readonly Deploy _deploy;
 	    private readonly LoggerFactory _loggerFactory;
-		private readonly IQwcLogger _globalLogger;
+		private readonly ILogger _globalLogger;
 	    private IUserManager _userManager;
 	    private NancyBootstrapper _nancyBootstrapper;
 	    private readonly TinyIoCContainer _container = new TinyIoCContainer();
@@ -482,7 +482,7 @@ namespace TorleNor
 			_startupLogger("Stop exiting.");
         }
 
-        private void SetupUnhandledExceptionHandlers(IQwcLogger logger)
+        private void SetupUnhandledExceptionHandlers(ILogger logger)
         {
             if(_commandLineArgs.IsWinForms)
             {

@@ -10,7 +10,7 @@ namespace SMTPConnector
 	/// </summary>
 	internal class RebexLogger : ILogWriter
 	{ 
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         LogLevel ILogWriter.Level { get; set; } 
 

@@ -24,12 +24,12 @@ namespace SugarCRMConnector
 
         private readonly string _apiVersion = "v11";
 
-        public readonly IQwcLogger Logger;
+        public readonly ILogger Logger;
         private string _userName;
         private string _pwd;
         private string _platform;
 
-        public SugarCRMAPI(IDataHelper dataHelper, IHttpHelper httpHelper, IAPIUsageTracker tracker, IQwcLogger logger, string baseUrl, IOAuth2AccessTokenCachingService tokenCacher)
+        public SugarCRMAPI(IDataHelper dataHelper, IHttpHelper httpHelper, IAPIUsageTracker tracker, ILogger logger, string baseUrl, IOAuth2AccessTokenCachingService tokenCacher)
         {
             _dataHelper = dataHelper;
             _httpHelper = httpHelper;

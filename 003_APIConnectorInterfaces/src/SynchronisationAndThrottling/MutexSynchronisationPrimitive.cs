@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
-using Helpers;
 
 namespace APIConnectorInterfaces.SynchronisationAndThrottling
 {

@@ -18,14 +18,14 @@ namespace APIConnectorWeb.Startup
             _logLevel = logLevel;
         }
 
-        public IQwcLogger GetGlobalLogger(Providers providers, string appRoot)
+        public ILogger GetGlobalLogger(Providers providers, string appRoot)
         {
             // Global log settings only support the app-root token.
             var configString = WebEditionHelpers.ReplaceAppRootConfigToken(providers.GlobalLogs.Config, appRoot);
             return GetLogger("Global", providers.GlobalLogs, configString);
         }
 
-        public IQwcLogger GetUserLogger(Providers providers, string appRoot, string userId, IQwcLogger globalLogger)
+        public ILogger GetUserLogger(Providers providers, string appRoot, string userId, ILogger globalLogger)
         {
             // The user ID is replaced into the path so each user gets separate logs. globalLogger
             // is not used.
@@ -33,7 +33,7 @@ namespace APIConnectorWeb.Startup
             return GetLogger("User", providers.UserLogs, configString);
         }
 
-        private IQwcLogger GetLogger(string loggingType, Provider logProvider, string configString)
+        private ILogger GetLogger(string loggingType, Provider logProvider, string configString)
         {
             // Disabled providers give a NullLogger instead of failing, so callers always get a
             // logger.
@@ -59,7 +59,7 @@ namespace APIConnectorWeb.Startup
             }
         }
 
-        private IQwcLogger CreateFileBasedLogger(string logDir)
+        private ILogger CreateFileBasedLogger(string logDir)
         {
             // configString is used as the log directory after converting its separators for the
             // platform.
@@ -67,7 +67,7 @@ namespace APIConnectorWeb.Startup
             return new XmlFileLoggerWithMutex(logDir, _logLevel);
         }
 
-        private IQwcLogger CreateXmlFileLogger(string logDir)
+        private ILogger CreateXmlFileLogger(string logDir)
         {
             logDir = PathHelper.PlatformDependentPath(logDir);
             return new XmlFileLogger(logDir, _logLevel);

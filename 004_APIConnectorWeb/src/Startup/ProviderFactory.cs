@@ -26,7 +26,7 @@ namespace APIConnectorWeb.Startup
 		private readonly Providers _providers;
 		private readonly string _appRoot;
 		private readonly LoggerFactory _loggerFactory;
-		private readonly IDalnebexLogger _globalLogger;
+		private readonly ILogger _globalLogger;
 		private readonly bool _logApiCalls;
 
 		/// <summary>
@@ -43,7 +43,7 @@ namespace APIConnectorWeb.Startup
 			= new ConcurrentDictionary<string, IOAuth2AccessTokenCachingService>();
 
 		public ProviderFactory(Providers providers, string appRoot, LoggerFactory loggerFactory,
-			IDalnebexLogger globalLogger, bool logApiCalls)
+			ILogger globalLogger, bool logApiCalls)
 		{
 			_providers = providers;
 			_appRoot = appRoot;
@@ -159,7 +159,7 @@ namespace APIConnectorWeb.Startup
 			}
 		}
 
-		public IAPIUsageTracker GetUsersAPIUsageTrackerService(string userId, string connectorId, IDalnebexLogger userLogger)
+		public IAPIUsageTracker GetUsersAPIUsageTrackerService(string userId, string connectorId, ILogger userLogger)
 		{
 			// With API call logging off, a tracker that records nothing is returned and no folder
 			// is created.
@@ -212,7 +212,7 @@ namespace APIConnectorWeb.Startup
 			}
 		}
 
-		public IDalnebexLogger GetUserLogger(string userId)
+		public ILogger GetUserLogger(string userId)
 		{
 			return _loggerFactory.GetUserLogger(_providers, _appRoot, userId, _globalLogger);
 		}
@@ -281,7 +281,7 @@ namespace APIConnectorWeb.Startup
 			return cache;
 		}
 
-		private IAPIUsageTracker CreateFileBasedAPIUsageTracker(string logDir, string connectorId, IDalnebexLogger userLogger,
+		private IAPIUsageTracker CreateFileBasedAPIUsageTracker(string logDir, string connectorId, ILogger userLogger,
 			bool forceNonMutexBasedVersion = false)
 		{
 		    logDir = PathHelper.PlatformDependentPath(logDir);

@@ -34,7 +34,7 @@ namespace APIConnectorWeb.Startup
         protected readonly string _appRoot;
 
         protected readonly Deploy _deploy;
-        protected IQwcLogger _globalLogger;
+        protected ILogger _globalLogger;
 
         private ProviderFactory _providerFactory;
 
@@ -353,7 +353,7 @@ namespace APIConnectorWeb.Startup
             logger("");
         }
 
-        private void SetupUnhandledExceptionHandlers(IQwcLogger logger)
+        private void SetupUnhandledExceptionHandlers(ILogger logger)
         {
             // Application.ThreadException only applies to WinForms message loops, so it is hooked
             // only in that mode.

@@ -21,10 +21,10 @@ namespace GoogleDriveConnector.GoogleDriveUpload
 
     public class GoogleDriveUploadRetryStrategy : IRetryWebRequestStrategy
     {
-        readonly IQwcLogger _logger;
+        readonly ILogger _logger;
         int retryAttempt = 0;
 
-        public GoogleDriveUploadRetryStrategy(IQwcLogger logger)
+        public GoogleDriveUploadRetryStrategy(ILogger logger)
         {
             _logger = logger;
         }
@@ -63,7 +63,7 @@ namespace GoogleDriveConnector.GoogleDriveUpload
     {
         readonly IOAuth2WithRefreshTokenAPIHelper _oauthHelper;
         readonly string _refreshToken;
-        readonly IQwcLogger _logger;
+        readonly ILogger _logger;
 
         string _uploadLocation;
         eOperation _operation;
@@ -82,7 +82,7 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             _previousBytesRead = 0;
         }
 
-        public GoogleDriveHelper(string refreshToken, IOAuth2WithRefreshTokenAPIHelper oAuthHelper, IQwcLogger logger)
+        public GoogleDriveHelper(string refreshToken, IOAuth2WithRefreshTokenAPIHelper oAuthHelper, ILogger logger)
         {
             int megabytes = 10;
 

@@ -15,12 +15,12 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.Retry
     {
         private readonly Func<int, WebExceptionDetails, bool> _shouldRetryCheck;
         private readonly int _maxRetries;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         /// <summary>
         /// Allows one retry only, after sleep ms, and only when the status code equals httpCode.
         /// </summary>
-        public static WebRequestRetrier<T> GetDelayedRetry(IQwcLogger logger,int httpCode, int sleep = 2000)
+        public static WebRequestRetrier<T> GetDelayedRetry(ILogger logger,int httpCode, int sleep = 2000)
         {
             return new WebRequestRetrier<T>(1, logger, (attempt, we) =>
             {
@@ -41,7 +41,7 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.Retry
         /// Waits 2^(attempt-1) s plus 0–999 ms, e.g. attempt 1 waits 1–2 s and attempt 3 waits 4–5
         /// s. A missing status code, or one not in the list, ends the retries.
         /// </summary>
-        public static WebRequestRetrier<T> GetExponentialBackOff(IQwcLogger logger, int noRetries, int[] codesToRetryOn)
+        public static WebRequestRetrier<T> GetExponentialBackOff(ILogger logger, int noRetries, int[] codesToRetryOn)
         {
             var codes = codesToRetryOn.ToList();
             Random rnd = new Random();
@@ -75,7 +75,7 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.Retry
         /// </summary>
         public readonly IList<WebException> Exceptions = new List<WebException>();
 
-        public WebRequestRetrier(int maxRetries, IQwcLogger logger, Func<int,WebExceptionDetails, bool> shouldRetryCheck)
+        public WebRequestRetrier(int maxRetries, ILogger logger, Func<int,WebExceptionDetails, bool> shouldRetryCheck)
         {
             // At least one retry is required; for no retries, don't wrap the call.
             if (maxRetries < 1)

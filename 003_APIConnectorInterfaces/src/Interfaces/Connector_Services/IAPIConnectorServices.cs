@@ -20,7 +20,7 @@ namespace APIConnectorInterfaces.Interfaces.Connector_Services
         ICache Cache { get; }
         IDataHelper DataHelper { get; }
         ISettingsStorer Settings { get; }
-        IDalnebexLogger Logger { get; }
+        ILogger Logger { get; }
         IAPIUsageTracker APICallTracker { get; }
 
         IOAuth2AccessTokenCachingService OAuth2AccessTokenCachingService { get; }

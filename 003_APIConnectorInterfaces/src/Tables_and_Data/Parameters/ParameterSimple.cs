@@ -9,7 +9,6 @@ using System.Xml.Linq;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
-using Helpers;
 using static APIConnectorInterfaces.CONSTS;
 
 namespace APIConnectorInterfaces.Tables_and_Data.Parameters

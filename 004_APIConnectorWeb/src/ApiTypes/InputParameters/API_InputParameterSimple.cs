@@ -13,7 +13,7 @@ namespace APIConnectorWeb.ApiTypes.InputParameters
         /// Maps a connector parameter to its browser shape; a failure while reading possible values
         /// is logged and never thrown.
         /// </summary>
-        public static API_InputParameterSimple FromParam(ParameterSimple param, bool mandatory, IQwcLogger logger )
+        public static API_InputParameterSimple FromParam(ParameterSimple param, bool mandatory, ILogger logger )
         {
             var parameterInfo = new API_InputParameterSimple
             {

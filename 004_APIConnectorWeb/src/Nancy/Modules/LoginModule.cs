@@ -8,7 +8,7 @@ namespace APIConnectorWeb.Nancy.Modules
 {
     public class LoginModule : WebAPIModuleBase
     {
-        public LoginModule(Interfaces.IUserManager userManager, APIConnectorInterfaces.Interfaces.Connector_Services.IQwcLogger logger, Services.Deploy.Deploy deploy)
+        public LoginModule(Interfaces.IUserManager userManager, APIConnectorInterfaces.Interfaces.Connector_Services.ILogger logger, Services.Deploy.Deploy deploy)
             : base(deploy)
         {
 

@@ -29,7 +29,7 @@ namespace APIConnectorWeb.Nancy.Modules
 
 		private readonly UsersObjectManager _usersObjectManager;
 
-		public OAuth1Module(Deploy deploy, IUserManager userManager, UsersObjectManager usersObjectManager, IDalnebexLogger logger) : base(deploy, userManager, usersObjectManager)
+		public OAuth1Module(Deploy deploy, IUserManager userManager, UsersObjectManager usersObjectManager, ILogger logger) : base(deploy, userManager, usersObjectManager)
 		{
 			_usersObjectManager = usersObjectManager;
 
@@ -194,7 +194,7 @@ namespace APIConnectorWeb.Nancy.Modules
 		/// Returns null when either temp value is missing or decryption fails; the failure is
 		/// logged as a warning rather than thrown.
 		/// </summary>
-		private TokenAndTokenSecret LoadTempTokenAndSecret(ISerialisationService settings, IDalnebexLogger logger)
+		private TokenAndTokenSecret LoadTempTokenAndSecret(ISerialisationService settings, ILogger logger)
 		{
 			try
 			{

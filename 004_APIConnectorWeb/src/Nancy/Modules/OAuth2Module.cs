@@ -30,7 +30,7 @@ namespace APIConnectorWeb.Nancy.Modules
 		private readonly IEncryptor _encryptor = OAuthTempStateEncryptor.Get();
 		private readonly UsersObjectManager _usersObjectManager;
 
-		public OAuth2Module(Deploy deploy, APIConnectorWeb.Interfaces.IUserManager userManager, UsersObjectManager usersObjectManager, APIConnectorInterfaces.Interfaces.Connector_Services.IDalnebexLogger logger) : base(deploy, userManager, usersObjectManager)
+		public OAuth2Module(Deploy deploy, APIConnectorWeb.Interfaces.IUserManager userManager, UsersObjectManager usersObjectManager, APIConnectorInterfaces.Interfaces.Connector_Services.ILogger logger) : base(deploy, userManager, usersObjectManager)
 		{
 			_usersObjectManager = usersObjectManager;
 
@@ -306,7 +306,7 @@ namespace APIConnectorWeb.Nancy.Modules
 		/// such failures are logged and never thrown. Expiry is judged by StoredState.Create from
 		/// the saved creation date.
 		/// </summary>
-		private APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.StoredState LoadState(APIConnectorInterfaces.Interfaces.Connector_Services.ISerialisationService settings, IDalnebexLogger logger)
+		private APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.StoredState LoadState(APIConnectorInterfaces.Interfaces.Connector_Services.ISerialisationService settings, ILogger logger)
 		{
 			try
 			{				

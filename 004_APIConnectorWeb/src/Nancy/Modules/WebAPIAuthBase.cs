@@ -117,7 +117,7 @@ namespace APIConnectorWeb.Nancy.Modules
         /// <summary>
         /// The logger for the current user.
         /// </summary>
-        protected IQwcLogger UserSpecificLogger
+        protected ILogger UserSpecificLogger
         {
             // Each read looks up the user and then the logger again; nothing is held between
             // calls.

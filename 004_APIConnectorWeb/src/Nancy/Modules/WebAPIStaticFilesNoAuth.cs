@@ -14,8 +14,8 @@ namespace APIConnectorWeb.Nancy.Modules
     /// </summary>
     public class WebAPIStaticFilesNoAuth : WebAPIModuleBase
     {
-        private readonly IQwcLogger _globalLogger;
-        public WebAPIStaticFilesNoAuth(IQwcLogger logger, Deploy deploy) : base(deploy)
+        private readonly ILogger _globalLogger;
+        public WebAPIStaticFilesNoAuth(ILogger logger, Deploy deploy) : base(deploy)
         {
             _globalLogger = logger;
 

@@ -17,13 +17,13 @@ namespace APIConnectorWeb.Nancy.Users
         public event ReloadEventHandler Reload;
 
         private readonly string _usersFile;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
         private FileSystemWatcher _watcher;
         private DateTime _lastUpdateDateTime;
         private readonly object _lockObject = new object();
         private readonly TimeSpan _minUpdateTimeSpan = TimeSpan.FromMilliseconds(MinUpdateMs);
 
-        public FileWatcherReloadScheduler(string usersFile, IQwcLogger logger)
+        public FileWatcherReloadScheduler(string usersFile, ILogger logger)
         {
             _usersFile = usersFile;
             _logger = logger;

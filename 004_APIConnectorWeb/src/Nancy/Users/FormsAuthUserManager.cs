@@ -20,14 +20,14 @@ namespace APIConnectorWeb.Nancy.Users
         private readonly IPasswordGenerator _passwordGenerator;
         private readonly APIConnectorWeb.Interfaces.IPasswordChecker _passwordChecker;
         private readonly IUserLockoutManager _userLockoutManager;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
         private readonly FormsUserComparer _formsUserComparer = new FormsUserComparer();
 
         private readonly object _lockObject = new object();
         private List<FormsUser> _users;
 
 
-        public FormsAuthUserManager(IFormsUserService formsUserService, APIConnectorWeb.Interfaces.IPasswordChecker passwordChecker, IUserLockoutManager userLockoutManager, RandomNumberGenerator randomNumberGenerator, IQwcLogger logger)
+        public FormsAuthUserManager(IFormsUserService formsUserService, APIConnectorWeb.Interfaces.IPasswordChecker passwordChecker, IUserLockoutManager userLockoutManager, RandomNumberGenerator randomNumberGenerator, ILogger logger)
         {
             _formsUserService = formsUserService;
             _passwordGenerator = new PasswordGenerator(randomNumberGenerator);

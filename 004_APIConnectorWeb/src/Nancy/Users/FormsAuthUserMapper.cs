@@ -15,12 +15,12 @@ namespace APIConnectorWeb.Nancy.Users
     public sealed class FormsAuthUserMapper : IUserMapper
     {
         private readonly IUserManager _userManager;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
         private Func<Guid, NancyUser> _getUser;
         private readonly object _lockObject = new object();
 
-        public FormsAuthUserMapper(IUserManager userManager, IQwcLogger logger)
+        public FormsAuthUserMapper(IUserManager userManager, ILogger logger)
         {
             _userManager = userManager;
             _userManager.Refresh += OnRefreshed;

@@ -11,7 +11,7 @@ namespace APIConnectorWeb.Nancy.Users
         /// For FormsAuthentication the users file is loaded before the manager is returned, so load
         /// or validation errors surface here.
         /// </summary>
-        public static Interfaces.IUserManager Create(Services.Deploy.Authentication authentication, ProviderFactory providerFactory, bool enableUserManagement, IQwcLogger logger)
+        public static Interfaces.IUserManager Create(Services.Deploy.Authentication authentication, ProviderFactory providerFactory, bool enableUserManagement, ILogger logger)
         {
             switch (authentication.Type)
             {
@@ -35,7 +35,7 @@ namespace APIConnectorWeb.Nancy.Users
             }
         }
 
-        private static Interfaces.IPasswordChecker CreatePasswordChecker(Services.Deploy.FormsAuthentication formsAuthentication, IQwcLogger logger)
+        private static Interfaces.IPasswordChecker CreatePasswordChecker(Services.Deploy.FormsAuthentication formsAuthentication, ILogger logger)
         {
             // The name must match exactly. Any unrecognised value falls back to salted PBKDF2 with
             // a warning rather than failing.

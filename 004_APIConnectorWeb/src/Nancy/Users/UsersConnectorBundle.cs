@@ -12,12 +12,12 @@ namespace APIConnectorWeb.Nancy.Users
 
 		internal IAPIConnectorWrapper ConnectorWrapper { get; }
 		internal IProcessHttpTableRequest Processor { get; }
-		internal IQwcLogger UsersLogger { get; }
+		internal ILogger UsersLogger { get; }
 		internal ILogReader APICallLogger { get; }
 		internal ISettingsStorer UserConnectorSettingsStorer { get; }
 
 		internal UsersConnectorBundle(IAPIConnectorWrapper apiConnectorWrapper,
-			IProcessHttpTableRequest processor, IQwcLogger usersLogger, ILogReader apiCallLogger,
+			IProcessHttpTableRequest processor, ILogger usersLogger, ILogReader apiCallLogger,
 			ISettingsStorer userConnectorSettingsStorer)
 		{
 			Created = DateTime.Now;

@@ -11,13 +11,13 @@ namespace APIConnectorWeb.Nancy.Users
     /// </summary>
     public class UsersObjectManager
     {
-        private readonly IQwcLogger _globalLogger;
+        private readonly ILogger _globalLogger;
         private readonly Services.Deploy.Deploy _deploy;
         private readonly APIConnectorEngine.Dalnebex.ConnectorFactory _connectorFactory;
         private readonly Startup.ProviderFactory _providerFactory;
         private readonly IConnectorSettings _connectorSettings;
 
-        public UsersObjectManager(IQwcLogger globalLogger, Services.Deploy.Deploy deploy, APIConnectorEngine.Dalnebex.ConnectorFactory connectorFactory, Startup.ProviderFactory provFactory, IConnectorSettings connectorSettings)
+        public UsersObjectManager(ILogger globalLogger, Services.Deploy.Deploy deploy, APIConnectorEngine.Dalnebex.ConnectorFactory connectorFactory, Startup.ProviderFactory provFactory, IConnectorSettings connectorSettings)
         {
             _globalLogger = globalLogger;
             _deploy = deploy;
@@ -31,7 +31,7 @@ namespace APIConnectorWeb.Nancy.Users
             return _providerFactory.GetUsersConnectorSettingsService(userId, null);
         }
 
-        internal IQwcLogger GetUsersLogger(string userId)
+        internal ILogger GetUsersLogger(string userId)
         {
             return _providerFactory.GetUserLogger(userId);
         }
@@ -96,7 +96,7 @@ namespace APIConnectorWeb.Nancy.Users
         /// Every store handed to the connector is keyed by connector id, user id or both. This
         /// keeps one connector's or one user's data from mixing with another's.
         /// </summary>
-        private IAPIConnectorWrapper CreateConnectorWrapper(string connectorId, string userId, APIConnectorInterfaces.Interfaces.Connector_Services.ISettingsStorer settingsStorer, IQwcLogger logger)
+        private IAPIConnectorWrapper CreateConnectorWrapper(string connectorId, string userId, APIConnectorInterfaces.Interfaces.Connector_Services.ISettingsStorer settingsStorer, ILogger logger)
         {
             APIConnectorInterfaces.Interfaces.IPathPermissionChecker checker;
             // When file system access is disabled, the checker denies every path, whatever paths

@@ -24,9 +24,9 @@ namespace APIConnectorWeb.Services.BruteForceProtection
 
         private readonly IFailureStorer _failureStorer;
 
-        private readonly IDalnebexLogger _logger;
+        private readonly ILogger _logger;
 
-        public BruteForceProtector(IFailureStorer failureStorer, IDalnebexLogger logger)
+        public BruteForceProtector(IFailureStorer failureStorer, ILogger logger)
         {
             _failureStorer = failureStorer;
             _logger = logger;

@@ -9,6 +9,6 @@ namespace APIConnectorWeb.Services.Licensing
         /// <summary>
         /// Builds a LefService from the release date and the logger it uses.
         /// </summary>
-        LefService Create(DateTime releaseDate, IQwcLogger logger);
+        LefService Create(DateTime releaseDate, ILogger logger);
     }
 }

@@ -37,7 +37,7 @@ namespace APIConnectorWeb.Services.Licensing
 		}
 
         private readonly DateTime _releaseDate;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
 
 		private string _lef = string.Empty;
 		private string _checksum = string.Empty;
@@ -47,7 +47,7 @@ namespace APIConnectorWeb.Services.Licensing
 		/// </summary>
 		private string _failureMessage = "LEF invalid";
 
-        public LefService(DateTime releaseDate, IQwcLogger logger)
+        public LefService(DateTime releaseDate, ILogger logger)
 		{
             _releaseDate = releaseDate;
             _logger = logger;
@@ -142,7 +142,7 @@ namespace APIConnectorWeb.Services.Licensing
         /// Fetches the licence from the server, falling back to currentLef when nothing comes back;
         /// returns empty if both are missing.
         /// </summary>
-        protected virtual string GetLef(string name, string org, string serial, string currentLef, IQwcLogger logger)
+        protected virtual string GetLef(string name, string org, string serial, string currentLef, ILogger logger)
 	    {
 	        var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 

@@ -8,7 +8,7 @@ namespace APIConnectorWeb.Services.Licensing
     /// </summary>
     internal class LefServiceFactory : ILefServiceFactory
     {
-        public LefService Create(DateTime releaseDate, IQwcLogger logger)
+        public LefService Create(DateTime releaseDate, ILogger logger)
         {
             return new LefService(releaseDate, logger);
         }

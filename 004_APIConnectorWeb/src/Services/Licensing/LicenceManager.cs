@@ -35,7 +35,7 @@ namespace APIConnectorWeb.Services.Licensing
         private readonly DateTime _releaseDate;
         private readonly DateTime _productTimeBombDate;
         private readonly DateTime _betaTimeBombDate;
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
         private Mutex _runningInstanceMutex;
         private bool _allowMultipleInstances;
 
@@ -236,7 +236,7 @@ namespace APIConnectorWeb.Services.Licensing
 
         public int NumberOfLogins { get { return MAX_LOGINS; } }
 
-        public LicenceManager(IEnumerable<IConnectorLicenceInfo> connectorLicenceInfos, IEncryptedSettingsStorer settingsStorer, DateTime releaseDate, DateTime productTimeBombDate, DateTime betaTimeBombDate, IQwcLogger logger)
+        public LicenceManager(IEnumerable<IConnectorLicenceInfo> connectorLicenceInfos, IEncryptedSettingsStorer settingsStorer, DateTime releaseDate, DateTime productTimeBombDate, DateTime betaTimeBombDate, ILogger logger)
         {
             _licenceInfos = connectorLicenceInfos;
             _settingsStorer = settingsStorer;

@@ -81,7 +81,7 @@ namespace APIConnectorWeb.Services.Notifications
             return from <= installedConnectorVersion && installedConnectorVersion <= to;
         }
 
-        public static IEnumerable<IConnectorNotification> Filter(Dictionary<string, System.Version> connectorIdsToVersion, Dictionary<string, IEnumerable<IConnectorNotification>> allConnectorNotifications, IQwcLogger logger)
+        public static IEnumerable<IConnectorNotification> Filter(Dictionary<string, System.Version> connectorIdsToVersion, Dictionary<string, IEnumerable<IConnectorNotification>> allConnectorNotifications, ILogger logger)
         {
             var toReturn = allConnectorNotifications.SelectMany(connectorNotifications =>
             {

@@ -15,7 +15,7 @@ namespace APIConnectorWeb.Services.Notifications
     /// </summary>
     public class WebXmlFileBasedNotificationProvider : IAppNotifications
     {
-        private readonly IQwcLogger _logger;
+        private readonly ILogger _logger;
         private readonly string _url;
         private IHttpFileDownloader _downloader;
 
@@ -33,7 +33,7 @@ namespace APIConnectorWeb.Services.Notifications
         /// </summary>
         private readonly IDictionary<string, Func<string>> _tokenToResolver = new Dictionary<string, Func<string>>();
 
-        public WebXmlFileBasedNotificationProvider(string url, IQwcLogger logger)
+        public WebXmlFileBasedNotificationProvider(string url, ILogger logger)
         {
             _logger = logger;
             _url = url;

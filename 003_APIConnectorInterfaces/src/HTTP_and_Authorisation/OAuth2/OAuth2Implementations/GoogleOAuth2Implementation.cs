@@ -285,7 +285,7 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementat
         /// outcome becomes one row. response_time_ms is 0 when no token is given; otherwise it is
         /// the time the refresh took.
         /// </summary>
-        public DataTable GetAuthCheckTable(string refreshToken, IDataHelper dh, IQwcLogger logger)
+        public DataTable GetAuthCheckTable(string refreshToken, IDataHelper dh, ILogger logger)
         {
             using (var t = CanAuthTableSchema.CreateDataTable())
             {

@@ -30,7 +30,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
         /// unsupported mode logs a warning and returns null.
         /// </summary>
         protected override string GetLoadAccessToken(Request request, Deploy deploy,
-            interf.Interfaces.Connector_Services.IQwcLogger logger)
+            interf.Interfaces.Connector_Services.ILogger logger)
         {
             switch (deploy.Auth.Type)
             {
@@ -64,7 +64,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
         /// The disabled check runs before any per-user lookup, so a disabled connector is refused
         /// without loading the user's bundle or settings.
         /// </summary>
-        protected override Response Process(Request request, IUser user, interf.Interfaces.Connector_Services.IQwcLogger logger)
+        protected override Response Process(Request request, IUser user, interf.Interfaces.Connector_Services.ILogger logger)
         {
             var ipAddress = request.UserHostAddress;
             if (DeployHelper.IsConnectorDisabled(Deploy, _connectorId))

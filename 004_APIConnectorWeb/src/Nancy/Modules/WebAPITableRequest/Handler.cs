@@ -28,9 +28,9 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
 
 		protected AdditionalInfo AdditionalLogInfo;
 
-		protected abstract string GetLoadAccessToken(Request request, Deploy deploy, IQwcLogger logger);
+		protected abstract string GetLoadAccessToken(Request request, Deploy deploy, ILogger logger);
 		protected abstract IUser GetUser(string requestIp, string loadAccessToken);
-		protected abstract Response Process(Request request, IUser user, IQwcLogger logger);
+		protected abstract Response Process(Request request, IUser user, ILogger logger);
 
 
 		protected Handler(
@@ -65,7 +65,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
 			{"application/octet-stream", ".bin"},
 		};
 
-		protected Response ProcessRequestViaEnhancedRequestOrNancy(string connectorId, Request request, UsersConnectorBundle bundle, IQwcLogger logger)
+		protected Response ProcessRequestViaEnhancedRequestOrNancy(string connectorId, Request request, UsersConnectorBundle bundle, ILogger logger)
 		{
 			AdditionalProcessHttpRequestCfg cfg = null;
 
@@ -165,7 +165,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
 
 		public Response Handle(
 			NancyContext context,
-			IQwcLogger logger
+			ILogger logger
 		)
 		{
 

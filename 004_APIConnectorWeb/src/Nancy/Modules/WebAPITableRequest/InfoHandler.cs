@@ -25,7 +25,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
             : base(installedConnectors, connectorProvider, userManager, bruteForceProtector, userSettingsManager, deploy)
         { }
 
-        protected override string GetLoadAccessToken(Request request, Deploy deploy, interfaces.Interfaces.Connector_Services.IQwcLogger logger)
+        protected override string GetLoadAccessToken(Request request, Deploy deploy, interfaces.Interfaces.Connector_Services.ILogger logger)
         {
             switch (deploy.Auth.Type)
             {
@@ -69,7 +69,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
             return UserManager.GetUserFromToken(loadAccessToken);
         }
 
-        protected override Response Process(Request request, IUser user, interfaces.Interfaces.Connector_Services.IQwcLogger logger)
+        protected override Response Process(Request request, IUser user, interfaces.Interfaces.Connector_Services.ILogger logger)
         {
             // A null connector id selects the user's default bundle, which has no connector.
             var defaultBundleWithoutConnector = UsersObjectMgr.GetUsersBundle(user.Guid, null);
