@@ -77,7 +77,7 @@ namespace APIConnectorInterfaces
         /// <summary>
         /// Null in, null out; otherwise the value is written as UTC in XML date-time form.
         /// </summary>
-        public static string ToRFC3339DateTime(DateTime? dateTime)
+        public static string ToRFC3339DateTime(this DateTime? dateTime)
         {
             if (!dateTime.HasValue)
             {

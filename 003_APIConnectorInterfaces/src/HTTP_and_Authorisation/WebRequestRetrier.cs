@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using APIConnectorInterfaces.Interfaces;
+using APIConnectorInterfaces.HTTP_and_Authorisation.Retry;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using APIConnectorInterfaces.SynchronisationAndThrottling;
 using System.Collections.Generic;

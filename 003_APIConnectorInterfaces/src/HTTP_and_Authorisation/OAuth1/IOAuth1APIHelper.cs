@@ -1,7 +1,6 @@
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using System.Collections.Generic;
 using APIConnectorInterfaces.HTTP_and_Authorisation.Retry;
-using APIConnectorInterfaces.RawResponse;
 
 namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1
 {

@@ -1,6 +1,5 @@
 using System;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.RawResponse;
 
 namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2
 {
