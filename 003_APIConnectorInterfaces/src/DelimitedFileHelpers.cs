@@ -211,7 +211,7 @@ namespace APIConnectorInterfaces
                         // end of enumeration rather than up front.
                         if (rowCount == 0)
                         {
-                            throw new APIConnectorException("No rows of data found in stream.", typeof(Helpers), null);
+                            throw new APIConnectorException("No rows of data found in stream.", typeof(Helpers.Helpers), null);
                         }
                     }
                 }
@@ -262,11 +262,11 @@ namespace APIConnectorInterfaces
                 FileInfo fileInfo = new FileInfo(fileNameOrUrl);
                 if(!Directory.Exists(fileInfo.DirectoryName))
                 {
-                    throw new APIConnectorException("Directory " + fileInfo.DirectoryName + " does not exist (conversion of file " + fileNameOrUrl + " requested)", typeof(Helpers), null);
+                    throw new APIConnectorException("Directory " + fileInfo.DirectoryName + " does not exist (conversion of file " + fileNameOrUrl + " requested)", typeof(Helpers.Helpers), null);
                 }
                 if (!fileInfo.Exists)
                 {
-                    throw new APIConnectorException("File " + fileNameOrUrl + " does not exist (conversion of file " + fileNameOrUrl + " requested)", typeof(Helpers), null);
+                    throw new APIConnectorException("File " + fileNameOrUrl + " does not exist (conversion of file " + fileNameOrUrl + " requested)", typeof(Helpers.Helpers), null);
                 }
                 // ReadWrite sharing lets the file be read while another process still has it open
                 // for writing.

@@ -90,7 +90,7 @@ namespace APIConnectorInterfaces.Dummy_Implementations
 
                 foreach (DataColumn column in dt.Columns)
                 {
-                    column.ColumnName = Helpers.EnsureColNameQlikCompatible(column.ColumnName);
+                    column.ColumnName = Helpers.Helpers.EnsureColNameQlikCompatible(column.ColumnName);
                 }
 
                 if (MasterNotThreadSafe == null)
