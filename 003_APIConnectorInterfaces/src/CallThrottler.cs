@@ -89,7 +89,7 @@ namespace APIConnectorInterfaces
 
                         // Example: with a 500 ms gap and 200 ms since the last call, it sleeps 300
                         // ms.
-                        int milliSecondsToSleep = (int) (this._minMsBetweenRequests - span.TotalMilliseconds);
+                        int milliSecondsToSleep = (int) Math.Max(0, this._minMsBetweenRequests - span.TotalMilliseconds);
                         if (milliSecondsToSleep > 0)
                         {
                             Thread.Sleep(milliSecondsToSleep);

@@ -12,21 +12,22 @@ namespace APIConnectorInterfaces.Exceptions
         public string UserMessage { get; }
         public AdditionalInfo AdditionalInfo { get; }
 
-        public APIConnectorException(string message) : this(message, null, null, null) { }
+        public APIConnectorException(string message) : base(message) { }
 
-        public APIConnectorException(string message, object sender) : this(message, sender, null, null) { }
+        public APIConnectorException(string message, object sender) : this(message, sender, (Exception)null) { }
 
-        public APIConnectorException(string message, object sender, Exception innerException) : this(message, sender, innerException, null) { }
+        public APIConnectorException(string message, object sender, AdditionalInfo additionalInfo) : this(message, sender, (Exception)null, additionalInfo) { }
 
-        public APIConnectorException(string message, object sender, AdditionalInfo additionalInfo) : this(message, sender, null, additionalInfo) { }
-
-        public APIConnectorException(string message, object sender, Exception innerException, AdditionalInfo additionalInfo) : base(message, innerException)
+        /// <summary>
+        /// A call with a bare null as third argument takes the AdditionalInfo form; both leave it empty.
+        /// </summary>
+        public APIConnectorException(string message, object sender, Exception innerException, AdditionalInfo additionalInfo = null) : base(message, innerException)
         {
             Sender = sender;
             AdditionalInfo = additionalInfo;
         }
 
-        public APIConnectorException(string message, string userMessage, object sender, Exception innerException) : this(message, sender, innerException, null)
+        public APIConnectorException(string message, string userMessage, object sender, Exception innerException) : this(message, sender, innerException, (AdditionalInfo)null)
         {
             UserMessage = userMessage;
         }
