@@ -5,6 +5,8 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules
 {
     public class ParsableAsDateTimeValidationRule : IValidationRule
     {
+        public string Description => "Is a date in the format " + CONSTS.FormatStrings.DATE_FORMAT_STRING + ".";
+
         public void Run(string key, string value, string label)
         {
             try

@@ -11,6 +11,8 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules
             _maximum = maximum;
         }
 
+        public string Description => "Is a whole number" + (_minimum != null ? " >= " + _minimum : "") + (_maximum != null ? " <= " + _maximum : "") + ".";
+
         /// <summary>
         /// The range checks are inclusive, and a null bound is not checked. They rely on the
         /// unparsable-value helper throwing, because otherwise n would be 0.
