@@ -35,6 +35,8 @@ namespace APIConnectorInterfaces.Dummy_Implementations
 
         public CookieContainer CookieContainer => throw new NotImplementedException();
 
+        public HttpStatusCode StatusCode { get; set; } = HttpStatusCode.OK;
+
         public void Dispose()
         {
         }

@@ -31,6 +31,8 @@ namespace APIConnectorInterfaces.Helpers
 
         public class InitialParamValues : APIConnectorInterfaces.Helpers.InitialParamValues { }
 
+        public class Web : APIConnectorInterfaces.Helpers.Web { }
+
         /// <summary>
         /// Removes every whitespace character, e.g. "a, b ,c" gives "a,b,c"; null stays null.
         /// </summary>
