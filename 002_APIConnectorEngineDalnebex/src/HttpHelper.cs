@@ -25,6 +25,8 @@ namespace APIConnectorEngine.Dalnebex
 		/// </summary>
 		private readonly int _maxTries = 6;
 
+		private readonly bool _allowLocalHostAccess;
+
 		private Func<IRetryWebRequestStrategy> _createRetryStrategy;
 
 		/// <param name="logFinalErrorInternally">
@@ -34,9 +36,11 @@ namespace APIConnectorEngine.Dalnebex
 		/// { MakeRequest(.., callConfig: new HttpCallConfig {LogFinalErrorInternally = true}) }
 		///
 		/// </param>
-		public HttpHelper(ILogger logger, bool logFinalErrorInternally)
+		/// <param name="allowLocalHostAccess">Without it, requests to this machine (see Web.IsUriLocalHost) are refused.</param>
+		public HttpHelper(ILogger logger, bool logFinalErrorInternally, bool allowLocalHostAccess = false)
 		{
 			_logger = logger;
+			_allowLocalHostAccess = allowLocalHostAccess;
 			_defaultCallConfig = new HttpCallConfig(logFinalErrorInternally);
 			// Without SetRetryStrategy or SetWaitRetryStrategy a failure is not retried.
 			_createRetryStrategy = DontRetry.DONT_RETRY_FUNC;
@@ -69,6 +73,9 @@ namespace APIConnectorEngine.Dalnebex
 			// A per-call config overrides only the constructor's choice about logging the final
 			// error.
 			var callConfigToUse = callConfig ?? _defaultCallConfig;
+
+			if (!_allowLocalHostAccess && Web.IsUriLocalHost(url))
+				throw new APIConnectorException("Access to localhost is denied: " + StringHelpers.CensorCommonSensitiveUrlParams(url), this);
 
 			// One strategy instance for all attempts of this call, so it can count attempts or
 			// lengthen its waits.
