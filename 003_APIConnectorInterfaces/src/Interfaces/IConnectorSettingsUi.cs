@@ -30,7 +30,9 @@ namespace APIConnectorInterfaces.Interfaces
         DownloadUpdate,
         DownloadSettings,
         TableUsage,
-        Error
+        Error,
+        USAGE_TABLEREQUEST = TableUsage,
+        EXCEPTION = Error
     }
 
 

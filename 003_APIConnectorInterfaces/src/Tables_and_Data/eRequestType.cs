@@ -9,6 +9,7 @@ namespace APIConnectorInterfaces.Tables_and_Data
         Sync,
         Parallel,
         Batch,
-        Auto
+        Auto,
+        BatchedRequest = Batch
     }
 }

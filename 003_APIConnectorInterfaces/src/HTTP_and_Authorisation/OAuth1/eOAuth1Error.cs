@@ -7,6 +7,8 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1
     {
         MissingParameters,
         NoStoredInfo,
-        TokenUpgradeError        
+        TokenUpgradeError,
+        pinOrCodeIsNullOrEmpty = MissingParameters,
+        loadTempPropNotLoaded = NoStoredInfo
     }
 }

@@ -10,7 +10,14 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2
     {
         InUrlAs_access_token,
         BearerHeader,
-        tokenHeader
+        tokenHeader,
+        QueryString = InUrlAs_access_token,
+        UrlParameter = InUrlAs_access_token,
+        UrlParam = InUrlAs_access_token,
+        URLAddParameter = InUrlAs_access_token,
+        AsQueryStringParameter = InUrlAs_access_token,
+        HTTP_Query_Param_access_token = InUrlAs_access_token,
+        InQueryString = InUrlAs_access_token
     }
 
     public interface IOAuth2APIHelper

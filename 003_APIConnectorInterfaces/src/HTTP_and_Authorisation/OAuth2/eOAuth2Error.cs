@@ -11,6 +11,12 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2
         MismatchedState,
         ExpiredState,
         ExpiryParseError,
-        Unexpected = 10
+        Unexpected = 10,
+        EMPTY_CODE = MissingCodeParameter,
+        MISSING_CODE = MissingParameter,
+        MISSING_STATE = NoStoredState,
+        EXPIRED_STATE = ExpiredState,
+        MISMATCH_STATE = MismatchedState,
+        UNKNOWN = Unexpected
     }
 }

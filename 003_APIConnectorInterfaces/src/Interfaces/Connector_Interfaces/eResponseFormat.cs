@@ -11,6 +11,8 @@ namespace APIConnectorInterfaces.Interfaces.Connector_Interfaces
         QvxFile,
         Xml,
         Json,
-        Raw
+        Raw,
+        csv = CommaSeparatedFile,
+        rawBinary = Raw
     }
 }

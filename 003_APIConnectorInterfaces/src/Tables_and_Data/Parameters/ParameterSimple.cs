@@ -119,7 +119,11 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
 		public enum ePossibleValueSource
 		{
 			Static,
-			RunCommand
+			RunCommand,
+			Dynamic = RunCommand,
+			DynamicallyPopulatedList = RunCommand,
+			calculated = RunCommand,
+			WhenRequired = RunCommand
 		}
 
 		public ePossibleValueSource PossibleValueSource { get; set; }

@@ -419,7 +419,25 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters {
             Csv,
             Tsv,
             BinaryFile,
-            Text
+            Text,
+            /// JSON document.
+            JSON = 5,
+            /// Raw content whose content type is given with each response.
+            CustomContentType = 6,
+            XML = Xml,
+            RawXml = Xml,
+            CSV = Csv,
+            CsvText = Csv,
+            TSV = Tsv,
+            Binary = BinaryFile,
+            BINARY = BinaryFile,
+            FileType_Binary = BinaryFile,
+            OctetStream = BinaryFile,
+            STREAMED_BINARY_CONTENT = BinaryFile,
+            Image = BinaryFile,
+            TEXT = Text,
+            PlainText = Text,
+            RawTextAsSingleColumn = Text
         }
 
         public TableDefinition SetIsRaw(eRawDataType dataType) {

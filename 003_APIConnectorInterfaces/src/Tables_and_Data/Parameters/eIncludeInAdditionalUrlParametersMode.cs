@@ -7,6 +7,15 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
     {
         None,
         DontInclude,
-        OnlyIncludeIfNotDefault
+        OnlyIncludeIfNotDefault,
+        INCLUDE_IN_QUERYSTRING_AND_IN_CACHING_SERVICE = None,
+        IncludeParameterValue = None,
+        QUERY_PARAMETER_TOKEN = None,
+        Default = None,
+        Optional = None,
+        Never = DontInclude,
+        BODY = DontInclude,
+        AlwaysWithNoSendIfDefault = OnlyIncludeIfNotDefault,
+        OnlyIfParameterSetIsConfigured = OnlyIncludeIfNotDefault
     }
 }

@@ -7,6 +7,26 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
     {
         OnlyTryUrlInWebServerOnlyTrySettingsInUI,
         TryUrlFallBackOnSettings,
-        TrySettingsOnly
+        TrySettingsOnly,
+        Optional = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        OPTIONAL = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        optional = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        Required = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        REQUIRED = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        required = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        Simple = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        QUERY = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        Mandatory = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        SingleValue = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        OptionalDefaultEmpty = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        None = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        Search = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        SINGLE = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        REQUIRED_MOST_RECENT_IS_DEFAULT = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        Input = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        RequiredConnStr = OnlyTryUrlInWebServerOnlyTrySettingsInUI,
+        SCRIPT_AND_CONNECTION_PARAMETER = TryUrlFallBackOnSettings,
+        hidden = TryUrlFallBackOnSettings,
+        GLOBAL = TrySettingsOnly
     }
 }

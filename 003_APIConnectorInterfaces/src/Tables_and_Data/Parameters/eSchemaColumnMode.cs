@@ -6,6 +6,14 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
     public enum eSchemaColumnMode
     {
         ColumnsFixed,
-        ColumnsDependOnInputParameters
+        ColumnsDependOnInputParameters,
+        /// Fixed columns; extra columns in the data are ignored.
+        IGNORE = 2,
+        ExactMatch = ColumnsFixed,
+        Fixed = ColumnsFixed,
+        UserDefined = ColumnsFixed,
+        DoNotTrimUnlessConfigured = ColumnsFixed,
+        AllColumnsCanOccurInAnyUsage = ColumnsDependOnInputParameters,
+        ignore_extra_columns = IGNORE
     }
 }
