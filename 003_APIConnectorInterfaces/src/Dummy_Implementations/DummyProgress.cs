@@ -1,7 +1,7 @@
 #if !LIGHTWEIGHT_DLL
 using APIConnectorInterfaces.Interfaces;
 
-namespace APIConnectorInterfaces.Dummy_Implementations
+namespace APIConnectorInterfaces.Implementations
 {
     public class DummyProgress : IProgress
     {

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 
-namespace APIConnectorInterfaces.Dummy_Implementations
+namespace APIConnectorInterfaces.Implementations
 {
     public class DummyTableWriter : APIConnectorInterfaces.Tables_and_Data.ITableWriter
     {

@@ -126,3 +126,10 @@ namespace APIConnectorInterfaces.Implementations
     {
     }
 }
+
+namespace APIConnectorInterfaces.Utilities
+{
+    internal static class NamespacePlaceholder
+    {
+    }
+}

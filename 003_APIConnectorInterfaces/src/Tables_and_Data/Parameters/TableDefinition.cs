@@ -454,7 +454,7 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters {
         /// </summary>
         /// <param name="possibleDataTypes"></param>
         /// <returns></returns>
-        public TableDefinition SetIsRaw(eRawDataType[] possibleDataTypes) {
+        public TableDefinition SetIsRaw(params eRawDataType[] possibleDataTypes) {
             // Checked before IsRaw is set, so a failing call leaves the table unchanged.
             if (this.Schema != null) {
                 throw new QwcException("A schema is set for a table which is being configured as Raw (" + Name + ") which is not expected.");
