@@ -126,10 +126,3 @@ namespace APIConnectorInterfaces.Implementations
     {
     }
 }
-
-namespace APIConnectorInterfaces.Utilities
-{
-    internal static class NamespacePlaceholder
-    {
-    }
-}
