@@ -2,7 +2,7 @@ namespace APIConnectorInterfaces
 {
     /// <summary>
     /// Load-script fragments for IAddAdditionalScriptBasedFields.GetAdditionalFields: a field
-    /// derived from a text column, read with a Qlik interpretation format, e.g.
+    /// derived from a text column, read with a load-script interpretation format, e.g.
     /// Timestamp(Timestamp#(left(created, 10), 'YYYY-MM-DD')) AS [Issues.created_Timestamp].
     /// </summary>
     public static class GetAdditionalFieldsHelper
@@ -16,7 +16,7 @@ namespace APIConnectorInterfaces
         }
 
         /// <summary>
-        /// expr must already be a timestamp Qlik can read with its default format.
+        /// expr must already be a timestamp the load script can read with its default format.
         /// </summary>
         public static string Timestamp(string expr, string qualifier, string column)
         {

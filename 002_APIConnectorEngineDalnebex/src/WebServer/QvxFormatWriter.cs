@@ -13,7 +13,7 @@ namespace APIConnectorEngine.Dalnebex.WebServer
 	/// Every field is QVX_TEXT, QVX_COUNTED with a 4-byte little-endian length, UTF-8
 	/// (CodePage 65001), NullRepresentation QVX_NULL_FLAG_SUPPRESS_DATA: each value starts with a
 	/// flag byte, 1 for null (nothing follows) or 0 followed by the length and the bytes.
-	/// Numbers and dates go as text too, so Qlik interprets them on load. An error after rows
+	/// Numbers and dates go as text too, so the loading app interprets them. An error after rows
 	/// went out cannot be carried, so the file just ends at the last whole record.
 	/// </summary>
 	internal class QvxFormatWriter : TabularFormatWriter

@@ -27,7 +27,7 @@ namespace APIConnectorEngine.Dalnebex.WebServer
 
 		/// <summary>
 		/// The format of a tabular table when the URL names none and the connector has no
-		/// default: QVX, which Qlik load scripts read with "(qvx)".
+		/// default: QVX, which load scripts read with "(qvx)".
 		/// </summary>
 		public const eResponseFormat DEFAULT_FORMAT = eResponseFormat.QvxFile;
 

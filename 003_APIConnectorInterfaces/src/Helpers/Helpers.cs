@@ -62,7 +62,7 @@ namespace APIConnectorInterfaces.Helpers
         }
 
         /// <summary>
-        /// A column name Qlik can load inside [ ] or " ": control characters are dropped, '[' and
+        /// A column name a load script can load inside [ ] or " ": control characters are dropped, '[' and
         /// ']' become '(' and ')', '"' becomes '\'', surrounding spaces are trimmed.
         /// </summary>
         public static string EnsureColNameQlikCompatible(string name)

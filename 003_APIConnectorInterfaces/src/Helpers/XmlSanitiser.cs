@@ -6,7 +6,7 @@ using System.Xml;
 namespace APIConnectorInterfaces
 {
     /// <summary>
-    /// Strips what XML 1.0 does not allow, so strict parsers such as Qlik's accept the text.
+    /// Strips what XML 1.0 does not allow, so strict parsers accept the text.
     /// </summary>
     public static class XmlSanitiser
     {
