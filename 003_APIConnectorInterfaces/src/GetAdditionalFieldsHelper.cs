@@ -32,7 +32,7 @@ namespace APIConnectorInterfaces
         }
 
         /// <summary>
-        /// The date part of a timestamp expr Qlik can read with its default format.
+        /// The date part of a timestamp expr the load script can read with its default format.
         /// </summary>
         public static string Date(string expr, string qualifier, string column)
         {
@@ -48,7 +48,7 @@ namespace APIConnectorInterfaces
         }
 
         /// <summary>
-        /// The time part of a timestamp expr Qlik can read with its default format.
+        /// The time part of a timestamp expr the load script can read with its default format.
         /// </summary>
         public static string Time(string expr, string qualifier, string column)
         {
