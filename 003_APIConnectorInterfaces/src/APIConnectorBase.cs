@@ -94,19 +94,29 @@ namespace APIConnectorInterfaces
                     return;
                 var fileSystemAccess = host.Environment?.FileSystemAccess ?? FileSystemAccess.NONE;
                 var ts = new TableSet { ParamEncryptor = host.ParamEncryptor, FileSystemAccess = fileSystemAccess };
-                PopulateTableSet(ts);
-                if (AutomaticallyAddOtherDataTable() && ts.FindInTopLevelOrLinked(OTHER_DATA_TABLE) == null)
-                {
-                    ts.AddTableDefinition(OTHER_DATA_TABLE).SetNotes(GetContactUsMessage());
-                    _otherDataTableAdded = true;
-                }
-                foreach (var parameter in ts.GetAllParameters())
-                {
-                    parameter.Settings = host.Settings;
-                    parameter.ParamEncryptor = host.ParamEncryptor;
-                    parameter.Initialise(fileSystemAccess);
-                }
+                // Connectors fill the set through the tableSet field as well as the argument, so
+                // the field is set first; a failure leaves it unset for the next attempt.
                 tableSet = ts;
+                try
+                {
+                    PopulateTableSet(ts);
+                    if (AutomaticallyAddOtherDataTable() && ts.FindInTopLevelOrLinked(OTHER_DATA_TABLE) == null)
+                    {
+                        ts.AddTableDefinition(OTHER_DATA_TABLE).SetNotes(GetContactUsMessage());
+                        _otherDataTableAdded = true;
+                    }
+                    foreach (var parameter in ts.GetAllParameters())
+                    {
+                        parameter.Settings = host.Settings;
+                        parameter.ParamEncryptor = host.ParamEncryptor;
+                        parameter.Initialise(fileSystemAccess);
+                    }
+                }
+                catch
+                {
+                    tableSet = null;
+                    throw;
+                }
             }
         }
 
