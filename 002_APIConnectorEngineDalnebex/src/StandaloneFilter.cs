@@ -13,8 +13,7 @@ namespace APIConnectorEngine.Dalnebex
 	{
 		/// <summary>
 		/// Ids here but absent from the factory catalogue still fail to load; catalogue ids absent
-		/// here, such as the first news and Slack versions and GoogleCloudStorageConnector, never
-		/// load standalone.
+		/// here, such as the first news and Slack versions, never load standalone.
 		/// </summary>
 		private static readonly List<string> WHITELISTED_CONNECTOR_IDs = new List<string>
 		{

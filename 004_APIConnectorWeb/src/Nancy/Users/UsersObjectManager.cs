@@ -107,7 +107,7 @@ namespace APIConnectorWeb.Nancy.Users
             }
             else
             {
-                var tmp= new APIConnectorEngine.PathPermissionChecker(_deploy.FileSystemAccessAllowedPaths);
+                var tmp= new APIConnectorInterfaces.PathPermissionChecker(_deploy.FileSystemAccessAllowedPaths);
                 checker = tmp;
             }
 

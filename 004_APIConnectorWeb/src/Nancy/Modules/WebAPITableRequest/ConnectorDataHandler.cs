@@ -18,7 +18,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
     /// </summary>
     internal class ConnectorDataHandler : Handler
     {
-        public ConnectorDataHandler(string connectorId, interf.Qwc.IInstalledConnectors installedConnectors, UsersObjectManager connectorProvider, IUserManager userManager, IUserSettingsManager userSettingsManager, Deploy deploy, IBruteForceProtector bruteForceProtector, IIpFilter ipFilter)
+        public ConnectorDataHandler(string connectorId, interf.Dalnebex.IInstalledConnectors installedConnectors, UsersObjectManager connectorProvider, IUserManager userManager, IUserSettingsManager userSettingsManager, Deploy deploy, IBruteForceProtector bruteForceProtector, IIpFilter ipFilter)
             : base(installedConnectors, connectorProvider, userManager, bruteForceProtector, userSettingsManager, deploy)
         {
             _connectorId = connectorId;

@@ -16,7 +16,7 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
     internal class InfoHandler : Handler
     {
         public InfoHandler(
-            interfaces.Qwc.IInstalledConnectors installedConnectors,
+            interfaces.Dalnebex.IInstalledConnectors installedConnectors,
             UsersObjectManager connectorProvider,
             IUserManager userManager,
             IUserSettingsManager userSettingsManager,
