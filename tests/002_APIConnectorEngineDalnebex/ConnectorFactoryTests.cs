@@ -58,4 +58,19 @@ public class ConnectorFactoryTests
         Assert.Throws<DalnebexException>(() => factory.CreateConnectorWrapper("NoSuchConnector", ConnectorCfgBuilder.StandaloneTestServices));
         Assert.NotNull(factory.CreateConnectorWrapper("TextAnalyser_RegExConnector", ConnectorCfgBuilder.StandaloneTestServices));
     }
+
+    [Fact]
+    public void TheTableSetIsBuiltOnceAndAnUnknownTableReachesTheConnectorsRefusal()
+    {
+        var cfg = ConnectorCfgBuilder.StandaloneTestServices;
+        IAPIConnectorWrapper wrapper = new ConnectorFactory(new StandaloneFilter(new List<string>())).CreateConnectorWrapper("HelperConnector", cfg);
+        var tableSet = wrapper.Connector.GetTableSet();
+
+        wrapper.Connector.Initialise(wrapper.ConnectorServices);
+
+        Assert.Same(tableSet, wrapper.Connector.GetTableSet());
+        Assert.NotNull(tableSet.FindInTopLevelOrLinked("Encrypt"));
+        var ex = Assert.Throws<APIConnectorUnsupportedTableException>(() => RunTable("HelperConnector", "table=NoSuchTable"));
+        Assert.Equal("NoSuchTable", ex.TableName);
+    }
 }

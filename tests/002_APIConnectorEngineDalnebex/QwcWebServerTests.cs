@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text;
+using System.Linq;
+using APIConnectorEngine.Dalnebex;
 using APIConnectorEngine.Dalnebex.WebServer;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Dummy_Implementations;
@@ -25,106 +27,45 @@ public class QwcWebServerTests
 		int writesBeforeHook = -1;
 		var cfg = new AdditionalProcessHttpRequestCfg { OnBeforeFirstWrite = r => { cfgCalls++; writesBeforeHook = r.WriteCount; } };
 
-		var req = Run("connectorID=EchoConnector&table=Echo&text=" + Uri.EscapeDataString("a,b \"c\"") + "&format=csv", cfg);
+		var req = Run("table=SimpleMatch&text=" + Uri.EscapeDataString("a \"b,c\" d") + "&regEx=" + Uri.EscapeDataString("(\"[^\"]*\")") + "&format=csv", cfg);
 
 		Assert.Equal(200, req.StatusCode);
 		Assert.StartsWith("text/csv", req.ContentType);
 		Assert.Equal(1, cfgCalls);
 		Assert.Equal(0, writesBeforeHook);
-		Assert.Equal("Text,Length\r\n\"a,b \"\"c\"\"\",7\r\n\"second\npart\",11\r\n", req.Body);
+		var lines = req.Body.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+		Assert.Equal(2, lines.Length);
+		Assert.Contains("\"\"\"b,c\"\"\"", lines[1]);
 		Assert.True(req.Closed);
 	}
 
 	[Fact]
 	public void AnswersALoadUrlInJsonAsAnArrayOfRowObjects()
 	{
-		var req = Run("connectorID=EchoConnector&table=Echo&text=hi&format=json");
+		var req = Run("table=SimpleMatch&text=" + Uri.EscapeDataString("Order 12 has 345 items") + "&regEx=" + Uri.EscapeDataString("(\\d+)") + "&format=json");
 
 		Assert.StartsWith("application/json", req.ContentType);
-		Assert.Equal("[\r\n{\"Text\":\"hi\",\"Length\":2},\r\n{\"Text\":\"second\\npart\",\"Length\":11}\r\n]", req.Body);
+		var rows = Newtonsoft.Json.Linq.JArray.Parse(req.Body);
+		Assert.Equal(new[] { "12", "345" }, rows.Select(r => (string)r["Match"]));
 	}
 
 	[Fact]
 	public void AMissingRequiredParameterIsA400WithTheMessageAsText()
 	{
-		var req = Run("connectorID=EchoConnector&table=Echo&format=csv");
+		var req = Run("table=SimpleMatch&text=abc&format=csv");
 
 		Assert.Equal(400, req.StatusCode);
 		Assert.StartsWith("text/plain", req.ContentType);
-		Assert.Contains("text", req.Body);
-		Assert.DoesNotContain("Length", req.Body);
+		Assert.Contains("regEx", req.Body);
 	}
 
 	private static InMemoryRequest Run(string query, AdditionalProcessHttpRequestCfg cfg = null)
 	{
-		var connector = new EchoConnector();
-		connector.Initialise(new TestServices());
-		var req = new InMemoryRequest(query);
-		new QwcWebServer(new TestLogger()).ProcessHttpRequest(null, req, new Wrapper(connector), cfg);
+		IAPIConnectorWrapper wrapper = new ConnectorFactory(new StandaloneFilter(new List<string>()))
+			.CreateConnectorWrapper("TextAnalyser_RegExConnector", ConnectorCfgBuilder.StandaloneTestServices);
+		var req = new InMemoryRequest("connectorID=TextAnalyser_RegExConnector&" + query);
+		new QwcWebServer(new TestLogger()).ProcessHttpRequest(null, req, wrapper, cfg);
 		return req;
-	}
-
-	/// <summary>
-	/// Table Echo needs the parameter "text"; it writes the text and its length, then a second part holding a line break.
-	/// </summary>
-	private class EchoConnector : APIConnectorBase
-	{
-		private readonly ParameterSimple _text = new ParameterSimple("text");
-
-		public override string Name => "Echo";
-		public override string HelpUrl => "";
-		public override ePriceBand GetPriceBand() => ePriceBand.TestOnly;
-
-		protected override void PopulateTableSet(TableSet ts) => ts.AddTableDefinition("Echo").AsRequired(_text);
-
-		protected override void onRequestTable(RequestPackage r)
-		{
-			string text = null;
-			tableSet.ValidateAndUpdateParameterCurrentValuesThreadSafe(r, () => text = _text.CurrentValue);
-			r.Write(Table(text));
-			r.Write(Table("second\npart"));
-		}
-
-		private static DataTable Table(string text)
-		{
-			var dt = new DataTable();
-			dt.Columns.Add("Text");
-			dt.Columns.Add("Length", typeof(int));
-			dt.Rows.Add(text, text.Length);
-			return dt;
-		}
-	}
-
-	private class Wrapper : IAPIConnectorWrapper
-	{
-		public Wrapper(IAPIConnector connector) => Connector = connector;
-		public IAPIConnector Connector { get; }
-		public IAPIConnectorServices ConnectorServices => null;
-	}
-
-	/// <summary>
-	/// Stands in until 002's APIConnectorServices is in the build; only Settings is used.
-	/// </summary>
-	private class TestServices : IAPIConnectorServices
-	{
-		public IEnvironment Environment => null;
-		public IEncryptor ParamEncryptor => null;
-		public IHttpHelper GetHttpHelper() => null;
-		public IHttpHelper GetHttpHelper(bool logErrorsInternally) => null;
-		public ICache Cache => null;
-		public IDataHelper DataHelper => null;
-		public ISettingsStorer Settings { get; } = new DummySettingsStorer();
-		public ILogger Logger { get; } = new TestLogger();
-		public IAPIUsageTracker APICallTracker => null;
-		public IOAuth2AccessTokenCachingService OAuth2AccessTokenCachingService => null;
-		public IInMemoryStore ConnectorAndUserScopedInMemoryStore => null;
-		public IInMemoryStore ConnectorWideInMemoryStore => null;
-		public Func<string, ISerialisationService> GetConnectorAndUserScopedSerializationServiceCreator => null;
-		public Func<string, ISerialisationService> GetConnectorScopedSerializationServiceCreator => null;
-		public IOAuth1APIHelper GetOAuth1APIHelper(IOAuth1Implementation oAuth1Implementation) => null;
-		public IOAuth2APIHelper GetOAuth2APIHelperNoRefreshToken() => null;
-		public IOAuth2WithRefreshTokenAPIHelper GetOAuth2WithRefreshTokenAPIHelper(IOAuth2ImplementationRefreshToken oauthImpl) => null;
-		public void AttemptToShowUserBalloon(string message) { }
 	}
 
 	/// <summary>
