@@ -17,7 +17,7 @@ namespace APIConnectorWeb.ApiTypes
 
         public int PercentageComplete => _percentageComplete;
 
-        public API_RunStatus(ITask.ITaskStatus taskStatus)
+        public API_RunStatus(Interfaces.ITask.ITaskStatus taskStatus)
         {
             _status = taskStatus.Status;
             _connectorStatus = taskStatus.ConnectorStatus;

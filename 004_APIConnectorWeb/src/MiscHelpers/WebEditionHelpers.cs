@@ -22,7 +22,7 @@ namespace APIConnectorWeb.MiscHelpers
         /// </summary>
         /// <param name="raw">Input (standard change log) string</param>
         /// <returns>Output html .net encoded string</returns>
-        internal static string ConvertChangeLogToHTML(string raw)
+        internal static string ConvertChangeLogToHTML(this string raw)
         {
             // Headings are turned into tags before line breaks, because ReplaceWikiHeadingTags
             // reads the text line by line.
@@ -36,7 +36,7 @@ namespace APIConnectorWeb.MiscHelpers
         /// </summary>
         /// <param name="txt">Input (unknown) test</param>
         /// <returns>Text with links/URLs wrapped in href tags</returns>
-        internal static string AddLinks(string txt)
+        internal static string AddLinks(this string txt)
         {
             try
             {

@@ -128,7 +128,7 @@ namespace APIConnectorWeb.WinForms
                 foreach (var port in ports)
                 {
                     // Counts only removals whose netsh process exited with code 0.
-                    if (NetSh.Delete(port, WindowsIdentity.GetCurrent().Name))
+                    if (NetSh.Delete(port))
                     {
                         n++;
                     }
@@ -527,65 +527,6 @@ namespace APIConnectorWeb.WinForms
             ((ISupportInitialize)this.pictureBox8).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
-        }
-
-        /// <summary>
-        /// The runas verb asks Windows for elevation and needs shell execution, which
-        /// ProcessStartInfo uses by default on .NET Framework. Declining the UAC prompt makes Start
-        /// throw, and NetSh.Delete turns that into false.
-        /// </summary>
-        public static class UacHelper
-        {
-            /// <summary>
-            /// Blocks the calling thread until the process ends. Returns true only for exit code 0.
-            /// </summary>
-            public static bool RunElevated(string file, string args)
-            {
-                var p = CreateProcess(args, file);
-                p.Start();
-                p.WaitForExit();
-                return p.ExitCode == 0;
-            }
-
-            private static Process CreateProcess(string args, string file)
-            {
-                var p = new Process();
-
-                p.StartInfo = new ProcessStartInfo
-                {
-                    Verb = "runas",
-                    Arguments = args,
-                    FileName = file,
-                };
-                return p;
-            }
-        }
-
-        public static class NetSh
-        {
-            private const string NetshCommand = "netsh";
-
-            /// <summary>
-            /// Any failure, including declined elevation, returns false instead of throwing.
-            /// </summary>
-            public static bool Delete(string url, string user)
-            {
-                try
-
-                {
-                    var parameters = GetParameters(url, user);
-                    return UacHelper.RunElevated(NetshCommand, parameters);
-                }
-                catch (Exception )
-                {
-                    return false;
-                }
-            }
-
-            internal static string GetParameters(string url, string user)
-            {
-                return $"http delete urlacl url={url}";
-            }
         }
     }
 }

@@ -30,7 +30,7 @@ namespace APIConnectorWeb.Nancy.Modules
             get { return _stream; }
         }
 
-        public void AddCustomHeader(string name, string val)
+        public void AddCustomResponseHeader(string name, string val)
         {
             _customHeaders.Add(new KeyValuePair<string, string>(name, val));
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using APIConnectorInterfaces;
-using APIConnectorInterfaces.CONSTS;
+using static APIConnectorInterfaces.CONSTS;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1;

@@ -60,7 +60,7 @@ namespace APIConnectorWeb.Nancy.Modules
             //      GetIDs sorts then reverses to get latest first
             Func<ILogReader, IList<API_LogFile>> getLogFilesListObject = (logReader) =>
             {
-                return logReader.GetIDs().OrderBy(a => a.LastWritten).ToList().Reverse().ToList()
+                return logReader.GetIDs().OrderBy(a => a.LastWritten).Reverse().ToList()
                     .Select(fi => new API_LogFile
                     {
                         Name = fi.ID,

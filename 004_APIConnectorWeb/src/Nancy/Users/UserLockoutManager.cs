@@ -42,6 +42,8 @@ namespace APIConnectorWeb.Nancy.Users
 
 		public void ClearFailedLogons(IEnumerable<string> usernames)
 		{
+			foreach (var username in usernames)
+				ClearFailedLogons(username);
 		}
 
 		public bool IsLockedOut(string username)

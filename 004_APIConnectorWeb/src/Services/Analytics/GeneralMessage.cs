@@ -1,5 +1,7 @@
 namespace APIConnectorWeb.Services.Analytics
 {
+    using System;
+    using APIConnectorInterfaces;
     using APIConnectorWeb.Interfaces;
 
     public class GeneralMessage : IGeneralMessage
@@ -22,6 +24,11 @@ namespace APIConnectorWeb.Services.Analytics
         public string GetMessage()
         {
             return message;
+        }
+
+        public string GetMessageWithTimestamp()
+        {
+            return DateTime.Now.EXT_ToStringInvariant(CONSTS.FormatStrings.UNAMBIGUOUS_DATE_TIME_FORMAT_STRING) + " " + message;
         }
     }
 }

@@ -273,7 +273,7 @@ namespace APIConnectorWeb.Services.Deploy
             // "a, ,b" gives "a", "" and "b": empty entries are removed before trimming, so a blank
             // entry made of spaces comes out as an empty string.
             return ((string.IsNullOrEmpty(deploy.DisabledConnectors) ? "" : deploy.DisabledConnectors)
-                    .Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 .Select(a => a.Trim()).ToList();
         }
 

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using APIConnectorInterfaces.Helpers;
+using APIConnectorInterfaces.Interfaces.Connector_Services;
+
+namespace APIConnectorEngine.Dalnebex.Connector_Services
+{
+	/// <summary>
+	/// Writes one tab-separated line per API call (start time UTC, milliseconds taken, then the
+	/// tracking info) into a file per connector and UTC day ("APICalls_connectorId_yyyy-MM-dd.txt")
+	/// in one directory. The ids of ILogReader are those file names. Tracking never throws.
+	/// </summary>
+	public abstract class FileBasedAPIUsageTrackerGeneric : IAPIUsageTracker
+	{
+		private const string FILE_PREFIX = "APICalls_";
+		private const string FILE_EXTENSION = ".txt";
+
+		protected readonly string LogDir;
+		protected readonly ILogger Logger;
+		private readonly string _connectorId;
+
+		protected FileBasedAPIUsageTrackerGeneric(string logDir, string connectorId, ILogger logger)
+		{
+			LogDir = Path.GetFullPath(logDir);
+			_connectorId = connectorId;
+			Logger = logger;
+			Directory.CreateDirectory(LogDir);
+		}
+
+		protected abstract void RunLocked(Action action);
+
+		public void TrackAPICall(DateTime start, TrackingInfo trackingInfo)
+		{
+			var now = DateTime.UtcNow;
+			var line = start.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)
+				+ "\t" + (long)(now - start.ToUniversalTime()).TotalMilliseconds
+				+ "\t" + trackingInfo;
+			var path = Path.Combine(LogDir, FILE_PREFIX + _connectorId + "_" + now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + FILE_EXTENSION);
+			try
+			{
+				RunLocked(() => File.AppendAllText(path, line + Environment.NewLine, Encoding.UTF8));
+			}
+			catch (Exception e)
+			{
+				Logger.Warn(this, e, "Could not track an API call in " + path);
+			}
+		}
+
+		/// <summary>
+		/// The call logs of every connector in the directory, newest first.
+		/// </summary>
+		public IEnumerable<LogFile> GetIDs()
+		{
+			List<LogFile> files = null;
+			RunLocked(() => files = new DirectoryInfo(LogDir).GetFiles(FILE_PREFIX + "*" + FILE_EXTENSION)
+				.OrderByDescending(f => f.LastWriteTimeUtc)
+				.Select(f => new LogFile { ID = f.Name, Size = f.Length, LastWritten = f.LastWriteTime })
+				.ToList());
+			return files;
+		}
+
+		/// <summary>
+		/// Null when there is no such file.
+		/// </summary>
+		public string GetContents(string id)
+		{
+			var path = PathOf(id);
+			string contents = null;
+			RunLocked(() =>
+			{
+				if (File.Exists(path))
+					contents = File.ReadAllText(path, Encoding.UTF8);
+			});
+			return contents;
+		}
+
+		public void Delete(string id)
+		{
+			var path = PathOf(id);
+			RunLocked(() =>
+			{
+				if (File.Exists(path))
+					File.Delete(path);
+			});
+		}
+
+		/// <summary>
+		/// Only names this tracker writes are accepted, so an id cannot reach outside the directory.
+		/// </summary>
+		private string PathOf(string id)
+		{
+			if (string.IsNullOrEmpty(id) || id != Path.GetFileName(id) || !id.StartsWith(FILE_PREFIX, StringComparison.Ordinal) || !id.EndsWith(FILE_EXTENSION, StringComparison.Ordinal))
+				throw new ArgumentException($"'{id}' is not an API call log id.", nameof(id));
+			return Path.Combine(LogDir, id);
+		}
+	}
+
+	/// <summary>
+	/// Serialises writers within this process only.
+	/// </summary>
+	public class FileBasedAPIUsageTracker : FileBasedAPIUsageTrackerGeneric
+	{
+		private static readonly object _lock = new object();
+
+		public FileBasedAPIUsageTracker(string logDir, string connectorId, ILogger logger) : base(logDir, connectorId, logger)
+		{
+		}
+
+		protected override void RunLocked(Action action)
+		{
+			lock (_lock)
+			{
+				action();
+			}
+		}
+	}
+
+	/// <summary>
+	/// Serialises writers across processes with a machine-wide mutex named after the directory.
+	/// </summary>
+	public class FileBasedAPIUsageTrackerWithMutex : FileBasedAPIUsageTrackerGeneric
+	{
+		private static readonly TimeSpan TIMEOUT = TimeSpan.FromSeconds(3);
+		private readonly Mutex _mutex;
+
+		public FileBasedAPIUsageTrackerWithMutex(string logDir, string connectorId, ILogger logger) : base(logDir, connectorId, logger)
+		{
+			_mutex = Util.GetGloballyAccessibleMutex("FileBasedAPIUsageTrackerWithMutex_" + Security.Hash(LogDir));
+		}
+
+		/// <summary>
+		/// Throws TimeoutException when the mutex is not had within 3 s.
+		/// </summary>
+		protected override void RunLocked(Action action)
+		{
+			bool acquired;
+			try
+			{
+				acquired = _mutex.WaitOne(TIMEOUT, false);
+			}
+			catch (AbandonedMutexException)
+			{
+				// The mutex is owned by this thread even so.
+				acquired = true;
+			}
+			if (!acquired)
+				throw new TimeoutException($"{nameof(FileBasedAPIUsageTrackerWithMutex)}: could not get the mutex for {LogDir} within {TIMEOUT}.");
+			try
+			{
+				action();
+			}
+			finally
+			{
+				_mutex.ReleaseMutex();
+			}
+		}
+	}
+}
