@@ -389,7 +389,7 @@ namespace APIConnectorWeb.Nancy.Modules
                     string connectorId = x.connectorId.ToString();
                     var installedConnector = installedConnectors.GetInstalledConnector(connectorId);
 
-                    var changelog = installedConnector.ChangeLog;
+                    var changelog = installedConnector.ChangeLog ?? "";
                     var result = new API_ChangeLog(changelog.ConvertChangeLogToHTML().AddLinks());
                     return new UncachedAPIResponse(result);
                 }

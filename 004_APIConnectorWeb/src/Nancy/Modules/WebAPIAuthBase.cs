@@ -223,11 +223,14 @@ namespace APIConnectorWeb.Nancy.Modules
 
             // Error responses are always marked non-cachable so a failure is never served again
             // from a cache.
-            return dontCache(
-                new ApiErrorResponse(errorMessage,
+            var response = new ApiErrorResponse(errorMessage,
                 additionalUserMessage,
                 userMessage
-                ));
+                );
+            // A refused claim keeps its status (403) rather than 500.
+            if (ex is RouteExecutionEarlyExitException earlyExit)
+                response.StatusCode = earlyExit.Response.StatusCode;
+            return dontCache(response);
         }
     }
 }

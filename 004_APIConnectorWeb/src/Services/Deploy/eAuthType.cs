@@ -9,6 +9,10 @@ namespace APIConnectorWeb.Services.Deploy
     {
         None,
         FormsAuthentication,
-        WindowsAuthentication
+        WindowsAuthentication,
+        /// <summary>
+        /// Another name for WindowsAuthentication; deploy.config does not accept it.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore] WINDOWS = WindowsAuthentication
     }
 }

@@ -1,4 +1,3 @@
-using APIConnectorInterfaces.Helpers;
 using Nancy;
 
 namespace APIConnectorWeb.Nancy.Modules.Custom_Responses
@@ -13,7 +12,7 @@ namespace APIConnectorWeb.Nancy.Modules.Custom_Responses
         {
             StatusCode = HttpStatusCode.InternalServerError;
             ContentType = UncachedAPIResponse.JSON_CONTENT_TYPE;
-            Contents = TextWriter(Json.ToJson(new { errorMessage, additionalUserMessage, userMessage }));
+            Contents = TextWriter(UncachedAPIResponse.ToJson(new { errorMessage, additionalUserMessage, userMessage }));
             UncachedAPIResponse.AddNoCacheHeaders(this);
         }
     }
