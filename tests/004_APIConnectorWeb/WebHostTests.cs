@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>
+/// The program's JSON routes, through its NancyHost on a loopback port.
+/// </summary>
+public class WebHostTests : IClassFixture<WebHostFixture>
+{
+    private const string RegEx = "TextAnalyser_RegExConnector";
+    private readonly WebHostFixture _host;
+
+    public WebHostTests(WebHostFixture host)
+    {
+        _host = host;
+    }
+
+    [Fact]
+    public void TheShippedAdminLogsInAndAWrongPasswordIsRefused()
+    {
+        using (var client = _host.NewClient())
+        {
+            var refused = WebHostFixture.LogIn(client, WebHostFixture.AdminUser, "not-the-password");
+            Assert.NotEqual(HttpStatusCode.SeeOther, refused.StatusCode);
+            Assert.False(refused.Headers.Contains("Set-Cookie"));
+            Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("/web/api/user").Result.StatusCode);
+
+            var accepted = WebHostFixture.LogIn(client, WebHostFixture.AdminUser, WebHostFixture.AdminPassword);
+            Assert.Equal(HttpStatusCode.SeeOther, accepted.StatusCode);
+            Assert.Equal("/web", accepted.Headers.Location.OriginalString);
+            var user = WebHostFixture.GetJson(client, "/web/api/user");
+            Assert.Equal("admin", (string)user["userName"]);
+            Assert.True((bool)user["isAdmin"]);
+        }
+    }
+
+    [Fact]
+    public void TheEulaGatesTheUiUntilAccepted()
+    {
+        _host.AddUser("eula_reader", "Eula-Reader-Password", false);
+        using (var client = _host.LoggedInClient("eula_reader", "Eula-Reader-Password"))
+        {
+            Assert.Contains("eula", client.GetAsync("/web").Result.Content.ReadAsStringAsync().Result, StringComparison.OrdinalIgnoreCase);
+            Assert.False((bool)WebHostFixture.GetJson(client, "/web/api/beta/eula/accepted")["value"]);
+
+            var accepted = WebHostFixture.PostJson(client, "/web/api/eula/accept/latest", "{}");
+            Assert.Equal(HttpStatusCode.OK, accepted.StatusCode);
+            Assert.Equal("2", (string)JToken.Parse(accepted.Content.ReadAsStringAsync().Result)["keyValuePair"]["value"]);
+            Assert.DoesNotContain("react/eula.html", client.GetAsync("/web").Result.Content.ReadAsStringAsync().Result);
+
+            Assert.Equal(HttpStatusCode.OK, WebHostFixture.PostJson(client, "/web/api/beta/eula/accept/latest", "{}").StatusCode);
+            Assert.True((bool)WebHostFixture.GetJson(client, "/web/api/beta/eula/accepted")["value"]);
+        }
+    }
+
+    [Fact]
+    public void ListsTheConnectorsInTheBuild()
+    {
+        using (var client = _host.LoggedInClient())
+        {
+            var names = WebHostFixture.GetJson(client, "/web/api/connectors").Select(c => (string)c["name"]).ToList();
+            Assert.Contains("HelperConnector", names);
+            Assert.Contains(RegEx, names);
+        }
+    }
+
+    [Fact]
+    public void SavesATableParameter()
+    {
+        using (var client = _host.LoggedInClient())
+        {
+            var saved = WebHostFixture.PostJson(client, $"/web/api/connectorTableParameters/{RegEx}/SimpleMatch", "[{\"key\":\"text\",\"value\":\"saved text\"}]");
+            Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+            Assert.Empty(JArray.Parse(saved.Content.ReadAsStringAsync().Result)[0]["validationErrors"]);
+
+            var parameters = WebHostFixture.GetJson(client, $"/web/api/connectorTableParameters/{RegEx}/SimpleMatch");
+            Assert.Equal("saved text", (string)parameters.Single(p => (string)p["key"] == "text")["currentValue"]);
+        }
+    }
+
+    [Fact]
+    public void APreviewRunOfSimpleMatchGivesItsRows()
+    {
+        using (var client = _host.LoggedInClient())
+        {
+            WebHostFixture.PostJson(client, $"/web/api/connectorTableParameters/{RegEx}/SimpleMatch",
+                "[{\"key\":\"text\",\"value\":\"order 123 and order 456\"},{\"key\":\"regEx\",\"value\":\"order (\\\\d+)\"}]");
+            var started = WebHostFixture.PostJson(client, $"/web/api/{RegEx}/SimpleMatch/run", "{}");
+            var id = (string)JToken.Parse(started.Content.ReadAsStringAsync().Result)["id"];
+
+            JToken data = null;
+            for (var i = 0; i < 50 && (data == null || !(bool)data["isComplete"]); i++)
+            {
+                Thread.Sleep(100);
+                data = WebHostFixture.GetJson(client, "/web/api/connector/run/data/" + id);
+            }
+
+            Assert.True((bool)data["isComplete"]);
+            Assert.Equal(new[] { "123", "456" }, data["rows"].Select(r => (string)r["Match"]));
+            Assert.Contains($"connectorID={RegEx}&table=SimpleMatch", (string)data["loadUrl"]);
+            Assert.Equal("complete", (string)WebHostFixture.GetJson(client, "/web/api/connector/run/status/" + id)["status"]);
+        }
+    }
+
+    [Fact]
+    public void AnAdminRouteIsRefusedToAUserWhoIsNotAdmin()
+    {
+        _host.AddUser("viewer", "Viewer-Password-1", false);
+        using (var viewer = _host.LoggedInClient("viewer", "Viewer-Password-1"))
+        using (var admin = _host.LoggedInClient())
+        {
+            Assert.Equal(HttpStatusCode.Forbidden, viewer.GetAsync("/web/api/systemsettings").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, admin.GetAsync("/web/api/systemsettings").Result.StatusCode);
+        }
+    }
+}
