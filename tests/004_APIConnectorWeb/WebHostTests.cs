@@ -38,18 +38,16 @@ public class WebHostTests : IClassFixture<WebHostFixture>
     }
 
     [Fact]
-    public void TheEulaGatesTheUiUntilAccepted()
+    public void TheMainAndBetaEulasAreAcceptedThroughTheApi()
     {
         _host.AddUser("eula_reader", "Eula-Reader-Password", false);
         using (var client = _host.LoggedInClient("eula_reader", "Eula-Reader-Password"))
         {
-            Assert.Contains("eula", client.GetAsync("/web").Result.Content.ReadAsStringAsync().Result, StringComparison.OrdinalIgnoreCase);
             Assert.False((bool)WebHostFixture.GetJson(client, "/web/api/beta/eula/accepted")["value"]);
 
             var accepted = WebHostFixture.PostJson(client, "/web/api/eula/accept/latest", "{}");
             Assert.Equal(HttpStatusCode.OK, accepted.StatusCode);
             Assert.Equal("2", (string)JToken.Parse(accepted.Content.ReadAsStringAsync().Result)["keyValuePair"]["value"]);
-            Assert.DoesNotContain("react/eula.html", client.GetAsync("/web").Result.Content.ReadAsStringAsync().Result);
 
             Assert.Equal(HttpStatusCode.OK, WebHostFixture.PostJson(client, "/web/api/beta/eula/accept/latest", "{}").StatusCode);
             Assert.True((bool)WebHostFixture.GetJson(client, "/web/api/beta/eula/accepted")["value"]);
@@ -114,6 +112,46 @@ public class WebHostTests : IClassFixture<WebHostFixture>
         {
             Assert.Equal(HttpStatusCode.Forbidden, viewer.GetAsync("/web/api/systemsettings").Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, admin.GetAsync("/web/api/systemsettings").Result.StatusCode);
+        }
+    }
+
+    [Fact]
+    public void ALoadUrlAnswersInCsvAndJsonWithTheUsersTokenAndIsRefusedWithoutIt()
+    {
+        using (var admin = _host.LoggedInClient())
+            WebHostFixture.PostJson(admin, "/web/api/eula/accept/latest", "{}");
+        var users = new System.Xml.XmlDocument();
+        users.Load(System.IO.Path.Combine(_host.AppRoot, "users", "users.xml"));
+        var token = users.SelectSingleNode("//User[Username='admin']/UserAccessToken").InnerText;
+        var url = $"/data?connectorID={RegEx}&table=SimpleMatch&text=Order%2012%20has%20345&regEx=(%5Cd%2B)";
+
+        using (var client = _host.NewClient())
+        {
+            var csv = client.GetAsync(url + "&format=csv&loadAccessToken=" + token).Result;
+            Assert.StartsWith("text/csv", csv.Content.Headers.ContentType.ToString());
+            Assert.Equal("Match,Index,Length\r\n12,6,2\r\n345,13,3\r\n", csv.Content.ReadAsStringAsync().Result);
+
+            var json = JArray.Parse(client.GetAsync(url + "&format=json&loadAccessToken=" + token).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal(new[] { "12", "345" }, json.Select(r => (string)r["Match"]));
+
+            var refused = client.GetAsync(url + "&format=csv").Result;
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.DoesNotContain("345", refused.Content.ReadAsStringAsync().Result);
+            Assert.NotEqual(HttpStatusCode.OK, client.GetAsync(url + "&format=csv&loadAccessToken=not-a-token").Result.StatusCode);
+        }
+    }
+
+    [Fact]
+    public void WebShowsTheEulaPageBeforeAcceptanceAndTheMainPageAfter()
+    {
+        _host.AddUser("page_reader", "Page-Reader-Password", false);
+        using (var client = _host.LoggedInClient("page_reader", "Page-Reader-Password"))
+        {
+            Assert.Contains("<title>Licence agreement", client.GetAsync("/web").Result.Content.ReadAsStringAsync().Result);
+            WebHostFixture.PostJson(client, "/web/api/eula/accept/latest", "{}");
+            var index = client.GetAsync("/web").Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("main.bundle.js", index);
+            Assert.DoesNotContain("<title>Licence agreement", index);
         }
     }
 }
