@@ -17,7 +17,7 @@ namespace APIConnectorInterfaces
     /// table set once, and passes requests on to the connector's onRequestTable.
     /// </summary>
     public abstract class APIConnectorBase : IAPIConnector, IProvideAPIInfo, IUsefulLinksForUI, IGetRequiredPermissions,
-        IAddAdditionalScriptBasedFields, IRequireACache
+        IAddAdditionalScriptBasedFields, IRequireACache, IAdditionalTableConfig
     {
         public const string OTHER_DATA_TABLE = "OtherData";
 
@@ -121,6 +121,37 @@ namespace APIConnectorInterfaces
         }
 
         public TableSet GetTableSet() => tableSet;
+
+        /// <summary>
+        /// The saved parameter values a table's load URL carries: each simple parameter that is
+        /// included in URLs (leaving out defaults where its mode says so) and the OAuth tokens
+        /// where the user asked for them, then the connector's own changes.
+        /// </summary>
+        public NameValueCollection GetQueryStringParameters(string tableName)
+        {
+            var queryParams = new NameValueCollection();
+            var table = tableSet?.FindInTopLevelOrLinked(tableName);
+            if (table == null)
+                return queryParams;
+            foreach (var parameter in table.Parameters.Select(u => u.Parameter).Distinct())
+            {
+                if (parameter is ParameterOAuth oAuthParameter)
+                {
+                    oAuthParameter.AddParametersToUrl(queryParams);
+                    continue;
+                }
+                var simple = parameter as ParameterSimple;
+                if (simple == null || simple.AdditionalUrlParameterMode == eIncludeInAdditionalUrlParametersMode.DontInclude)
+                    continue;
+                var value = Settings.GetSetting(simple.SettingsFileKey, simple.DefaultValue)?.ToString();
+                if (string.IsNullOrEmpty(value)
+                    || (simple.AdditionalUrlParameterMode == eIncludeInAdditionalUrlParametersMode.OnlyIncludeIfNotDefault && value == simple.DefaultValue))
+                    continue;
+                queryParams[simple.Key] = value;
+            }
+            TweakQueryStringParameters(tableName, queryParams);
+            return queryParams;
+        }
 
         /// <summary>
         /// Called when a table is picked in the UI; validates nothing.

@@ -84,6 +84,7 @@ public class WebHostTests : IClassFixture<WebHostFixture>
     {
         using (var client = _host.LoggedInClient())
         {
+            WebHostFixture.PostJson(client, "/web/api/eula/accept/latest", "{}");
             WebHostFixture.PostJson(client, $"/web/api/connectorTableParameters/{RegEx}/SimpleMatch",
                 "[{\"key\":\"text\",\"value\":\"order 123 and order 456\"},{\"key\":\"regEx\",\"value\":\"order (\\\\d+)\"}]");
             var started = WebHostFixture.PostJson(client, $"/web/api/{RegEx}/SimpleMatch/run", "{}");
@@ -98,7 +99,10 @@ public class WebHostTests : IClassFixture<WebHostFixture>
 
             Assert.True((bool)data["isComplete"]);
             Assert.Equal(new[] { "123", "456" }, data["rows"].Select(r => (string)r["Match"]));
-            Assert.Contains($"connectorID={RegEx}&table=SimpleMatch", (string)data["loadUrl"]);
+            var loadUrl = (string)data["loadUrl"];
+            Assert.Contains($"connectorID={RegEx}&table=SimpleMatch", loadUrl);
+            using (var loader = _host.NewClient())
+                Assert.Equal("Match,Index,Length\r\n123,6,3\r\n456,20,3\r\n", loader.GetAsync(loadUrl).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal("complete", (string)WebHostFixture.GetJson(client, "/web/api/connector/run/status/" + id)["status"]);
         }
     }
