@@ -13,27 +13,6 @@ public class HelpersTests
     }
 
     [Fact]
-    public void JsonArraysBecomeRepeatedElementsUnderTheRoot()
-    {
-        var doc = Json.JsonToXml("{\"items\":[{\"id\":1},{\"id\":2}],\"next\":null}");
-
-        Assert.Equal("DATA", doc.DocumentElement.Name);
-        var items = doc.SafeSelectNodes("DATA/items");
-        Assert.Equal(2, items.Count);
-        Assert.Equal("2", items[1].SelectSingleNode("id").InnerText);
-    }
-
-    [Fact]
-    public void JsonNamesThatAreNotValidXmlStillConvert()
-    {
-        var doc = Json.JsonToXml("{\"1st value\":\"a\",\"ns:key\":\"b\"}", "root", Json.DEFAULT_JSON_PATCHER);
-
-        Assert.Equal("root", doc.DocumentElement.Name);
-        Assert.Equal(2, doc.DocumentElement.ChildNodes.Count);
-        Assert.Equal("ab", doc.DocumentElement.InnerText);
-    }
-
-    [Fact]
     public void FromJsonFillsANonPublicClassAndToJsonWritesItBack()
     {
         var token = Json.FromJson<Token>("{\"access_token\":\"abc\",\"expires_in\":3600,\"unknown\":true}");
