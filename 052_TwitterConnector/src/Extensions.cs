@@ -1,5 +1,5 @@
 using APIConnectorInterfaces;
-using APIConnectorInterfaces.CONSTS;
+using static APIConnectorInterfaces.CONSTS;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.HTTP_and_Authorisation;

@@ -1,7 +1,7 @@
 namespace Outlook365Connector
 {
     using APIConnectorInterfaces;
-    using APIConnectorInterfaces.CONSTS;
+    using static APIConnectorInterfaces.CONSTS;
     using APIConnectorInterfaces.Tables_and_Data;
     using APIConnectorInterfaces.Tables_and_Data.Rendering;
     using APIConnectorInterfaces.Tables_and_Data.Sels;
