@@ -1,11 +1,9 @@
 using APIConnectorInterfaces;
-using APIConnectorInterfaces.AsynchronousProcessing;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.Operations;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using AmazonS3Connector.Helpers;

@@ -13,10 +13,7 @@ using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.Tables_and_Data.Sels.Selectors;
-using APIConnectorInterfaces.Tables_and_Data.Sels.Transforms.XmlTransforms.SingleValue;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
-using APIConnectorInterfaces.Tables_and_Data.Sels.Selectors.notes;
 using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
 
 namespace AYLIEN_NewsConnector

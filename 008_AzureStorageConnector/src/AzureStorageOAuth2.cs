@@ -7,7 +7,6 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.Interfaces.Main;
 
 namespace AzureStorageConnector
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Xml;
-using APIConnectorInterfaces.Extensions.OAuth2WebExtension;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.Retry;

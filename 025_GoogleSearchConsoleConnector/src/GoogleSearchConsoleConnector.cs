@@ -16,7 +16,6 @@ using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations;
-using APIConnectorInterfaces.HTTP_and_Authorisation.URLHelperClasses;
 using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
 using APIConnectorInterfaces.Exceptions;
 

@@ -1,5 +1,4 @@
 using APIConnectorInterfaces;
-using APIConnectorInterfaces.DotNetSerialisation;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.HTTP_and_Authorisation;

@@ -6,7 +6,6 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
-using APIConnectorInterfaces.HTTP_and_Authorisation.MultiPage_RateLimiting;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.Retry;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;

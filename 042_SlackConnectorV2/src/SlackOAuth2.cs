@@ -1,8 +1,6 @@
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
-using APIConnectorInterfaces.Helpers.Http_and_Authorisation;
-using APIConnectorInterfaces.Helpers.GarvovexConnector_v2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using System;

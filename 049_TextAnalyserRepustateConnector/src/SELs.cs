@@ -2,7 +2,6 @@ using APIConnectorInterfaces;
 using static APIConnectorInterfaces.CONSTS;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.Tables_and_Data.Tables;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;

@@ -17,9 +17,6 @@ using static APIConnectorInterfaces.MyExtensions;
 using static APIConnectorInterfaces.Splitters;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.Chains_and_Delegates;
-using APIConnectorInterfaces.Functions;
-using APIConnectorInterfaces.ValueHandling;
 
 namespace TwitterConnector
 {

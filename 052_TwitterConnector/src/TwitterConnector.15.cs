@@ -4,7 +4,6 @@ using System.Xml;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.Tables_and_Data.Vis;
 using System.Security.Cryptography;
 using System.Security;
 using APIConnectorInterfaces.Tables_and_Data.Rendering;

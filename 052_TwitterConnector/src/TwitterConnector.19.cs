@@ -14,10 +14,8 @@ using APIConnectorInterfaces.HTTP_and_Authorisation.Retry;
 using APIConnectorInterfaces.Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Tables_and_Data;
-using APIConnectorInterfaces.Tables_and_Data.CommonTables;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.Utilities;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using System.Diagnostics.CodeAnalysis;
 

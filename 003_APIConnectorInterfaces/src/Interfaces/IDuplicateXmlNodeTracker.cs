@@ -1,4 +1,3 @@
-using APIConnectorInterfaces.Utilities;
 using System.Collections.Generic;
 using System.Xml;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
-using APIConnectorInterfaces.Tables_and_Data.DataConverters;
 using APIConnectorWeb.ApiTypes;
 using APIConnectorWeb.Interfaces.ITask;
 using APIConnectorWeb.Nancy.Users;

@@ -7,7 +7,6 @@ namespace APIConnectorWeb.Startup
 
     using APIConnectorEngine;
     using APIConnectorEngine.Dalnebex;
-    using APIConnectorEngine.Dalnebex.AnalyticsLogging;
     using APIConnectorWeb.Nancy;
     using APIConnectorWeb.Nancy.Users;
     using APIConnectorWeb.Services.Deploy;
@@ -21,7 +20,6 @@ namespace APIConnectorWeb.Startup
     using APIConnectorInterfaces.Helpers;
     using APIConnectorInterfaces.Interfaces;
     using APIConnectorInterfaces.Interfaces.Connector_Services;
-    using APIConnectorInterfaces.Licensing;
 
     /// <summary>
     /// Shared startup sequence; subclasses supply licensing, UI, system-info logging and the

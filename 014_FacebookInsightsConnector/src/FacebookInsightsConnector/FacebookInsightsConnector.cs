@@ -10,21 +10,14 @@ using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.Tables_and_Data.Sels.SelTransformations;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Helpers;
-using APIConnectorInterfaces.Core_UI;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations;
-using APIConnectorInterfaces.Helpers.Json;
-using APIConnectorInterfaces.Helpers.Rest;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1;
-using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1.OAuth1Implementations;
-using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1.Http;
-using APIConnectorInterfaces.Tables_and_Data.ConcreteImplementations;
 using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
 
 namespace FacebookInsightsConnector

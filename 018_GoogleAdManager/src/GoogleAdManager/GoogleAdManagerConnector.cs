@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
-using APIConnectorInterfaces.Interfaces.Connector_Services.APICallTrackerService;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using System.ServiceModel;

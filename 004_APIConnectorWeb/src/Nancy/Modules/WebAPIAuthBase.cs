@@ -1,15 +1,12 @@
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.Plugins.SimplePlugin;
 using APIConnectorWeb;
 using APIConnectorWeb.Interfaces;
 using APIConnectorWeb.Nancy;
 using APIConnectorWeb.Nancy.Modules.Custom_Responses;
-using APIConnectorWeb.Nancy.Pages;
 using APIConnectorWeb.Nancy.PageModel;
 using APIConnectorWeb.Nancy.Users;
-using APIConnectorWeb.Plugins;
 using APIConnectorWeb.Services.Deploy;
 using Common;
 using Nancy;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using APIConnectorWeb.Services.Deploy;
 using Nancy.Authentication.Forms;
-using APIConnectorInterfaces.Sign;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 
 namespace APIConnectorWeb.Nancy.Modules

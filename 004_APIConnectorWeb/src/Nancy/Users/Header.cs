@@ -2,7 +2,6 @@ using System;
 using APIConnectorWeb.Interfaces;
 using APIConnectorWeb.MiscHelpers.ProcessHelper;
 using APIConnectorWeb.Services.BruteForceProtection;
-using APIConnectorWeb.Services.Cache;
 
 namespace APIConnectorWeb.Nancy.Users
 {

@@ -3,7 +3,6 @@ namespace APIConnectorWeb.Services.Analytics
     using System;
     using System.Collections.Generic;
 
-    using APIConnectorEngine.Dalnebex.AnalyticsLogging;
 
     using APIConnectorWeb.Interfaces;
     using APIConnectorWeb.Services.Deploy;

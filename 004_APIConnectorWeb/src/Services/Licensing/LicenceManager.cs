@@ -8,7 +8,6 @@ using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.Licensing;
 using APIConnectorWeb.Services.Licensing;
 
 using APIConnectorInterfaces;

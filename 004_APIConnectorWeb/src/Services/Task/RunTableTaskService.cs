@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using APIConnectorInterfaces.ConnectorDetails;
 using APIConnectorWeb.Interfaces.ITask;
 
 namespace APIConnectorWeb.Services.Task
