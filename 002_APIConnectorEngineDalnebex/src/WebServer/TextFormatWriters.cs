@@ -7,12 +7,14 @@ using APIConnectorInterfaces.Tables_and_Data;
 namespace APIConnectorEngine.Dalnebex.WebServer
 {
 	/// <summary>
-	/// Comma separated values as RFC 4180: CRLF line ends, a header line, and a field quoted
-	/// (quotes doubled) when it holds a comma, a quote, CR or LF.
+	/// One line per row, fields joined by Separator after Escape, CRLF line ends, a header line
+	/// first; an error after rows is a last line holding only the message.
 	/// </summary>
-	internal class CsvFormatWriter : TabularFormatWriter
+	internal abstract class DelimitedFormatWriter : TabularFormatWriter
 	{
-		internal override string ContentType => "text/csv; charset=utf-8";
+		protected abstract string Separator { get; }
+
+		protected abstract string Escape(string field);
 
 		protected override string Header() => ColumnNames.Length == 0 ? "" : Line(ColumnNames);
 
@@ -21,53 +23,45 @@ namespace APIConnectorEngine.Dalnebex.WebServer
 			sb.Append(Line(values.Select(CellText.ToText)));
 		}
 
-		/// <summary>
-		/// A last line holding only the error message.
-		/// </summary>
 		internal override void WriteError(string message) => Output.Write(Line(new[] { message }));
 
-		internal static string Quote(string field)
+		private string Line(System.Collections.Generic.IEnumerable<string> fields)
 		{
-			if (field == null)
-				return "";
-			if (field.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
-				return field;
-			return "\"" + field.Replace("\"", "\"\"") + "\"";
-		}
-
-		private static string Line(System.Collections.Generic.IEnumerable<string> fields)
-		{
-			return string.Join(",", fields.Select(Quote)) + "\r\n";
+			return string.Join(Separator, fields.Select(f => f == null ? "" : Escape(f))) + "\r\n";
 		}
 	}
 
 	/// <summary>
-	/// Tab separated values: a header line, then one line per row. Tabs and line breaks inside a
-	/// value become spaces, as the format has no quoting.
+	/// Comma separated values as RFC 4180: a field is quoted (quotes doubled) when it holds a comma,
+	/// a quote, CR or LF.
 	/// </summary>
-	internal class TsvFormatWriter : TabularFormatWriter
+	internal class CsvFormatWriter : DelimitedFormatWriter
+	{
+		internal override string ContentType => "text/csv; charset=utf-8";
+
+		protected override string Separator => ",";
+
+		protected override string Escape(string field)
+		{
+			if (field.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+				return field;
+			return "\"" + field.Replace("\"", "\"\"") + "\"";
+		}
+	}
+
+	/// <summary>
+	/// Tab separated values. Tabs and line breaks inside a value become spaces, as the format has
+	/// no quoting.
+	/// </summary>
+	internal class TsvFormatWriter : DelimitedFormatWriter
 	{
 		internal override string ContentType => "text/tab-separated-values; charset=utf-8";
 
-		protected override string Header() => ColumnNames.Length == 0 ? "" : Line(ColumnNames);
+		protected override string Separator => "\t";
 
-		protected override void AppendRow(StringBuilder sb, object[] values, DataColumn[] cols)
+		protected override string Escape(string field)
 		{
-			sb.Append(Line(values.Select(CellText.ToText)));
-		}
-
-		internal override void WriteError(string message) => Output.Write(Line(new[] { message }));
-
-		private static string Clean(string field)
-		{
-			if (field == null)
-				return "";
 			return field.Replace("\r\n", " ").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
-		}
-
-		private static string Line(System.Collections.Generic.IEnumerable<string> fields)
-		{
-			return string.Join("\t", fields.Select(Clean)) + "\r\n";
 		}
 	}
 
