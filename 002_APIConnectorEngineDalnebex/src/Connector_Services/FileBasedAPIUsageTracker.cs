@@ -125,7 +125,6 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 	/// </summary>
 	public class FileBasedAPIUsageTrackerWithMutex : FileBasedAPIUsageTrackerGeneric
 	{
-		private static readonly TimeSpan TIMEOUT = TimeSpan.FromSeconds(3);
 		private readonly Mutex _mutex;
 
 		public FileBasedAPIUsageTrackerWithMutex(string logDir, string connectorId, ILogger logger) : base(logDir, connectorId, logger)
@@ -133,31 +132,7 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 			_mutex = Util.GetGloballyAccessibleMutex("FileBasedAPIUsageTrackerWithMutex_" + Security.Hash(LogDir));
 		}
 
-		/// <summary>
-		/// Throws TimeoutException when the mutex is not had within 3 s.
-		/// </summary>
 		protected override void RunLocked(Action action)
-		{
-			bool acquired;
-			try
-			{
-				acquired = _mutex.WaitOne(TIMEOUT, false);
-			}
-			catch (AbandonedMutexException)
-			{
-				// The mutex is owned by this thread even so.
-				acquired = true;
-			}
-			if (!acquired)
-				throw new TimeoutException($"{nameof(FileBasedAPIUsageTrackerWithMutex)}: could not get the mutex for {LogDir} within {TIMEOUT}.");
-			try
-			{
-				action();
-			}
-			finally
-			{
-				_mutex.ReleaseMutex();
-			}
-		}
+			=> MutexLock.Run(_mutex, nameof(FileBasedAPIUsageTrackerWithMutex), LogDir, action);
 	}
 }

@@ -149,7 +149,6 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 	/// </summary>
 	public class FileBasedCacheWithMutex : FileBasedCacheGeneric
 	{
-		private static readonly TimeSpan TIMEOUT = TimeSpan.FromSeconds(3);
 		private readonly Mutex _mutex;
 
 		public FileBasedCacheWithMutex(string folder, ILogger logger) : base(folder, logger)
@@ -157,33 +156,8 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 			_mutex = Util.GetGloballyAccessibleMutex("FileBasedCacheWithMutex_" + Security.Hash(Folder));
 		}
 
-		/// <summary>
-		/// Throws TimeoutException when the mutex is not had within 3 s.
-		/// </summary>
 		protected override void RunLocked(Action action)
-		{
-			bool acquired;
-			try
-			{
-				acquired = _mutex.WaitOne(TIMEOUT, false);
-			}
-			catch (AbandonedMutexException)
-			{
-				// The mutex is owned by this thread even so.
-				Logger.Warn(this, "AbandonedMutexException for " + Folder);
-				acquired = true;
-			}
-			if (!acquired)
-				throw new TimeoutException($"{nameof(FileBasedCacheWithMutex)}: could not get the mutex for {Folder} within {TIMEOUT}.");
-			try
-			{
-				action();
-			}
-			finally
-			{
-				_mutex.ReleaseMutex();
-			}
-		}
+			=> MutexLock.Run(_mutex, nameof(FileBasedCacheWithMutex), Folder, action, () => Logger.Warn(this, "AbandonedMutexException for " + Folder));
 	}
 
 	/// <summary>

@@ -188,7 +188,6 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 	/// </summary>
 	public class XmlFileLoggerWithMutex : XmlFileLoggerGeneric
 	{
-		private static readonly TimeSpan TIMEOUT = TimeSpan.FromSeconds(3);
 		private readonly Mutex _mutex;
 
 		public XmlFileLoggerWithMutex(string logDir, eLogLevel level) : base(logDir, level)
@@ -196,31 +195,7 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 			_mutex = Util.GetGloballyAccessibleMutex("XmlFileLoggerWithMutex_" + Security.Hash(LogDir));
 		}
 
-		/// <summary>
-		/// Throws TimeoutException when the mutex is not had within 3 s.
-		/// </summary>
 		protected override void RunLocked(Action action)
-		{
-			bool acquired;
-			try
-			{
-				acquired = _mutex.WaitOne(TIMEOUT, false);
-			}
-			catch (AbandonedMutexException)
-			{
-				// The mutex is owned by this thread even so.
-				acquired = true;
-			}
-			if (!acquired)
-				throw new TimeoutException($"{nameof(XmlFileLoggerWithMutex)}: could not get the mutex for {LogDir} within {TIMEOUT}.");
-			try
-			{
-				action();
-			}
-			finally
-			{
-				_mutex.ReleaseMutex();
-			}
-		}
+			=> MutexLock.Run(_mutex, nameof(XmlFileLoggerWithMutex), LogDir, action);
 	}
 }
