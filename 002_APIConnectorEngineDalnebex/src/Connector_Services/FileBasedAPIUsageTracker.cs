@@ -57,10 +57,7 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 		public IEnumerable<LogFile> GetIDs()
 		{
 			List<LogFile> files = null;
-			RunLocked(() => files = new DirectoryInfo(LogDir).GetFiles(FILE_PREFIX + "*" + FILE_EXTENSION)
-				.OrderByDescending(f => f.LastWriteTimeUtc)
-				.Select(f => new LogFile { ID = f.Name, Size = f.Length, LastWritten = f.LastWriteTime })
-				.ToList());
+			RunLocked(() => files = LogDirectory.List(LogDir, IsOurFile));
 			return files;
 		}
 
@@ -82,22 +79,13 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 		public void Delete(string id)
 		{
 			var path = PathOf(id);
-			RunLocked(() =>
-			{
-				if (File.Exists(path))
-					File.Delete(path);
-			});
+			RunLocked(() => LogDirectory.DeleteIfExists(path));
 		}
 
-		/// <summary>
-		/// Only names this tracker writes are accepted, so an id cannot reach outside the directory.
-		/// </summary>
-		private string PathOf(string id)
-		{
-			if (string.IsNullOrEmpty(id) || id != Path.GetFileName(id) || !id.StartsWith(FILE_PREFIX, StringComparison.Ordinal) || !id.EndsWith(FILE_EXTENSION, StringComparison.Ordinal))
-				throw new ArgumentException($"'{id}' is not an API call log id.", nameof(id));
-			return Path.Combine(LogDir, id);
-		}
+		private string PathOf(string id) => LogDirectory.PathOf(LogDir, id, IsOurFile, "an API call log id");
+
+		private static bool IsOurFile(string name)
+			=> name.StartsWith(FILE_PREFIX, StringComparison.Ordinal) && name.EndsWith(FILE_EXTENSION, StringComparison.Ordinal);
 	}
 
 	/// <summary>

@@ -85,11 +85,7 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 		public IEnumerable<LogFile> GetIDs()
 		{
 			List<LogFile> files = null;
-			RunLocked(() => files = new DirectoryInfo(LogDir).GetFiles()
-				.Where(f => IsOurFile(f.Name))
-				.OrderByDescending(f => f.LastWriteTimeUtc)
-				.Select(f => new LogFile { ID = f.Name, Size = f.Length, LastWritten = f.LastWriteTime })
-				.ToList());
+			RunLocked(() => files = LogDirectory.List(LogDir, IsOurFile));
 			return files;
 		}
 
@@ -114,22 +110,10 @@ namespace APIConnectorEngine.Dalnebex.Connector_Services
 		public void Delete(string id)
 		{
 			var path = PathOf(id);
-			RunLocked(() =>
-			{
-				if (File.Exists(path))
-					File.Delete(path);
-			});
+			RunLocked(() => LogDirectory.DeleteIfExists(path));
 		}
 
-		/// <summary>
-		/// Only names this logger writes are accepted, so an id cannot reach outside the directory.
-		/// </summary>
-		private string PathOf(string id)
-		{
-			if (string.IsNullOrEmpty(id) || id != Path.GetFileName(id) || !IsOurFile(id))
-				throw new ArgumentException($"'{id}' is not a log id.", nameof(id));
-			return Path.Combine(LogDir, id);
-		}
+		private string PathOf(string id) => LogDirectory.PathOf(LogDir, id, IsOurFile, "a log id");
 
 		private static bool IsOurFile(string name)
 			=> string.Equals(name, LATEST_ERROR_ID, StringComparison.OrdinalIgnoreCase)
