@@ -123,9 +123,9 @@ namespace HelperConnector {
                         throw new APIConnectorException($"{r.TableName} is not supported in Sense.", this);
                     }
                     using (DataTable data = this.DataHelper.CreateEmptyDataTable("Status", "UserHostAddress")) {
-                        // Only a Preview request carries a caller address. Other environments get
+                        // Only a request by load URL over HTTP carries a caller address. Other environments get
                         // an explanatory row instead of an empty value.
-                        if (r.Environment == eEnvironment.Preview) {
+                        if (r.Environment == eEnvironment.DataRequest) {
                             data.Rows.Add("OK", r.AdditionalRequestInfo.UserHostAddress);
                         } else {
                             data.Rows.Add("NA - You should reload this table from your application using the URL over HTTP and retrieve the value from there.", "Run from GarvovexView or Garvovex Sense.");
@@ -136,8 +136,8 @@ namespace HelperConnector {
 
                 case "EchoParameters":
                     // EchoParameters needs the HTTP query string, so it throws for every
-                    // environment other than Preview.
-                    if (r.Environment != eEnvironment.Preview) {
+                    // environment other than a request by load URL.
+                    if (r.Environment != eEnvironment.DataRequest) {
                         if (this.HostServices.Environment.IsRunningIntegratedInSense) {
                             throw new QwcException("This table is not supported in Sense.");
                         } else {
@@ -158,9 +158,9 @@ namespace HelperConnector {
                     int numRows = 500;
                     int numCols = 30;
                     int msSleep = 10;
-                    // The size and sleep overrides are read only in Preview. int.Parse throws on
+                    // The size and sleep overrides are read only from a load URL's query. int.Parse throws on
                     // non-numeric input rather than falling back to the defaults.
-                    if (r.Environment == eEnvironment.Preview) {
+                    if (r.Environment == eEnvironment.DataRequest) {
                         string nRows = r.QueryParams["numRows"];
                         if (!string.IsNullOrEmpty(nRows)) {
                             numRows = int.Parse(nRows);
@@ -204,17 +204,17 @@ namespace HelperConnector {
                             string fileContent = File.ReadAllText(inputs.filePathRead);
                             List<string> replaced = new List<string>();
                             System.Collections.Specialized.NameValueCollection queryParams = null;
-                            // Outside Preview the query string is not available, so a one-entry
+                            // Outside a load URL's request the query string is not available, so a one-entry
                             // collection is built from the single UI token pair using the same
                             // prefixed key that TweakQueryStringParameters produces for URL
                             // requests.
-                            if (r.Environment != eEnvironment.Preview) {
+                            if (r.Environment != eEnvironment.DataRequest) {
                                 queryParams = new System.Collections.Specialized.NameValueCollection(1);
                                 if (!string.IsNullOrEmpty(inputs.token1Name)) {
                                     queryParams.Add(TOKEN_PREFIX + inputs.token1Name, inputs.token1Value);
                                 }
                             } else {
-                                // In Preview this is the request's own collection, so adding CSV
+                                // By load URL this is the request's own collection, so adding CSV
                                 // tokens below also adds them to r.QueryParams.
                                 queryParams = r.QueryParams;
                             }

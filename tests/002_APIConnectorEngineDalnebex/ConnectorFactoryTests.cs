@@ -14,13 +14,13 @@ using Xunit;
 /// </summary>
 public class ConnectorFactoryTests
 {
-    private static DummyTableWriter RunTable(string connectorId, string loadUrlQuery)
+    internal static DummyTableWriter RunTable(string connectorId, string loadUrlQuery, AdditionalRequestInfo requestInfo = null)
     {
         IAPIConnectorWrapper wrapper = new ConnectorFactory(new StandaloneFilter(new List<string>()))
             .CreateConnectorWrapper(connectorId, ConnectorCfgBuilder.StandaloneTestServices);
         var query = Web.ParseQueryString(loadUrlQuery, true);
         var writer = new DummyTableWriter();
-        wrapper.Connector.OnRequestTable(new RequestPackage(query["table"], eEnvironment.DataRequest, false, writer, new DummyProgress(), null)
+        wrapper.Connector.OnRequestTable(new RequestPackage(query["table"], eEnvironment.DataRequest, false, writer, new DummyProgress(), requestInfo)
         {
             QueryParams = query
         });
@@ -47,6 +47,19 @@ public class ConnectorFactoryTests
         Assert.Equal("hello world", row["Original"]);
         Assert.NotEqual("hello world", row["Encrypted"]);
         Assert.Equal("hello world", QwcHelpers.MasterDecrypt((string)row["Encrypted"]));
+    }
+
+    [Fact]
+    public void HelperConnectorEchoesTheLoadUrlsQueryAndTheCallersAddress()
+    {
+        var echo = RunTable("HelperConnector", "connectorID=HelperConnector&table=EchoParameters&foo=bar&format=csv");
+        var info = RunTable("HelperConnector", "connectorID=HelperConnector&table=RequestInfo&format=csv",
+            new AdditionalRequestInfo("qwcWebServer") { UserHostAddress = "127.0.0.1" });
+
+        Assert.Contains(echo.GetRowsThreadSafe(0), r => (string)r["Key"] == "foo" && (string)r["Value"] == "bar");
+        DataRow row = info.GetRowsThreadSafe(0).Single();
+        Assert.Equal("OK", row["Status"]);
+        Assert.Equal("127.0.0.1", row["UserHostAddress"]);
     }
 
     [Fact]

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Text;
+using APIConnectorInterfaces;
+using APIConnectorInterfaces.HTTP_and_Authorisation;
+using APIConnectorInterfaces.Interfaces;
+
+/// <summary>
+/// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
+/// handed to the test's answer, which a LocalHttpServer sends back, so the connector reads real responses
+/// (status, headers, body) and an error status reaches it as the WebException the network would give.
+/// Dispose removes the interceptor.
+/// </summary>
+public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
+{
+    public sealed class Call
+    {
+        public eHTTPMethod Method;
+        public string Url;
+        public string Body;
+    }
+
+    private readonly Func<Call, LocalHttpServer.Reply> _answer;
+    private readonly ConcurrentDictionary<string, Call> _pending = new ConcurrentDictionary<string, Call>();
+    private readonly LocalHttpServer _server;
+
+    public ConcurrentQueue<Call> Calls { get; } = new ConcurrentQueue<Call>();
+
+    public FakeApi(Func<Call, LocalHttpServer.Reply> answer)
+    {
+        _answer = answer;
+        _server = new LocalHttpServer(r => _answer(_pending[r.Headers["X-Fake-Call"]]));
+        Injected.ApiRequestInterceptor = this;
+    }
+
+    public static LocalHttpServer.Reply Reply(string body, int status = 200, string contentType = "application/json; charset=utf-8")
+        => new LocalHttpServer.Reply { Body = body, Status = status, ContentType = contentType };
+
+    public IHttpHelperBasicResponse OnBeforeRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
+    {
+        var call = new Call
+        {
+            Method = method,
+            Url = url,
+            Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string
+        };
+        Calls.Enqueue(call);
+        var id = Guid.NewGuid().ToString("N");
+        _pending[id] = call;
+        var request = (HttpWebRequest)WebRequest.Create(_server.Url + "/");
+        request.Proxy = null;
+        request.Headers["X-Fake-Call"] = id;
+        var cookies = new CookieContainer();
+        request.CookieContainer = cookies;
+        return new HttpHelperBasicResponse(request.GetResponse(), cookies);
+    }
+
+    public void OnAfterRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt, IHttpHelperBasicResponse result)
+    {
+    }
+
+    public void Dispose()
+    {
+        Injected.ApiRequestInterceptor = null;
+        _server.Dispose();
+    }
+}
