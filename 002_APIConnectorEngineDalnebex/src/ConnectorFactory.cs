@@ -34,7 +34,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
 //			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
 //			_connectorCreators.Add("GitHubConnector", () => new GitHubConnector.GitHubConnector());
-//			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
+			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
 //			_connectorCreators.Add("GoogleAdSenseConnector", () => new GoogleAdSenseConnector.GoogleAdSenseConnector());
 			_connectorCreators.Add("GoogleAdWordsConnector", () => new Connector.GoogleAdWordsConnector());
 //			_connectorCreators.Add("GoogleAnalyticsConnector", () => new GoogleAnalyticsConnector.GoogleAnalyticsConnector());

@@ -25,6 +25,8 @@ public sealed class LocalHttpServer : IDisposable
     {
         public int Status = 200;
         public string Body = "";
+        /// <summary>When set, sent in place of Body.</summary>
+        public byte[] Bytes;
         public string ContentType = "application/json; charset=utf-8";
         public NameValueCollection Headers = new NameValueCollection();
     }
@@ -71,7 +73,7 @@ public sealed class LocalHttpServer : IDisposable
             ctx.Response.ContentType = reply.ContentType;
             foreach (string key in reply.Headers)
                 ctx.Response.Headers[key] = reply.Headers[key];
-            var bytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
+            var bytes = reply.Bytes ?? Encoding.UTF8.GetBytes(reply.Body ?? "");
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
