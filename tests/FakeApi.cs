@@ -6,6 +6,10 @@ using System.Text;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces;
+using Xunit;
+
+// The interceptor is process-wide: a test that sets it must not run beside the tests of HttpHelper.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
