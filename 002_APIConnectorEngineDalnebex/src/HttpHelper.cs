@@ -123,7 +123,7 @@ namespace APIConnectorEngine.Dalnebex
 						}
 					}
 
-					var attemptMessage = $"Failed on attempt {attemptNumber} to {method}.";
+					var attemptMessage = $"Failed on attempt {attemptNumber} to {Verb(method)}.";
 					if (isLastAttempt || !retryDecision)
 					{
 						if (callConfigToUse.LogFinalErrorInternally)
@@ -146,9 +146,9 @@ namespace APIConnectorEngine.Dalnebex
 			// last-attempt branch prevents.
 			var finalErrorDetails = new AdditionalInfo()
 				.Add("url", StringHelpers.CensorCommonSensitiveUrlParams(url))
-				.Add("method", method);
+				.Add("method", Verb(method));
 
-			throw new APIConnectorException("THIS SHOULD NEVER BE REACHED: Failed on all attempts to " + method, this, finalErrorDetails);
+			throw new APIConnectorException("THIS SHOULD NEVER BE REACHED: Failed on all attempts to " + Verb(method), this, finalErrorDetails);
 		}
 
 		private AdditionalInfo GetAdditionalInfo(WebExceptionDetails wed, int currentAttempt, string url, eHTTPMethod method, double responseTime)
@@ -158,7 +158,7 @@ namespace APIConnectorEngine.Dalnebex
 				.Add("maxAttempts", _maxTries)
 				.Add("StatusCode", wed.StatusCode.HasValue ? wed.StatusCode.Value.ToString() : "NULL")
 				.Add("url", StringHelpers.CensorCommonSensitiveUrlParams(url))
-				.Add("method", method)
+				.Add("method", Verb(method))
 				.Add("responseTime", Parsing.FormatToPointDecimal(responseTime));
 
 			errorDetails.Add("responseContentType", wed.ContentType);
@@ -176,6 +176,25 @@ namespace APIConnectorEngine.Dalnebex
 		/// <param name="postData">optional data to transmit to webserver</param>
 		/// <param name="state">Put anything in here to be passed to the ConfigureRequest handlers</param>
 		/// <param name="attempt">attempt number, starting from 1</param>
+		/// <summary>
+		/// The method's name, for the request line and messages. Not method.ToString(): eHTTPMethod has aliases
+		/// (DEFAULT_GET, DEFAULT_POST), and an alias may print in place of GET or POST.
+		/// </summary>
+		internal static string Verb(eHTTPMethod method)
+		{
+			switch (method)
+			{
+				case eHTTPMethod.POST: return "POST";
+				case eHTTPMethod.GET: return "GET";
+				case eHTTPMethod.PUT: return "PUT";
+				case eHTTPMethod.DELETE: return "DELETE";
+				case eHTTPMethod.FILE: return "FILE";
+				case eHTTPMethod.PATCH: return "PATCH";
+				case eHTTPMethod.HEAD: return "HEAD";
+				default: return method.ToString();
+			}
+		}
+
 		private IHttpHelperBasicResponse MakeRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
 		{
 			var request = Web.CreateWebRequestWithProxyAndOtherDefaults(url);
@@ -183,7 +202,7 @@ namespace APIConnectorEngine.Dalnebex
 			// the attempt number, so they can change the request for each retry.
 			ConfigureWebRequest(request, state, attempt);
 
-			request.Method = method.ToString();
+			request.Method = Verb(method);
 
 			if (Injected.ApiRequestInterceptor != null)
 			{

@@ -55,11 +55,18 @@ namespace APIConnectorEngine.Dalnebex
 			var start = DateTime.Now;
 			try
 			{
-				var request = _implementation.CreateRequest(method.ToString(), urlWithoutQueryParams,
+				var request = _implementation.CreateRequest(HttpHelper.Verb(method), urlWithoutQueryParams,
 					unencodedUrlParams ?? new Dictionary<string, string>(), enclosedEntityEgPost, token, tokenSecret);
 				// The implementation sets the type itself when it writes a body.
 				if (!string.IsNullOrEmpty(contentType) && string.IsNullOrEmpty(request.ContentType))
 					request.ContentType = contentType;
+				if (Injected.ApiRequestInterceptor != null)
+				{
+					// As in HttpHelper: a non-null interceptor result replaces the real call.
+					var toReturn = Injected.ApiRequestInterceptor.OnBeforeRunningHTTPRequest(method, request.RequestUri.AbsoluteUri, enclosedEntityEgPost, null, 1);
+					if (toReturn != null)
+						return toReturn;
+				}
 				return new HttpHelperBasicResponse(request.GetResponse(), request.CookieContainer);
 			}
 			finally

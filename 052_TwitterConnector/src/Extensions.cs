@@ -17,7 +17,7 @@ namespace TwitterConnector
     {
         /// <exception cref="WebException"></exception>
         /// <exception cref="OperationCanceledException"></exception>
-        internal static string EXT_GET(this IOAuth1APIHelper helper, string urlWithQueryParams, Inputs i, TrackingInfo trackingInfo)
+        internal static string EXT_GET(this IOAuth1APIHelper helper, string urlWithQueryParams, TwitterConnector.Inputs i, TrackingInfo trackingInfo)
         {
             // Signs the call with the user's token and token secret; the query string is passed as
             // part of the URL and no separate parameter dictionary is given.
@@ -26,19 +26,19 @@ namespace TwitterConnector
 
         /// <exception cref="WebException"></exception>
         /// <exception cref="OperationCanceledException"></exception>
-        internal static string EXT_GET(this IOAuth1APIHelper helper, string urlWithoutQueryParams, IDictionary<string, string> unencodedUrlParams, Inputs i, TrackingInfo trackingInfo)
+        internal static string EXT_GET(this IOAuth1APIHelper helper, string url, IDictionary<string, string> params_, TwitterConnector.Inputs inputs, TrackingInfo tracking)
         {
             // A null parameter set becomes an empty dictionary so this overload always passes a
             // dictionary to MakeRequest.
-            if (unencodedUrlParams == null)
-                unencodedUrlParams = new Dictionary<string, string>();
+            if (params_ == null)
+                params_ = new Dictionary<string, string>();
 
-            return helper.MakeRequest(eHTTPMethod.DEFAULT_GET, urlWithoutQueryParams, i.token, i.tokenSecret, unencodedUrlParams, null, null, trackingInfo).ReadString();
+            return helper.MakeRequest(eHTTPMethod.DEFAULT_GET, url, inputs.token, inputs.tokenSecret, params_, null, null, tracking).ReadString();
         }
 
         /// <exception cref="WebException"></exception>
         /// <exception cref="OperationCanceledException"></exception>
-        internal static string EXT_POST(this IOAuth1APIHelper helper, string url, IDictionary<string, string> unencodedUrlParams, Inputs i, TrackingInfo trackingInfo)
+        internal static string EXT_POST(this IOAuth1APIHelper helper, string url, IDictionary<string, string> unencodedUrlParams, TwitterConnector.Inputs i, TrackingInfo trackingInfo)
         {
             // Parameters go in the dictionary rather than the URL so they are unencoded when
             // handed over and included in the signed request.

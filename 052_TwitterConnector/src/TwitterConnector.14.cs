@@ -12,9 +12,7 @@ using static APIConnectorInterfaces.CONSTS.FolderAndFileNames;
 using static APIConnectorInterfaces.CONSTS.ImportModelNames;
 using static APIConnectorInterfaces.CONSTS.IO;
 
-using static APIConnectorInterfaces.IO.FileHelper;
 using static APIConnectorInterfaces.MyExtensions;
-using static APIConnectorInterfaces.Splitters;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
 

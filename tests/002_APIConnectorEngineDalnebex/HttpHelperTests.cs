@@ -43,6 +43,7 @@ public class HttpHelperTests
             Assert.True(server.Requests.TryDequeue(out var received));
             Assert.Equal("s1", received.Headers["X-State"]);
             Assert.Equal("{}", received.Body);
+            Assert.Equal("POST", received.Method);
         }
     }
 

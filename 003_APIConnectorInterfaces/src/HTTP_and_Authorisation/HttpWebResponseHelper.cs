@@ -15,7 +15,7 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation
         /// Reads a form-encoded body such as "oauth_token=a&amp;oauth_token_secret=b" into a
         /// dictionary of decoded values; a repeated key keeps its last value.
         /// </summary>
-        public static IDictionary<string, string> ParseResponse(HttpWebResponse response)
+        public static Dictionary<string, string> ParseResponse(HttpWebResponse response)
         {
             string body;
             using (var stream = response.GetResponseStream())

@@ -13,7 +13,11 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation
         DELETE,
         FILE,
         PATCH,
-        HEAD
+        HEAD,
+        // 052's spellings. An alias may print in place of its member, so the request's method is
+        // taken from HttpHelper.Verb, not from ToString().
+        DEFAULT_GET = GET,
+        DEFAULT_POST = POST
     }
 
     /// <summary>

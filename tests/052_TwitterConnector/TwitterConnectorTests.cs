@@ -1,0 +1,110 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using APIConnectorEngine.Dalnebex;
+using APIConnectorInterfaces;
+using APIConnectorInterfaces.Exceptions;
+using APIConnectorInterfaces.HTTP_and_Authorisation;
+using APIConnectorInterfaces.Implementations;
+using Xunit;
+
+/// <summary>
+/// The Twitter connector run by load URL, its API answered by FakeApi. The consumer key and secret come from the
+/// connector settings, the user's token and secret from the token parameter, encrypted as the program stores them.
+/// </summary>
+public class TwitterConnectorTests
+{
+    private sealed class ConsumerSettings : IConnectorSettings
+    {
+        public string Get(string connectorId, string key) => key == "ConsumerKey" ? "ck" : key == "ConsumerSecret" ? "cs" : null;
+        public string GetClientId(string connectorId) => null;
+        public string GetClientSecret(string connectorId) => null;
+        public string GetRedirectUrl(string connectorId) => null;
+    }
+
+    private static DummyTableWriter Run(string table, string parameters = "")
+    {
+        var cfg = (ConnectorCfg)typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(ConnectorCfgBuilder.StandaloneTestServices, null);
+        cfg.ConnectorSettings = new ConsumerSettings();
+        var enc = DalnebexHelpers.GetMasterEncryptor();
+        return ConnectorFactoryTests.RunTable("TwitterConnector", "connectorID=TwitterConnector&table=" + table + parameters
+            + "&oauth1_token_encrypted=" + Web.UrlEncode(enc.Encrypt("user-token"))
+            + "&oauth1_token_secret_encrypted=" + Web.UrlEncode(enc.Encrypt("user-secret")) + "&format=csv", null, cfg);
+    }
+
+    private static string Status(long id, string text = "hello", string user = "alice")
+        => "{\"id\":" + id + ",\"created_at\":\"Tue Nov 19 11:04:00 +0000 2013\",\"full_text\":\"" + text + "\",\"lang\":\"en\","
+         + "\"entities\":{\"hashtags\":[{\"text\":\"cats\"},{\"text\":\"pets\"}]},\"user\":{\"id\":7,\"screen_name\":\"" + user + "\"}}";
+
+    [Fact]
+    public void SearchWritesOneRowPerStatus()
+    {
+        using (var api = new FakeApi(call => FakeApi.Reply("{\"statuses\":[" + Status(11, "cats are great") + "," + Status(12, "so are dogs", "bob") + "],\"search_metadata\":{\"count\":100}}")))
+        {
+            var rows = Run("Search", "&searchTerm=cats").GetRowsThreadSafe(0);
+
+            Assert.Equal(new[] { "cats are great", "so are dogs" }, rows.Select(r => r["text"].ToString()));
+            Assert.Equal(new[] { "alice", "bob" }, rows.Select(r => r["user_screen_name"].ToString()));
+            Assert.Equal("cats,pets", rows[0]["hash_tags"].ToString());
+            Assert.Equal("2", rows[0]["hashtag_count"].ToString());
+            var url = api.Calls.Single().Url;
+            Assert.StartsWith("https://api.twitter.com/1.1/search/tweets.json?", url);
+            Assert.Contains("q=cats", url);
+        }
+    }
+
+    [Fact]
+    public void SearchFollowsNextResultsAfterAFullPageAndATimelinePagesBelowTheOldestId()
+    {
+        var fullPage = "{\"statuses\":[" + string.Join(",", Enumerable.Range(0, 90).Select(n => Status(1000 + n))) + "],"
+            + "\"search_metadata\":{\"next_results\":\"?max_id=999&q=cats&count=100&include_entities=1&result_type=mixed\"}}";
+        using (var api = new FakeApi(call => FakeApi.Reply(call.Url.Contains("max_id=999") ? "{\"statuses\":[" + Status(5, "last") + "],\"search_metadata\":{}}" : fullPage)))
+        {
+            var rows = Run("Search", "&searchTerm=cats").GetRowsThreadSafe(0);
+
+            Assert.Equal(91, rows.Count);
+            Assert.Equal("last", rows[90]["text"].ToString());
+            Assert.Equal(2, api.Calls.Count);
+            Assert.Contains("tweet_mode=extended", api.Calls.Last().Url);
+        }
+
+        using (var api = new FakeApi(call => FakeApi.Reply(
+            call.Url.Contains("max_id=298") ? "[" + Status(250) + "]" : call.Url.Contains("max_id=249") ? "[]" : "[" + Status(300) + "," + Status(299) + "]")))
+        {
+            var rows = Run("HomeTimeline").GetRowsThreadSafe(0);
+
+            Assert.Equal(new[] { "300", "299", "250" }, rows.Select(r => r["id"].ToString()));
+            Assert.Equal(3, api.Calls.Count);
+            Assert.All(api.Calls, c => Assert.StartsWith("https://api.twitter.com/1.1/statuses/home_timeline.json?", c.Url));
+        }
+    }
+
+    [Fact]
+    public void AnEmptySearchTermIsRefusedBeforeAnyCall()
+    {
+        using (var api = new FakeApi(call => FakeApi.Reply("{}")))
+        {
+            var ex = Assert.Throws<APIConnectorInvalidParameterException>(() => Run("Search", "&searchTerm="));
+
+            Assert.Equal("searchTerm", ex.ParameterKey);
+            Assert.Equal("You must enter a value for the searchTerm parameter (Search Query).", ex.UserMessage);
+            Assert.Empty(api.Calls);
+        }
+    }
+
+    [Fact]
+    public void ARateLimitedTimelineGivesNoRowsOnlyWhenRateLimitErrorsAreIgnored()
+    {
+        using (var api = new FakeApi(call => FakeApi.Reply("{\"errors\":[{\"code\":88,\"message\":\"Rate limit exceeded\"}]}", 429)))
+        {
+            var writer = Run("UserTimeline", "&userName=alice");
+
+            Assert.Empty(writer.GetRowsThreadSafe(0));
+            Assert.Contains(writer.GetColsThreadSafe(), c => c.ColumnName == "user_screen_name");
+            var ex = Assert.ThrowsAny<Exception>(() => Run("UserTimeline", "&userName=alice&ignoreRateLimitErrors=false"));
+            Assert.Equal(429, (int?)WebExceptionDetails.FindAndParseWebException(ex)?.HttpStatusCode);
+            Assert.Equal(2, api.Calls.Count);
+        }
+    }
+}
