@@ -6,6 +6,7 @@ using System.Text;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces;
+using Xunit;
 
 /// <summary>
 /// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
@@ -15,6 +16,12 @@ using APIConnectorInterfaces.Interfaces;
 /// </summary>
 public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 {
+    /// <summary>
+    /// The interceptor is one static for the whole process: a test class that uses FakeApi joins this collection
+    /// ([Collection(FakeApi.Collection)]), which runs with no other test beside it.
+    /// </summary>
+    public const string Collection = "FakeApi";
+
     public sealed class Call
     {
         public eHTTPMethod Method;
@@ -66,4 +73,9 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         Injected.ApiRequestInterceptor = null;
         _server.Dispose();
     }
+}
+
+[CollectionDefinition(FakeApi.Collection, DisableParallelization = true)]
+public sealed class FakeApiCollection
+{
 }

@@ -52,7 +52,7 @@ namespace TwitterConnector
             return new Selector[] {  
                 //Base
                 new SelectorXPath() { XPath=xGetPath+"id", Name=xColNumPrefix+"id" },
-                new SelectorXPath() { XPath=xGetPath+"created_at", Name=xColNumPrefix+"created_at", Type=eDataType.Time, FormatString=DateTimeFormat },
+                new SelectorXPath() { XPath=xGetPath+"created_at", Name=xColNumPrefix+"created_at", Type=eDataType.DateTime, FormatString=DateTimeFormat },
                 new SelectorXPath() { XPath=xGetPath+"full_text", Name=xColNumPrefix+"text" },//"text" because if no settings for Full Text and just a normal tweet the full tweet is still retrieved
                 new SelectorXPath(SelectorXPath.ePostProcessing.URLEncode){ XPath=xGetPath+"full_text", Name=xColNumPrefix+"text_urlEncoded" },
                 new SelectorXPath() { XPath=xGetPath+"lang", Name=xColNumPrefix+"lang" },

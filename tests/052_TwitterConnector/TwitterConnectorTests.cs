@@ -12,6 +12,7 @@ using Xunit;
 /// The Twitter connector run by load URL, its API answered by FakeApi. The consumer key and secret come from the
 /// connector settings, the user's token and secret from the token parameter, encrypted as the program stores them.
 /// </summary>
+[Collection(FakeApi.Collection)]
 public class TwitterConnectorTests
 {
     private sealed class ConsumerSettings : IConnectorSettings
@@ -48,6 +49,7 @@ public class TwitterConnectorTests
             Assert.Equal(new[] { "alice", "bob" }, rows.Select(r => r["user_screen_name"].ToString()));
             Assert.Equal("cats,pets", rows[0]["hash_tags"].ToString());
             Assert.Equal("2", rows[0]["hashtag_count"].ToString());
+            Assert.Equal(new DateTime(2013, 11, 19, 11, 4, 0), rows[0]["created_at"]);
             var url = api.Calls.Single().Url;
             Assert.StartsWith("https://api.twitter.com/1.1/search/tweets.json?", url);
             Assert.Contains("q=cats", url);
