@@ -58,6 +58,7 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
             {
                 call.Method = (eHTTPMethod)Enum.Parse(typeof(eHTTPMethod), r.Method);
                 call.Body = r.Body;
+                Calls.Enqueue(call);
             }
             return _answer(call);
         });
@@ -76,20 +77,25 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 
     public IHttpHelperBasicResponse OnBeforeRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
     {
-        var request = ToServer(new Call
+        var call = new Call
         {
             Method = method,
             Url = url,
             Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string
-        });
+        };
+        Calls.Enqueue(call);
+        var request = ToServer(call);
         var cookies = new CookieContainer();
         request.CookieContainer = cookies;
         return new HttpHelperBasicResponse(request.GetResponse(), cookies);
     }
 
+    /// <summary>
+    /// A request to this FakeApi's server that carries the call; a redirected WebRequest's call is recorded when it
+    /// arrives (a WebRequest that HttpHelper creates and the interceptor then answers is never sent).
+    /// </summary>
     private HttpWebRequest ToServer(Call call)
     {
-        Calls.Enqueue(call);
         var id = Guid.NewGuid().ToString("N");
         _pending[id] = call;
         var request = (HttpWebRequest)WebRequest.CreateDefault(new Uri(_server.Url + "/"));
