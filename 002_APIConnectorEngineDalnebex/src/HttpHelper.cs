@@ -171,11 +171,6 @@ namespace APIConnectorEngine.Dalnebex
 			return errorDetails;
 		}
 
-		/// <param name="url">to visit</param>
-		/// <param name="method">GET</param>
-		/// <param name="postData">optional data to transmit to webserver</param>
-		/// <param name="state">Put anything in here to be passed to the ConfigureRequest handlers</param>
-		/// <param name="attempt">attempt number, starting from 1</param>
 		/// <summary>
 		/// The method's name, for the request line and messages. Not method.ToString(): eHTTPMethod has aliases
 		/// (DEFAULT_GET, DEFAULT_POST), and an alias may print in place of GET or POST.
@@ -195,6 +190,11 @@ namespace APIConnectorEngine.Dalnebex
 			}
 		}
 
+		/// <param name="url">to visit</param>
+		/// <param name="method">GET</param>
+		/// <param name="postData">optional data to transmit to webserver</param>
+		/// <param name="state">Put anything in here to be passed to the ConfigureRequest handlers</param>
+		/// <param name="attempt">attempt number, starting from 1</param>
 		private IHttpHelperBasicResponse MakeRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
 		{
 			var request = Web.CreateWebRequestWithProxyAndOtherDefaults(url);
