@@ -224,7 +224,7 @@ namespace OneDriveConnectorV2
                 .SetNotes("Retrieve details for an item (e.g. file or folder)");
 
             ts.AddTableDefinition("SearchFiles")
-                .AsRequired(new[] { pOauthToken, pSearchItem })
+                .AsRequired(new ParameterBase[] { pOauthToken, pSearchItem })
                 .AsOptional(new[] { pMaxResults })
                 .SetNotes("Search for items matching a query. You can search drive or files shared with the current user.");
 
