@@ -15,7 +15,7 @@ namespace BoxConnector
     /// path in the returned document and a data type, and TableToSelector ties each table name to
     /// its list.
     /// </summary>
-    class SELS
+    partial class SELS
     {
         /// <summary>
         /// Timestamp columns are parsed with this pattern. It has no offset or fraction part, so
