@@ -9,8 +9,9 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
-using static APIConnectorInterfaces.Helpers;
+using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
+using State = AzureStorageConnector.AzureStorageConnector.State;
 
 namespace AzureStorageConnector
 {
@@ -39,11 +40,11 @@ namespace AzureStorageConnector
         private int _blockCounter = 1;
         private readonly List<string> _blockIds = new List<string>();
 
-        public BlockHandler(IOAuth2WithRefreshTokenAPIHelper httpApi, string refreshToken, string blobPath, string tableName, ILogger logger)
+        public BlockHandler(IOAuth2WithRefreshTokenAPIHelper httpApi, string refreshToken, string apiPath, string tableName, ILogger logger)
         {
             _httpApi = httpApi;
             _refreshToken = refreshToken;
-            _blobPath = blobPath;
+            _blobPath = apiPath;
             _tableName = tableName;
             _logger = logger;
             const int mb = 10;
