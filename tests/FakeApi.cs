@@ -28,7 +28,7 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         public string Body;
     }
 
-    private static readonly string[] TokenHosts = { "https://login.microsoftonline.com/", "https://api.box.com/oauth2/" };
+    private static readonly string[] TokenHosts = { "https://login.microsoftonline.com/", "https://api.box.com/oauth2/", "https://www.googleapis.com/oauth2/" };
     private static volatile FakeApi _live;
 
     static FakeApi()

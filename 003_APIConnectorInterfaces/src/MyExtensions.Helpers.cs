@@ -15,6 +15,16 @@ namespace APIConnectorInterfaces
             return Json.FromJson<T>(json);
         }
 
+        public static dynamic FromJson(this string json)
+        {
+            return Json.FromJson(json);
+        }
+
+        public static System.Data.DataTable ConvertDelimitedFileToDataTable(this string contents, string fieldDelimiter, bool includesHeaderRow)
+        {
+            return DelimitedFileHelpers.ConvertDelimitedFileToDataTable(contents, fieldDelimiter, includesHeaderRow);
+        }
+
         public static string ToJson(this object obj, bool camelCaseKeys)
         {
             return Json.ToJson(obj, camelCaseKeys);

@@ -13,14 +13,13 @@ using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations
 using APIConnectorInterfaces.HTTP_and_Authorisation.Retry;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
 using GoogleDriveConnector.GoogleDriveUpload;
 using APIConnectorInterfaces.GrpcSupport;
-using APIConnectorInterfaces.RawResponse;
 
 namespace GoogleDriveConnector
 {

@@ -35,6 +35,13 @@ namespace APIConnectorInterfaces.Interfaces.Connector_Interfaces
             return this;
         }
 
+        public SimpleRequiredPermissionsList AddIfNotPresent(params string[] urls)
+        {
+            foreach (var url in urls)
+                AddIfNotPresent(url);
+            return this;
+        }
+
         public IList<APIEndPoint> GetAPIEndPoints() => _endPoints;
     }
 
