@@ -24,13 +24,13 @@ namespace APIConnectorEngine.Dalnebex
 		static ConnectorFactory()
 		{
 			_connectorCreators = new SortedDictionary<string, Func<IAPIConnector>>();
-//			_connectorCreators.Add("AmazonS3Connector", () => new AmazonS3Connector.AmazonS3Connector());
+			_connectorCreators.Add("AmazonS3Connector", () => new AmazonS3Connector.AmazonS3Connector());
 //			_connectorCreators.Add("AYLIEN_NewsConnector", () => new AYLIEN_NewsConnector.AYLIEN_NewsConnector());
 //			_connectorCreators.Add("AYLIEN_NewsConnectorV2", () => new AYLIEN_NewsConnectorV2.AYLIEN_NewsConnectorV2());
 //			_connectorCreators.Add("AYLIEN_SentimentConnector", () => new AYLIEN_SentimentConnector.AYLIEN_SentimentConnector());
-//			_connectorCreators.Add("AzureStorageConnector", () => new AzureStorageConnector.AzureStorageConnector());
+			_connectorCreators.Add("AzureStorageConnector", () => new AzureStorageConnector.AzureStorageConnector());
 //			_connectorCreators.Add("BitlyConnectorV2", () => new BitlyConnectorV2.BitlyConnectorV2());
-//			_connectorCreators.Add("DropboxConnector", () => new DropboxConnector.DropboxConnector());
+			_connectorCreators.Add("DropboxConnector", () => new DropboxConnector.DropboxConnector());
 //			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
 //			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
 //			_connectorCreators.Add("GitHubConnector", () => new GitHubConnector.GitHubConnector());
@@ -39,7 +39,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("GoogleAdWordsConnector", () => new Connector.GoogleAdWordsConnector());
 //			_connectorCreators.Add("GoogleAnalyticsConnector", () => new GoogleAnalyticsConnector.GoogleAnalyticsConnector());
 //			_connectorCreators.Add("GoogleCalendarConnector", () => new GoogleCalendarConnector.GoogleCalendarConnector());
-//			_connectorCreators.Add("GoogleDriveConnector", () => new GoogleDriveConnector.GoogleDriveConnector());
+			_connectorCreators.Add("GoogleDriveConnector", () => new GoogleDriveConnector.GoogleDriveConnector());
 //			_connectorCreators.Add("GoogleSearchConsoleConnector", () => new GoogleSearchConsoleConnector.GoogleSearchConsoleConnector());
 //			_connectorCreators.Add("JIRAConnector", () => new JIRAConnector.JIRAConnector());
 //			_connectorCreators.Add("MailboxIMAPConnector", () => new MailboxIMAPConnector.MailboxIMAPConnector());
@@ -48,7 +48,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("MSCRMConnectorV2", () => new MSCRMConnectorV2.MSCRMConnectorV2());
 //			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());
 //			_connectorCreators.Add("Office365Connector", () => new Office365Connector.Office365Connector());
-//			_connectorCreators.Add("OneDriveConnectorV2", () => new OneDriveConnectorV2.OneDriveConnectorV2());
+			_connectorCreators.Add("OneDriveConnectorV2", () => new OneDriveConnectorV2.OneDriveConnectorV2());
 //			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
 //			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
 //			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
@@ -63,7 +63,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
 			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
 //			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
-//			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
+			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
 //			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
 //			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
