@@ -11,7 +11,8 @@ using APIConnectorInterfaces.Interfaces;
 /// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
 /// handed to the test's answer, which a LocalHttpServer sends back, so the connector reads real responses
 /// (status, headers, body) and an error status reaches it as the WebException the network would give.
-/// Dispose removes the interceptor.
+/// Only calls made on the thread that created it are answered, so tests running in parallel (with their own
+/// FakeApi or real requests) are not answered by another test's. Dispose stops the answering.
 /// </summary>
 public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 {
@@ -26,13 +27,17 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
     private readonly ConcurrentDictionary<string, Call> _pending = new ConcurrentDictionary<string, Call>();
     private readonly LocalHttpServer _server;
 
+    [ThreadStatic] private static FakeApi _current;
+    private static readonly IHTTPRequestInterceptor Router = new ThreadRouter();
+
     public ConcurrentQueue<Call> Calls { get; } = new ConcurrentQueue<Call>();
 
     public FakeApi(Func<Call, LocalHttpServer.Reply> answer)
     {
         _answer = answer;
         _server = new LocalHttpServer(r => _answer(_pending[r.Headers["X-Fake-Call"]]));
-        Injected.ApiRequestInterceptor = this;
+        _current = this;
+        Injected.ApiRequestInterceptor = Router;
     }
 
     public static LocalHttpServer.Reply Reply(string body, int status = 200, string contentType = "application/json; charset=utf-8")
@@ -63,7 +68,20 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 
     public void Dispose()
     {
-        Injected.ApiRequestInterceptor = null;
+        _current = null;
         _server.Dispose();
+    }
+
+    /// <summary>
+    /// The interceptor HttpHelper sees: hands a call to this thread's FakeApi; with none, the call goes out.
+    /// </summary>
+    private sealed class ThreadRouter : IHTTPRequestInterceptor
+    {
+        public IHttpHelperBasicResponse OnBeforeRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
+            => _current?.OnBeforeRunningHTTPRequest(method, url, postData, state, attempt);
+
+        public void OnAfterRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt, IHttpHelperBasicResponse result)
+        {
+        }
     }
 }

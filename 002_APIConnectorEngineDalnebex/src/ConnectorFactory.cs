@@ -68,7 +68,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
 //			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
 			_connectorCreators.Add("TextAnalyser_RegExConnector", () => new TextAnalyser_RegExConnector.TextAnalyser_RegExConnector());
-//			_connectorCreators.Add("WebConnector", () => new WebConnector.WebConnector());
+			_connectorCreators.Add("WebConnector", () => new WebConnector.WebConnector());
 		}
 
 		/// <summary>

@@ -14,7 +14,7 @@ using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
@@ -57,6 +57,89 @@ namespace WebConnector
         public WebConnector()
         {
 
+        }
+
+        /// <summary>
+        /// Defines the parameters and tables. The post-response tables and the cookie store are
+        /// taken here, once the host services are set, per connector and user, so ResponseMetaData
+        /// and Cookies read what the same user's earlier requests left.
+        /// </summary>
+        protected override void PopulateTableSet(TableSet ts)
+        {
+            _postResponseTables = ConnectorAndUserScopedInMemoryStore.Get<PostReponseTables>("PostReponseTable_WebConnector", () => new PostReponseTables(nameof(WebConnector)));
+            _cookieSerialisationService = HostServices.GetConnectorAndUserScopedSerializationServiceCreator("Cookies");
+
+            _pURL = new ParameterSimple("url") { Label = "URL", Notes = "The URL to request, or with Method FILE the path of a local file (which must be in an allowed path)." };
+            _pVerb = new ParameterSimple("verb") { Label = "Method", UiType = eParameterExUIType.DropDown, DefaultValue = "GET", Notes = "FILE reads the URL as a local file path instead of making a request." }
+                .SetPossibleValues(Enum.GetNames(typeof(eHTTPMethod)));
+            _pEncryptUrl = new ParameterSimple("encryptUrl") { Label = "Encrypt URL", Type = eInputParameterType.Boolean, Notes = "Set to true to encrypt the URL in the request URL, e.g. when it contains an API key." };
+            _pCacheTimeInHours = new ParameterSimple("cacheTimeInHours") { Label = "Cache Time (Hours)", Type = eInputParameterType.Integer, DefaultValue = "0", Notes = "If a cached response younger than this is found it is used instead of making the request. 0 ignores the cache." };
+            _pData = new ParameterSimple("data") { Label = "Request Body", UiType = eParameterExUIType.MultiLineTextBox, Notes = "Sent only with POST, PUT and PATCH." };
+            _pOverwriteIfFileExists = new ParameterSimple("overwriteIfFileExists") { Label = "Overwrite If File Exists", Type = eInputParameterType.Boolean };
+            _pUserAgent = new ParameterSimple("userAgent") { Label = "User Agent" };
+            _pContentType = new ParameterSimple("contentType") { Label = "Content Type", Notes = "e.g. application/json" };
+            _pAccept = new ParameterSimple("accept") { Label = "Accept", Notes = "e.g. application/json" };
+            _pCookie = new ParameterSimple("cookies") { Label = "Cookies", Notes = "name=value pairs separated by commas, e.g. a=1,b=2. They are sent as well as those kept from the previous request." };
+            _pHeaders = new ParameterSimple("headers") { Label = "Headers", Notes = "e.g. X-Api-Key: 123. Several headers are separated by the Headers Delimiter." };
+            _pHeadersDelimeter = new ParameterSimple("headersDelimiter") { Label = "Headers Delimiter", Notes = "The text between two headers in Headers, e.g. |" };
+            _pMinimumTimeBetweenRequests = new ParameterSimple("minimumTimeBetweenRequests") { Label = "Minimum Time Between Requests (ms)", Type = eInputParameterType.Integer, DefaultValue = "0", Notes = "Requests to the same URL wait at least this long after the previous one." };
+            _pXPATH = new ParameterSimple("xpath") { Label = "XPath", Notes = "Selects the nodes that become the rows, e.g. //item. Leave empty to convert the whole document." };
+            _pUserName = new ParameterSimple("userName") { Label = "Username", Notes = "With a password, sent as Basic authentication." };
+            _pPwd = new ParameterSimple("passwordEncrypted") { Label = "Password", UiType = eParameterExUIType.EncryptedString, Encrypted = true };
+            _pFileLocation = new ParameterSimple("fileLocation") { Label = "File Location", Notes = "The path of the file to write (which must be in an allowed path)." };
+            _pRequestStampParent = new ParameterSimple("requestStampParent") { Label = "Request Stamp", Notes = "Keeps the response headers of this request under this stamp for the ResponseMetaData table." };
+            _pRequestStampChild = new ParameterSimple("requestStampChild") { Label = "Request Stamp", Notes = "The Request Stamp given to the earlier request whose response headers you want." };
+            _pRemoveInvalidChars = new ParameterSimple("removeInvalidChars") { Label = "Remove Invalid Characters", Type = eInputParameterType.Boolean, Notes = "Removes characters that are not allowed in XML." };
+            _pRetryAfterGap = new ParameterSimple("retryAfterGap") { Label = "Retry After Gap (ms)", Type = eInputParameterType.Integer, Notes = "If the request fails it is tried once more after this gap." };
+            _pTimout = new ParameterSimple("timeout") { Label = "Timeout (ms)", Type = eInputParameterType.Integer };
+            _pFlattenChildHierarchies = new ParameterSimple("flattenChildHierarchies") { Label = "Flatten Child Hierarchies", Type = eInputParameterType.Boolean, Notes = "Brings the values of child nodes into the row of the selected node." };
+            _pIncludeAttributes = new ParameterSimple("includeAttributes") { Label = "Include Attributes", Type = eInputParameterType.Boolean };
+            _pRegEx = new ParameterSimple("regEx") { Label = "Regular Expression", Notes = "Only the first capture group of the first match is used as the response, e.g. var data = (.*);" };
+            _pIsFile = new ParameterSimple("isFile") { Label = "Is File", Type = eInputParameterType.Boolean, Notes = "Returns the response as binary data." };
+
+            var request = new ParameterBase[] { _pVerb, _pEncryptUrl, _pData, _pUserAgent, _pContentType, _pAccept, _pCookie, _pHeaders, _pHeadersDelimeter, _pMinimumTimeBetweenRequests, _pUserName, _pPwd, _pRequestStampParent, _pRetryAfterGap, _pTimout };
+            var response = new ParameterBase[] { _pCacheTimeInHours, _pRegEx };
+
+            ts.AddTableDefinition("JsonToTable")
+                .AsRequired(_pURL)
+                .AsOptional(_pXPATH, _pFlattenChildHierarchies)
+                .AsOptional(request).AsOptional(response)
+                .SetNotes("Requests the URL and converts the JSON response into a table. Give an XPath to select the rows from the JSON (as XML).");
+
+            ts.AddTableDefinition("RawXmlToTable")
+                .AsRequired(_pURL)
+                .AsOptional(_pXPATH, _pFlattenChildHierarchies, _pIncludeAttributes)
+                .AsOptional(request).AsOptional(response)
+                .SetNotes("Requests the URL and converts the XML response into a table. Give an XPath to select the rows; in an XPath, prefixes a: to e: stand for the document's namespaces.");
+
+            ts.AddTableDefinition("JsonToXmlRaw")
+                .SetIsRaw(TableDefinition.eRawDataType.Xml)
+                .AsRequired(_pURL)
+                .AsOptional(_pRemoveInvalidChars)
+                .AsOptional(request).AsOptional(response)
+                .SetNotes("Requests the URL and returns the JSON response converted into XML.");
+
+            ts.AddTableDefinition("RawResponse")
+                .SetIsRaw(TableDefinition.eRawDataType.Text, TableDefinition.eRawDataType.BinaryFile)
+                .AsRequired(_pURL)
+                .AsOptional(_pIsFile, _pRemoveInvalidChars)
+                .AsOptional(request).AsOptional(response)
+                .SetNotes("Requests the URL and returns the response as it is.");
+
+            ts.AddTableDefinition("SaveToDisk")
+                .AsRequired(_pURL, _pFileLocation)
+                .AsOptional(_pOverwriteIfFileExists)
+                .AsOptional(request)
+                .AddSpecialTableRequirements(eSpecialTableRequirement.WritesDataToDisk)
+                .SetNotes("Requests the URL and writes the response to a file.");
+
+            ts.AddTableDefinition("ResponseMetaData")
+                .AsRequired(_pRequestStampChild)
+                .AddSpecialTableRequirements(eSpecialTableRequirement.RequiresStoredDataFromRelatedTable)
+                .SetNotes("The response headers of an earlier request that was given the same Request Stamp.");
+
+            ts.AddTableDefinition("Cookies")
+                .SetNotes("The cookies kept from the previous request.");
         }
 
         public override string Name
@@ -441,7 +524,7 @@ namespace WebConnector
             // Only set when set in UI
             if (i.retryAfterGap.HasValue)
             {
-                hh.SetWaitRetryStrategy(i.retryAfterGap.Value);
+                hh.SetWaitRetryStrategy(new[] { i.retryAfterGap.Value });
             }
 
             hh.ConfigureRequest += _http_ConfigureRequest;
