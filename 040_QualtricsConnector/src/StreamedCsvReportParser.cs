@@ -26,7 +26,7 @@ namespace QualtricsConnector
         const int JSON_IMPORT_ROW = 3;
         const int LAST_HEADER_ROW = 3;
 
-        public void WriteReport(ITableWriter writer, IProgress progress, Stream csvStream, int rowToUseAsHeader, int rowsPerTableSent)
+        public void WriteReport(ITableWriter writer, IProgress progress, Stream csvStream, int rowToUseAsHeader, int rowsPerTableSent = 500)
         {
             // The value must be 1, 2 or 3, since exactly three header lines precede the data.
             if (rowToUseAsHeader < 1 || rowToUseAsHeader > 3)
