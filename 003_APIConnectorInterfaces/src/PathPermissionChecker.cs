@@ -168,6 +168,15 @@ namespace APIConnectorInterfaces
             if (!AllowedAccess(path)) throw new Exception(String.Format("Access to path {0} is denied.",path));
         }
 
+        private bool isUnderWhiteListedPath(string path)
+        {
+            var comparison = System.IO.Path.DirectorySeparatorChar == '/' ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            var full = System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+            return WhiteListedPaths.Where(a => !String.IsNullOrEmpty(a))
+                .Select(a => System.IO.Path.GetFullPath(a).TrimEnd(System.IO.Path.DirectorySeparatorChar))
+                .Any(allowed => full.Equals(allowed, comparison) || full.StartsWith(allowed + System.IO.Path.DirectorySeparatorChar, comparison));
+        }
+
         private bool allowedRead(string path)
         {
             Boolean retval = false;
@@ -180,7 +189,9 @@ namespace APIConnectorInterfaces
                     retval = false;
                     break;
                 case eMode.AllowWhiteList:
-                    retval = checkAcrossAppDomain(path);
+                    // Mono does not enforce code access security, so there the sandbox's demand
+                    // always succeeds: the path must also lie under one of the white-listed paths.
+                    retval = checkAcrossAppDomain(path) && isUnderWhiteListedPath(path);
                     break;
                 default:
                     throw new Exception(String.Format("Unsupported Mode={0}", Mode));
