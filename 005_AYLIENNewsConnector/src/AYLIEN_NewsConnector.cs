@@ -14,7 +14,7 @@ using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
 
 namespace AYLIEN_NewsConnector
 {
