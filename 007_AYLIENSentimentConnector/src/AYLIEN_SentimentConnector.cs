@@ -365,7 +365,7 @@ namespace AYLIEN_SentimentConnector
             #endregion
         }
 
-        APIConnectorInterfaces.SynchronisationAndThrottling.Throttling.ICallThrottler GetCallThrottler(Inputs i)
+        APIConnectorInterfaces.Interfaces.ICallThrottler GetCallThrottler(Inputs i)
         {
             // The app id is hashed before it is put in the throttler key. Requests with the same
             // app id share one throttler, so the per-minute limit covers all tables that use that
@@ -396,7 +396,7 @@ namespace AYLIEN_SentimentConnector
                     GetCallThrottler(i).Wait();
 
                     DateTime started = DateTime.Now;
-                    _httpHelper.MakeRequest(APIConnectorInterfaces.HTTP_and_Authorisation.eHTTPMethod.GET, url, data: null, state: state);
+                    _httpHelper.MakeRequest(APIConnectorInterfaces.HTTP_and_Authorisation.eHTTPMethod.GET, url, enclosedEntityStringOrByteArray: null, state: state);
                     base.TrackAPICall(started, APIConnectorInterfaces.Interfaces.Connector_Services.TrackingInfo.Table(r.TableName));
 
                     // On success the error column holds "NA" so that the column is never empty.

@@ -213,6 +213,12 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
 
 		public bool SenseMetaData_useSharedValue;
 
+		public ParameterSimple SetIsConnectionParam()
+		{
+			IsConnectionParam = true;
+			return this;
+		}
+
 		public NameValueCollection SenseMetaData
 		{
 			get { return _senseMetaData; }
