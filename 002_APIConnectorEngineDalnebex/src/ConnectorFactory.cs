@@ -60,7 +60,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("TextAnalyser_MeaningCloudConnector", () => new TextAnalyser_MeaningCloudConnector.TextAnalyser_MeaningCloudConnector());
 //			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
 			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
-//			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
+			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
 //			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
 //			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
 //			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());

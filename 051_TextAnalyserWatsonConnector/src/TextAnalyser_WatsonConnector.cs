@@ -20,7 +20,9 @@ namespace TextAnalyser_WatsonConnector
     public class TextAnalyser_WatsonConnector : APIConnectorBase
     {
         public const int MaxLength = 2000000;
-        private readonly static string API_ROOT_URL = "https://api.us-south.natural-language-understanding.watson.cloud.ibm.com/instances/YOUR_INSTANCE_ID/v1/analyze?version=2019-07-12";
+        // The service instance's URL (as https://api.us-south.natural-language-understanding.watson.cloud.ibm.com/instances/…)
+        // is the connector setting "InstanceUrl"; PopulateTableSet reads it, and the analyze endpoint is under it.
+        private string API_ROOT_URL;
         #region Defining
         public override string Name
         {
@@ -53,6 +55,7 @@ namespace TextAnalyser_WatsonConnector
         {
             // The retry strategy and the header hook are attached once, here. Every Post from this
             // connector goes through them.
+            API_ROOT_URL = HostServices.Environment.ConnectorSettings.Get(ConnectorId, "InstanceUrl") + "/v1/analyze?version=2019-07-12";
             _http = HostServices.GetHttpHelper();
             _http.SetRetryStrategy(WatsonRetryStrategy);
             _http.ConfigureRequest += _http_ConfigureRequest;
@@ -116,7 +119,7 @@ namespace TextAnalyser_WatsonConnector
             int attempt = 0;
             const int maximumAttempts = 2;
             return new SimpleRetryWebRequestStrategy(
-                retryPredicate: ex =>
+                strategy: ex =>
                 {
                     // The counter goes up before any other check, so failures that are not retried
                     // still use up an attempt.
