@@ -58,7 +58,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("SugarCRMConnector", () => new SugarCRMConnector.SugarCRMConnector());
 //			_connectorCreators.Add("SurveyMonkeyConnector", () => new SurveyMonkeyConnector.SurveyMonkeyConnector());
 			_connectorCreators.Add("TextAnalyser_MeaningCloudConnector", () => new TextAnalyser_MeaningCloudConnector.TextAnalyser_MeaningCloudConnector());
-//			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
+			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
 			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
 			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
 //			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());

@@ -107,6 +107,8 @@ namespace APIConnectorInterfaces
             public const string table = "table";
             public const string loadAccessToken = "loadAccessToken";
             public const string rowKey = "rowKey";
+            public const string rowKey2 = "rowKey2";
+            public const string rowKey3 = "rowKey3";
             public const string requestStamp = "requestStamp";
             public const string asDownload = "asDownload";
             public const string format = "format";
