@@ -53,9 +53,9 @@ namespace TextAnalyser_WatsonConnector
 
         protected override void PopulateTableSet(TableSet ts)
         {
+            API_ROOT_URL = HostServices.Environment.ConnectorSettings.Get(ConnectorId, "InstanceUrl") + "/v1/analyze?version=2019-07-12";
             // The retry strategy and the header hook are attached once, here. Every Post from this
             // connector goes through them.
-            API_ROOT_URL = HostServices.Environment.ConnectorSettings.Get(ConnectorId, "InstanceUrl") + "/v1/analyze?version=2019-07-12";
             _http = HostServices.GetHttpHelper();
             _http.SetRetryStrategy(WatsonRetryStrategy);
             _http.ConfigureRequest += _http_ConfigureRequest;
