@@ -25,9 +25,9 @@ namespace APIConnectorEngine.Dalnebex
 		{
 			_connectorCreators = new SortedDictionary<string, Func<IAPIConnector>>();
 			_connectorCreators.Add("AmazonS3Connector", () => new AmazonS3Connector.AmazonS3Connector());
-//			_connectorCreators.Add("AYLIEN_NewsConnector", () => new AYLIEN_NewsConnector.AYLIEN_NewsConnector());
-//			_connectorCreators.Add("AYLIEN_NewsConnectorV2", () => new AYLIEN_NewsConnectorV2.AYLIEN_NewsConnectorV2());
-//			_connectorCreators.Add("AYLIEN_SentimentConnector", () => new AYLIEN_SentimentConnector.AYLIEN_SentimentConnector());
+			_connectorCreators.Add("AYLIEN_NewsConnector", () => new AYLIEN_NewsConnector.AYLIEN_NewsConnector());
+			_connectorCreators.Add("AYLIEN_NewsConnectorV2", () => new AYLIEN_NewsConnectorV2.AYLIEN_NewsConnectorV2());
+			_connectorCreators.Add("AYLIEN_SentimentConnector", () => new AYLIEN_SentimentConnector.AYLIEN_SentimentConnector());
 			_connectorCreators.Add("AzureStorageConnector", () => new AzureStorageConnector.AzureStorageConnector());
 //			_connectorCreators.Add("BitlyConnectorV2", () => new BitlyConnectorV2.BitlyConnectorV2());
 			_connectorCreators.Add("DropboxConnector", () => new DropboxConnector.DropboxConnector());
@@ -57,10 +57,10 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("StravaConnector", () => new StravaConnector.StravaConnector());
 			_connectorCreators.Add("SugarCRMConnector", () => new SugarCRMConnector.SugarCRMConnector());
 			_connectorCreators.Add("SurveyMonkeyConnector", () => new SurveyMonkeyConnector.SurveyMonkeyConnector());
-//			_connectorCreators.Add("TextAnalyser_MeaningCloudConnector", () => new TextAnalyser_MeaningCloudConnector.TextAnalyser_MeaningCloudConnector());
-//			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
-//			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
-//			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
+			_connectorCreators.Add("TextAnalyser_MeaningCloudConnector", () => new TextAnalyser_MeaningCloudConnector.TextAnalyser_MeaningCloudConnector());
+			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
+			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
+			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
 			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
 //			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
 			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
