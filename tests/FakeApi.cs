@@ -12,10 +12,6 @@ using Xunit;
 // The interceptor and the registered prefixes are process-wide: the tests run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Injected.ApiRequestInterceptor is one static for the whole process: while a FakeApi is installed it answers every
-// HttpHelper call, other tests' included, so the test classes run one after another.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 /// <summary>
 /// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
 /// handed to the test's answer, which a LocalHttpServer sends back, so the connector reads real responses
