@@ -67,3 +67,13 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         _server.Dispose();
     }
 }
+
+/// <summary>
+/// Injected.ApiRequestInterceptor is one static for the whole process: test classes that use FakeApi join this
+/// collection, which runs alone, so no other test's HTTP calls reach their FakeApi (and theirs reach no other).
+/// </summary>
+[Xunit.CollectionDefinition(FakeApiCollection.Name, DisableParallelization = true)]
+public sealed class FakeApiCollection
+{
+    public const string Name = "FakeApi";
+}

@@ -45,6 +45,16 @@ namespace APIConnectorInterfaces
             return Parsing.ParseStandardDateString(text);
         }
 
+        public static double ParseStandardDouble(this string text)
+        {
+            return Parsing.ParseStandardDouble(text);
+        }
+
+        public static DateTime ConvertFromUnixTimeToUtc(this double secondsSinceEpoch)
+        {
+            return UnixTime.ConvertFromUnixTimeToUtc(secondsSinceEpoch);
+        }
+
         public static bool ConstantTimeEquals(this string a, string b)
         {
             return StringHelpers.ConstantTimeEquals(a, b);

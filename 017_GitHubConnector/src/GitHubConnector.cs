@@ -15,7 +15,7 @@ using APIConnectorInterfaces.Interfaces.Connector_Services;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
 using APIConnectorInterfaces.Helpers;
 
 namespace GitHubConnector {
