@@ -615,7 +615,7 @@ namespace SlackConnectorV2
 
         private static void Check(Selector selector)
         {
-            if (!selector.Type.HasValue)
+            if (!Enum.IsDefined(typeof(eDataType), selector.Type))
             {
                 throw new Exception(selector.Name + " has no Type set!");
             }
