@@ -51,7 +51,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("OneDriveConnectorV2", () => new OneDriveConnectorV2.OneDriveConnectorV2());
 //			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
 //			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
-//			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
+			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
 			_connectorCreators.Add("SlackConnectorV2", () => new SlackConnectorV2.SlackConnectorV2());
 //			_connectorCreators.Add("SMTPConnector", () => new SMTPConnector.SMTPConnector());
 			_connectorCreators.Add("StravaConnector", () => new StravaConnector.StravaConnector());

@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-internal class SlackOAuth2 : IOAuth2Implementation
+public class SlackOAuth2 : IOAuth2Implementation
 {
     private static readonly string _oAuthUrl = "https://slack.com/oauth/authorize";
     private static readonly string _oAuthTokenUrl = "https://slack.com/api/oauth.access";
