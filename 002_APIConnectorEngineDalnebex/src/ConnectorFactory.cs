@@ -31,7 +31,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("AzureStorageConnector", () => new AzureStorageConnector.AzureStorageConnector());
 //			_connectorCreators.Add("BitlyConnectorV2", () => new BitlyConnectorV2.BitlyConnectorV2());
 //			_connectorCreators.Add("DropboxConnector", () => new DropboxConnector.DropboxConnector());
-//			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
+			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
 //			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
 			_connectorCreators.Add("GitHubConnector", () => new GitHubConnector.GitHubConnector());
 //			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
