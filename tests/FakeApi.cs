@@ -6,11 +6,16 @@ using System.Text;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces;
+using Xunit;
+
+// The interceptor is process-wide: a test that sets it must not run beside the tests of HttpHelper.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
 /// handed to the test's answer, which a LocalHttpServer sends back, so the connector reads real responses
 /// (status, headers, body) and an error status reaches it as the WebException the network would give.
+/// Calls that don't go through HttpHelper (WCF clients) reach it through Redirect, for the hosts that a test names.
 /// Dispose removes the interceptor.
 /// </summary>
 public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
@@ -31,8 +36,34 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
     public FakeApi(Func<Call, LocalHttpServer.Reply> answer)
     {
         _answer = answer;
-        _server = new LocalHttpServer(r => _answer(_pending[r.Headers["X-Fake-Call"]]));
+        _server = new LocalHttpServer(r => _answer(r.Headers["X-Fake-Call"] != null ? _pending[r.Headers["X-Fake-Call"]] : Record(r)));
         Injected.ApiRequestInterceptor = this;
+        _current = this;
+    }
+
+    private static FakeApi _current;
+
+    private Call Record(LocalHttpServer.Received r)
+    {
+        var call = new Call { Method = r.Method == "GET" ? eHTTPMethod.GET : eHTTPMethod.POST, Url = r.Headers["X-Fake-Url"], Body = r.Body };
+        Calls.Enqueue(call);
+        return call;
+    }
+
+    /// <summary>
+    /// Sends every WebRequest for the prefix (e.g. "https://adwords.google.com/") to the current FakeApi.
+    /// </summary>
+    public static void Redirect(string prefix) => WebRequest.RegisterPrefix(prefix, new Redirector());
+
+    private sealed class Redirector : IWebRequestCreate
+    {
+        public WebRequest Create(Uri uri)
+        {
+            var request = WebRequest.CreateHttp(_current._server.Url + uri.PathAndQuery);
+            request.Proxy = null;
+            request.Headers["X-Fake-Url"] = uri.ToString();
+            return request;
+        }
     }
 
     public static LocalHttpServer.Reply Reply(string body, int status = 200, string contentType = "application/json; charset=utf-8")
@@ -66,14 +97,4 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         Injected.ApiRequestInterceptor = null;
         _server.Dispose();
     }
-}
-
-/// <summary>
-/// Injected.ApiRequestInterceptor is one static for the whole process: test classes that use FakeApi join this
-/// collection, which runs alone, so no other test's HTTP calls reach their FakeApi (and theirs reach no other).
-/// </summary>
-[Xunit.CollectionDefinition(FakeApiCollection.Name, DisableParallelization = true)]
-public sealed class FakeApiCollection
-{
-    public const string Name = "FakeApi";
 }

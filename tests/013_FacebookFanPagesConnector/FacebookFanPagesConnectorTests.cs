@@ -8,7 +8,6 @@ using APIConnectorInterfaces.Interfaces;
 using APIConnectorInterfaces.Tables_and_Data;
 using Xunit;
 
-[Collection(FakeApiCollection.Name)]
 public class FacebookFanPagesConnectorTests
 {
     /// <summary>

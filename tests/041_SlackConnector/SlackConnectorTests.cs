@@ -12,7 +12,6 @@ using Xunit;
 /// Slack v1 is catalogued but StandaloneFilter leaves it out, so its table runs through a factory whose filter
 /// lets every catalogued id load.
 /// </summary>
-[Collection(FakeApiCollection.Name)]
 public class SlackConnectorTests
 {
     private sealed class AllowAll : IConnectorFilter

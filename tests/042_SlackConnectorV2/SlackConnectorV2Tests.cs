@@ -4,7 +4,6 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
-[Collection(FakeApiCollection.Name)]
 public class SlackConnectorV2Tests
 {
     private static readonly string Token = "oauth2_encrypted_access_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt("xoxp-1"));

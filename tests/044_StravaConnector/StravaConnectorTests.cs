@@ -6,7 +6,6 @@ using Xunit;
 /// endpoint through the plain Web helper, which no interceptor answers, so these tests hold the refusals that
 /// come before it. The tables with a token are run from the program's start against the API stand-in.
 /// </summary>
-[Collection(FakeApiCollection.Name)]
 public class StravaConnectorTests
 {
     [Fact]
