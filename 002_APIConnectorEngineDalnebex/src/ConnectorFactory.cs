@@ -29,7 +29,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("AYLIEN_NewsConnectorV2", () => new AYLIEN_NewsConnectorV2.AYLIEN_NewsConnectorV2());
 //			_connectorCreators.Add("AYLIEN_SentimentConnector", () => new AYLIEN_SentimentConnector.AYLIEN_SentimentConnector());
 //			_connectorCreators.Add("AzureStorageConnector", () => new AzureStorageConnector.AzureStorageConnector());
-//			_connectorCreators.Add("BitlyConnectorV2", () => new BitlyConnectorV2.BitlyConnectorV2());
+			_connectorCreators.Add("BitlyConnectorV2", () => new BitlyConnectorV2.BitlyConnectorV2());
 //			_connectorCreators.Add("DropboxConnector", () => new DropboxConnector.DropboxConnector());
 			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
 //			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
