@@ -12,6 +12,7 @@ using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
 using APIConnectorInterfaces.Helpers;
+using BitlyConnectorV2;
 using System.Data;
 using System.Xml;
 using System.Text.RegularExpressions;
