@@ -32,7 +32,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("BitlyConnectorV2", () => new BitlyConnectorV2.BitlyConnectorV2());
 //			_connectorCreators.Add("DropboxConnector", () => new DropboxConnector.DropboxConnector());
 			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
-//			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
+			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
 			_connectorCreators.Add("GitHubConnector", () => new GitHubConnector.GitHubConnector());
 //			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
 //			_connectorCreators.Add("GoogleAdSenseConnector", () => new GoogleAdSenseConnector.GoogleAdSenseConnector());

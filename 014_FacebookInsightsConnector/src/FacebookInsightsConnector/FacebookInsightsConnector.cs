@@ -18,7 +18,8 @@ using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
+using static APIConnectorInterfaces.CONSTS;
 
 namespace FacebookInsightsConnector
 {
