@@ -25,6 +25,10 @@ public sealed class LocalHttpServer : IDisposable
     {
         public int Status = 200;
         public string Body = "";
+        /// <summary>
+        /// A binary body (e.g. a zip); sent in place of Body when set.
+        /// </summary>
+        public byte[] BodyBytes;
         public string ContentType = "application/json; charset=utf-8";
         public NameValueCollection Headers = new NameValueCollection();
     }
@@ -71,7 +75,7 @@ public sealed class LocalHttpServer : IDisposable
             ctx.Response.ContentType = reply.ContentType;
             foreach (string key in reply.Headers)
                 ctx.Response.Headers[key] = reply.Headers[key];
-            var bytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
+            var bytes = reply.BodyBytes ?? Encoding.UTF8.GetBytes(reply.Body ?? "");
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();

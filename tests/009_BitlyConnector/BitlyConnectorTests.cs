@@ -10,6 +10,7 @@ using Xunit;
 /// <summary>
 /// The v1 connector has no catalogue line, so it is created and initialised here the way the factory does it.
 /// </summary>
+[Collection(FakeApi.Collection)]
 public class BitlyConnectorTests
 {
     [Fact]

@@ -4,6 +4,7 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class BitlyConnectorV2Tests
 {
     private static readonly string Token = "oauth2_encrypted_access_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt("bitly-token"));

@@ -1,13 +1,12 @@
-using System.Collections.Generic;
 using System.Linq;
 using APIConnectorEngine.Dalnebex;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Implementations;
 using APIConnectorInterfaces.Interfaces;
-using APIConnectorInterfaces.Tables_and_Data;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class FacebookFanPagesConnectorTests
 {
     /// <summary>
@@ -27,14 +26,7 @@ public class FacebookFanPagesConnectorTests
     /// ConnectorFactoryTests.RunTable with services whose connector settings name the flow.
     /// </summary>
     internal static DummyTableWriter RunTable(string connectorId, string flow, string loadUrlQuery)
-    {
-        var wrapper = new ConnectorFactory(new StandaloneFilter(new List<string>()))
-            .CreateConnectorWrapper(connectorId, ConnectorCfgBuilder.BuildInstalledConnectorsCfg(new FlowSettings(flow)));
-        var query = Web.ParseQueryString(loadUrlQuery, true);
-        var writer = new DummyTableWriter();
-        wrapper.Connector.OnRequestTable(new RequestPackage(query["table"], eEnvironment.DataRequest, false, writer, new DummyProgress(), null) { QueryParams = query });
-        return writer;
-    }
+        => ConnectorFactoryTests.RunTable(connectorId, loadUrlQuery, null, ConnectorCfgBuilder.BuildInstalledConnectorsCfg(new FlowSettings(flow)));
 
     internal static readonly string Token = "oauth2_encrypted_access_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt("fb-token"));
 

@@ -4,6 +4,7 @@ using System.Linq;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class FacebookInsightsConnectorTests
 {
     private static IList<DataRow> Run(string query) => FacebookFanPagesConnectorTests.RunTable("FacebookInsightsConnector", "TokenInRedirect", query).GetRowsThreadSafe(0);

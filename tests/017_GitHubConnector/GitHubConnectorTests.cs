@@ -4,6 +4,7 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class GitHubConnectorTests
 {
     private static readonly string Token = "oauth2_encrypted_access_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt("gh-token"));

@@ -12,6 +12,7 @@ using Xunit;
 /// Slack v1 is catalogued but StandaloneFilter leaves it out, so its table runs through a factory whose filter
 /// lets every catalogued id load.
 /// </summary>
+[Collection(FakeApi.Collection)]
 public class SlackConnectorTests
 {
     private sealed class AllowAll : IConnectorFilter

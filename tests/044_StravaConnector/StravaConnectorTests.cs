@@ -1,17 +1,42 @@
+using System;
+using System.Linq;
+using APIConnectorEngine.Dalnebex;
+using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
-/// <summary>
-/// Strava's tables run on the refresh token the OAuth step stores; the refresh itself goes to Strava's token
-/// endpoint through the plain Web helper, which no interceptor answers, so these tests hold the refusals that
-/// come before it. The tables with a token are run from the program's start against the API stand-in.
-/// </summary>
+[Collection(FakeApi.Collection)]
 public class StravaConnectorTests
 {
     [Fact]
+    public void ActivitiesRefreshTheAccessTokenAndPageUntilAnEmptyPage()
+    {
+        long expiresAt = (long)(DateTime.UtcNow.AddHours(6) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+        using (var api = new FakeApi(call =>
+        {
+            if (call.Url == "https://www.strava.com/oauth/token")
+                return FakeApi.Reply("{\"access_token\":\"strava-a1\",\"refresh_token\":\"strava-r1\",\"expires_at\":" + expiresAt + "}");
+            if (call.Url.Contains("page=1&"))
+                return FakeApi.Reply("[{\"id\":11,\"name\":\"Morning Run\",\"distance\":5012.3,\"type\":\"Run\"},{\"id\":12,\"name\":\"Ride\",\"distance\":20100,\"type\":\"Ride\"}]");
+            if (call.Url.Contains("page=2&"))
+                return FakeApi.Reply("[{\"id\":13,\"name\":\"Swim\",\"distance\":1500,\"type\":\"Swim\"}]");
+            return FakeApi.Reply("[]");
+        }, "www.strava.com"))
+        {
+            var rows = ConnectorFactoryTests.RunTable("StravaConnector", "table=Activities&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt("strava-r1"))).GetRowsThreadSafe(0);
+
+            Assert.Equal(new[] { "Morning Run", "Ride", "Swim" }, rows.Select(r => r["name"].ToString()));
+            var refresh = api.Calls.First();
+            Assert.Contains("grant_type=refresh_token", refresh.Body);
+            Assert.Contains("refresh_token=strava-r1", refresh.Body);
+            Assert.Equal(new[] { 1, 2, 3 }, api.Calls.Skip(1).Select(c => int.Parse(Web.ParseQueryString(new Uri(c.Url).Query, true)["page"])));
+        }
+    }
+
+    [Fact]
     public void WithoutARefreshTokenEveryTableIsRefusedWithoutCallingStrava()
     {
-        using (var api = new FakeApi(call => FakeApi.Reply("{}")))
+        using (var api = new FakeApi(call => FakeApi.Reply("{}"), "www.strava.com"))
         {
             var ex = Assert.Throws<APIConnectorException>(() => ConnectorFactoryTests.RunTable("StravaConnector", "table=Activities"));
             var auth = Assert.Throws<APIConnectorException>(() => ConnectorFactoryTests.RunTable("StravaConnector", "table=CanAuthenticate"));
