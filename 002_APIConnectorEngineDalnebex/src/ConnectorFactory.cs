@@ -35,7 +35,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
 //			_connectorCreators.Add("GitHubConnector", () => new GitHubConnector.GitHubConnector());
 //			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
-//			_connectorCreators.Add("GoogleAdSenseConnector", () => new GoogleAdSenseConnector.GoogleAdSenseConnector());
+			_connectorCreators.Add("GoogleAdSenseConnector", () => new GoogleAdSenseConnector.GoogleAdSenseConnector());
 //			_connectorCreators.Add("GoogleAdWordsConnector", () => new Connector.GoogleAdWordsConnector());
 //			_connectorCreators.Add("GoogleAnalyticsConnector", () => new GoogleAnalyticsConnector.GoogleAnalyticsConnector());
 //			_connectorCreators.Add("GoogleCalendarConnector", () => new GoogleCalendarConnector.GoogleCalendarConnector());
@@ -62,7 +62,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
 //			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
 //			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
-//			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
+			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
 //			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
 //			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());

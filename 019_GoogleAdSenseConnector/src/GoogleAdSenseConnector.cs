@@ -13,7 +13,7 @@ using APIConnectorInterfaces.Tables_and_Data.Sels;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
 
 namespace GoogleAdSenseConnector
 {
@@ -67,7 +67,7 @@ namespace GoogleAdSenseConnector
             // Scopes are the basic sign-in scopes plus read-only AdSense access. Nothing here
             // writes to the account.
             _oauth2Implementation
-                = new GoogleOAuth2Implementation(clientid, clientSecret, redirectUri, "email profile https://www.googleapis.com/auth/adsense.readonly", HostServices.APICallTracker, isWebApp: true);
+                = new GoogleOAuth2Implementation(clientid, clientSecret, redirectUri, "email profile https://www.googleapis.com/auth/adsense.readonly", HostServices.APICallTracker, true);
 
             _oauth2APIHelper = HostServices.GetOAuth2WithRefreshTokenAPIHelper(_oauth2Implementation);
 

@@ -28,10 +28,11 @@ namespace APIConnectorInterfaces.Interfaces.Connector_Interfaces
             _endPoints = urls.Select(u => new APIEndPoint(u)).ToList();
         }
 
-        public SimpleRequiredPermissionsList AddIfNotPresent(string url)
+        public SimpleRequiredPermissionsList AddIfNotPresent(params string[] urls)
         {
-            if (!_endPoints.Any(e => e.Url == url))
-                _endPoints.Add(new APIEndPoint(url));
+            foreach (var url in urls)
+                if (!_endPoints.Any(e => e.Url == url))
+                    _endPoints.Add(new APIEndPoint(url));
             return this;
         }
 
