@@ -9,7 +9,7 @@ namespace GoogleCalendarConnector
     using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations;
     using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
     using APIConnectorInterfaces.Interfaces.Connector_Services;
-    using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+    using APIConnectorInterfaces.Interfaces;
     using APIConnectorInterfaces.Tables_and_Data;
     using APIConnectorInterfaces.Tables_and_Data.Parameters;
 
