@@ -16,7 +16,7 @@ using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
 using APIConnectorInterfaces.Tables_and_Data.Sels;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
 using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2.OAuth2Implementations;
-using APIConnectorInterfaces.SynchronisationAndThrottling.Throttling;
+using APIConnectorInterfaces.Interfaces;
 using APIConnectorInterfaces.Exceptions;
 
 
@@ -341,7 +341,7 @@ namespace GoogleSearchConsoleConnector {
                 GetCallThrottler(inputs).Wait();
                 
                 // empty response is {}
-                var response = _httpGAPI.MakeRequestWithRefreshToken(eHTTPMethod.POST, currentUrl, inputs.refresh_token, jsonParams,
+                var response = _httpGAPI.MakeRequestWithRefreshToken(eHTTPMethod.POST, currentUrl, inputs.refresh_token, jsonParams, null,
                     trackingInfo: TrackingInfo.TableAndPage(r.TableName, loopCount)).ReadString();
 
                 // com been cancelled
