@@ -5,6 +5,9 @@ using Xunit;
 
 public class YouTubeAnalyticsConnectorTests
 {
+    // Google's token endpoint is called through Helpers.Web, not HttpHelper.
+    static YouTubeAnalyticsConnectorTests() => FakeApi.Redirect("https://www.googleapis.com/oauth2/");
+
     private static string Token(string refreshToken) => "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
 
     private static LocalHttpServer.Reply Google(FakeApi.Call call, string body)
