@@ -34,9 +34,9 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("FacebookFanPagesConnector", () => new FacebookFanPagesConnector.FacebookFanPagesConnector());
 //			_connectorCreators.Add("FacebookInsightsConnector", () => new FacebookInsightsConnector.FacebookInsightsConnector());
 //			_connectorCreators.Add("GitHubConnector", () => new GitHubConnector.GitHubConnector());
-//			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
+			_connectorCreators.Add("GoogleAdManagerConnector", () => new GoogleAdManager.GoogleAdManagerConnector());
 			_connectorCreators.Add("GoogleAdSenseConnector", () => new GoogleAdSenseConnector.GoogleAdSenseConnector());
-//			_connectorCreators.Add("GoogleAdWordsConnector", () => new Connector.GoogleAdWordsConnector());
+			_connectorCreators.Add("GoogleAdWordsConnector", () => new Connector.GoogleAdWordsConnector());
 			_connectorCreators.Add("GoogleAnalyticsConnector", () => new GoogleAnalyticsConnector.GoogleAnalyticsConnector());
 			_connectorCreators.Add("GoogleCalendarConnector", () => new GoogleCalendarConnector.GoogleCalendarConnector());
 //			_connectorCreators.Add("GoogleDriveConnector", () => new GoogleDriveConnector.GoogleDriveConnector());
@@ -61,7 +61,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
 //			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
 //			_connectorCreators.Add("TextAnalyser_WatsonConnector", () => new TextAnalyser_WatsonConnector.TextAnalyser_WatsonConnector());
-//			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
+			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
 			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
 //			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
 //			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());

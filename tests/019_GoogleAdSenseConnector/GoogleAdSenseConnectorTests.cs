@@ -3,11 +3,9 @@ using APIConnectorEngine.Dalnebex;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class GoogleAdSenseConnectorTests
 {
-    // Google's token endpoint is called through Helpers.Web, not HttpHelper.
-    static GoogleAdSenseConnectorTests() => FakeApi.Redirect("https://www.googleapis.com/oauth2/");
-
     private static string Token(string refreshToken) => "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
 
     private static LocalHttpServer.Reply Google(FakeApi.Call call, string body)

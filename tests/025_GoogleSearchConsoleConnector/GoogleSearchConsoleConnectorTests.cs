@@ -3,11 +3,9 @@ using APIConnectorEngine.Dalnebex;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class GoogleSearchConsoleConnectorTests
 {
-    // Google's token endpoint is called through Helpers.Web, not HttpHelper.
-    static GoogleSearchConsoleConnectorTests() => FakeApi.Redirect("https://www.googleapis.com/oauth2/");
-
     private static string Token(string refreshToken) => "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
 
     private static LocalHttpServer.Reply Google(FakeApi.Call call, System.Func<FakeApi.Call, string> api)
