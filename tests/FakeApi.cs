@@ -77,25 +77,25 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 
     public IHttpHelperBasicResponse OnBeforeRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
     {
-        var request = ToServer(new Call
+        var call = new Call
         {
             Method = method,
             Url = url,
             Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string
-        });
+        };
+        Calls.Enqueue(call);
+        var request = ToServer(call);
         var cookies = new CookieContainer();
         request.CookieContainer = cookies;
         return new HttpHelperBasicResponse(request.GetResponse(), cookies);
     }
 
     /// <summary>
-    /// A redirected WebRequest is recorded when it reaches the server, not here: HttpHelper creates one
-    /// for each call before its interceptor answers the call, and never sends it.
+    /// A request to this FakeApi's server that carries the call; a redirected WebRequest's call is recorded when it
+    /// arrives (a WebRequest that HttpHelper creates and the interceptor then answers is never sent).
     /// </summary>
-    private HttpWebRequest ToServer(Call call, bool record = true)
+    private HttpWebRequest ToServer(Call call)
     {
-        if (record)
-            Calls.Enqueue(call);
         var id = Guid.NewGuid().ToString("N");
         _pending[id] = call;
         var request = (HttpWebRequest)WebRequest.CreateDefault(new Uri(_server.Url + "/"));
@@ -131,7 +131,7 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
             var api = Current.Value;
             if (api == null)
                 return WebRequest.CreateDefault(uri);
-            var request = api.ToServer(new Call { Url = uri.ToString() }, false);
+            var request = api.ToServer(new Call { Url = uri.ToString() });
             request.Headers["X-Fake-Web"] = "1";
             return request;
         }

@@ -28,11 +28,17 @@ namespace APIConnectorInterfaces.Interfaces.Connector_Interfaces
             _endPoints = urls.Select(u => new APIEndPoint(u)).ToList();
         }
 
+        public SimpleRequiredPermissionsList AddIfNotPresent(string url)
+        {
+            if (!_endPoints.Any(e => e.Url == url))
+                _endPoints.Add(new APIEndPoint(url));
+            return this;
+        }
+
         public SimpleRequiredPermissionsList AddIfNotPresent(params string[] urls)
         {
             foreach (var url in urls)
-                if (!_endPoints.Any(e => e.Url == url))
-                    _endPoints.Add(new APIEndPoint(url));
+                AddIfNotPresent(url);
             return this;
         }
 
