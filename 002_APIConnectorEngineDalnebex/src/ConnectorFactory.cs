@@ -41,22 +41,22 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("GoogleCalendarConnector", () => new GoogleCalendarConnector.GoogleCalendarConnector());
 			_connectorCreators.Add("GoogleDriveConnector", () => new GoogleDriveConnector.GoogleDriveConnector());
 			_connectorCreators.Add("GoogleSearchConsoleConnector", () => new GoogleSearchConsoleConnector.GoogleSearchConsoleConnector());
-//			_connectorCreators.Add("JIRAConnector", () => new JIRAConnector.JIRAConnector());
+			_connectorCreators.Add("JIRAConnector", () => new JIRAConnector.JIRAConnector());
 //			_connectorCreators.Add("MailboxIMAPConnector", () => new MailboxIMAPConnector.MailboxIMAPConnector());
 //			_connectorCreators.Add("MailboxPOP3Connector", () => new MailboxPOP3Connector.MailboxPOP3Connector());
-//			_connectorCreators.Add("MailChimpConnectorV2", () => new MailChimpConnectorV2.MailChimpConnectorV2());
+			_connectorCreators.Add("MailChimpConnectorV2", () => new MailChimpConnectorV2.MailChimpConnectorV2());
 //			_connectorCreators.Add("MSCRMConnectorV2", () => new MSCRMConnectorV2.MSCRMConnectorV2());
 //			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());
 //			_connectorCreators.Add("Office365Connector", () => new Office365Connector.Office365Connector());
 			_connectorCreators.Add("OneDriveConnectorV2", () => new OneDriveConnectorV2.OneDriveConnectorV2());
 //			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
-//			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
+			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
 //			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
 //			_connectorCreators.Add("SlackConnectorV2", () => new SlackConnectorV2.SlackConnectorV2());
 //			_connectorCreators.Add("SMTPConnector", () => new SMTPConnector.SMTPConnector());
 //			_connectorCreators.Add("StravaConnector", () => new StravaConnector.StravaConnector());
-//			_connectorCreators.Add("SugarCRMConnector", () => new SugarCRMConnector.SugarCRMConnector());
-//			_connectorCreators.Add("SurveyMonkeyConnector", () => new SurveyMonkeyConnector.SurveyMonkeyConnector());
+			_connectorCreators.Add("SugarCRMConnector", () => new SugarCRMConnector.SugarCRMConnector());
+			_connectorCreators.Add("SurveyMonkeyConnector", () => new SurveyMonkeyConnector.SurveyMonkeyConnector());
 //			_connectorCreators.Add("TextAnalyser_MeaningCloudConnector", () => new TextAnalyser_MeaningCloudConnector.TextAnalyser_MeaningCloudConnector());
 //			_connectorCreators.Add("TextAnalyser_RepustateConnector", () => new TextAnalyser_RepustateConnector.TextAnalyser_RepustateConnector());
 //			_connectorCreators.Add("TextAnalyser_Sentiment140Connector", () => new TextAnalyser_Sentiment140Connector.TextAnalyser_Sentiment140Connector());
@@ -68,7 +68,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
 //			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
 			_connectorCreators.Add("TextAnalyser_RegExConnector", () => new TextAnalyser_RegExConnector.TextAnalyser_RegExConnector());
-//			_connectorCreators.Add("WebConnector", () => new WebConnector.WebConnector());
+			_connectorCreators.Add("WebConnector", () => new WebConnector.WebConnector());
 		}
 
 		/// <summary>

@@ -47,7 +47,7 @@ public class GoogleAdManagerConnectorTests
         if (call.Body.Contains("getReportDownloadUrlWithOptions"))
             return Soap("getReportDownloadUrlWithOptions", "<rval>https://storage.googleapis.com/reports/99.tsv.gz</rval>");
         if (call.Url.EndsWith("/99.tsv.gz"))
-            return new LocalHttpServer.Reply { Bytes = Gzip("Dimension.DATE\tColumn.AD_SERVER_IMPRESSIONS\n2026-12-01\t120\n2026-12-02\t80\n"), ContentType = "application/x-gzip" };
+            return new LocalHttpServer.Reply { BodyBytes = Gzip("Dimension.DATE\tColumn.AD_SERVER_IMPRESSIONS\n2026-12-01\t120\n2026-12-02\t80\n"), ContentType = "application/x-gzip" };
         return FakeApi.Reply("{}", 404);
     }
 
