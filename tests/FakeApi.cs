@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
 using APIConnectorInterfaces.Interfaces;
@@ -11,7 +12,9 @@ using APIConnectorInterfaces.Interfaces;
 /// Answers the connectors' HttpHelper calls in-process through Injected.ApiRequestInterceptor: each call is
 /// handed to the test's answer, which a LocalHttpServer sends back, so the connector reads real responses
 /// (status, headers, body) and an error status reaches it as the WebException the network would give.
-/// Dispose removes the interceptor.
+/// Tests run in parallel: each call goes to the FakeApi of the test that makes it, other calls go on
+/// as usual. Hosts named in the constructor also get their Helpers.Web calls (an OAuth
+/// implementation's token and user requests) answered. Dispose ends the answering.
 /// </summary>
 public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 {
@@ -25,14 +28,44 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
     private readonly Func<Call, LocalHttpServer.Reply> _answer;
     private readonly ConcurrentDictionary<string, Call> _pending = new ConcurrentDictionary<string, Call>();
     private readonly LocalHttpServer _server;
+    private static readonly AsyncLocal<FakeApi> Active = new AsyncLocal<FakeApi>();
+    private static readonly Router ActiveRouter = new Router();
 
     public ConcurrentQueue<Call> Calls { get; } = new ConcurrentQueue<Call>();
 
-    public FakeApi(Func<Call, LocalHttpServer.Reply> answer)
+    public FakeApi(Func<Call, LocalHttpServer.Reply> answer, params string[] webHelperHosts)
     {
         _answer = answer;
-        _server = new LocalHttpServer(r => _answer(_pending[r.Headers["X-Fake-Call"]]));
-        Injected.ApiRequestInterceptor = this;
+        _server = new LocalHttpServer(r =>
+        {
+            var call = _pending[r.Headers["X-Fake-Call"]];
+            call.Body = call.Body ?? r.Body;
+            if (r.Headers["X-Fake-Web"] != null)
+                call.Method = (eHTTPMethod)Enum.Parse(typeof(eHTTPMethod), r.Method);
+            return _answer(call);
+        });
+        Active.Value = this;
+        Injected.ApiRequestInterceptor = ActiveRouter;
+        foreach (var host in webHelperHosts)
+            WebRequest.RegisterPrefix("https://" + host + "/", ActiveRouter);
+    }
+
+    private sealed class Router : IHTTPRequestInterceptor, IWebRequestCreate
+    {
+        public IHttpHelperBasicResponse OnBeforeRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt)
+            => Active.Value?.OnBeforeRunningHTTPRequest(method, url, postData, state, attempt);
+
+        public void OnAfterRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt, IHttpHelperBasicResponse result)
+        {
+        }
+
+        public WebRequest Create(Uri uri)
+        {
+            var api = Active.Value ?? throw new WebException("No FakeApi answers " + uri);
+            var request = api.Redirect(new Call { Url = uri.ToString() });
+            request.Headers["X-Fake-Web"] = "1";
+            return request;
+        }
     }
 
     public static LocalHttpServer.Reply Reply(string body, int status = 200, string contentType = "application/json; charset=utf-8")
@@ -46,15 +79,21 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
             Url = url,
             Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string
         };
+        var request = Redirect(call);
+        var cookies = new CookieContainer();
+        request.CookieContainer = cookies;
+        return new HttpHelperBasicResponse(request.GetResponse(), cookies);
+    }
+
+    private HttpWebRequest Redirect(Call call)
+    {
         Calls.Enqueue(call);
         var id = Guid.NewGuid().ToString("N");
         _pending[id] = call;
         var request = (HttpWebRequest)WebRequest.Create(_server.Url + "/");
         request.Proxy = null;
         request.Headers["X-Fake-Call"] = id;
-        var cookies = new CookieContainer();
-        request.CookieContainer = cookies;
-        return new HttpHelperBasicResponse(request.GetResponse(), cookies);
+        return request;
     }
 
     public void OnAfterRunningHTTPRequest(eHTTPMethod method, string url, object postData, object state, int attempt, IHttpHelperBasicResponse result)
@@ -63,7 +102,7 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
 
     public void Dispose()
     {
-        Injected.ApiRequestInterceptor = null;
+        Active.Value = null;
         _server.Dispose();
     }
 }

@@ -512,12 +512,12 @@ namespace ODataConnector
                 case "ListResources":
                     // The resource list is read from the service root itself, with the query
                     // options appended.
-                    string url = ConnectorHelpers.CleanupUrl(inputs.oDataServiceRoot, handleUncInSafeZone: false) +
+                    string url = ConnectorHelpers.CleanupUrl(inputs.oDataServiceRoot) +
                                  ConnectorHelpers.BuildParameterString(inputs.oDataQueryOptions);
                     WriteResourcesTable(r, inputs, url);
                     break;
                 case "ListResourcesAsXml":
-                    string url2 = ConnectorHelpers.CleanupUrl(inputs.oDataServiceRoot, handleUncInSafeZone: false) +
+                    string url2 = ConnectorHelpers.CleanupUrl(inputs.oDataServiceRoot) +
                                   ConnectorHelpers.BuildParameterString(inputs.oDataQueryOptions);
                     string xml = GetData(url2, inputs, null, "ListResourcesAsXml");
                     xml = ConvertJsonToXmlIfNecessary(xml);
@@ -541,7 +541,7 @@ namespace ODataConnector
                     break;
                 case "RawAsXml":
                     // The raw url is used as given, with no resource path or query options added.
-                    string url5 = ConnectorHelpers.CleanupUrl(inputs.rawUrl, handleUncInSafeZone: false);
+                    string url5 = ConnectorHelpers.CleanupUrl(inputs.rawUrl);
                     string xml3 = GetData(url5, inputs, null, "RawAsXml");
                     xml3 = ConvertJsonToXmlIfNecessary(xml3);
                     r.WriteRawXml(xml3);
@@ -560,7 +560,7 @@ namespace ODataConnector
                 t.Columns.Add("error_message");
                 try
                 {
-                    string url = ConnectorHelpers.CleanupUrl(inputs.oDataServiceRoot, handleUncInSafeZone: false);
+                    string url = ConnectorHelpers.CleanupUrl(inputs.oDataServiceRoot);
                     GetData(url, inputs, null, "CanAuthenticate");
                     // The column names and the "true" value must match those passed to
                     // SetIsConnectionCheckTable, or the connection check cannot read the result.
