@@ -7,7 +7,7 @@ using APIConnectorInterfaces.Interfaces.Connector_Services;
 using APIConnectorInterfaces.Tables_and_Data;
 using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
-using Office365OAuth2;
+using static Office365Connector.Office365OAuth2;
 using System;
 using System.Collections.Generic;
 using System.Data;
