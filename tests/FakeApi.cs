@@ -41,7 +41,10 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
             var call = _pending[r.Headers["X-Fake-Call"]];
             call.Body = call.Body ?? r.Body;
             if (r.Headers["X-Fake-Web"] != null)
+            {
                 call.Method = (eHTTPMethod)Enum.Parse(typeof(eHTTPMethod), r.Method);
+                Calls.Enqueue(call);
+            }
             return _answer(call);
         });
         Active.Value = this;
@@ -62,7 +65,8 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         public WebRequest Create(Uri uri)
         {
             var api = Active.Value ?? throw new WebException("No FakeApi answers " + uri);
-            var request = api.Redirect(new Call { Url = uri.ToString() });
+            // Recorded when sent: HttpHelper also creates requests it then hands to the interceptor.
+            var request = api.Redirect(new Call { Url = uri.ToString() }, false);
             request.Headers["X-Fake-Web"] = "1";
             return request;
         }
@@ -79,15 +83,16 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
             Url = url,
             Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string
         };
-        var request = Redirect(call);
+        var request = Redirect(call, true);
         var cookies = new CookieContainer();
         request.CookieContainer = cookies;
         return new HttpHelperBasicResponse(request.GetResponse(), cookies);
     }
 
-    private HttpWebRequest Redirect(Call call)
+    private HttpWebRequest Redirect(Call call, bool record)
     {
-        Calls.Enqueue(call);
+        if (record)
+            Calls.Enqueue(call);
         var id = Guid.NewGuid().ToString("N");
         _pending[id] = call;
         var request = (HttpWebRequest)WebRequest.Create(_server.Url + "/");

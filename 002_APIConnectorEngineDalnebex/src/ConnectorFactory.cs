@@ -66,7 +66,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
 //			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
-//			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
+			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
 			_connectorCreators.Add("TextAnalyser_RegExConnector", () => new TextAnalyser_RegExConnector.TextAnalyser_RegExConnector());
 //			_connectorCreators.Add("WebConnector", () => new WebConnector.WebConnector());
 		}

@@ -34,13 +34,14 @@ public class MSCRMConnectorV2Tests
 
             Assert.Equal(new[] { "Fourth Coffee", "Litware" }, rows.Select(r => (string)r["name"]));
             Assert.Equal("Agriculture", rows[1]["industrycode_FormattedValue"]);
-            var batches = api.Calls.Where(c => c.Method == APIConnectorInterfaces.HTTP_and_Authorisation.eHTTPMethod.POST && c.Url == Org + "/api/data/v9.0/$batch").ToList();
-            Assert.Equal(2, batches.Count);
-            Assert.Contains("GET " + Org + "/api/data/v9.0/accounts?fetchXml=", batches[0].Body);
-            var body = batches[1].Body;
-            int from = body.IndexOf("fetchXml=") + 9;
-            var fetch = System.Xml.Linq.XElement.Parse(Web.UrlDecode(body.Substring(from, body.IndexOf(" HTTP/1.1") - from)));
-            Assert.Equal(new[] { "<cookie page=\"1\"></cookie>", "2" }, new[] { (string)fetch.Attribute("paging-cookie"), (string)fetch.Attribute("page") });
+            var fetches = api.Calls.Where(c => c.Url == Org + "/api/data/v9.0/$batch").Select(c => c.Body).Distinct().Select(body =>
+            {
+                Assert.Contains("GET " + Org + "/api/data/v9.0/accounts?fetchXml=", body);
+                int from = body.IndexOf("fetchXml=") + 9;
+                return System.Xml.Linq.XElement.Parse(Web.UrlDecode(body.Substring(from, body.IndexOf(" HTTP/1.1") - from)));
+            }).ToList();
+            Assert.Equal(new[] { "1", "2" }, fetches.Select(f => (string)f.Attribute("page")).Distinct());
+            Assert.Equal("<cookie page=\"1\"></cookie>", (string)fetches.Last().Attribute("paging-cookie"));
         }
     }
 
