@@ -4,9 +4,10 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class MSCRMConnectorTests
 {
-    private const string Host = "contoso.crm4.dynamics.com";
+    private const string Host = "contoso.crm.dynamics.com";
     private const string Records = "{\"WhoAmI\":{\"UserId\":\"11111111-0000-0000-0000-000000000001\",\"BusinessUnitId\":\"22222222-0000-0000-0000-000000000002\",\"OrganizationId\":\"33333333-0000-0000-0000-000000000003\"},\"Version\":\"9.2.24.1\",\"Records\":{\"account\":[ROWS]}}";
 
     private static string Account(int n, string name) =>

@@ -4,6 +4,7 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class MSCRMConnectorV2Tests
 {
     private const string Org = "https://contoso.crm4.dynamics.com";

@@ -4,6 +4,7 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class ODataConnectorTests
 {
     private const string Root = "https://services.example.org/Shop.svc";

@@ -4,6 +4,7 @@ using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
 using Xunit;
 
+[Collection(FakeApi.Collection)]
 public class Office365ConnectorTests
 {
     private const string Site = "https://contoso.sharepoint.com";
