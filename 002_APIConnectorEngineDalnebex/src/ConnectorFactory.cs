@@ -49,7 +49,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());
 			_connectorCreators.Add("Office365Connector", () => new Office365Connector.Office365Connector());
 			_connectorCreators.Add("OneDriveConnectorV2", () => new OneDriveConnectorV2.OneDriveConnectorV2());
-//			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
+			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
 //			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
 //			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
 //			_connectorCreators.Add("SlackConnectorV2", () => new SlackConnectorV2.SlackConnectorV2());
