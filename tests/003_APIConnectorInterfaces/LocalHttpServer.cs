@@ -25,8 +25,10 @@ public sealed class LocalHttpServer : IDisposable
     {
         public int Status = 200;
         public string Body = "";
-        /// <summary>When set, sent in place of Body.</summary>
-        public byte[] Bytes;
+        /// <summary>
+        /// A binary body (e.g. a zip); sent in place of Body when set.
+        /// </summary>
+        public byte[] BodyBytes;
         public string ContentType = "application/json; charset=utf-8";
         public NameValueCollection Headers = new NameValueCollection();
     }
@@ -73,7 +75,7 @@ public sealed class LocalHttpServer : IDisposable
             ctx.Response.ContentType = reply.ContentType;
             foreach (string key in reply.Headers)
                 ctx.Response.Headers[key] = reply.Headers[key];
-            var bytes = reply.Bytes ?? Encoding.UTF8.GetBytes(reply.Body ?? "");
+            var bytes = reply.BodyBytes ?? Encoding.UTF8.GetBytes(reply.Body ?? "");
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
