@@ -45,11 +45,11 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("MailboxIMAPConnector", () => new MailboxIMAPConnector.MailboxIMAPConnector());
 //			_connectorCreators.Add("MailboxPOP3Connector", () => new MailboxPOP3Connector.MailboxPOP3Connector());
 			_connectorCreators.Add("MailChimpConnectorV2", () => new MailChimpConnectorV2.MailChimpConnectorV2());
-//			_connectorCreators.Add("MSCRMConnectorV2", () => new MSCRMConnectorV2.MSCRMConnectorV2());
-//			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());
-//			_connectorCreators.Add("Office365Connector", () => new Office365Connector.Office365Connector());
+			_connectorCreators.Add("MSCRMConnectorV2", () => new MSCRMConnectorV2.MSCRMConnectorV2());
+			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());
+			_connectorCreators.Add("Office365Connector", () => new Office365Connector.Office365Connector());
 			_connectorCreators.Add("OneDriveConnectorV2", () => new OneDriveConnectorV2.OneDriveConnectorV2());
-//			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
+			_connectorCreators.Add("Outlook365Connector", () => new Outlook365Connector.Outlook365Connector());
 			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
 			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
 			_connectorCreators.Add("SlackConnectorV2", () => new SlackConnectorV2.SlackConnectorV2());
@@ -66,7 +66,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
 //			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
-//			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
+			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
 			_connectorCreators.Add("TextAnalyser_RegExConnector", () => new TextAnalyser_RegExConnector.TextAnalyser_RegExConnector());
 			_connectorCreators.Add("WebConnector", () => new WebConnector.WebConnector());
 		}
