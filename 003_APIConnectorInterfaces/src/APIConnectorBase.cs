@@ -177,6 +177,14 @@ namespace APIConnectorInterfaces
         }
 
         /// <summary>
+        /// Runs the call, which returns nothing, and records it, also when it fails.
+        /// </summary>
+        public void TrackAPICall(Action call, TrackingInfo trackingInfo)
+        {
+            TrackAPICall<object>(() => { call(); return null; }, trackingInfo);
+        }
+
+        /// <summary>
         /// Runs the call and records it, also when it fails.
         /// </summary>
         public T TrackAPICall<T>(Func<T> call, TrackingInfo trackingInfo)

@@ -12,6 +12,11 @@ namespace SMTPConnector
 	{ 
         private readonly ILogger _logger;
 
+        public RebexLogger(ILogger logger)
+        {
+            _logger = logger;
+        }
+
         LogLevel ILogWriter.Level { get; set; } 
 
 #pragma warning disable RC01                            // Blank line after block

@@ -211,8 +211,8 @@ namespace SMTPConnector
             // Username and password form one set: required together in Sense, optional together
             // elsewhere.
             var creds = isRunningInSense
-                ? new[] {ParameterSetCreator.Required(new ParameterBase[] {pUsername, pPassword})}
-                : new[] {ParameterSetCreator.Optional(new ParameterBase[] {pUsername, pPassword})};
+                ? new ParameterSet[] {ParameterSetCreator.Required(new ParameterBase[] {pUsername, pPassword})}
+                : new ParameterSet[] {ParameterSetCreator.Optional(new ParameterBase[] {pUsername, pPassword})};
 
             if (isRunningInSense)
             {

@@ -14,10 +14,10 @@ using Xunit;
 /// </summary>
 public class ConnectorFactoryTests
 {
-    internal static DummyTableWriter RunTable(string connectorId, string loadUrlQuery, AdditionalRequestInfo requestInfo = null)
+    internal static DummyTableWriter RunTable(string connectorId, string loadUrlQuery, AdditionalRequestInfo requestInfo = null, ConnectorCfg cfg = null)
     {
         IAPIConnectorWrapper wrapper = new ConnectorFactory(new StandaloneFilter(new List<string>()))
-            .CreateConnectorWrapper(connectorId, ConnectorCfgBuilder.StandaloneTestServices);
+            .CreateConnectorWrapper(connectorId, cfg ?? ConnectorCfgBuilder.StandaloneTestServices);
         var query = Web.ParseQueryString(loadUrlQuery, true);
         var writer = new DummyTableWriter();
         wrapper.Connector.OnRequestTable(new RequestPackage(query["table"], eEnvironment.DataRequest, false, writer, new DummyProgress(), requestInfo)

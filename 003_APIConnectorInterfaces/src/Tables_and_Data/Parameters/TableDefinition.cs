@@ -283,6 +283,13 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters {
         }
 
         /// <summary>
+        /// Sets the schema from column names with a column mode, keeping the default error mode.
+        /// </summary>
+        public TableDefinition SetSchema(IEnumerable<string> colNames, eSchemaColumnMode colMode) {
+            return SetSchema(colNames, eSchemaErrorMode.Exception, colMode);
+        }
+
+        /// <summary>
         /// Sets the schema directly as a list of table-columns.
         /// </summary>
         /// <param name="tableCols"></param>

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using APIConnectorEngine.Dalnebex;
+using APIConnectorInterfaces;
+
+/// <summary>
+/// The loopback mail and file servers that .ci/mail-ftp-servers.sh starts (dovecot, aiosmtpd, pyftpdlib, sshd),
+/// found through the same environment variables and defaults as that script.
+/// </summary>
+internal static class MailAndFileServers
+{
+    private static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
+
+    internal static string Host => Env("TORLENOR_TEST_HOST", "127.0.0.1");
+    internal static string Password => Env("TORLENOR_TEST_PASSWORD", "TorleTest-2024");
+    internal static string BaseDir => Env("TORLENOR_TEST_SERVERS_DIR", "/var/lib/torlenor-test");
+    internal static int ImapPort => int.Parse(Env("TORLENOR_TEST_IMAP_PORT", "10043"));
+    internal static int Pop3Port => int.Parse(Env("TORLENOR_TEST_POP3_PORT", "10044"));
+    internal static int SmtpPort => int.Parse(Env("TORLENOR_TEST_SMTP_PORT", "10045"));
+    internal static int FtpPort => int.Parse(Env("TORLENOR_TEST_FTP_PORT", "10046"));
+    internal static int SftpPort => int.Parse(Env("TORLENOR_TEST_SFTP_PORT", "10047"));
+    internal const string FilesUser = "torlenor-files";
+
+    /// <summary>A password as a load URL carries it: encrypted with the master encryptor, as the UI's load URL holds it.</summary>
+    internal static string Encrypted(string password) => Web.UrlEncode(QwcHelpers.MasterEncrypt(password));
+
+    /// <summary>A folder of its own under the temp folder, for the files a test writes and reads.</summary>
+    internal static string NewLocalFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "torlenor-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>
+    /// The standalone test services as deploy.config gives them to a connector whose ConnectorConfig allows localhost
+    /// access, with file system access on: the servers are on loopback and the tables read and write local files.
+    /// </summary>
+    internal static ConnectorCfg Cfg
+    {
+        get
+        {
+            var s = ConnectorCfgBuilder.StandaloneTestServices;
+            return new ConnectorCfg
+            {
+                IsRunningIntegratedInSense = s.IsRunningIntegratedInSense,
+                UserID = s.UserID,
+                GetUserSpecificCache = s.GetUserSpecificCache,
+                GetUserSpecificSettingsStorer = s.GetUserSpecificSettingsStorer,
+                GetUserSpecificAPICallLogger = s.GetUserSpecificAPICallLogger,
+                GetLogger = s.GetLogger,
+                GetConnectorAndUserScopedInMemoryStore = s.GetConnectorAndUserScopedInMemoryStore,
+                GetConnectorScopedInMemoryStore = s.GetConnectorScopedInMemoryStore,
+                FileSystemAccess = FileSystemAccess.ALL,
+                GetConnectorAndUserScopedSerializationServiceCreator = s.GetConnectorAndUserScopedSerializationServiceCreator,
+                GetConnectorScopedSerializationServiceCreator = s.GetConnectorScopedSerializationServiceCreator,
+                OAuth2AccessTokenCachingService = s.OAuth2AccessTokenCachingService,
+                AllowLocalHostAccess = true,
+                ConnectorSettings = s.ConnectorSettings,
+                ParamEncryptor = s.ParamEncryptor
+            };
+        }
+    }
+}
