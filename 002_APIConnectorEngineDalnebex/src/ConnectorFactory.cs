@@ -64,7 +64,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
 //			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
 //			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
-//			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
+			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
 //			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
 			_connectorCreators.Add("TextAnalyser_RegExConnector", () => new TextAnalyser_RegExConnector.TextAnalyser_RegExConnector());

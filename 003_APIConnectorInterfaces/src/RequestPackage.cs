@@ -121,6 +121,11 @@ namespace APIConnectorInterfaces
             }), response.ContentType, false);
         }
 
+        /// <summary>
+        /// Raw output whose content is not read here (a preview of binary content): an empty body, marked truncated.
+        /// </summary>
+        public bool WriteRawStreamNoPreview() => WriteRawValue(new byte[0], "application/octet-stream", true);
+
         private bool WriteRawValue(object value, string mimeType, bool isTruncated)
         {
             var dt = new DataTable();

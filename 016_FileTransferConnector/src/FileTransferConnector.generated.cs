@@ -581,11 +581,11 @@ namespace FileTransferConnector
         {
             Rebex.Net.IFtp ftp = GetFileTransferClient(r, i, i.ftpMode);
 
-            if (!String.IsNullOrEmpty(i.pUserName))
+            if (!string.IsNullOrEmpty(i.pUserName))
             {
                 // A missing password is sent as an empty string so the login call always receives
                 // a non-null value.
-                if (String.IsNullOrEmpty(i.pPassword)) i.pPassword = "";
+                if (string.IsNullOrEmpty(i.pPassword)) i.pPassword = "";
                 ftp.Login(i.pUserName, i.pPassword);
             }
             else
@@ -609,7 +609,7 @@ namespace FileTransferConnector
                 // The key file is permission-checked first, and the passphrase is passed as given,
                 // which may be null or empty for an unprotected key.
                 var key = new Rebex.Net.SshPrivateKey(i.pPathToKeyFile, i.passphrase);
-                if (!String.IsNullOrEmpty(i.pPassword))
+                if (!string.IsNullOrEmpty(i.pPassword))
                 {
                     ftp.Login(i.pUserName, i.pPassword, key);
                 }
@@ -618,7 +618,7 @@ namespace FileTransferConnector
                     ftp.Login(i.pUserName, key);
                 }
             }
-            else if (!String.IsNullOrEmpty(i.pUserName)) ftp.Login(i.pUserName, i.pPassword);
+            else if (!string.IsNullOrEmpty(i.pUserName)) ftp.Login(i.pUserName, i.pPassword);
 
             return ftp;
         }
