@@ -53,6 +53,7 @@ log_path = $BASE/dovecot/dovecot.log
 ssl = no
 disable_plaintext_auth = no
 auth_mechanisms = plain login
+auth_failure_delay = 0
 first_valid_uid = $UID_FILES
 mail_location = maildir:$BASE/mail/%u
 pop3_uidl_format = %08Xv%08Xu
@@ -63,6 +64,13 @@ passdb {
 userdb {
   driver = static
   args = uid=$UID_FILES gid=$UID_FILES home=$BASE/mail/%u
+}
+# No growing delay for every login after a failed one (the anvil auth penalty): the tests log in with a wrong
+# password on purpose.
+service anvil {
+  unix_listener anvil-auth-penalty {
+    mode = 0
+  }
 }
 service imap-login {
   inet_listener imap {
@@ -172,7 +180,7 @@ CONF
 fi
 
 for p in "$IMAP_PORT" "$POP3_PORT" "$SMTP_PORT" "$FTP_PORT" "$SFTP_PORT"; do
-    for _ in $(seq 50); do listening "$p" && break; sleep 0.2; done
+    for _ in $(seq 150); do listening "$p" && break; sleep 0.2; done
     listening "$p" || { echo "mail-ftp-servers: nothing listens on $HOST:$p" >&2; exit 1; }
 done
 echo "mail-ftp-servers: IMAP $IMAP_PORT, POP3 $POP3_PORT, SMTP $SMTP_PORT, FTP $FTP_PORT, SFTP $SFTP_PORT on $HOST"

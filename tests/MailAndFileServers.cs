@@ -24,6 +24,28 @@ internal static class MailAndFileServers
     /// <summary>A password as a load URL carries it: encrypted with the master encryptor, as the UI's load URL holds it.</summary>
     internal static string Encrypted(string password) => Web.UrlEncode(QwcHelpers.MasterEncrypt(password));
 
+    /// <summary>
+    /// A new mailbox (user) of its own, filled through the SMTP server, which delivers mail for NAME@localhost into
+    /// NAME's mailbox: messages from Ada, each with its text and a text attachment "notes-N.txt".
+    /// </summary>
+    internal static string NewMailbox(string prefix, params string[] subjects)
+    {
+        var user = prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        using var smtp = new MailKit.Net.Smtp.SmtpClient();
+        smtp.Connect(Host, SmtpPort, MailKit.Security.SecureSocketOptions.None);
+        for (var i = 0; i < subjects.Length; i++)
+        {
+            var body = new MimeKit.BodyBuilder { TextBody = "Body of " + subjects[i] };
+            body.Attachments.Add("notes-" + (i + 1) + ".txt", System.Text.Encoding.UTF8.GetBytes("notes " + (i + 1)));
+            var m = new MimeKit.MimeMessage { Subject = subjects[i], Date = new DateTimeOffset(2024, 3, 1 + i, 10, 30, 0, TimeSpan.FromHours(1)), Body = body.ToMessageBody() };
+            m.From.Add(new MimeKit.MailboxAddress("Ada", "ada@example.com"));
+            m.To.Add(new MimeKit.MailboxAddress("", user + "@localhost"));
+            smtp.Send(m);
+        }
+        smtp.Disconnect(true);
+        return user;
+    }
+
     /// <summary>A folder of its own under the temp folder, for the files a test writes and reads.</summary>
     internal static string NewLocalFolder()
     {

@@ -18,7 +18,7 @@ namespace MailboxIMAPConnector
         return string.Empty;
       }
 
-      string[] values = exressionResult.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+      string[] values = exressionResult.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
       List<string> labels = new List<string>();
 
       foreach (string val in values)

@@ -315,14 +315,14 @@ namespace MailboxIMAPConnector
             // The integrated set offers only server and credentials. Port and SSL then come from
             // their defaults, 993 and SSL on.
             var parameterSets = (!HostServices.Environment.IsRunningIntegratedInSense
-                    ? new[]
+                    ? new ParameterSet[]
                     {
                         ParameterSetCreator.Required(pServer),
                         ParameterSetCreator.Optional(pSSL, pPort),
                         ParameterSetCreator.Required(pUser, pPwd),
                         ParameterSetCreator.Optional(pIgnoreClientCertificateErrors)
                     }
-                    : new[]
+                    : new ParameterSet[]
                     {
                         ParameterSetCreator.Required(pServer, pUser, pPwd) // No SSL/port support
                     })

@@ -9,6 +9,11 @@ namespace MailboxIMAPConnector
     class RebexLogger : Rebex.ILogWriter
     {
         private readonly APIConnectorInterfaces.Interfaces.Connector_Services.ILogger _logger;
+
+        public RebexLogger(APIConnectorInterfaces.Interfaces.Connector_Services.ILogger logger)
+        {
+            _logger = logger;
+        }
         /// <summary>
         /// Explicit implementation: the level is readable only through an ILogWriter reference.
         /// </summary>
