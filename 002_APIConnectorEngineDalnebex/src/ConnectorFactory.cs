@@ -43,7 +43,7 @@ namespace APIConnectorEngine.Dalnebex
 //			_connectorCreators.Add("GoogleSearchConsoleConnector", () => new GoogleSearchConsoleConnector.GoogleSearchConsoleConnector());
 //			_connectorCreators.Add("JIRAConnector", () => new JIRAConnector.JIRAConnector());
 			_connectorCreators.Add("MailboxIMAPConnector", () => new MailboxIMAPConnector.MailboxIMAPConnector());
-//			_connectorCreators.Add("MailboxPOP3Connector", () => new MailboxPOP3Connector.MailboxPOP3Connector());
+			_connectorCreators.Add("MailboxPOP3Connector", () => new MailboxPOP3Connector.MailboxPOP3Connector());
 //			_connectorCreators.Add("MailChimpConnectorV2", () => new MailChimpConnectorV2.MailChimpConnectorV2());
 //			_connectorCreators.Add("MSCRMConnectorV2", () => new MSCRMConnectorV2.MSCRMConnectorV2());
 //			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());

@@ -1191,13 +1191,13 @@ namespace MailboxIMAPConnector
             {
                 // The date columns hold text in DATE_TIME_FORMAT_STRING. The script expressions
                 // take characters 1–10 as the date and 12–19 as the time, which assumes that
-                // layout. For example, "31-12-2023 08:15:00" gives "31-12-2023" and "08:15:00".
+                // layout. For example, "2023-12-31 08:15:00" gives "2023-12-31" and "08:15:00".
                 var column = "left(" + columnName + ", 10) & ' ' & mid(" + columnName + ", 12, 8)";
 
                 return new[]
                 {
-                    GetAdditionalFieldsHelper.Timestamp(column, "DD-MM-YYYY hh:mm:ss", qualifier, columnName),
-                    GetAdditionalFieldsHelper.Date("left(" + columnName + ", 10)", "DD-MM-YYYY", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Timestamp(column, "YYYY-MM-DD hh:mm:ss", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Date("left(" + columnName + ", 10)", "YYYY-MM-DD", qualifier, columnName),
                     GetAdditionalFieldsHelper.Time("mid(" + columnName + ", 12, 8)", "hh:mm:ss", qualifier, columnName)
                 };
             }

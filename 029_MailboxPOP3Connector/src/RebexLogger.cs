@@ -15,6 +15,11 @@ namespace MailboxPOP3Connector
     {
         private readonly ILogger _logger;
 
+        public RebexLogger(ILogger logger)
+        {
+            _logger = logger;
+        }
+
         /// <summary>
         /// Nothing in this class filters by Level, so every message Rebex hands over is traced.
         /// </summary>
