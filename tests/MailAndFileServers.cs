@@ -21,6 +21,12 @@ internal static class MailAndFileServers
     internal static int SftpPort => int.Parse(Env("TORLENOR_TEST_SFTP_PORT", "10047"));
     internal const string FilesUser = "torlenor-files";
 
+    /// <summary>
+    /// The test classes that use these servers run one after the other: SSH.NET and MimeKit both start BouncyCastle, and
+    /// under Mono two threads doing so at once can fail ("Method has zero rva").
+    /// </summary>
+    internal const string Collection = "Mail and file servers";
+
     /// <summary>A password as a load URL carries it: encrypted with the master encryptor, as the UI's load URL holds it.</summary>
     internal static string Encrypted(string password) => Web.UrlEncode(QwcHelpers.MasterEncrypt(password));
 

@@ -10,6 +10,7 @@ using static MailAndFileServers;
 /// The file transfer connector against the loopback FTP (pyftpdlib) and SFTP (sshd) servers of .ci/mail-ftp-servers.sh:
 /// a file uploaded from a local folder, then listed and downloaded (by wildcard) into another.
 /// </summary>
+[Collection(MailAndFileServers.Collection)]
 public class FileTransferConnectorTests
 {
     private static string Query(string table, int port, string password, string extra) =>

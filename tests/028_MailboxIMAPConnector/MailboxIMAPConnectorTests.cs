@@ -10,6 +10,7 @@ using static MailAndFileServers;
 /// The IMAP connector against the loopback dovecot of .ci/mail-ftp-servers.sh, on a mailbox of its own that the test
 /// fills through the loopback SMTP server.
 /// </summary>
+[Collection(MailAndFileServers.Collection)]
 public class MailboxIMAPConnectorTests
 {
     private static string Query(string user, string table, string extra = "", string password = null) =>

@@ -9,6 +9,7 @@ using static MailAndFileServers;
 /// The POP3 connector against the loopback dovecot of .ci/mail-ftp-servers.sh, on a mailbox of its own that the test
 /// fills through the loopback SMTP server.
 /// </summary>
+[Collection(MailAndFileServers.Collection)]
 public class MailboxPOP3ConnectorTests
 {
     private static string Query(string user, string table, string extra = "", string password = null) =>

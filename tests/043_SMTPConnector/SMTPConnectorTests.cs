@@ -10,6 +10,7 @@ using static MailAndFileServers;
 /// The SMTP connector sending through the loopback SMTP server (.ci/mail-ftp-servers.sh), which keeps each message
 /// it receives in smtp-received/.
 /// </summary>
+[Collection(MailAndFileServers.Collection)]
 public class SMTPConnectorTests
 {
     private static string SendEmail(string password, string subject, string extra) =>

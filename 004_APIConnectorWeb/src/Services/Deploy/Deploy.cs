@@ -79,7 +79,7 @@ namespace APIConnectorWeb.Services.Deploy
 
         public bool RequireHSTS { get; set; }
 
-        [XmlElement("ConnectorConfig")] 
+        [XmlAnyElement("ConnectorConfig")] 
         public System.Xml.XmlElement ConnectorConfig { get; set; }
 
         /// <summary>
