@@ -68,7 +68,9 @@ namespace Rebex.Net
             s.Timeout = Timeout;
             if (Proxy.ProxyType == ProxyType.HttpConnect && !string.IsNullOrEmpty(Proxy.Host))
             {
-                s.ProxyClient = new HttpProxyClient(Proxy.Host, Proxy.Port, Proxy.Credentials);
+                s.ProxyClient = Proxy.Credentials == null
+                    ? new HttpProxyClient(Proxy.Host, Proxy.Port)
+                    : new HttpProxyClient(Proxy.Host, Proxy.Port, Proxy.Credentials);
             }
             s.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
                 SslCertificateValidationEventArgs.Check(this, ValidatingCertificate, serverName, certificate, chain, errors);
