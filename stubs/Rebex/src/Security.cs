@@ -1,5 +1,6 @@
 // Stand-in for Rebex (see Rebex.csproj): server certificate validation, over System.Security's X509Chain.
 using System;
+using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
@@ -91,23 +92,37 @@ namespace Rebex.Security.Certificates
             }
         }
 
+        /// <summary>
+        /// The server name against the subject alternative names (DNS names, IP addresses) and the subject's DNS name.
+        /// Mono writes an IP address entry as "Unknown (135)=7F000001".
+        /// </summary>
         private bool NameMatches(string serverName)
         {
-            var name = _leaf.GetNameInfo(X509NameType.DnsName, false);
+            IPAddress.TryParse(serverName, out var serverIp);
             foreach (var ext in _leaf.Extensions)
             {
-                if (ext.Oid?.Value == "2.5.29.17")
+                if (ext.Oid?.Value != "2.5.29.17") continue;
+                foreach (var line in ext.Format(true).Split(new[] { '\r', '\n', ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    foreach (var line in ext.Format(true).Split(new[] { '\r', '\n', ',' }, StringSplitOptions.RemoveEmptyEntries))
-                    {
-                        var i = line.IndexOf('=');
-                        var dns = line.Trim().StartsWith("DNS") && i >= 0 ? line.Substring(i + 1).Trim() : null;
-                        if (dns == null) { i = line.IndexOf(':'); dns = line.Trim().StartsWith("DNS") && i >= 0 ? line.Substring(i + 1).Trim() : null; }
-                        if (dns != null && HostMatches(dns, serverName)) return true;
-                    }
+                    var i = line.IndexOfAny(new[] { '=', ':' });
+                    if (i < 0) continue;
+                    var key = line.Substring(0, i).Trim();
+                    var value = line.Substring(i + 1).Trim();
+                    if (key.StartsWith("DNS") && HostMatches(value, serverName)) return true;
+                    if (serverIp == null) continue;
+                    if (key.StartsWith("IP Address") && IPAddress.TryParse(value, out var ip) && ip.Equals(serverIp)) return true;
+                    if (key == "Unknown (135)" && (value.Length == 8 || value.Length == 32) && HexToIp(value).Equals(serverIp)) return true;
                 }
             }
+            var name = _leaf.GetNameInfo(X509NameType.DnsName, false);
             return name != null && HostMatches(name, serverName);
+        }
+
+        private static IPAddress HexToIp(string hex)
+        {
+            var bytes = new byte[hex.Length / 2];
+            for (var i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            return new IPAddress(bytes);
         }
 
         private static bool HostMatches(string pattern, string host)
