@@ -42,8 +42,8 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("GoogleDriveConnector", () => new GoogleDriveConnector.GoogleDriveConnector());
 			_connectorCreators.Add("GoogleSearchConsoleConnector", () => new GoogleSearchConsoleConnector.GoogleSearchConsoleConnector());
 			_connectorCreators.Add("JIRAConnector", () => new JIRAConnector.JIRAConnector());
-//			_connectorCreators.Add("MailboxIMAPConnector", () => new MailboxIMAPConnector.MailboxIMAPConnector());
-//			_connectorCreators.Add("MailboxPOP3Connector", () => new MailboxPOP3Connector.MailboxPOP3Connector());
+			_connectorCreators.Add("MailboxIMAPConnector", () => new MailboxIMAPConnector.MailboxIMAPConnector());
+			_connectorCreators.Add("MailboxPOP3Connector", () => new MailboxPOP3Connector.MailboxPOP3Connector());
 			_connectorCreators.Add("MailChimpConnectorV2", () => new MailChimpConnectorV2.MailChimpConnectorV2());
 			_connectorCreators.Add("MSCRMConnectorV2", () => new MSCRMConnectorV2.MSCRMConnectorV2());
 			_connectorCreators.Add("ODataConnector", () => new ODataConnector.ODataConnector());
@@ -53,7 +53,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("QualtricsConnector", () => new QualtricsConnector.QualtricsConnector());
 			_connectorCreators.Add("SlackConnector", () => new SlackConnector.SlackConnector());
 			_connectorCreators.Add("SlackConnectorV2", () => new SlackConnectorV2.SlackConnectorV2());
-//			_connectorCreators.Add("SMTPConnector", () => new SMTPConnector.SMTPConnector());
+			_connectorCreators.Add("SMTPConnector", () => new SMTPConnector.SMTPConnector());
 			_connectorCreators.Add("StravaConnector", () => new StravaConnector.StravaConnector());
 			_connectorCreators.Add("SugarCRMConnector", () => new SugarCRMConnector.SugarCRMConnector());
 			_connectorCreators.Add("SurveyMonkeyConnector", () => new SurveyMonkeyConnector.SurveyMonkeyConnector());
@@ -64,7 +64,7 @@ namespace APIConnectorEngine.Dalnebex
 			_connectorCreators.Add("TwitterConnector", () => new TwitterConnector.TwitterConnector());
 			_connectorCreators.Add("YouTubeAnalyticsConnector", () => new YouTubeAnalyticsConnector.YouTubeAnalyticsConnector());
 			_connectorCreators.Add("BoxConnector", () => new BoxConnector.BoxConnector());
-//			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
+			_connectorCreators.Add("FileTransferConnector", () => new FileTransferConnector.FileTransferConnector());
 			_connectorCreators.Add("HelperConnector", () => new HelperConnector.HelperConnector());
 			_connectorCreators.Add("MSCRMConnector", () => new MSCRMConnector.MSCRMConnector());
 			_connectorCreators.Add("TextAnalyser_RegExConnector", () => new TextAnalyser_RegExConnector.TextAnalyser_RegExConnector());
