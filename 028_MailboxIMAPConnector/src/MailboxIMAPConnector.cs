@@ -1222,7 +1222,7 @@ namespace MailboxIMAPConnector
             ((NetworkSession)imap).LogWriter = new FileLogWriter(Path.Combine(assemblyDir, logFileName + ".log"), LogLevel.Info);
         }
 
-        private static void SetProxy(Rebex.Net.Proxy proxy, IProxyConfig proxyConfig)
+        internal static void SetProxy(Rebex.Net.Proxy proxy, IProxyConfig proxyConfig)
         {
             var p = new ProxyConfigHelper(proxyConfig);
             proxy.ProxyType = ProxyType.HttpConnect;
@@ -1308,7 +1308,7 @@ namespace MailboxIMAPConnector
             }
         }
 
-        private static string GetRecipients(MailAddressCollection addresses)
+        internal static string GetRecipients(MailAddressCollection addresses)
         {
             var recipients = new List<string>();
 
@@ -1328,7 +1328,7 @@ namespace MailboxIMAPConnector
         /// <summary>
         /// Accepts the server certificate when it is valid or when its only problem is an untrusted (self-signed) root.
         /// </summary>
-        private static void ValidateCertificateIgnoreSelfSigned(object sender, SslCertificateValidationEventArgs e)
+        internal static void ValidateCertificateIgnoreSelfSigned(object sender, SslCertificateValidationEventArgs e)
         {
             // Certificate problems that are tolerated are an untrusted root and unknown or offline
             // revocation. Any other status bit, such as a name mismatch or expiry, leaves a

@@ -327,12 +327,12 @@ namespace MailboxPOP3Connector
 
                 if (HostServices.Environment.IsProxyEnabled)
                 {
-                    SetProxy(pop3.Proxy, HostServices.Environment.ProxyConfig);
+                    MailboxIMAPConnector.MailboxIMAPConnector.SetProxy(pop3.Proxy, HostServices.Environment.ProxyConfig);
                 }
 
                 if (!this.HostServices.Environment.IsRunningIntegratedInSense && i.ignoreClientCertificateErrors)
                 {
-                    pop3.ValidatingCertificate += ValidateCertificateIgnoreSelfSigned;
+                    pop3.ValidatingCertificate += MailboxIMAPConnector.MailboxIMAPConnector.ValidateCertificateIgnoreSelfSigned;
                 }
 
                 pop3.Encoding = Encoding.UTF8;
@@ -473,9 +473,9 @@ namespace MailboxPOP3Connector
                 email.SentUniversalTime = info.Date.UniversalTime;
             }
 
-            email.To = GetRecipients(info.To);
-            email.Cc = GetRecipients(info.CC);
-            email.Bcc = GetRecipients(info.Bcc);
+            email.To = MailboxIMAPConnector.MailboxIMAPConnector.GetRecipients(info.To);
+            email.Cc = MailboxIMAPConnector.MailboxIMAPConnector.GetRecipients(info.CC);
+            email.Bcc = MailboxIMAPConnector.MailboxIMAPConnector.GetRecipients(info.Bcc);
 
             if (info.Length > 0)
             {
@@ -684,47 +684,6 @@ namespace MailboxPOP3Connector
         {
             return atts.FirstOrDefault(a => a.FileName == i.attachmentFileName)
                    ?? throw new APIConnectorException($"Could not find attachment '{i.attachmentFileName}' in message with ID='{i.messageId}'.", this);
-        }
-
-        private static string GetRecipients(MailAddressCollection addresses)
-        {
-            if (addresses == null || addresses.Count == 0)
-            {
-                return string.Empty;
-            }
-
-            return string.Join(",", addresses.Select(a => a.ToString()).ToArray());
-        }
-
-        private static void SetProxy(Proxy proxy, IProxyConfig proxyConfig)
-        {
-            var p = new ProxyConfigHelper(proxyConfig);
-            proxy.ProxyType = ProxyType.HttpConnect;
-            proxy.Host = p.Host;
-            proxy.Port = p.Port;
-            proxy.Domain = p.Domain;
-            proxy.UserName = p.Username;
-            proxy.Password = p.Password;
-        }
-
-        /// <summary>
-        /// Accepts the server certificate when it is valid or when its only problem is an untrusted (self-signed) root.
-        /// </summary>
-        private static void ValidateCertificateIgnoreSelfSigned(object sender, SslCertificateValidationEventArgs e)
-        {
-            const ValidationStatus allowed = ValidationStatus.RootNotTrusted
-                                             | ValidationStatus.RevocationStatusUnknown
-                                             | ValidationStatus.OfflineRevocation;
-
-            var result = e.CertificateChain.Validate(e.ServerName, ValidationOptions.SkipRevocationCheck);
-            if (result.Valid || (result.Status & ~allowed) == 0)
-            {
-                e.Accept();
-            }
-            else
-            {
-                e.Reject(result.Status);
-            }
         }
 
         private CacheKey GetCacheKey(string server, string user, string uid)
