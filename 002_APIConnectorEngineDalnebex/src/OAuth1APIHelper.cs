@@ -60,13 +60,6 @@ namespace APIConnectorEngine.Dalnebex
 				// The implementation sets the type itself when it writes a body.
 				if (!string.IsNullOrEmpty(contentType) && string.IsNullOrEmpty(request.ContentType))
 					request.ContentType = contentType;
-				if (Injected.ApiRequestInterceptor != null)
-				{
-					// As in HttpHelper: a non-null interceptor result replaces the real call.
-					var toReturn = Injected.ApiRequestInterceptor.OnBeforeRunningHTTPRequest(method, request.RequestUri.AbsoluteUri, enclosedEntityEgPost, null, 1);
-					if (toReturn != null)
-						return toReturn;
-				}
 				return new HttpHelperBasicResponse(request.GetResponse(), request.CookieContainer);
 			}
 			finally

@@ -15,6 +15,9 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class TwitterConnectorTests
 {
+    // The OAuth1 helper sends its signed requests itself, not through HttpHelper.
+    static TwitterConnectorTests() => FakeApi.Redirect("https://api.twitter.com/");
+
     private sealed class ConsumerSettings : IConnectorSettings
     {
         public string Get(string connectorId, string key) => key == "ConsumerKey" ? "ck" : key == "ConsumerSecret" ? "cs" : null;
