@@ -19,7 +19,6 @@ public class GoogleAdManagerConnectorTests
     static GoogleAdManagerConnectorTests()
     {
         FakeApi.Redirect("https://ads.google.com/");
-        FakeApi.Redirect("https://www.googleapis.com/oauth2/");
         FakeApi.Redirect("https://storage.googleapis.com/");
     }
 

@@ -15,7 +15,6 @@ public class GoogleAdWordsConnectorTests
     static GoogleAdWordsConnectorTests()
     {
         FakeApi.Redirect("https://adwords.google.com/");
-        FakeApi.Redirect("https://www.googleapis.com/oauth2/");
     }
 
     private static string Query(string table, string more = "")

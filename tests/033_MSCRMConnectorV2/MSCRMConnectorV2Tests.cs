@@ -27,8 +27,7 @@ public class MSCRMConnectorV2Tests
         const string page2 = "{\"value\":[{\"@odata.etag\":\"W/2\",\"name\":\"Litware\",\"industrycode\":2,\"industrycode@OData.Community.Display.V1.FormattedValue\":\"Agriculture\"}]}";
         using (var api = new FakeApi(call => call.Url.StartsWith("https://login.microsoftonline.com/")
                 ? FakeApi.Reply("{\"access_token\":\"A\",\"refresh_token\":\"R2\",\"expires_in\":3600}")
-                : Batch(call.Body.Contains("page%3D%221%22") ? page1 : page2),
-            "login.microsoftonline.com"))
+                : Batch(call.Body.Contains("page%3D%221%22") ? page1 : page2)))
         {
             var rows = ConnectorFactoryTests.RunTable("MSCRMConnectorV2",
                 Query("FetchXML", "&entitySetName=accounts&fetchXML=" + Web.UrlEncode(Fetch)), cfg: Saved("R-crm")).GetRowsThreadSafe(0);
@@ -57,8 +56,7 @@ public class MSCRMConnectorV2Tests
 
         using (new FakeApi(call => call.Url.StartsWith("https://login.microsoftonline.com/")
                 ? FakeApi.Reply("{\"access_token\":\"A\",\"expires_in\":3600}")
-                : FakeApi.Reply("{\"error\":{\"code\":\"0x80040220\",\"message\":\"Principal user is missing prvReadAccount privilege\"}}", 403),
-            "login.microsoftonline.com"))
+                : FakeApi.Reply("{\"error\":{\"code\":\"0x80040220\",\"message\":\"Principal user is missing prvReadAccount privilege\"}}", 403)))
         {
             var ex = Assert.Throws<APIConnectorException>(() => ConnectorFactoryTests.RunTable("MSCRMConnectorV2",
                 Query("FetchXML", "&entitySetName=accounts&fetchXML=" + Web.UrlEncode(Fetch)), cfg: Saved("R-denied")));

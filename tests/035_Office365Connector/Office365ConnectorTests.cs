@@ -28,8 +28,7 @@ public class Office365ConnectorTests
             + "<entry><link rel=\"http://schemas.microsoft.com/ado/2007/08/dataservices/related/AttachmentFiles\" type=\"application/atom+xml;type=feed\" title=\"AttachmentFiles\" href=\"Web/Lists(guid'9aee')/Items(1)/AttachmentFiles\" />"
             + "<content type=\"application/xml\"><m:properties><d:Id m:type=\"Edm.Int32\">1</d:Id><d:Title>Oslo office</d:Title></m:properties></content></entry>"
             + "<entry><content type=\"application/xml\"><m:properties><d:Id m:type=\"Edm.Int32\">2</d:Id><d:Title>Bergen office</d:Title></m:properties></content></entry></feed>";
-        using (var api = new FakeApi(call => call.Url.StartsWith("https://login.microsoftonline.com/") ? Token(call) : FakeApi.Reply(feed, contentType: "application/atom+xml"),
-            "login.microsoftonline.com"))
+        using (var api = new FakeApi(call => call.Url.StartsWith("https://login.microsoftonline.com/") ? Token(call) : FakeApi.Reply(feed, contentType: "application/atom+xml")))
         {
             var rows = ConnectorFactoryTests.RunTable("Office365Connector", Query("ListItemsFromID", "&subSite=sites%2Fsales&listId=9aee&maxResults=5"), cfg: Saved("R-items"))
                 .GetRowsThreadSafe(0);
@@ -52,7 +51,7 @@ public class Office365ConnectorTests
         var missing = Assert.Throws<APIConnectorException>(() => ConnectorFactoryTests.RunTable("Office365Connector", Query("Lists"), cfg: Saved(null)));
         Assert.Equal("No refresh_token found for Garvovex Office 365 Sharepoint Connector", missing.Message);
 
-        using (new FakeApi(call => FakeApi.Reply("{\"error\":\"invalid_grant\"}", 400), "login.microsoftonline.com"))
+        using (new FakeApi(call => FakeApi.Reply("{\"error\":\"invalid_grant\"}", 400)))
         {
             var row = ConnectorFactoryTests.RunTable("Office365Connector", Query("CanAuthenticate"), cfg: Saved("R-revoked")).GetRowsThreadSafe(0).Single();
             Assert.Equal("false", row["authenticated"]);
