@@ -309,16 +309,6 @@ namespace Rebex.Net
 
         public ImapFolder CurrentFolder => new ImapFolder { Name = Folder.FullName, IsSelectable = true, TotalMessageCount = Folder.Count, NotSeenMessageCount = Folder.Unread };
 
-        public void Connect(string serverName, int serverPort, SslMode security)
-        {
-            ConnectService(serverName, serverPort, security);
-        }
-
-        public void Login(string userName, string password)
-        {
-            _client.Authenticate(userName, password);
-        }
-
         private IMailFolder GetFolder(string name)
         {
             return string.Equals(name, "INBOX", StringComparison.OrdinalIgnoreCase) ? _client.Inbox : _client.GetFolder(name);

@@ -61,7 +61,7 @@ namespace Rebex.Net
         }
 
         /// <summary>Applies timeout, proxy and certificate check to the client, then connects it.</summary>
-        protected void ConnectService(string serverName, int serverPort, SslMode security)
+        public void Connect(string serverName, int serverPort, SslMode security)
         {
             ServerName = serverName;
             var s = Service;
@@ -79,6 +79,11 @@ namespace Rebex.Net
                 : SecureSocketOptions.None;
             LogWriter?.Write(LogLevel.Info, GetType(), Id, "Info", $"Connecting to {serverName}:{serverPort} using {GetType().Name} ({security}).");
             s.Connect(serverName, serverPort, options);
+        }
+
+        public virtual void Login(string userName, string password)
+        {
+            Service.Authenticate(userName, password);
         }
 
         public bool IsConnected => Service.IsConnected;

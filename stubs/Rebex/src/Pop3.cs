@@ -82,16 +82,6 @@ namespace Rebex.Net
 
         internal override MailKit.MailService Service => _client;
 
-        public void Connect(string serverName, int serverPort, SslMode security)
-        {
-            ConnectService(serverName, serverPort, security);
-        }
-
-        public void Login(string userName, string password)
-        {
-            _client.Authenticate(userName, password);
-        }
-
         public int GetMessageCount() => _client.Count;
 
         private Pop3MessageInfo Info(int index, Pop3ListFields fields, string uid, long length)

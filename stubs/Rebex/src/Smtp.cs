@@ -28,18 +28,13 @@ namespace Rebex.Net
 
         internal override MailKit.MailService Service => _client;
 
-        public void Connect(string serverName, int serverPort, SslMode security)
-        {
-            ConnectService(serverName, serverPort, security);
-        }
-
         /// <summary>The SASL mechanisms that the server offers (empty when it offers no AUTH).</summary>
         public SmtpAuthentication[] GetSupportedAuthenticationMethods()
         {
             return _client.AuthenticationMechanisms.Select(m => new SmtpAuthentication(m)).ToArray();
         }
 
-        public void Login(string userName, string password)
+        public override void Login(string userName, string password)
         {
             _client.Authenticate(Encoding ?? System.Text.Encoding.UTF8, new System.Net.NetworkCredential(userName, password));
         }
