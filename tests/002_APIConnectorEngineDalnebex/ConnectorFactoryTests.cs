@@ -27,6 +27,11 @@ public class ConnectorFactoryTests
         return writer;
     }
 
+    /// <summary>
+    /// The query pair of an OAuth2 refresh token, encrypted as the program keeps it after the OAuth flow.
+    /// </summary>
+    internal static string RefreshToken(string refreshToken) => "oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
+
     [Fact]
     public void RegExConnectorListsEachCapture()
     {

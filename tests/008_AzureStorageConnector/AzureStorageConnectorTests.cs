@@ -13,8 +13,6 @@ public class AzureStorageConnectorTests
 {
     private const string Container = "https://acct.blob.core.windows.net/files";
 
-    private static string Token(string refreshToken) => "oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Answer(FakeApi.Call call, Func<FakeApi.Call, LocalHttpServer.Reply> blobs)
         => call.Url == "https://login.microsoftonline.com/common/oauth2/token"
             ? FakeApi.Reply("{\"access_token\":\"A1\",\"refresh_token\":\"R2\",\"expires_in\":3600}")
@@ -35,7 +33,7 @@ public class AzureStorageConnectorTests
             : Page(Blob("a.csv", 12) + Blob("b.txt", 5), "M2"), contentType: "application/xml"))))
         {
             var rows = ConnectorFactoryTests.RunTable("AzureStorageConnector",
-                "table=ListBlobs&blobContainerPath=" + Web.UrlEncode(Container) + "&" + Token("R-azure-list")).GetRowsThreadSafe(0);
+                "table=ListBlobs&blobContainerPath=" + Web.UrlEncode(Container) + "&" + ConnectorFactoryTests.RefreshToken("R-azure-list")).GetRowsThreadSafe(0);
 
             Assert.Equal(new[] { "a.csv", "b.txt", "dir/c.txt" }, rows.Select(r => r["Name"].ToString()));
             Assert.Equal("12", rows[0]["Content-Length"].ToString());
@@ -53,7 +51,7 @@ public class AzureStorageConnectorTests
             "<?xml version=\"1.0\" encoding=\"utf-8\"?><Error><Code>ContainerNotFound</Code><Message>The specified container does not exist.</Message></Error>", 404, "application/xml"))))
         {
             var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("AzureStorageConnector",
-                "table=ListBlobs&blobContainerPath=" + Web.UrlEncode(Container + "x") + "&" + Token("R-azure-missing")));
+                "table=ListBlobs&blobContainerPath=" + Web.UrlEncode(Container + "x") + "&" + ConnectorFactoryTests.RefreshToken("R-azure-missing")));
             Assert.Contains("404", ex.ToString());
         }
     }
@@ -63,7 +61,7 @@ public class AzureStorageConnectorTests
     {
         using (var api = new FakeApi(call => FakeApi.Reply("{}")))
         {
-            Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("AzureStorageConnector", "table=ListBlobs&" + Token("R-azure-refused")));
+            Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("AzureStorageConnector", "table=ListBlobs&" + ConnectorFactoryTests.RefreshToken("R-azure-refused")));
             Assert.Empty(api.Calls);
         }
     }

@@ -11,8 +11,6 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class BoxConnectorTests
 {
-    private static string Token(string refreshToken) => "oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Answer(FakeApi.Call call, Func<FakeApi.Call, LocalHttpServer.Reply> api)
         => call.Url == "https://api.box.com/oauth2/token"
             ? FakeApi.Reply("{\"access_token\":\"A1\",\"refresh_token\":\"R2\",\"expires_in\":3600}")
@@ -26,7 +24,7 @@ public class BoxConnectorTests
             : "{\"total_count\":3,\"limit\":2,\"offset\":0,\"entries\":[{\"type\":\"file\",\"id\":\"10\",\"name\":\"a.csv\",\"sha1\":\"aa\"},"
               + "{\"type\":\"file\",\"id\":\"20\",\"name\":\"b.txt\",\"sha1\":\"bb\"}]}"))))
         {
-            var rows = ConnectorFactoryTests.RunTable("BoxConnector", "table=ListFilesAndFolders&folderId=7&" + Token("R-box-list")).GetRowsThreadSafe(0);
+            var rows = ConnectorFactoryTests.RunTable("BoxConnector", "table=ListFilesAndFolders&folderId=7&" + ConnectorFactoryTests.RefreshToken("R-box-list")).GetRowsThreadSafe(0);
 
             Assert.Equal(new[] { "a.csv", "b.txt", "Sub" }, rows.Select(r => r["name"].ToString()));
             Assert.Equal(new[] { "file", "file", "folder" }, rows.Select(r => r["type"].ToString()));
@@ -44,7 +42,7 @@ public class BoxConnectorTests
     {
         using (new FakeApi(call => Answer(call, c => FakeApi.Reply("{\"type\":\"error\",\"status\":404,\"code\":\"not_found\"}", 404))))
         {
-            var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("BoxConnector", "table=ListFilesAndFolders&folderId=999&" + Token("R-box-missing")));
+            var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("BoxConnector", "table=ListFilesAndFolders&folderId=999&" + ConnectorFactoryTests.RefreshToken("R-box-missing")));
             Assert.Contains("404", ex.ToString());
         }
     }
@@ -54,7 +52,7 @@ public class BoxConnectorTests
     {
         using (var api = new FakeApi(call => FakeApi.Reply("{}")))
         {
-            Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("BoxConnector", "table=ListFilesAndFolders&folderId=abc&" + Token("R-box-refused")));
+            Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("BoxConnector", "table=ListFilesAndFolders&folderId=abc&" + ConnectorFactoryTests.RefreshToken("R-box-refused")));
             Assert.Empty(api.Calls);
         }
     }

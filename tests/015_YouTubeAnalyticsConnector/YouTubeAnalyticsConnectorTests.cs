@@ -6,8 +6,6 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class YouTubeAnalyticsConnectorTests
 {
-    private static string Token(string refreshToken) => "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Google(FakeApi.Call call, string body)
         => call.Url.StartsWith("https://www.googleapis.com/oauth2/")
             ? FakeApi.Reply("{\"access_token\":\"at-yta\",\"expires_in\":3600}")
@@ -21,7 +19,7 @@ public class YouTubeAnalyticsConnectorTests
         using (var api = new FakeApi(call => Google(call, body)))
         {
             var writer = ConnectorFactoryTests.RunTable("YouTubeAnalyticsConnector",
-                "table=Report&ids=channel%3D%3DMINE&startDate=2026-11-01&endDate=2026-11-02&metrics=views&dimensions=day&format=csv" + Token("rt-yta-1"));
+                "table=Report&ids=channel%3D%3DMINE&startDate=2026-11-01&endDate=2026-11-02&metrics=views&dimensions=day&format=csv" + "&" + ConnectorFactoryTests.RefreshToken("rt-yta-1"));
 
             var rows = writer.GetRowsThreadSafe(0);
             Assert.Equal(new[] { "2026-11-01", "2026-11-02" }, rows.Select(r => r["dim_day"].ToString()));
@@ -37,7 +35,7 @@ public class YouTubeAnalyticsConnectorTests
         using (var api = new FakeApi(call => FakeApi.Reply("{}")))
         {
             var dates = Assert.Throws<APIConnectorInvalidParameterException>(() => ConnectorFactoryTests.RunTable("YouTubeAnalyticsConnector",
-                "table=Report&ids=channel%3D%3DMINE&startDate=2026-11-02&endDate=2026-11-01&metrics=views" + Token("rt-yta-2")));
+                "table=Report&ids=channel%3D%3DMINE&startDate=2026-11-02&endDate=2026-11-01&metrics=views" + "&" + ConnectorFactoryTests.RefreshToken("rt-yta-2")));
             Assert.Contains("must not be before Start Date", dates.Message);
 
             var noToken = Assert.Throws<APIConnectorException>(() => ConnectorFactoryTests.RunTable("YouTubeAnalyticsConnector",

@@ -24,7 +24,7 @@ public class GoogleAdManagerConnectorTests
 
     private static string Query(string table, string more)
         => "connectorID=GoogleAdManagerConnector&table=" + table + "&networkCode=123" + more
-           + "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(DalnebexHelpers.GetMasterEncryptor().Encrypt("refresh-1"));
+           + "&" + ConnectorFactoryTests.RefreshToken("refresh-1");
 
     private static LocalHttpServer.Reply Soap(string operation, string rval)
         => FakeApi.Reply(string.Format(Envelope, $"<{operation}Response xmlns='{Ns}'>{rval}</{operation}Response>"), 200, "text/xml; charset=utf-8");

@@ -10,15 +10,13 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class GoogleAdWordsConnectorTests
 {
-    private const string Token = "oauth2_encrypted_refresh_token=";
-
     static GoogleAdWordsConnectorTests()
     {
         FakeApi.Redirect("https://adwords.google.com/");
     }
 
     private static string Query(string table, string more = "")
-        => "connectorID=GoogleAdWordsConnector&table=" + table + more + "&" + Token + Web.UrlEncode(DalnebexHelpers.GetMasterEncryptor().Encrypt("refresh-1"));
+        => "connectorID=GoogleAdWordsConnector&table=" + table + more + "&" + ConnectorFactoryTests.RefreshToken("refresh-1");
 
     private static LocalHttpServer.Reply Answer(FakeApi.Call call)
     {

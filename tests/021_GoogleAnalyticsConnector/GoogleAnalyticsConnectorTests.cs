@@ -6,8 +6,6 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class GoogleAnalyticsConnectorTests
 {
-    private static string Token(string refreshToken) => "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Google(FakeApi.Call call, System.Func<string, string> api)
         => call.Url.StartsWith("https://www.googleapis.com/oauth2/")
             ? FakeApi.Reply("{\"access_token\":\"at-ga\",\"expires_in\":3600}")
@@ -25,7 +23,7 @@ public class GoogleAnalyticsConnectorTests
         {
             var writer = ConnectorFactoryTests.RunTable("GoogleAnalyticsConnector",
                 "table=DataFromTemplateQuery&profileId=12345&startDate=2026-11-01&endDate=2026-11-30&format=csv&prebuiltQuery="
-                + Web.UrlEncode("metrics=ga:sessions&dimensions=ga:country&sort=-ga:sessions") + Token("rt-ga-1"));
+                + Web.UrlEncode("metrics=ga:sessions&dimensions=ga:country&sort=-ga:sessions") + "&" + ConnectorFactoryTests.RefreshToken("rt-ga-1"));
 
             var rows = writer.GetRowsThreadSafe(0);
             Assert.Equal(new[] { "Norway", "Sweden", "Denmark" }, rows.Select(r => r["dim_country"].ToString()));
@@ -43,11 +41,11 @@ public class GoogleAnalyticsConnectorTests
         using (var api = new FakeApi(call => Google(call, url => "{}")))
         {
             var dates = Assert.Throws<APIConnectorInvalidParameterException>(() => ConnectorFactoryTests.RunTable("GoogleAnalyticsConnector",
-                "table=DataFromTemplateQuery&profileId=12345&startDate=2026-11-30&endDate=2026-11-01&prebuiltQuery=metrics%3Dga%3Asessions" + Token("rt-ga-2")));
+                "table=DataFromTemplateQuery&profileId=12345&startDate=2026-11-30&endDate=2026-11-01&prebuiltQuery=metrics%3Dga%3Asessions" + "&" + ConnectorFactoryTests.RefreshToken("rt-ga-2")));
             Assert.Contains("must not be before Start Date", dates.Message);
 
             Assert.Throws<APIConnectorInvalidParameterException>(() => ConnectorFactoryTests.RunTable("GoogleAnalyticsConnector",
-                "table=DataFromQueryURI&feed=" + Web.UrlEncode("dimensions=ga:country&metrics=ga:sessions") + Token("rt-ga-2")));
+                "table=DataFromQueryURI&feed=" + Web.UrlEncode("dimensions=ga:country&metrics=ga:sessions") + "&" + ConnectorFactoryTests.RefreshToken("rt-ga-2")));
             Assert.Empty(api.Calls);
         }
     }

@@ -11,8 +11,6 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class GoogleDriveConnectorTests
 {
-    private static string Token(string refreshToken) => "oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Answer(FakeApi.Call call, Func<FakeApi.Call, LocalHttpServer.Reply> drive)
         => call.Url == "https://www.googleapis.com/oauth2/v4/token"
             ? FakeApi.Reply("{\"access_token\":\"A1\",\"expires_in\":3600}")
@@ -27,7 +25,7 @@ public class GoogleDriveConnectorTests
               + "{\"id\":\"f2\",\"title\":\"b.txt\",\"mimeType\":\"text/plain\",\"fileSize\":\"5\"}]}"))))
         {
             var rows = ConnectorFactoryTests.RunTable("GoogleDriveConnector",
-                "table=ListFiles&query=" + Web.UrlEncode("'d0' in parents") + "&" + Token("R-drive-list")).GetRowsThreadSafe(0);
+                "table=ListFiles&query=" + Web.UrlEncode("'d0' in parents") + "&" + ConnectorFactoryTests.RefreshToken("R-drive-list")).GetRowsThreadSafe(0);
 
             Assert.Equal(new[] { "a.csv", "b.txt", "c.txt" }, rows.Select(r => r["title"].ToString()));
             Assert.Equal("12", rows[0]["fileSize"].ToString());
@@ -45,7 +43,7 @@ public class GoogleDriveConnectorTests
     {
         using (var api = new FakeApi(call => Answer(call, c => FakeApi.Reply("id,name\n1,x\n", contentType: "text/csv"))))
         {
-            var writer = ConnectorFactoryTests.RunTable("GoogleDriveConnector", "table=GetRawFileAsText&fileId=f1&" + Token("R-drive-raw"));
+            var writer = ConnectorFactoryTests.RunTable("GoogleDriveConnector", "table=GetRawFileAsText&fileId=f1&" + ConnectorFactoryTests.RefreshToken("R-drive-raw"));
 
             Assert.Equal("id,name\n1,x\n", writer.GetRowsThreadSafe(0).Single()[CONSTS.RAW_Table_Column_Name]);
             Assert.Equal("https://www.googleapis.com/drive/v2/files/f1?alt=media", api.Calls.Last().Url);
@@ -57,10 +55,10 @@ public class GoogleDriveConnectorTests
     {
         using (var api = new FakeApi(call => Answer(call, c => FakeApi.Reply("{\"error\":{\"code\":404,\"message\":\"File not found: nope\"}}", 404))))
         {
-            var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("GoogleDriveConnector", "table=ListFilePermissions&fileId=nope&" + Token("R-drive-missing")));
+            var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("GoogleDriveConnector", "table=ListFilePermissions&fileId=nope&" + ConnectorFactoryTests.RefreshToken("R-drive-missing")));
             Assert.Contains("404", ex.ToString());
             var calls = api.Calls.Count;
-            Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("GoogleDriveConnector", "table=GetRawFileAsText&" + Token("R-drive-missing")));
+            Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("GoogleDriveConnector", "table=GetRawFileAsText&" + ConnectorFactoryTests.RefreshToken("R-drive-missing")));
             Assert.Equal(calls, api.Calls.Count);
         }
     }

@@ -6,8 +6,6 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class GoogleSearchConsoleConnectorTests
 {
-    private static string Token(string refreshToken) => "&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Google(FakeApi.Call call, System.Func<FakeApi.Call, string> api)
         => call.Url.StartsWith("https://www.googleapis.com/oauth2/")
             ? FakeApi.Reply("{\"access_token\":\"at-gsc\",\"expires_in\":3600}")
@@ -22,7 +20,7 @@ public class GoogleSearchConsoleConnectorTests
         using (var api = new FakeApi(call => Google(call, c => c.Body.Contains("\"startRow\":0") ? Page : "{\"responseAggregationType\":\"byProperty\"}")))
         {
             var writer = ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector",
-                "table=SearchAnalyticsQuery&siteUrl=https%3A%2F%2Fexample.no%2F&startDate=2026-11-01&endDate=2026-11-02&dimensions=date,country&format=csv" + Token("rt-gsc-1"));
+                "table=SearchAnalyticsQuery&siteUrl=https%3A%2F%2Fexample.no%2F&startDate=2026-11-01&endDate=2026-11-02&dimensions=date,country&format=csv" + "&" + ConnectorFactoryTests.RefreshToken("rt-gsc-1"));
 
             var rows = writer.GetRowsThreadSafe(0);
             Assert.Equal(new[] { "2026-11-01", "2026-11-02" }, rows.Select(r => r["dimension_date"].ToString()));
@@ -44,13 +42,13 @@ public class GoogleSearchConsoleConnectorTests
         {
             const string query = "table=SearchAnalyticsQuery&siteUrl=https%3A%2F%2Fexample.no%2F&dimensions=date,country";
             var dates = Assert.Throws<APIConnectorInvalidParameterException>(() => ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector",
-                query + "&startDate=2026-11-02&endDate=2026-11-01" + Token("rt-gsc-2")));
+                query + "&startDate=2026-11-02&endDate=2026-11-01" + "&" + ConnectorFactoryTests.RefreshToken("rt-gsc-2")));
             Assert.Contains("must not be before Start Date", dates.Message);
             Assert.Throws<APIConnectorInvalidParameterException>(() => ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector",
-                query + "&startDate=2026-11-01&endDate=2026-11-02&dimensionFilter=country%3Dnor" + Token("rt-gsc-2")));
+                query + "&startDate=2026-11-01&endDate=2026-11-02&dimensionFilter=country%3Dnor" + "&" + ConnectorFactoryTests.RefreshToken("rt-gsc-2")));
             Assert.Empty(api.Calls);
 
-            var rows = ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector", query + "&startDate=2026-11-01&endDate=2026-11-02&maxResults=1" + Token("rt-gsc-2")).GetRowsThreadSafe(0);
+            var rows = ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector", query + "&startDate=2026-11-01&endDate=2026-11-02&maxResults=1" + "&" + ConnectorFactoryTests.RefreshToken("rt-gsc-2")).GetRowsThreadSafe(0);
             Assert.Equal("nor", rows.Single()["dimension_country"]);
             Assert.Single(api.Calls, c => c.Url.StartsWith("https://www.googleapis.com/webmasters/"));
         }

@@ -15,8 +15,6 @@ public class OneDriveConnectorV2Tests
     /// <summary>
     /// Access tokens are cached by refresh token for the process, so each test has its own.
     /// </summary>
-    private static string Token(string refreshToken) => "oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt(refreshToken));
-
     private static LocalHttpServer.Reply Answer(FakeApi.Call call, Func<FakeApi.Call, string> graph)
         => call.Url.StartsWith("https://login.microsoftonline.com/common/oauth2/v2.0/token")
             ? FakeApi.Reply("{\"access_token\":\"A1\",\"refresh_token\":\"R2\",\"expires_in\":3600}")
@@ -31,7 +29,7 @@ public class OneDriveConnectorV2Tests
               + "{\"id\":\"F1\",\"name\":\"a.csv\",\"size\":10,\"file\":{\"mimeType\":\"text/csv\"}},"
               + "{\"id\":\"F2\",\"name\":\"Sub\",\"folder\":{\"childCount\":4}}]}")))
         {
-            var rows = ConnectorFactoryTests.RunTable("OneDriveConnectorV2", "table=Items&folderId=F0&" + Token("R-onedrive-items")).GetRowsThreadSafe(0);
+            var rows = ConnectorFactoryTests.RunTable("OneDriveConnectorV2", "table=Items&folderId=F0&" + ConnectorFactoryTests.RefreshToken("R-onedrive-items")).GetRowsThreadSafe(0);
 
             Assert.Equal(new[] { "a.csv", "Sub", "c.txt" }, rows.Select(r => r["name"].ToString()));
             Assert.Equal("10", rows[0]["size"].ToString());
@@ -64,7 +62,7 @@ public class OneDriveConnectorV2Tests
             ? FakeApi.Reply("{\"access_token\":\"A1\",\"expires_in\":3600}")
             : FakeApi.Reply("{\"error\":{\"code\":\"itemNotFound\",\"message\":\"Item does not exist\"}}", 404)))
         {
-            var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("OneDriveConnectorV2", "table=Items&folderPath=/Nope&" + Token("R-onedrive-missing")));
+            var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("OneDriveConnectorV2", "table=Items&folderPath=/Nope&" + ConnectorFactoryTests.RefreshToken("R-onedrive-missing")));
             Assert.Contains("404", ex.ToString());
         }
     }

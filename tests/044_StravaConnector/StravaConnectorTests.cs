@@ -23,7 +23,7 @@ public class StravaConnectorTests
             return FakeApi.Reply("[]");
         }, "www.strava.com"))
         {
-            var rows = ConnectorFactoryTests.RunTable("StravaConnector", "table=Activities&oauth2_encrypted_refresh_token=" + Web.UrlEncode(QwcHelpers.MasterEncrypt("strava-r1"))).GetRowsThreadSafe(0);
+            var rows = ConnectorFactoryTests.RunTable("StravaConnector", "table=Activities&" + ConnectorFactoryTests.RefreshToken("strava-r1")).GetRowsThreadSafe(0);
 
             Assert.Equal(new[] { "Morning Run", "Ride", "Swim" }, rows.Select(r => r["name"].ToString()));
             var refresh = api.Calls.First();
