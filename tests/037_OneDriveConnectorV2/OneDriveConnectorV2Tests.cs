@@ -12,9 +12,7 @@ using Xunit;
 [Collection(FakeApi.Collection)]
 public class OneDriveConnectorV2Tests
 {
-    /// <summary>
-    /// Access tokens are cached by refresh token for the process, so each test has its own.
-    /// </summary>
+    // Access tokens are cached by refresh token for the process, so each test has its own refresh token.
     private static LocalHttpServer.Reply Answer(FakeApi.Call call, Func<FakeApi.Call, string> graph)
         => call.Url.StartsWith("https://login.microsoftonline.com/common/oauth2/v2.0/token")
             ? FakeApi.Reply("{\"access_token\":\"A1\",\"refresh_token\":\"R2\",\"expires_in\":3600}")
