@@ -643,7 +643,7 @@ namespace AmazonS3Connector {
                     dt.Rows.Add("error", ace.Message);
                 } catch (Exception e1) {
                     var e2 = WebExceptionDetails.FindAndParseWebException(e1);
-                    var msg = e2.GetAsSummaryString(", ", false);
+                    var msg = e2 == null ? e1.Message : e2.GetAsSummaryString(", ", false);
                     dt.Rows.Add("error", msg);
                 }
                 r.WriteSingle(dt);

@@ -505,18 +505,10 @@ namespace FileTransferConnector
                 var pc = env.ProxyConfig;
                 if (!string.IsNullOrEmpty(pc.proxyAddress))
                 {
-                    var address = pc.proxyAddress;
-                    int? port = null;
-                    if (address.Contains(":"))
-                    {
-                        var parts = address.Split(':');
-                        address = parts[0];
-                        // The proxy address is split at every colon, so only "host:port" is
-                        // handled; a value with more than one colon keeps just the first two
-                        // parts, and a non-numeric port makes int.Parse throw before any
-                        // connection is attempted.
-                        port = int.Parse(parts[1]);
-                    }
+                    // "http://host:port" or "host:port", read as the other socket connectors read it.
+                    var proxy = new ProxyConfigHelper(pc);
+                    var address = proxy.Host;
+                    int? port = proxy.Port;
                     _latestLog.Write("Custom", "Setting up HTTP CONNECT proxy host " + address + ", port = " + port);
                     client.Proxy.ProxyType = Rebex.Net.ProxyType.HttpConnect;
                     client.Proxy.Host = address;

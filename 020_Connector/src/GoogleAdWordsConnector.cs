@@ -310,16 +310,15 @@ namespace Connector
 					}
 					// The whole definition is re-serialised from the parsed document, so malformed
 					// XML has already failed in LoadXml above.
-					var response = makeReportRequestPost(r, i, "__rdxml=" + doc.OuterXml, reportStrategy);
+					var response = makeReportRequestPost(r, i, "__rdxml=" + WebUtility.UrlEncode(doc.OuterXml), reportStrategy);
 					reportStrategy.Write(r, response, limit, r.Progress);
 					break;
 
 				case "AdHocReportFromAWQL":
 					IReportStrategy reportStrategy2 = new StreamedXmlReport();
-					// The query is appended to the form body as it stands. The content type is set
-					// to form-urlencoded in HttpHelper_ConfigureRequest, so characters such as '&'
-					// or '=' in the query change how the body is split.
-					var response2 = makeReportRequestPost(r, i, "__rdquery=" + i.awql + "&__fmt=" + reportStrategy2.Format, reportStrategy2);
+					// The query is form-encoded into the body, whose content type is set to
+					// form-urlencoded in HttpHelper_ConfigureRequest.
+					var response2 = makeReportRequestPost(r, i, "__rdquery=" + WebUtility.UrlEncode(i.awql) + "&__fmt=" + reportStrategy2.Format, reportStrategy2);
 					reportStrategy2.Write(r, response2, limit, r.Progress);
 					break;
 			}

@@ -393,7 +393,7 @@ namespace GoogleSearchConsoleConnector {
                     // prefix returned dimensions column names with 'dimension'
                     string dims = inputs.dimensions == null ? string.Empty : inputs.dimensions.Trim();
                     if (!string.IsNullOrEmpty(dims) && dataTable.Columns.Contains("tempKeys")) {
-                        var dimList = dims.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                        var dimList = dims.Split(',').Select(d => d.Trim()).Where(d => d.Length > 0).ToList();
                         int i = 0;
                         foreach (var d in dimList) {
                             dataTable.Columns.Add(@"dimension_" + d).SetOrdinal(i++);
@@ -481,7 +481,7 @@ namespace GoogleSearchConsoleConnector {
                     // there is no tempKeys column, so it is normally skipped.
                     var dims = inputs.dimensions == null ? string.Empty : inputs.dimensions.Trim();
                     if (!string.IsNullOrEmpty(dims)) {
-                        var dimList = dims.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                        var dimList = dims.Split(',').Select(d => d.Trim()).Where(d => d.Length > 0).ToList();
                         int i = 0;
                         foreach (var d in dimList) {
                             dataTable.Columns.Add(@"dimension_" + d).SetOrdinal(i++);

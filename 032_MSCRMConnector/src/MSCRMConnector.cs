@@ -377,11 +377,11 @@ namespace MSCRMConnector
                                     row[keypair.Key] = m.Value;
                                     addFormattedVal(keypair.Key, curEnt.FormattedValues, row);
                                 }
-                                else if (response.Query.ColumnSet.Columns.Contains(keypair.Key))
+                                else if (response.Query.ColumnSet.AllColumns || response.Query.ColumnSet.Columns.Contains(keypair.Key))
                                 {
                                     // Plain values are kept only if the query's column set names
-                                    // them. Other attribute types are handled by the branches
-                                    // above.
+                                    // them or has all columns. Other attribute types are handled by
+                                    // the branches above.
                                     DataColumn newColumn = addColIfNotPresent(keypair.Key);
                                     if (HostServices.Environment.IsRunningIntegratedInSense)
                                     {

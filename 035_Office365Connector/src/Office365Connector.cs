@@ -554,11 +554,11 @@ namespace Office365Connector
             {
                 if (inputs.maxResults < 1000)
                 {
-                    urlWithCount += string.Format("?$top={0}", inputs.maxResults.Value);
+                    urlWithCount += string.Format("{1}$top={0}", inputs.maxResults.Value, url.Contains("?") ? "&" : "?");
                 }
                 else
                 {
-                    urlWithCount += string.Format("?$top={0}", 1000);
+                    urlWithCount += string.Format("{1}$top={0}", 1000, url.Contains("?") ? "&" : "?");
                 }
             }
 

@@ -648,7 +648,7 @@ namespace QualtricsConnector
             new SelectorXPath("creationDate"),
             new SelectorXPath("isActive")
             {
-                Type = eDataType.Numeric
+                Type = eDataType.Boolean
             }
         };
 

@@ -221,14 +221,13 @@ namespace TwitterConnector
             TableDefinition followerIds = new TableDefinition(TABLE_FollowerIds).
                 AsRequired(pOauthToken).
                 AsExactlyOneOf(pUserScreenName, pUserId).
-                AsOptional(pIgnoreRateLimitErrors).
+                AsOptional(pIgnoreRateLimitErrors, pCursor, pRequestStamp).
                 SetNotes($"Uses {buildLink(rootDocLink + "/accounts-and-users/follow-search-get-users/api-reference/get-followers-ids", "this")} to return a collection of user IDs for every user following the specified user. 15 APIs calls can be made for this resource per 15 minute window and each response can contain up to 5000 IDs.<br /><br />You can use the Post_FollowerIds_Info table after calling this with a requestStamp to establish if this call was rate limited and what cursor value to pick up with on the next reload.").
                 SetTags("Common Tables");
             tablesWhichRemoveUserIdIfUserNameSpecified.Add(TABLE_FollowerIds);
 
             // FriendIds is built with explicit parameter sets instead of the fluent calls. Unlike
-            // FollowerIds, it takes the cursor and request stamp and does not take
-            // ignoreRateLimitErrors.
+            // FollowerIds, it does not take ignoreRateLimitErrors.
             TableDefinition friendIds = new TableDefinition(TABLE_FriendIds).
                 AddParameterSets(ParameterSetCreator.Required(pOauthToken), ParameterSetCreator.ExactlyOneOf(pUserScreenName, pUserId), ParameterSetCreator.Optional(pCursor, pRequestStamp)).
                 SetNotes($"Uses {buildLink(rootDocLink + "/accounts-and-users/follow-search-get-users/api-reference/get-friends-ids", "this")} to return a collection of user IDs for every user the specified user is following. 15 APIs calls can be made for this resource per 15 minute window and each response can contain up to 5000 IDs.<br /><br />You can use the Post_FriendIds_Info table after calling this with a requestStamp to establish if this call was rate limited and what cursor value to pick up with on the next reload.").

@@ -13,7 +13,14 @@ POST.xml), or any.<ext> for every method; after an "@" a name may carry query pa
 GET@a=1&b=2.json): of the files whose pairs all stand in the request's query, the one with the most pairs
 wins, and a file for the method wins over an any file with as many. A SOAP request (a SOAPAction header) is
 matched by its operation, the last part of that action, in place of its method. The extension gives the
-Content-Type. Without a matching file the answer is 404 with a JSON body that names the folder looked in.
+Content-Type. A sidecar "<answer file>.headers" (GET.json.headers) adds each of its "Name: value" lines to the
+answer's headers, and its line "Status: NNN" sets the status code (200 without it), e.g.:
+
+    Status: 201
+    ETag: "9b2cf535f27731c974343645a3985328"
+    Link: <https://api.example.com/v1/items?page=2>; rel="next"
+
+Without a matching file the answer is 404 with a JSON body that names the folder looked in.
 Each request (time, method, URL, headers, body) is appended to DATA/requests.log.
 """
 import json
@@ -103,8 +110,22 @@ class StandIn:
             flow.response = http.Response.make(404, body, {"Content-Type": CONTENT_TYPES["json"]})
             return
         _, file_name, ext = found
-        with open(os.path.join(folder, file_name), "rb") as f:
+        answer = os.path.join(folder, file_name)
+        with open(answer, "rb") as f:
             flow.response = http.Response.make(200, f.read(), {"Content-Type": CONTENT_TYPES[ext]})
+        if os.path.isfile(answer + ".headers"):
+            with open(answer + ".headers", encoding="utf-8") as f:
+                for line in f:
+                    name, colon, value = line.strip().partition(":")
+                    if not colon:
+                        continue
+                    name, value = name.strip(), value.strip()
+                    if name.lower() == "status":
+                        flow.response.status_code = int(value)
+                    elif name.lower() == "content-type":
+                        flow.response.headers[name] = value
+                    else:
+                        flow.response.headers.add(name, value)
 
 
 addons = [StandIn()]

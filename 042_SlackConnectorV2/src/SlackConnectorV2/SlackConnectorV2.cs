@@ -285,6 +285,7 @@ namespace SlackConnectorV2
         private void RunPagedTable(string url, Inputs i, APIConnectorInterfaces.RequestPackage r, string xPath, List<Selector> selectors)
         {
             var actual = 0;
+            var firstPageUrl = url;
 
             // A null count means there is no row cap.
             int count = i.count != null ? i.count.Value : int.MaxValue;
@@ -403,7 +404,7 @@ namespace SlackConnectorV2
                 // page.
                 if (nextCursor != null && nextCursor.InnerText.Length > 0)
                 {
-                    url += "&cursor=" + nextCursor.InnerText;
+                    url = firstPageUrl + "&cursor=" + nextCursor.InnerText;
                 }
                 else
                 {
@@ -634,7 +635,8 @@ namespace SlackConnectorV2
             {
                 var accessToken = ParamEncryptor.Decrypt(encryptedAccessToken);
 
-                var url = API_URL + "users.list?limit=1000";
+                var firstPageUrl = API_URL + "users.list?limit=1000";
+                var url = firstPageUrl;
 
                 int page = 0;
                 while (true)
@@ -670,7 +672,7 @@ namespace SlackConnectorV2
                     var nextCursor = doc.SelectSingleNode("//DATA/response_metadata/next_cursor");
                     if (nextCursor != null && nextCursor.InnerText.Length > 0)
                     {
-                        url += "&cursor=" + nextCursor.InnerText;
+                        url = firstPageUrl + "&cursor=" + nextCursor.InnerText;
                     }
                     else
                     {
