@@ -4,7 +4,7 @@ using APIConnectorEngine.Dalnebex;
 using APIConnectorInterfaces;
 
 /// <summary>
-/// The loopback mail and file servers that .ci/mail-ftp-servers.sh starts (dovecot, aiosmtpd, pyftpdlib, sshd),
+/// The loopback mail and file servers that .ci/mail-ftp-servers.sh starts (dovecot, aiosmtpd, pyftpdlib for FTP and FTPS, sshd),
 /// found through the same environment variables and defaults as that script.
 /// </summary>
 internal static class MailAndFileServers
@@ -19,7 +19,10 @@ internal static class MailAndFileServers
     internal static int SmtpPort => int.Parse(Env("TORLENOR_TEST_SMTP_PORT", "10045"));
     internal static int FtpPort => int.Parse(Env("TORLENOR_TEST_FTP_PORT", "10046"));
     internal static int SftpPort => int.Parse(Env("TORLENOR_TEST_SFTP_PORT", "10047"));
+    internal static int FtpsPort => int.Parse(Env("TORLENOR_TEST_FTPS_PORT", "10048"));
     internal const string FilesUser = "torlenor-files";
+    /// <summary>The private key file of the files user's SSH key pair, which the SFTP server takes in place of the password.</summary>
+    internal static string FilesUserKeyFile => Path.Combine(BaseDir, "ssh", FilesUser + "_key");
 
     /// <summary>
     /// The test classes that use these servers run one after the other: SSH.NET and MimeKit both start BouncyCastle, and

@@ -7,30 +7,32 @@ using Xunit;
 using static MailAndFileServers;
 
 /// <summary>
-/// The file transfer connector against the loopback FTP (pyftpdlib) and SFTP (sshd) servers of .ci/mail-ftp-servers.sh:
-/// a file uploaded from a local folder, then listed and downloaded (by wildcard) into another.
+/// The file transfer connector against the loopback FTP and explicit FTPS (pyftpdlib) and SFTP (sshd) servers of
+/// .ci/mail-ftp-servers.sh: a file uploaded from a local folder, then listed and downloaded (by wildcard) into another;
+/// FTPS with a self-signed certificate, SFTP with a password or the files user's private key file.
 /// </summary>
 [Collection(MailAndFileServers.Collection)]
 public class FileTransferConnectorTests
 {
     private static string Query(string table, int port, string password, string extra) =>
         "connectorID=FileTransferConnector&table=" + table + "&host=" + Host + "&port=" + port + "&userName=" + FilesUser +
-        "&password=" + Encrypted(password) + extra + "&format=csv";
+        (password == null ? "" : "&password=" + Encrypted(password)) + extra + "&format=csv";
 
-    private static void UploadListAndDownload(string prefix, int port, string remoteDir)
+    private static void UploadListAndDownload(string prefix, int port, string remoteDir, string password, string login = "", ConnectorCfg cfg = null)
     {
+        cfg ??= Cfg;
         var local = NewLocalFolder();
         var name = Guid.NewGuid().ToString("N") + ".csv";
         File.WriteAllText(Path.Combine(local, name), "id,name\n1,Ada\n");
         var target = NewLocalFolder();
         var remotePath = remoteDir.TrimEnd('/') + "/" + name;
 
-        var upload = ConnectorFactoryTests.RunTable("FileTransferConnector", Query(prefix + "UploadFile", port, Password,
-            "&sourceFile=" + Web.UrlEncode(Path.Combine(local, name)) + "&remotePath=" + Web.UrlEncode(remotePath)), cfg: Cfg);
-        var list = ConnectorFactoryTests.RunTable("FileTransferConnector", Query(prefix + "ListFilesAndFolders", port, Password,
-            "&remoteDirectory=" + Web.UrlEncode(remoteDir)), cfg: Cfg);
-        var download = ConnectorFactoryTests.RunTable("FileTransferConnector", Query(prefix + "DownloadAndList", port, Password,
-            "&remotePath=" + Web.UrlEncode(remotePath.Substring(0, remotePath.Length - 16) + "*") + "&targetDirectory=" + Web.UrlEncode(target)), cfg: Cfg);
+        var upload = ConnectorFactoryTests.RunTable("FileTransferConnector", Query(prefix + "UploadFile", port, password, login +
+            "&sourceFile=" + Web.UrlEncode(Path.Combine(local, name)) + "&remotePath=" + Web.UrlEncode(remotePath)), cfg: cfg);
+        var list = ConnectorFactoryTests.RunTable("FileTransferConnector", Query(prefix + "ListFilesAndFolders", port, password, login +
+            "&remoteDirectory=" + Web.UrlEncode(remoteDir)), cfg: cfg);
+        var download = ConnectorFactoryTests.RunTable("FileTransferConnector", Query(prefix + "DownloadAndList", port, password, login +
+            "&remotePath=" + Web.UrlEncode(remotePath.Substring(0, remotePath.Length - 16) + "*") + "&targetDirectory=" + Web.UrlEncode(target)), cfg: cfg);
 
         Assert.Equal("OK", upload.GetRowsThreadSafe(0).Single()["Status"]);
         var listed = list.GetRowsThreadSafe(0).Single(r => (string)r["Name"] == name);
@@ -43,13 +45,18 @@ public class FileTransferConnectorTests
     [Fact]
     public void FtpUploadsListsAndDownloadsAFile()
     {
-        UploadListAndDownload("FTP", FtpPort, "/");
+        UploadListAndDownload("FTP", FtpPort, "/", Password);
+        // "Allow Self Signed" is a saved setting of the user, not a URL parameter.
+        var selfSignedAllowed = Cfg;
+        selfSignedAllowed.GetUserSpecificSettingsStorer = SavedSettings.Cfg("ignoreClientCertificateErrors", "True").GetUserSpecificSettingsStorer;
+        UploadListAndDownload("FTP", FtpsPort, "/", Password, "&ftpMode=PassiveTlsExplicit", selfSignedAllowed);
     }
 
     [Fact]
     public void SftpUploadsListsAndDownloadsAFile()
     {
-        UploadListAndDownload("SFTP", SftpPort, Path.Combine(BaseDir, "files"));
+        UploadListAndDownload("SFTP", SftpPort, Path.Combine(BaseDir, "files"), Password);
+        UploadListAndDownload("SFTP", SftpPort, Path.Combine(BaseDir, "files"), null, "&pathToKeyFile=" + Web.UrlEncode(FilesUserKeyFile));
     }
 
     [Fact]
