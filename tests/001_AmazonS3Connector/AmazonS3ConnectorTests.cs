@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using AmazonS3Connector.Helpers;
 using APIConnectorEngine.Dalnebex;
@@ -42,15 +43,21 @@ public class AmazonS3ConnectorTests
     }
 
     [Fact]
-    public void AMissingBucketGivesS3sErrorAndABucketNameIsNeeded()
+    public void AMissingBucketGivesS3sErrorAndABucketNameIsNeededAndAFailedUploadGivesAnErrorRow()
     {
-        using (var api = new FakeApi(call => FakeApi.Reply("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Error><Code>NoSuchBucket</Code><Message>The specified bucket does not exist</Message></Error>", 404, "application/xml")))
+        using (var api = new FakeApi(call => call.Url.EndsWith("?uploads") ? FakeApi.Reply("busy", contentType: "text/plain")
+            : FakeApi.Reply("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Error><Code>NoSuchBucket</Code><Message>The specified bucket does not exist</Message></Error>", 404, "application/xml")))
         {
             var ex = Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("AmazonS3Connector", "table=ListObjects&region=eu-west-1&bucketName=nope&" + Keys));
             Assert.Contains("NoSuchBucket", ex.Message);
             Assert.Single(api.Calls);
             Assert.ThrowsAny<Exception>(() => ConnectorFactoryTests.RunTable("AmazonS3Connector", "table=ListObjects&region=eu-west-1&" + Keys));
             Assert.Single(api.Calls);
+
+            var file = Path.Combine(MailAndFileServers.NewLocalFolder(), "a.csv");
+            File.WriteAllText(file, "id\n1\n");
+            var upload = ConnectorFactoryTests.RunTable("AmazonS3Connector", "table=Upload&region=eu-west-1&bucketName=b1&objectKey=a.csv&uploadFile=" + Web.UrlEncode(file) + "&" + Keys, cfg: MailAndFileServers.Cfg).GetRowsThreadSafe(0).Single();
+            Assert.Equal(new[] { "error", "Data at the root level is invalid. Line 1, position 1." }, new[] { upload["status"], upload["error_message"] });
         }
     }
 

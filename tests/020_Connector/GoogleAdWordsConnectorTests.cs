@@ -34,6 +34,8 @@ public class GoogleAdWordsConnectorTests
         return FakeApi.Reply("{}", 404);
     }
 
+    private const string Awql = "SELECT Date, Clicks FROM ACCOUNT_PERFORMANCE_REPORT WHERE CampaignName = 'Rock&Roll'";
+
     [Fact]
     public void CustomersAndAnAwqlReportGiveTheRowsOfTheAnswers()
     {
@@ -41,13 +43,13 @@ public class GoogleAdWordsConnectorTests
         {
             var customers = ConnectorFactoryTests.RunTable("GoogleAdWordsConnector", Query("Customers")).GetRowsThreadSafe(0);
             var report = ConnectorFactoryTests.RunTable("GoogleAdWordsConnector",
-                Query("AdHocReportFromAWQL", "&clientCustomerId=1234567890&awqlQuery=" + Web.UrlEncode("SELECT Date, Clicks FROM ACCOUNT_PERFORMANCE_REPORT"))).GetRowsThreadSafe(0);
+                Query("AdHocReportFromAWQL", "&clientCustomerId=1234567890&awqlQuery=" + Web.UrlEncode(Awql))).GetRowsThreadSafe(0);
 
             Assert.Equal("Shop", customers.Single()["descriptiveName"]);
             Assert.Equal("1234567890", customers.Single()["customerId"].ToString());
             Assert.Equal(new[] { "7", "9" }, report.Select(r => r["clicks"].ToString()));
             var download = api.Calls.Single(c => c.Url.Contains("/reportdownload/"));
-            Assert.StartsWith("__rdquery=SELECT Date, Clicks", download.Body);
+            Assert.Equal(Awql, Web.ParseQueryString(download.Body, true)["__rdquery"]);
             Assert.Contains(api.Calls, c => c.Url.EndsWith("/CustomerService") && c.Body.Contains("getCustomers"));
         }
     }

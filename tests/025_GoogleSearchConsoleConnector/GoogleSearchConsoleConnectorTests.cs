@@ -51,6 +51,9 @@ public class GoogleSearchConsoleConnectorTests
             var rows = ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector", query + "&startDate=2026-11-01&endDate=2026-11-02&maxResults=1" + "&" + ConnectorFactoryTests.RefreshToken("rt-gsc-2")).GetRowsThreadSafe(0);
             Assert.Equal("nor", rows.Single()["dimension_country"]);
             Assert.Single(api.Calls, c => c.Url.StartsWith("https://www.googleapis.com/webmasters/"));
+
+            var spaced = ConnectorFactoryTests.RunTable("GoogleSearchConsoleConnector", query.Replace("date,country", "date,%20,country") + "&startDate=2026-11-01&endDate=2026-11-02&maxResults=1" + "&" + ConnectorFactoryTests.RefreshToken("rt-gsc-2")).GetRowsThreadSafe(0).Single();
+            Assert.Equal(new[] { "2026-11-01", "nor" }, new[] { spaced["dimension_date"], spaced["dimension_country"] });
         }
     }
 }

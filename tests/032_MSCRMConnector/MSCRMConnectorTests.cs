@@ -35,6 +35,8 @@ public class MSCRMConnectorTests
             Assert.Equal("contact", rows[0]["primarycontactid_LogicalName"]);
             Assert.False(rows[0].Table.Columns.Contains("telephone1"));
             Assert.Equal("https://" + Host + "/XRMServices/2011/Organization.svc", api.Calls.Select(c => c.Url).Distinct().Single());
+            var all = ConnectorFactoryTests.RunTable("MSCRMConnector", Query("FetchXML", Connection, "&fetchXML=" + Web.UrlEncode("<fetch><entity name='account'><all-attributes /><order attribute='name' /></entity></fetch>"))).GetRowsThreadSafe(0);
+            Assert.Equal(new[] { "555-1", "555-2" }, all.Select(r => (string)r["telephone1"]));
         }
     }
 

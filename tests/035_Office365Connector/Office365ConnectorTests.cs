@@ -38,6 +38,8 @@ public class Office365ConnectorTests
             var refresh = Web.ParseQueryString(api.Calls.First().Body, true);
             Assert.Equal(new[] { "refresh_token", "R-items", Site }, new[] { refresh["grant_type"], refresh["refresh_token"], refresh["resource"] });
             Assert.Equal(Site + "/sites/sales/_api/web/lists('9aee')/items?$top=5", api.Calls.Last().Url);
+            ConnectorFactoryTests.RunTable("Office365Connector", Query("GetDataFeed", "&subSite=sites%2Fsales&dataFeed=" + Web.UrlEncode("web/lists('9aee')/items?$select=Title") + "&maxResults=2"), cfg: Saved("R-items"));
+            Assert.Equal(Site + "/sites/sales/_api/web/lists('9aee')/items?$select=Title&$top=2", api.Calls.Last().Url);
         }
     }
 

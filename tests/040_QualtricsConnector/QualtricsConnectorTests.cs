@@ -52,12 +52,13 @@ public class QualtricsConnectorTests
     public void SurveysFollowNextPage()
     {
         using (var api = new FakeApi(call => FakeApi.Reply(call.Url.Contains("offset=1")
-                   ? "{\"result\":{\"elements\":[{\"id\":\"SV_2\",\"name\":\"Staff\"}],\"nextPage\":null}}"
-                   : "{\"result\":{\"elements\":[{\"id\":\"SV_1\",\"name\":\"Customers\"}],\"nextPage\":\"https://eu.qualtrics.com/API/v3/surveys?offset=1\"}}")))
+                   ? "{\"result\":{\"elements\":[{\"id\":\"SV_2\",\"name\":\"Staff\",\"isActive\":false}],\"nextPage\":null}}"
+                   : "{\"result\":{\"elements\":[{\"id\":\"SV_1\",\"name\":\"Customers\",\"isActive\":true}],\"nextPage\":\"https://eu.qualtrics.com/API/v3/surveys?offset=1\"}}")))
         {
             var rows = ConnectorFactoryTests.RunTable("QualtricsConnector", Query("Surveys")).GetRowsThreadSafe(0);
 
             Assert.Equal(new[] { "Customers", "Staff" }, rows.Select(r => r["name"].ToString()));
+            Assert.Equal(new[] { "True", "False" }, rows.Select(r => r["isActive"].ToString()));
             Assert.Equal(2, api.Calls.Count);
         }
     }

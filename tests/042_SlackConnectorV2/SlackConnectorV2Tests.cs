@@ -12,15 +12,18 @@ public class SlackConnectorV2Tests
     [Fact]
     public void AllUsersFollowsTheCursorAndSendsTheTokenAsAQueryParameter()
     {
-        using (var api = new FakeApi(call => FakeApi.Reply(call.Url.Contains("cursor=c2")
-            ? "{\"ok\":true,\"members\":[{\"id\":\"U2\",\"team_id\":\"T1\",\"is_admin\":false,\"updated\":1600000000}],\"response_metadata\":{\"next_cursor\":\"\"}}"
+        using (var api = new FakeApi(call => FakeApi.Reply(call.Url.Contains("cursor=c3")
+            ? "{\"ok\":true,\"members\":[{\"id\":\"U3\",\"team_id\":\"T1\",\"is_admin\":false,\"updated\":0}],\"response_metadata\":{\"next_cursor\":\"\"}}"
+            : call.Url.Contains("cursor=c2")
+            ? "{\"ok\":true,\"members\":[{\"id\":\"U2\",\"team_id\":\"T1\",\"is_admin\":false,\"updated\":1600000000}],\"response_metadata\":{\"next_cursor\":\"c3\"}}"
             : "{\"ok\":true,\"members\":[{\"id\":\"U1\",\"team_id\":\"T1\",\"is_admin\":true,\"updated\":0}],\"response_metadata\":{\"next_cursor\":\"c2\"}}")))
         {
             var rows = ConnectorFactoryTests.RunTable("SlackConnectorV2", "table=AllUsers&" + Token).GetRowsThreadSafe(0);
 
-            Assert.Equal(new[] { "U1", "U2" }, rows.Select(r => r["user"].ToString()));
+            Assert.Equal(new[] { "U1", "U2", "U3" }, rows.Select(r => r["user"].ToString()));
             Assert.Equal(new System.DateTime(2020, 9, 13, 12, 26, 40), rows[1]["updated"]);
-            Assert.Equal(2, api.Calls.Count);
+            Assert.Equal(3, api.Calls.Count);
+            Assert.DoesNotContain("cursor=c2", api.Calls.Last().Url);
             Assert.All(api.Calls, c => Assert.Contains("token=xoxp-1", c.Url));
         }
     }

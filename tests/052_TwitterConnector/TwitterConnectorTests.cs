@@ -26,11 +26,15 @@ public class TwitterConnectorTests
         public string GetRedirectUrl(string connectorId) => null;
     }
 
+    // One store for the connector and user, as the program keeps it, so a Post_..._Info table finds what its parent kept.
+    private static readonly InMemoryStore Store = new InMemoryStore();
+
     private static DummyTableWriter Run(string table, string parameters = "")
     {
         var cfg = (ConnectorCfg)typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance)
             .Invoke(ConnectorCfgBuilder.StandaloneTestServices, null);
         cfg.ConnectorSettings = new ConsumerSettings();
+        cfg.GetConnectorAndUserScopedInMemoryStore = () => Store;
         var enc = DalnebexHelpers.GetMasterEncryptor();
         return ConnectorFactoryTests.RunTable("TwitterConnector", "connectorID=TwitterConnector&table=" + table + parameters
             + "&oauth1_token_encrypted=" + Web.UrlEncode(enc.Encrypt("user-token"))
@@ -60,7 +64,7 @@ public class TwitterConnectorTests
     }
 
     [Fact]
-    public void SearchFollowsNextResultsAfterAFullPageAndATimelinePagesBelowTheOldestId()
+    public void SearchFollowsNextResultsAfterAFullPageAndATimelinePagesBelowTheOldestIdAndFollowerIdsStartAtTheCursor()
     {
         var fullPage = "{\"statuses\":[" + string.Join(",", Enumerable.Range(0, 90).Select(n => Status(1000 + n))) + "],"
             + "\"search_metadata\":{\"next_results\":\"?max_id=999&q=cats&count=100&include_entities=1&result_type=mixed\"}}";
@@ -82,6 +86,15 @@ public class TwitterConnectorTests
             Assert.Equal(new[] { "300", "299", "250" }, rows.Select(r => r["id"].ToString()));
             Assert.Equal(3, api.Calls.Count);
             Assert.All(api.Calls, c => Assert.StartsWith("https://api.twitter.com/1.1/statuses/home_timeline.json?", c.Url));
+        }
+
+        using (var api = new FakeApi(call => FakeApi.Reply("{\"ids\":[1,2],\"next_cursor\":0}")))
+        {
+            var rows = Run("FollowerIds", "&userName=alice&cursor=1500&requestStamp=s1").GetRowsThreadSafe(0);
+
+            Assert.Equal(new[] { "1", "2" }, rows.Select(r => r["id"].ToString()));
+            Assert.Contains("cursor=1500", api.Calls.Single().Url);
+            Assert.Equal("false", Run("Post_FollowerIds_Info", "&requestStamp=s1").GetRowsThreadSafe(0).Single()["was_rate_limited"]);
         }
     }
 
