@@ -77,7 +77,7 @@ namespace TwitterConnector
             var pageCount = 0;
             var outputTable = new DataTable();
             outputTable.Columns.Add("id");
-            string nextCursor = "";
+            string nextCursor = inputs.cursor ?? "";
 
             RateLimitError rateLimitException = null;
             while (true)
@@ -95,6 +95,7 @@ namespace TwitterConnector
                 {
                     if (RateLimitError.IsRateLimitEx(e) && inputs.ignoreRateLimitErrors)
                     {
+                        rateLimitException = RateLimitError.FromException(e);
                         Logger.Warn(this, "Rate limited but " + pIgnoreRateLimitErrors.Key
                             + " set to true so this will be silently ignored.");
                         this.WriteZeroRows(r, SELS_FollowersFollowingIds);
@@ -120,6 +121,7 @@ namespace TwitterConnector
                 // A next_cursor of "0" marks the last page. A missing node also ends paging, so a
                 // response without a cursor cannot loop forever.
                 var nxtCurNd = xml.SelectSingleNode("DATA/DATA/next_cursor");
+                nextCursor = nxtCurNd?.InnerText ?? "";
                 if (nxtCurNd != null && nxtCurNd.InnerText != "0")
                 {
                     parameters["cursor"] = nxtCurNd.InnerText;

@@ -94,7 +94,8 @@ public class TwitterConnectorTests
 
             Assert.Equal(new[] { "1", "2" }, rows.Select(r => r["id"].ToString()));
             Assert.Contains("cursor=1500", api.Calls.Single().Url);
-            Assert.Equal("false", Run("Post_FollowerIds_Info", "&requestStamp=s1").GetRowsThreadSafe(0).Single()["was_rate_limited"]);
+            var info = Run("Post_FollowerIds_Info", "&requestStamp=s1").GetRowsThreadSafe(0).Single();
+            Assert.Equal(new[] { "0", "false" }, new[] { info["next_cursor"], info["was_rate_limited"] });
         }
     }
 
