@@ -285,7 +285,6 @@ namespace SlackConnectorV2
         private void RunPagedTable(string url, Inputs i, APIConnectorInterfaces.RequestPackage r, string xPath, List<Selector> selectors)
         {
             var actual = 0;
-            var firstPageUrl = url;
 
             // A null count means there is no row cap.
             int count = i.count != null ? i.count.Value : int.MaxValue;
@@ -319,6 +318,7 @@ namespace SlackConnectorV2
                 long? unixTime = ParseDateToUnix(i.sinceDate);
                 url += !url.Contains("?") ? "?" + string.Format("oldest={0}", unixTime) : "&" + string.Format("oldest={0}", unixTime);
             }
+            var firstPageUrl = url;
 
             while (true)
             {
