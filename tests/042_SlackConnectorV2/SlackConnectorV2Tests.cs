@@ -23,7 +23,7 @@ public class SlackConnectorV2Tests
             Assert.Equal(new[] { "U1", "U2", "U3" }, rows.Select(r => r["user"].ToString()));
             Assert.Equal(new System.DateTime(2020, 9, 13, 12, 26, 40), rows[1]["updated"]);
             Assert.Equal(3, api.Calls.Count);
-            Assert.DoesNotContain("cursor=c2", api.Calls.Last().Url);
+            Assert.Equal(api.Calls.First().Url.Replace("limit=1000", "limit=1000&cursor=c3"), api.Calls.Last().Url);
             Assert.All(api.Calls, c => Assert.Contains("token=xoxp-1", c.Url));
         }
     }
