@@ -82,9 +82,12 @@ namespace APIConnectorInterfaces
             return result;
         }
 
+        /// <summary>
+        /// Header names are matched case-insensitively, as in the collection.
+        /// </summary>
         public static Dictionary<string, string> EXT_ToDictionary(this WebHeaderCollection headers)
         {
-            return ((NameValueCollection)headers).EXT_ToDictionary();
+            return new Dictionary<string, string>(((NameValueCollection)headers).EXT_ToDictionary(), StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -670,9 +670,9 @@ namespace AzureStorageConnector
                         try
                         {
                             string apiPath = ConnectorHelpers.ConcatenateUrls(inputs.blobContainerPath, inputs.blobName);
-                            // Success is assumed when no exception is thrown, and the response
-                            // body is not read.
-                            _httpAPI.DeleteWithRefreshToken(apiPath, inputs.refresh_token, TrackingInfo.Table(r.TableName, null));
+                            // Success is assumed when no exception is thrown; the response is
+                            // disposed unread.
+                            _httpAPI.DeleteWithRefreshToken(apiPath, inputs.refresh_token, TrackingInfo.Table(r.TableName, null)).Dispose();
                             dt.Rows.Add("OK", String.Empty);
                         }
                         catch (Exception ex)

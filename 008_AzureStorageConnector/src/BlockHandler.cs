@@ -103,10 +103,10 @@ namespace AzureStorageConnector
             {
                 ContentLength = utf8.Length,
             };
-            IHttpHelperBasicResponse response = _httpApi.MakeRequestWithRefreshToken(eHTTPMethod.PUT, url, _refreshToken, utf8, state, TrackingInfo.Table(_tableName, ExtraInfo.Create(nameof(Complete))));
-            // Put Block List answers 201 Created on success; any other status is an error.
-            if (response.StatusCode != HttpStatusCode.Created)
-                throw new APIConnectorException($"Failed to put blocklist. {nameof(HttpStatusCode)}={response.StatusCode}", this);
+            using (IHttpHelperBasicResponse response = _httpApi.MakeRequestWithRefreshToken(eHTTPMethod.PUT, url, _refreshToken, utf8, state, TrackingInfo.Table(_tableName, ExtraInfo.Create(nameof(Complete)))))
+                // Put Block List answers 201 Created on success; any other status is an error.
+                if (response.StatusCode != HttpStatusCode.Created)
+                    throw new APIConnectorException($"Failed to put blocklist. {nameof(HttpStatusCode)}={response.StatusCode}", this);
         }
 
         private void SendBlock(byte[] bytes, bool isComplete)
@@ -130,9 +130,10 @@ namespace AzureStorageConnector
                 ContentMd5Header = Security.GetMd5Hash(bytes),
                 ContentLength = bytes.Length
             };
-            IHttpHelperBasicResponse response = _httpApi.MakeRequestWithRefreshToken(eHTTPMethod.PUT, url, _refreshToken, bytes, state, TrackingInfo.Table(_tableName, ExtraInfo.Create(nameof(SendBlock), blockCounterStr)));
-            if (response.StatusCode != HttpStatusCode.Created)
-                throw new APIConnectorException($"Failed to put block. {nameof(HttpStatusCode)}={response.StatusCode}", this);
+            // Each response is disposed, or its connection stays taken and later requests wait.
+            using (IHttpHelperBasicResponse response = _httpApi.MakeRequestWithRefreshToken(eHTTPMethod.PUT, url, _refreshToken, bytes, state, TrackingInfo.Table(_tableName, ExtraInfo.Create(nameof(SendBlock), blockCounterStr))))
+                if (response.StatusCode != HttpStatusCode.Created)
+                    throw new APIConnectorException($"Failed to put block. {nameof(HttpStatusCode)}={response.StatusCode}", this);
 
             // The id is kept only after the upload succeeds, so Complete never commits a block
             // that did not arrive.
