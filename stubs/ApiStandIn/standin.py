@@ -26,6 +26,7 @@ Each request (time, method, URL, headers, body) is appended to DATA/requests.log
 import json
 import os
 import time
+from http import HTTPStatus
 from urllib.parse import parse_qsl, unquote
 
 from mitmproxy import ctx, http
@@ -111,8 +112,7 @@ class StandIn:
             return
         _, file_name, ext = found
         answer = os.path.join(folder, file_name)
-        with open(answer, "rb") as f:
-            flow.response = http.Response.make(200, f.read(), {"Content-Type": CONTENT_TYPES[ext]})
+        status, headers = 200, http.Headers(Content_Type=CONTENT_TYPES[ext])
         if os.path.isfile(answer + ".headers"):
             with open(answer + ".headers", encoding="utf-8") as f:
                 for line in f:
@@ -121,11 +121,15 @@ class StandIn:
                         continue
                     name, value = name.strip(), value.strip()
                     if name.lower() == "status":
-                        flow.response.status_code = int(value)
+                        status = int(value)
                     elif name.lower() == "content-type":
-                        flow.response.headers[name] = value
+                        headers[name] = value
                     else:
-                        flow.response.headers.add(name, value)
+                        headers.add(name, value)
+        with open(answer, "rb") as f:
+            flow.response = http.Response.make(status, f.read(), headers)
+        if status in HTTPStatus.__members__.values():
+            flow.response.reason = HTTPStatus(status).phrase
 
 
 addons = [StandIn()]
