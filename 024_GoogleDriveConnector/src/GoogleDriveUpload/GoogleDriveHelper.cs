@@ -129,6 +129,8 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             {
                 _logger.Trace(this, "Setting Content-Range to " + uploadState.ContentRange);
                 e.WebRequest.Headers.Add("Content-Range", uploadState.ContentRange);
+                // A chunk's 308 is no redirect; followed, Mono fails it without the response.
+                e.WebRequest.AllowAutoRedirect = false;
             }
 
             if(!string.IsNullOrEmpty(uploadState.XContentType))
@@ -210,11 +212,12 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             _operation = eOperation.Upload;
 
             var description = "";
-            var initiateResponse = _oauthHelper.MakeRequestWithRefreshToken(eHTTPMethod.POST, $"{API_UPLOAD_ROOT}/files?uploadType=resumable&supportsAllDrives=true", _refreshToken, GetInitiateJsonMetadata(fileName, folderId, description),
-                new UploadState(this, "application/json; charset=UTF-8", "application/octet-stream", null), TrackingInfo.Operation("Initiate", ExtraInfo.Create(_operation.ToString())));
             // All chunk requests are sent to this session URI, so it must be captured before any
-            // WriteByteRange call.
-            _uploadLocation = initiateResponse.ResponseHeader("Location");
+            // WriteByteRange call. The response is disposed at once: only its header is read, and
+            // an open response keeps its connection from the next request.
+            using (var initiateResponse = _oauthHelper.MakeRequestWithRefreshToken(eHTTPMethod.POST, $"{API_UPLOAD_ROOT}/files?uploadType=resumable&supportsAllDrives=true", _refreshToken, GetInitiateJsonMetadata(fileName, folderId, description),
+                new UploadState(this, "application/json; charset=UTF-8", "application/octet-stream", null), TrackingInfo.Operation("Initiate", ExtraInfo.Create(_operation.ToString()))))
+                _uploadLocation = initiateResponse.ResponseHeader("Location");
             _logger.Info(this, $"Initiated for {_operation}");
         }
 
@@ -224,9 +227,9 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             _operation = eOperation.Overwrite;
 
             var description = "";
-            var initiateResponse = _oauthHelper.MakeRequestWithRefreshToken(eHTTPMethod.PATCH, $"{API_UPLOAD_ROOT}/files/{fileId}?uploadType=resumable&supportsAllDrives=true", _refreshToken, GetInitiateJsonMetadata(null, null, description), 
-                new UploadState(this, "application/json; charset=UTF-8", "application/octet-stream", null), TrackingInfo.Operation("Initiate", ExtraInfo.Create(_operation.ToString())));
-            _uploadLocation = initiateResponse.ResponseHeader("Location");
+            using (var initiateResponse = _oauthHelper.MakeRequestWithRefreshToken(eHTTPMethod.PATCH, $"{API_UPLOAD_ROOT}/files/{fileId}?uploadType=resumable&supportsAllDrives=true", _refreshToken, GetInitiateJsonMetadata(null, null, description), 
+                new UploadState(this, "application/json; charset=UTF-8", "application/octet-stream", null), TrackingInfo.Operation("Initiate", ExtraInfo.Create(_operation.ToString()))))
+                _uploadLocation = initiateResponse.ResponseHeader("Location");
             _logger.Info(this, $"Initiated for {_operation}");
         }
 
@@ -284,30 +287,20 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             // with only the total size.
             var contentRange = $"bytes {rangeStart}-{rangeEnd-1}/{endStr}";
             _logger.Trace(this, "Sending " + contentRange);
-            try
+            // A non-final chunk is answered with 308. Chunk requests do not follow redirects (see
+            // ConfigureRequest), so the 308 comes back here as the response with its Range header.
+            var sendResponse = _oauthHelper.MakeRequestWithRefreshToken(method, _uploadLocation, _refreshToken, bytes, new UploadState(this, "application/octet-stream", null, contentRange), new HttpCallConfig(false), TrackingInfo.Operation("Upload"));
+            if ((int)sendResponse.StatusCode != 308)
             {
-                // A non-final chunk is answered with 308, which reaches here as an exception and
-                // is handled in the catch below.
-                var sendResponse = _oauthHelper.MakeRequestWithRefreshToken(method, _uploadLocation, _refreshToken, bytes, new UploadState(this, "application/octet-stream", null, contentRange), new HttpCallConfig(false), TrackingInfo.Operation("Upload"));
                 _logger.Info(this, $"{_operation} complete.");
                 var json = sendResponse.ReadString();
                 var fileResponse = Json.FromJson<GoogleDriveItem>(json);
                 return fileResponse.id;
             }
-            catch (Exception ex)
+            using (sendResponse)
             {
                 // A 308 from a resumable upload means the chunk was accepted and more data is expected.
-                var inner = ex.InnerException as WebException;
-                if (inner == null)
-                    throw;
-
-                var response = inner.Response as HttpWebResponse;
-                if (response == null || (int)response.StatusCode != 308)
-                    throw;
-
-                WebHeaderCollection responseHeaders = response.Headers;
-                var headers = responseHeaders.EXT_ToDictionary();
-                var range = headers["Range"];
+                var range = sendResponse.ResponseHeader("Range");
                 _logger.Trace(this, "Range header returned: " + range);
 
                 var split = range.Split('-');
