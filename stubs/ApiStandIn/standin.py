@@ -14,7 +14,8 @@ GET@a=1&b=2.json): of the files whose pairs all stand in the request's query, th
 wins, and a file for the method wins over an any file with as many. A SOAP request (a SOAPAction header) is
 matched by its operation, the last part of that action, in place of its method. The extension gives the
 Content-Type. A sidecar "<answer file>.headers" (GET.json.headers) adds each of its "Name: value" lines to the
-answer's headers, and its line "Status: NNN" sets the status code (200 without it), e.g.:
+answer's headers (a Content-Type or Content-Length line replaces the one made from the file, as for a HEAD
+answer), and its line "Status: NNN" sets the status code (200 without it), e.g.:
 
     Status: 201
     ETag: "9b2cf535f27731c974343645a3985328"
@@ -112,7 +113,7 @@ class StandIn:
             return
         _, file_name, ext = found
         answer = os.path.join(folder, file_name)
-        status, headers = 200, http.Headers(Content_Type=CONTENT_TYPES[ext])
+        status, headers = 200, []
         if os.path.isfile(answer + ".headers"):
             with open(answer + ".headers", encoding="utf-8") as f:
                 for line in f:
@@ -122,14 +123,17 @@ class StandIn:
                     name, value = name.strip(), value.strip()
                     if name.lower() == "status":
                         status = int(value)
-                    elif name.lower() == "content-type":
-                        headers[name] = value
                     else:
-                        headers.add(name, value)
+                        headers.append((name, value))
         with open(answer, "rb") as f:
-            flow.response = http.Response.make(status, f.read(), headers)
+            flow.response = http.Response.make(status, f.read(), {"Content-Type": CONTENT_TYPES[ext]})
         if status in HTTPStatus.__members__.values():
             flow.response.reason = HTTPStatus(status).phrase
-
+        # After make(), so that a sidecar's Content-Type or Content-Length (a HEAD answer's) is the one sent.
+        for name, value in headers:
+            if name.lower() in ("content-type", "content-length"):
+                flow.response.headers[name] = value
+            else:
+                flow.response.headers.add(name, value)
 
 addons = [StandIn()]
