@@ -151,8 +151,9 @@ namespace AmazonS3Connector
         {
             _logger.Trace(this, $"Complete for upload id={_uploadId}.");
 
-            // Sends the leftover partial buffer as the last part. An empty remainder is skipped.
-            if (_part.HasBytes)
+            // Sends the leftover partial buffer as the last part. An empty remainder is skipped
+            // unless no part has been sent yet.
+            if (_part.HasBytes || _partNumbersAndETags.Count == 0)
             {
                 SendPart(_part.Bytes, true);
             }
