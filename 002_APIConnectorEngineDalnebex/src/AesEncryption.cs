@@ -139,7 +139,11 @@ namespace APIConnectorEngine.Dalnebex
 					{
 						using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
 						{
-							byteCount = cryptoStream.Read(plainBytes, 0, plainBytes.Length);
+							int read;
+							while ((read = cryptoStream.Read(plainBytes, byteCount, plainBytes.Length - byteCount)) > 0)
+							{
+								byteCount += read;
+							}
 							memoryStream.Close();
 							cryptoStream.Close();
 						}
