@@ -86,6 +86,10 @@ namespace APIConnectorInterfaces
                         DateTime? _lastCalledAtUTC = this._storer.GetObject<DateTime>(this.KEY).SetIfNotFound(DateTime.MinValue).Value;
                         // Obtain TimeSpan by making a subtraction between DateTime instances
                         TimeSpan span = now - _lastCalledAtUTC.Value;
+                        if (span < TimeSpan.Zero)
+                        {
+                            span = TimeSpan.Zero;
+                        }
 
                         // Example: with a 500 ms gap and 200 ms since the last call, it sleeps 300
                         // ms.
