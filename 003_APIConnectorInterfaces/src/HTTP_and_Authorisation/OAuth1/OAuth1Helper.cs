@@ -200,7 +200,7 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1
             // Query and fragment are dropped; query values are signed only through uriParameters.
             string uriPath = uri.GetLeftPart(UriPartial.Path);
 
-            var sortedDictionary = new SortedDictionary<string, string>();
+            var sortedDictionary = new SortedDictionary<string, string>(StringComparer.Ordinal);
 
             foreach (var key in oAuthParameters.Keys)
             {
@@ -270,9 +270,8 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1
         }
 
         /// <summary>
-        /// Form POST: body parameters are signed and also written to the body. The body joins pairs
-        /// unencoded while the signature encodes them, so the two agree only for values that
-        /// encoding leaves unchanged.
+        /// Form POST: body parameters are signed and also written to the body. The body and the
+        /// signature both percent-encode the pairs, so the sent values match the signed ones.
         /// </summary>
         public HttpWebRequest CreateRequest(string httpMethod, string uri, IDictionary<string, string> urlParameters, IDictionary<string, string> postParameters, string token, string tokenSecret)
         {
@@ -298,7 +297,7 @@ namespace APIConnectorInterfaces.HTTP_and_Authorisation.OAuth1
                 // With no parameters an empty body is still written.
                 if (postParameters.Keys.Any())
                 {
-                    parameters = string.Join("&", postParameters.Select(a => a.Key + "=" + a.Value));
+                    parameters = string.Join("&", postParameters.Select(a => _encoder.Encode(a.Key) + "=" + _encoder.Encode(a.Value)));
                 }
 
                 // Writing the POST body
