@@ -1528,7 +1528,12 @@ namespace APIConnectorWeb.Nancy.Modules
                         }
                         if (!string.IsNullOrEmpty(mimeType))
                         {
-                            return dontCache(Response.AsText(value.ToString()).WithContentType(mimeType));
+                            var lowerMimeType = mimeType.ToLowerInvariant();
+                            var activeContent = lowerMimeType.Contains("html") || lowerMimeType.Contains("xml") || lowerMimeType.Contains("svg");
+                            if (!activeContent || _userSettingsManager.GetSettings(CurrentUserId, Request.UserHostAddress).AllowSensitiveContent)
+                            {
+                                return dontCache(Response.AsText(value.ToString()).WithContentType(mimeType));
+                            }
                         }
                         return dontCache(Response.AsText(value.ToString()));
                     }
