@@ -72,9 +72,11 @@ namespace APIConnectorWeb.Nancy.Modules
                 }
                 else
                 {
-                    // The whole header value must match, so a value carrying a charset parameter
-                    // such as "application/json; charset=utf-8" is rejected with 415.
-                    if (ctx.Request.Headers.ContentType.EXT_AreSameLetters("application/json", true) != true)
+                    // Only the media type before any parameter must match, so a value such as
+                    // "application/json; charset=utf-8" is accepted; a DELETE with no content type passes.
+                    string mediaType = (Convert.ToString(ctx.Request.Headers.ContentType) ?? string.Empty).Split(';')[0].Trim();
+                    bool isBodylessDelete = (ctx.Request.Method.EXT_AreSameLetters("DELETE", true) == true) && (mediaType.Length == 0);
+                    if (!isBodylessDelete && mediaType.EXT_AreSameLetters("application/json", true) != true)
                     {
                         response = new ApiErrorResponse("Wrong content-type set for API operation.",
                             "application/json expected",
