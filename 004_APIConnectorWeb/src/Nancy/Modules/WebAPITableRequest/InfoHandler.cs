@@ -41,11 +41,16 @@ namespace APIConnectorWeb.Nancy.Modules.WebAPITableRequest
                         var tokenFromScreenScrapeRequest = request.Query.loadAccessToken;
                         // A local caller that sends no token falls back to the default user even
                         // when sign-in is enabled. Remote callers with no token pass on the empty
-                        // or null value.
+                        // or null value, and remote callers may not use the default user's token.
                         if ((string.IsNullOrEmpty(tokenFromScreenScrapeRequest) &&
                              IpHelper.IsLocal(request.UserHostAddress)))
                         {
                             tokenFromScreenScrapeRequest = DefaultNancyUser.Instance.AccessToken;
+                        }
+                        else if (!IpHelper.IsLocal(request.UserHostAddress) &&
+                                 (string)tokenFromScreenScrapeRequest == DefaultNancyUser.Instance.AccessToken)
+                        {
+                            tokenFromScreenScrapeRequest = null;
                         }
                         return tokenFromScreenScrapeRequest;
                     }
