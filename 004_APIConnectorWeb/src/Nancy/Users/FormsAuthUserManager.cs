@@ -60,15 +60,18 @@ namespace APIConnectorWeb.Nancy.Users
         /// </summary>
         private void OnReload(object sender, EventArgs e)
         {
-            try
+            lock (_lockObject)
             {
-                LoadValidateAndSort();
-                _logger.Info(this,$"Reloaded users successfully - there are now {_users.Count} users.");
-                FireLoadedEvent();
-            }
-            catch (Exception ex)
-            {
-                 _logger.Error(this,ex, "Failed to reload users.");
+                try
+                {
+                    LoadValidateAndSort();
+                    _logger.Info(this,$"Reloaded users successfully - there are now {_users.Count} users.");
+                    FireLoadedEvent();
+                }
+                catch (Exception ex)
+                {
+                     _logger.Error(this,ex, "Failed to reload users.");
+                }
             }
         }
 
@@ -201,8 +204,16 @@ namespace APIConnectorWeb.Nancy.Users
                 }
 
                 // If validation throws, the in-memory list has already been changed but the file
-                // has not. The next reload restores the file's contents.
-                FormsAuthUserValidator.ThrowExceptionIfNotValid(_users, _passwordChecker.IsHashBased);
+                // has not. The list is then reloaded from the file before rethrowing.
+                try
+                {
+                    FormsAuthUserValidator.ThrowExceptionIfNotValid(_users, _passwordChecker.IsHashBased);
+                }
+                catch
+                {
+                    LoadValidateAndSort();
+                    throw;
+                }
                 _formsUserService.Save(_users);
                 // Reloading replaces every FormsUser instance, so references taken before a save
                 // are stale afterwards.
@@ -213,7 +224,7 @@ namespace APIConnectorWeb.Nancy.Users
         }
 
         /// <summary>
-        /// Runs without taking the lock itself. Callers from OnReload swap _users outside the lock.
+        /// Runs without taking the lock itself. Callers hold the lock when swapping _users.
         /// </summary>
         private void LoadValidateAndSort()
         {
