@@ -32,9 +32,10 @@ namespace APIConnectorWeb.Services.Task
             // failure has to surface through the task's own Exception property.
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
-                // Names the pool thread after the task so it can be told apart in a debugger or
-                // thread dump.
-                Thread.CurrentThread.Name = $"RunTableTask ({task.Guid})";
+                // Names the pool thread after the task, if it has no name yet, so it can be told
+                // apart in a debugger or thread dump.
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = $"RunTableTask ({task.Guid})";
                 task.Execute();
             });
 
