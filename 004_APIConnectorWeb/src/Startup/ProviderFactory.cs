@@ -120,9 +120,9 @@ namespace APIConnectorWeb.Startup
 
 		public IOAuth2AccessTokenCachingService GetOAuth2AccessTokenCachingService(string connectorId, string userId)
 		{
-			// Key joins connector and user with "_", so "a_b"+"c" and "a"+"b_c" both give "a_b_c"
-			// and share one token cache.
-			var key = connectorId + "_" + userId;
+			// Key starts with the connector id's length, so each connector and user pair maps to
+			// its own token cache.
+			var key = connectorId?.Length + ":" + connectorId + "_" + userId;
 			return GetCachedService(key, _IOAuth2AccessTokenCachingServices,
 				() => new InMemoryOAuth2AccessTokenCachingService());
 		}
