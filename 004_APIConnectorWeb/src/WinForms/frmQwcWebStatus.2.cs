@@ -192,6 +192,7 @@ namespace APIConnectorWeb.WinForms
         {
             var screenRectangle = Screen.PrimaryScreen.WorkingArea;
             Location = new Point(screenRectangle.Width - Width, screenRectangle.Height - Height);
+            base.OnLoad(e);
         }
 
         private void showBalloon()
