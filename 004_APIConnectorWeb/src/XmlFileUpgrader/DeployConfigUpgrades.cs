@@ -13,8 +13,8 @@ namespace APIConnectorWeb.XmlFileUpgrader
 	public static class DeployConfigUpgrades
 	{
 		/// <summary>
-		/// Order matters: the upgrader applies these in list order and rejects any whose version is
-		/// below the file's current version, so versions must ascend.
+		/// Order matters: the upgrader applies these in list order, skips those the file already has
+		/// and rejects any whose version is below one it has applied, so versions must ascend.
 		/// </summary>
 		private static readonly List<IXmlFileUpgrade> _upgrades = new List<IXmlFileUpgrade>
 		{

@@ -67,13 +67,14 @@ namespace APIConnectorWeb.XmlFileUpgrader
 		{
 			_upgradeDetails.Clear();
 			
-			var currentVer = GetCurrentFileVersion(deployFilePath);
+			var fileVer = GetCurrentFileVersion(deployFilePath);
+			var currentVer = fileVer;
 
 			foreach (var upgrade in _upgrades)
 			{
-				// Equal versions pass this check and are then skipped by IsApplicable; only an
-				// upgrade older than the file is rejected.
-				if (currentVer > upgrade.Version)
+				// Equal versions pass this check and are then skipped by IsApplicable; upgrades the
+				// file already has are skipped, and only one older than an applied upgrade is rejected.
+				if (currentVer > upgrade.Version && upgrade.Version > fileVer)
 				{
 					throw new XmlFileUpgradeException(String.Format(
 						"Upgrade '{0}' is out of sequence (upgrade version={1}, current file version={2})",
