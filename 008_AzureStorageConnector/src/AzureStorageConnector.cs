@@ -734,9 +734,9 @@ namespace AzureStorageConnector
                 string apiPath = ConnectorHelpers.CleanupUrl(i.blobContainerPath) +
                     $@"?restype=container&comp=list&maxresults={pageSize}";
 
-                // The prefix is added to the query as given.
+                // The prefix is escaped and added to the query.
                 if (!string.IsNullOrEmpty(i.prefix))
-                    apiPath += $@"&prefix={i.prefix}";
+                    apiPath += $@"&prefix={Uri.EscapeDataString(i.prefix)}";
 
                 if (i.includeUncommitted)
                     apiPath += @"&include=uncommittedblobs";
@@ -744,7 +744,7 @@ namespace AzureStorageConnector
                 // The marker from the previous page's NextMarker continues the listing where the
                 // last page stopped.
                 if (!string.IsNullOrEmpty(next))
-                    apiPath += $@"&marker={next}";
+                    apiPath += $@"&marker={Uri.EscapeDataString(next)}";
 
                 string respDoc = _httpAPI.GetWithRefreshToken(apiPath, i.refresh_token, TrackingInfo.Table(r.TableName, null)).ReadString();
                 respDoc = RemoveBom(respDoc);
@@ -800,10 +800,10 @@ namespace AzureStorageConnector
                     $@"?restype=container&comp=list&delimiter=/&maxresults={pageSize}";
 
                 if (!string.IsNullOrEmpty(i.prefix))
-                    apiPath += $@"&prefix={i.prefix}";
+                    apiPath += $@"&prefix={Uri.EscapeDataString(i.prefix)}";
 
                 if (!string.IsNullOrEmpty(next))
-                    apiPath += $@"&marker={next}";
+                    apiPath += $@"&marker={Uri.EscapeDataString(next)}";
 
                 string respDoc = _httpAPI.GetWithRefreshToken(apiPath, i.refresh_token, TrackingInfo.Table(r.TableName, null)).ReadString();
                 respDoc = RemoveBom(respDoc);
