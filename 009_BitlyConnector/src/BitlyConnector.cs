@@ -413,8 +413,8 @@ namespace BitlyConnector
                     url += string.Format("&limit={0}", i.pageSizeHIDDEN.Value);
 
                 // When result_count is absent, this lifted comparison of an int with a null int?
-                // is false, so on later pages only cancellation clears the URL.
-                if ((totalRecordsSeen >= totalNumberOfRecords) || r.Progress.Cancelled)
+                // is false, so on later pages only an empty page or cancellation clears the URL.
+                if ((totalRecordsSeen >= totalNumberOfRecords) || nodes.Count == 0 || r.Progress.Cancelled)
                     url = null;
             }
         }
@@ -430,14 +430,15 @@ namespace BitlyConnector
            #region REQUEST
            string json = "";
            // An empty or missing cached value counts as a miss. The fresh response is saved
-           // whether or not its status turns out to be successful.
+           // only once its status turns out to be successful.
+           bool saveToCache = false;
            if (!string.IsNullOrEmpty(cacheKey))
            {
                json = Cache.GetFromCache(cacheKey);
                if (string.IsNullOrEmpty(json))
                {
                    json = _httpAPI.GetWithAccessToken(url, i.access_token, TrackingInfo.Table(r.TableName)).ReadString();
-                   Cache.SaveToCache(cacheKey, json);
+                   saveToCache = true;
                }
            }
            else
@@ -451,6 +452,8 @@ namespace BitlyConnector
            string status_text = xml.SelectSingleNode("DATA/status_txt").InnerText;
            if (!WasSuccessful(status_code, status_text))
                throw new APIConnectorException(status_code + " - " + status_text + " returned from request for table " + r.TableName, this);
+           if (saveToCache)
+               Cache.SaveToCache(cacheKey, json);
            // This count is read but not used when writing a single table.
            int? totalNumberOfRecords = xml.SelectSingleNode("DATA/data/result_count").EXT_ParseInnerTextAsInt();
            #endregion
