@@ -629,8 +629,8 @@ namespace BoxConnector
             },    
        };
         /// <summary>
-        /// created_at and modified_at have no "entries/" prefix, unlike the rest of this table, so
-        /// they are read from the response root rather than from each trashed item.
+        /// created_at and modified_at carry the "entries/" prefix, like the rest of this table, so
+        /// they are read from each trashed item rather than from the response root.
         /// </summary>
         internal static 
         List<Selector> Box_trashItems = new List<Selector>
@@ -653,12 +653,12 @@ namespace BoxConnector
                                 Type = eDataType.Character,
             },
             new SelectorXPath   { Name="created_at",
-                                    XPath="created_at",
+                                    XPath="entries/created_at",
                                         Type = eDataType.DateTime,
                                         FormatString = DateTimeFormat,
             },
             new SelectorXPath   { Name="modified_at",
-                                    XPath="modified_at",
+                                    XPath="entries/modified_at",
                                         Type = eDataType.DateTime,
                                         FormatString = DateTimeFormat,
             },
