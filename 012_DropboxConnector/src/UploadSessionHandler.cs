@@ -64,7 +64,7 @@ namespace DropboxConnector {
             _logger.Trace(this, $"Complete for session id={_sessionId}.");
             // The remainder is sent before finish so it joins the offset; finish itself carries no
             // body.
-            if (_request.HasBytes)
+            if (_request.HasBytes || string.IsNullOrEmpty(_sessionId))
                 SendRequest(_request.Bytes, true);
             var stub = new {
                 cursor = new {
