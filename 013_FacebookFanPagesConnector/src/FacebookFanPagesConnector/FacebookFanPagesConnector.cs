@@ -266,7 +266,7 @@ namespace FacebookFanPagesConnector
 
             tableSet.AddTableDefinition("UserInfo")
               .AsRequired(pOAuth2, pUserId)
-              .SetSchemaColumnsFixed(SELS_V3.TYPE)
+              .SetSchemaColumnsFixed(SELS_V3.USER_INFO)
               .SetNotes(
                   "Returns a single user. This uses the /'{user-id}' endpoint of the Facebook Graph API (" + API_VERSION + ").");
 
