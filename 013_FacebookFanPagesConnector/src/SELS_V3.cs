@@ -32,7 +32,7 @@ class SELS_V3
 	internal static readonly List<Selector> USER_OR_PAGE = new List<Selector>()
 	{
 		new SelectorXPath(expr_XPath:"status"){  Type = eDataType.STRING },
-		new SelectorXPath(expr_XPath:"picture", expr_Name:"picture/data/url"){ Renderer = ImageColumnRenderer.Global, Type = eDataType.STRING },
+		new SelectorXPath(expr_XPath:"picture/data/url", expr_Name:"picture"){ Renderer = ImageColumnRenderer.Global, Type = eDataType.STRING },
 		new SelectorXPath(){ XPath = "id", Name = "id" , Type = eDataType.STRING},
 		new SelectorXPath(expr_XPath:"type"){  Type = eDataType.STRING },
 		new SelectorXPath(expr_XPath:"link"){  Type = eDataType.STRING ,  Renderer = LinkColumnRenderer.Global },
