@@ -15,8 +15,6 @@ namespace FileTransferConnector
 {
     public class FileTransferConnector : APIConnectorBase, IUseNonStandardHTTPCalls, IAmAnInterfaceWhichCanBeAppliedToAConnector
     {
-        RebexLogWriter _latestLog;
-
         public override String Name
         {
             get { return "Garvovex FTP/SFTP Connector"; }
@@ -424,6 +422,19 @@ namespace FileTransferConnector
                     }
 
                 //FTP
+                case "FTPCanAuthenticate":
+                    {
+                        using (var ftp = GetFtp(i, r))
+                        {
+                            using (var dt = DataHelper.CreateEmptyDataTable("Status"))
+                            {
+                                dt.Rows.Add("OK");
+                                r.WriteSingle(dt);
+                            }
+                            ftp.Disconnect();
+                        }
+                        break;
+                    }
                 case "FTPListFilesAndFolders":
                     {
                         using (var ftp = GetFtp(i, r)) GetListFiles(ftp, i, r);
@@ -460,16 +471,16 @@ namespace FileTransferConnector
                             throw new APIConnectorException("This table can only be used from the user interface.", this);
                         }
                         // The store returns the log writer kept for this connector and user,
-                        // falling back to the field, so the log shown is the one left by that
+                        // or null when there is none, so the log shown is the one left by that
                         // user's most recent table rather than by another user's request.
-                        _latestLog = ConnectorAndUserScopedInMemoryStore.Get<RebexLogWriter>(() => _latestLog);
+                        var latestLog = ConnectorAndUserScopedInMemoryStore.Get<RebexLogWriter>(() => null);
                         // If no table has run yet for this user there is no log, and the user is
                         // told to run one first.
-                        if (_latestLog != null)
+                        if (latestLog != null)
                         {
                             using (var dt = DataHelper.CreateEmptyDataTable("Line", "Timestamp", "Info", "Message"))
                             {
-                                foreach (var row in _latestLog.Messages) dt.Rows.Add(row);
+                                foreach (var row in latestLog.Messages) dt.Rows.Add(row);
                                 r.WriteSingle(dt);
                             }
                         }
@@ -493,13 +504,13 @@ namespace FileTransferConnector
 
             // One log writer is shared per connector and user and cleared at the start of every
             // connection, so LatestLog only ever shows the most recent connection attempt.
-            _latestLog = ConnectorAndUserScopedInMemoryStore.Get<RebexLogWriter>(() => new RebexLogWriter());
-            _latestLog.Clear();
-            client.LogWriter = _latestLog;
+            var latestLog = ConnectorAndUserScopedInMemoryStore.Get<RebexLogWriter>(() => new RebexLogWriter());
+            latestLog.Clear();
+            client.LogWriter = latestLog;
 
             var env = this.HostServices.Environment;
             var proxyEnabled = env.IsProxyEnabled;
-            _latestLog.Write("Custom", "proxyEnabled = " + proxyEnabled);    //we need to log this to determine whether this code needs to be changed for Server (e.g. to not use environment var for connectivity)
+            latestLog.Write("Custom", "proxyEnabled = " + proxyEnabled);    //we need to log this to determine whether this code needs to be changed for Server (e.g. to not use environment var for connectivity)
             if (proxyEnabled && (!i.ignoreProxy))
             {
                 var pc = env.ProxyConfig;
@@ -509,7 +520,7 @@ namespace FileTransferConnector
                     var proxy = new ProxyConfigHelper(pc);
                     var address = proxy.Host;
                     int? port = proxy.Port;
-                    _latestLog.Write("Custom", "Setting up HTTP CONNECT proxy host " + address + ", port = " + port);
+                    latestLog.Write("Custom", "Setting up HTTP CONNECT proxy host " + address + ", port = " + port);
                     client.Proxy.ProxyType = Rebex.Net.ProxyType.HttpConnect;
                     client.Proxy.Host = address;
                     if (port.HasValue) client.Proxy.Port = port.Value;
@@ -522,7 +533,7 @@ namespace FileTransferConnector
                         client.Proxy.Password = pc.proxyPassword;
                     }
                 }
-                else SystemProxyHelper.UseSystemProxy(client, msg => _latestLog.Write("Custom", msg));
+                else SystemProxyHelper.UseSystemProxy(client, msg => latestLog.Write("Custom", msg));
             }
 
             client.TransferProgressChanged += (sender, e) =>
