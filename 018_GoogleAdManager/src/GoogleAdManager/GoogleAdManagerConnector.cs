@@ -329,8 +329,8 @@ namespace GoogleAdManager
 
         /// <summary>
         /// Empty input gives null, which leaves the field unset. Items that fail to parse are
-        /// logged and skipped, so "DATE,BAD" gives only [DATE]. Items are not trimmed, so " DATE"
-        /// fails.
+        /// logged and skipped, so "DATE,BAD" gives only [DATE]. Items are trimmed, so " DATE"
+        /// parses.
         /// </summary>
         private T[] parseEnumArray<T>(string s)
         {
@@ -344,7 +344,7 @@ namespace GoogleAdManager
                 try
                 {
 
-                var e = (T)Enum.Parse(typeof(T), p);
+                var e = (T)Enum.Parse(typeof(T), p.Trim());
                 l.Add(e);
                 }
                 catch (Exception ex)
@@ -532,6 +532,8 @@ namespace GoogleAdManager
             var thresholdSec = 8;
             while (res != ReportJobStatus.COMPLETED)
             {
+                if (res == ReportJobStatus.FAILED)
+                    throw new APIConnectorException("Report (" + jobId + ") failed.", this);
                 if (noSec <= thresholdSec)
                     noSec++;
 
