@@ -313,8 +313,8 @@ namespace GoogleAdSenseConnector
                 // read as the date and the 8 characters starting at position 12 as the time, which
                 // assumes an ISO-style "yyyy-MM-ddThh:mm:ss" prefix.
                 return new[] {
-                    GetAdditionalFieldsHelper.Timestamp("left(" + columnName + ", 10) & ' ' & mid(" + columnName + ", 12, 8)", "DD-MM-YYYY hh:mm:ss", qualifier, columnName),
-                    GetAdditionalFieldsHelper.Date(     "left(" + columnName + ", 10)", "DD-MM-YYYY", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Timestamp("left(" + columnName + ", 10) & ' ' & mid(" + columnName + ", 12, 8)", "YYYY-MM-DD hh:mm:ss", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Date(     "left(" + columnName + ", 10)", "YYYY-MM-DD", qualifier, columnName),
                     GetAdditionalFieldsHelper.Time(     "mid(" + columnName + ", 12, 8)", "hh:mm:ss", qualifier, columnName)
                 };
             }
