@@ -329,7 +329,7 @@ namespace GoogleAnalyticsConnector //Must match the name of the dll without the 
                     }
                     // This also runs for an empty feed, in which case the Uri constructor throws
                     // UriFormatException, which the catch above does not convert.
-                    ErrorIfProfileIdNotInUrl(feed);
+                    ErrorIfProfileIdNotInUrl(FixFeed(feed));
                 }
                 catch (APIConnectorException ex)
                 {
