@@ -245,7 +245,7 @@ namespace GoogleCalendarConnector
             {
                 return new[]
                 {
-                    GetAdditionalFieldsHelper.Timestamp(columnName, "DD-MM-YYYY hh:mm:ss", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Timestamp("left(" + columnName + ", 10) & ' ' & mid(" + columnName + ", 12, 8)", "YYYY-MM-DD hh:mm:ss", qualifier, columnName),
                     GetAdditionalFieldsHelper.Date("left(" + columnName + ", 10)", "YYYY-MM-DD", qualifier, columnName),
                     GetAdditionalFieldsHelper.Time("mid(" + columnName + ", 12, 8)", "hh:mm:ss", qualifier, columnName)
                 };
