@@ -233,7 +233,7 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             _logger.Info(this, $"Initiated for {_operation}");
         }
 
-        int _rangeEnd = 0;
+        long _rangeEnd = 0;
         public void WriteByteRange(byte[] byteBuffer, int bytesRead)
         {
             // Each buffer is held back by one call, so the last buffer seen always reaches
