@@ -233,7 +233,7 @@ namespace HelperConnector {
                                             // already present. A token repeated in the CSV keeps
                                             // its first non-empty value for the same reason.
                                             if (string.IsNullOrEmpty(queryParams[csvValueName])) {
-                                                queryParams.Add(csvValueName, csvNvc["TokenValue"]);
+                                                queryParams.Set(csvValueName, csvNvc["TokenValue"]);
                                             }
                                         }
                                     }
