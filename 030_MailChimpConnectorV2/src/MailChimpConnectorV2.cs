@@ -360,9 +360,9 @@ namespace MailChimpConnectorV2
                     break;
                 case "List":
 
-                    // The key holds only the list id, so a different API key asking for the same
-                    // list id reads the same cached export until it is more than six hours old.
-                    var cacheKeyRoot = "" + CACHE_VERSION + "_List_" + inputs.listId;
+                    // The key holds a hash of the API key and the list id, so each account reads
+                    // only its own cached export until it is more than six hours old.
+                    var cacheKeyRoot = "" + CACHE_VERSION + "_List_" + md5(inputs.apiKey) + "_" + inputs.listId;
                     // Stale entries are removed first, so the read below returns empty once the
                     // six hours have passed and a fresh download follows.
                     Cache.DeleteCacheItemIfOlderThan(cacheKeyRoot, TimeSpan.FromHours(DEFAULT_CONNECTIONS_CACHE_HOURS));
@@ -515,7 +515,7 @@ namespace MailChimpConnectorV2
                     return;
                 case "MemberInfo":
                     var emailHash = md5(inputs.email.ToLower());
-                    var cacheKeyRootMemberInfo = CACHE_VERSION + "_" + r.TableName + "_" + emailHash;
+                    var cacheKeyRootMemberInfo = CACHE_VERSION + "_" + r.TableName + "_" + md5(inputs.apiKey) + "_" + inputs.listId + "_" + emailHash;
                     runAPIRequest1(apiKey, r, inputs, $"lists/{inputs.listId}/members/{emailHash}", null, "DATA", SELS.MEMBER_INFO, cacheKeyRootMemberInfo);
                     return;
                 default:
