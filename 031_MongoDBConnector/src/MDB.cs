@@ -297,7 +297,8 @@ namespace MongoDBConnector
                                 // conversion, so the XML always has one root element even when the
                                 // document has many top-level fields.
                                 string xml = Json.JsonToXml("{DATA: " + jsDoc + "}").OuterXml;
-                                rp.WriteRAW(xml, "text/plain", false);
+                                if (sendData)
+                                    rp.WriteRAW(xml, "text/plain", false);
                                 if (noOfDocumentsProcessed > maxNoDocsToProcess) break;
 
 
@@ -491,7 +492,8 @@ namespace MongoDBConnector
                     int pathPiecePart2ArrayIndex = Int32.Parse(arrRegEx.Groups[2].Captures[0].Value);
                     if (!tempDoc.TryGetValue(pathPiecePart1Name, out tempVal)) return null;
                     if (!tempVal.IsBsonArray) return null;
-                    // An index past the end of the array throws here instead of returning null.
+                    // An index past the end of the array returns null.
+                    if (pathPiecePart2ArrayIndex >= tempVal.AsBsonArray.Count) return null;
                     tempVal = tempVal.AsBsonArray[pathPiecePart2ArrayIndex];
                     if (i == chunks.Length - 1)
                     {
