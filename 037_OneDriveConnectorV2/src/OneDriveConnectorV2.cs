@@ -345,7 +345,7 @@ namespace OneDriveConnectorV2
                 case "SearchFiles":
                     // Single quotes are doubled because the query sits inside an OData string
                     // literal in q='...'. For example, O'Neil becomes O''Neil.
-                    WriteLoopedTable($"{RootUrlWithVersion}/me/drive/search(q='{inputs.SearchItem?.Replace("'", "''")}')", r, inputs, SELS.SearchFiles);
+                    WriteLoopedTable($"{RootUrlWithVersion}/me/drive/search(q='{Uri.EscapeDataString(inputs.SearchItem?.Replace("'", "''") ?? "")}')", r, inputs, SELS.SearchFiles);
                     break;
                 case "RecentFiles":
                     WriteLoopedTable($"{RootUrlWithVersion}/me/drive/recent", r, inputs, SELS.Files);
@@ -691,7 +691,7 @@ namespace OneDriveConnectorV2
             {
                 return new[]
                 {
-                    GetAdditionalFieldsHelper.Timestamp(columnName, "DD-MM-YYYY hh:mm:ss", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Timestamp($"left({columnName}, 10) & ' ' & mid({columnName}, 12, 8)", "YYYY-MM-DD hh:mm:ss", qualifier, columnName),
                     GetAdditionalFieldsHelper.Date($"left({columnName}, 10)", "YYYY-MM-DD", qualifier, columnName),
                     GetAdditionalFieldsHelper.Time($"mid({columnName}, 12, 8)", "hh:mm:ss", qualifier, columnName)
                 };
