@@ -52,9 +52,9 @@ namespace QualtricsConnector
                 bool useJsonForHeaders = (rowToUseAsHeader == LAST_HEADER_ROW);
                 bool written = false;
 
-                while ((line = sr.ReadLine()) != null)
+                while ((line = ReadRecord(sr)) != null)
                 {
-                    // Counts every line read, so lines 1 to 3 are header candidates and only the
+                    // Counts every record read, so lines 1 to 3 are header candidates and only the
                     // chosen one is kept; data starts at line 4.
                     headerLinesSent++;
                     if (headerLinesSent <= LAST_HEADER_ROW)
@@ -122,6 +122,25 @@ namespace QualtricsConnector
         private static string GetImportIdFromJson(string json)
         {
             return Json.FromJson<JsonHeader>(json).ImportId;
+        }
+
+        // Reads one CSV record, joining physical lines while a quoted cell is still open.
+        private static string ReadRecord(StreamReader sr)
+        {
+            string record = sr.ReadLine();
+            if (record == null)
+                return null;
+            int quotes = 0;
+            foreach (char c in record)
+                if (c == '"') quotes++;
+            string next;
+            while (quotes % 2 != 0 && (next = sr.ReadLine()) != null)
+            {
+                record += Environment.NewLine + next;
+                foreach (char c in next)
+                    if (c == '"') quotes++;
+            }
+            return record;
         }
     }
 }
