@@ -227,7 +227,7 @@ namespace SMTPConnector
                     .AsRequired(pSmtpServer, pPort, pSSLMode)
                     .AsRequired(pTo, pSubject, pMessage)
                     .AsOptional(pHtml, pFromName, pFromEmail, pCC, pBcc)
-                    .SetSchema(COLS_STANDALONE, eSchemaColumnMode.UserDefined)
+                    .SetSchema(COLS_SENSE, eSchemaColumnMode.UserDefined)
                     .SetNotes("Allows you to send an email. <br/><br/> Note that the table will try to send an email when clicking <strong>Preview data</strong>.");
             }
             else
