@@ -92,6 +92,7 @@ namespace StravaConnector
 			// user_id null rather than throwing.
 			return new OAuth2Token()
 			{
+				access_token = token.access_token,
 				refresh_token = token.refresh_token,
 				expires_in_seconds = ExpiresInSeconds(token.expires_at),
 				ExtraInfoForUI = "User: " + token.athlete?.firstname + " " + token.athlete?.lastname,
