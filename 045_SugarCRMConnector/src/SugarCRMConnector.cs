@@ -227,9 +227,9 @@ namespace SugarCRMConnector
         /// <returns></returns>
         private string GetTokenCacheKey()
         {
-            // Every credential and the base URL are part of the key, so changing any of them
-            // misses the cache and forces a new sign-in.
-            return this._userName + "_" + this._pwd + "_" + this._platform + "_" + this._baseUrl;
+            // Every credential (the password only as a hash) and the base URL are part of the key,
+            // so changing any of them misses the cache and forces a new sign-in.
+            return this._userName + "_" + Util.Sha1HashNotSecure(this._pwd) + "_" + this._platform + "_" + this._baseUrl;
         }
 
         /// <summary>
