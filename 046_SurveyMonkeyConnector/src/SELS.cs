@@ -140,7 +140,8 @@ namespace SurveyMonkeyConnector
             {
                 // The path is relative to the item node, for example the custom_variables child of
                 // a respondent.
-                return GetCsvListOfChildNodes(node.SelectSingleNode ( xPath ));
+                var customVariables = node.SelectSingleNode ( xPath );
+                return customVariables == null ? string.Empty : GetCsvListOfChildNodes(customVariables);
             };
         }
 
