@@ -268,9 +268,8 @@ namespace SurveyMonkeyConnector {
                         if (rows2.Count() == 1 && rows2.Single()["text"].InnerText == "")
                             rows = null;
                         // When a question has no choices but does have rows, the rows stand in as
-                        // its choices. If the rows were dropped just above, choices becomes null
-                        // at this point and the foreach below will throw.
-                        if (choices != null && choices.Count == 0)
+                        // its choices. If the rows were dropped just above, choices stays empty.
+                        if (choices != null && choices.Count == 0 && rows != null)
                             choices = rows;
                         foreach (XmlNode c in choices) {
                             question.AddAnswerChoice(new RAnswerChoice(c));
