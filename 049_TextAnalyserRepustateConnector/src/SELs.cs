@@ -36,7 +36,7 @@ namespace TextAnalyser_RepustateConnector
             // Every "sentiment_text" under the node is joined with commas, in document order, so a
             // category with two sentiment texts yields one column such as "Falling,Rising". If
             // there are no matches the result is an empty string.
-            var elements = n.SafeSelectNodes("sentiment_text").Select(node => node.InnerText);
+            var elements = n.SafeSelectNodes(".//sentiment_text").Select(node => node.InnerText);
             return string.Join(",", elements);
         }
 
