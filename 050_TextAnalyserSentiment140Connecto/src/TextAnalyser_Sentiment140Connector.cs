@@ -234,7 +234,7 @@ namespace TextAnalyser_Sentiment140Connector
                                                                                string lang)
         {
             // Caching applies only when exactly one text is sent. The key is the SHA-1 of the text
-            // followed by the query, if there is one.
+            // followed by the query, if there is one, then the language and the row key.
             string cacheKey = "";
             bool usingCache = false;
             // Throws on an empty list. Callers always pass at least one item.
@@ -245,6 +245,7 @@ namespace TextAnalyser_Sentiment140Connector
                 if (!String.IsNullOrEmpty(first.query)) {
                     queryText += first.query;
                 }
+                queryText += "|" + lang + "|" + first.rowKey;
                 cacheKey = Util.Sha1HashNotSecure(queryText);
                 usingCache = true;
             }
