@@ -35,7 +35,7 @@ namespace WebConnector
                 if (!string.IsNullOrEmpty(x))
                 {
                     var pieces = x.Trim().Split(new[] { '=' }, 2);
-                    this.cookies.Add(new System.Net.Cookie(pieces[0], pieces[1]));
+                    if (pieces.Length == 2) this.cookies.Add(new System.Net.Cookie(pieces[0], pieces[1]));
                 }
             });
             return this;
