@@ -364,15 +364,15 @@ namespace WebConnector
                             // Prefixed XPaths need the document's namespaces registered under
                             // fixed prefixes. Namespaces in scope at the first element are
                             // assigned "a" to "e" in order. The first entry found is skipped, so
-                            // the second namespace becomes "a". Only five can be mapped; a sixth
-                            // would index past the array.
+                            // the second namespace becomes "a". Only five can be mapped; any
+                            // further ones are not registered.
                             IList<XmlNode> nodes = null;
 
                             // Do we need to handle complex xml hierarchies with name prefixes?
                             if (i.xpath.Contains(":"))
                             {
                                 // Load teh XML and find the namespace anmes
-                                var doc = System.Xml.Linq.XDocument.Parse(rawResponse);
+                                var doc = System.Xml.Linq.XDocument.Parse(d.OuterXml);
                                 var nav = doc.CreateNavigator();
                                 nav.MoveToFollowing(XPathNodeType.Element);
                                 var ns = nav.GetNamespacesInScope(XmlNamespaceScope.All);
@@ -384,7 +384,7 @@ namespace WebConnector
                                 foreach (var n in ns.Values)
                                 {
                                     i2++;
-                                    if (i2 != 0)
+                                    if (i2 != 0 && i2 <= namespaces.Length)
                                         nm.AddNamespace(namespaces[i2 - 1], n);
                                 }
 
