@@ -153,6 +153,7 @@ namespace APIConnectorWeb.WinForms
             var screen = Screen.PrimaryScreen.WorkingArea;
             // Puts the window in the bottom-right of the primary screen's working area.
             Location = new Point(screen.Width - Width, screen.Height - Height);
+            base.OnLoad(e);
         }
 
         private void ShowBalloon()
