@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -76,6 +78,14 @@ public class WebHostTests : IClassFixture<WebHostFixture>
 
             var parameters = WebHostFixture.GetJson(client, $"/web/api/connectorTableParameters/{RegEx}/SimpleMatch");
             Assert.Equal("saved text", (string)parameters.Single(p => (string)p["key"] == "text")["currentValue"]);
+
+            // A content type with a charset parameter is still JSON.
+            var content = new StringContent("[{\"key\":\"text\",\"value\":\"charset text\"}]", Encoding.UTF8, "application/json");
+            Assert.Equal("application/json; charset=utf-8", content.Headers.ContentType.ToString());
+            var withCharset = client.PostAsync($"/web/api/connectorTableParameters/{RegEx}/SimpleMatch", content).Result;
+            Assert.Equal(HttpStatusCode.OK, withCharset.StatusCode);
+            parameters = WebHostFixture.GetJson(client, $"/web/api/connectorTableParameters/{RegEx}/SimpleMatch");
+            Assert.Equal("charset text", (string)parameters.Single(p => (string)p["key"] == "text")["currentValue"]);
         }
     }
 
@@ -117,6 +127,30 @@ public class WebHostTests : IClassFixture<WebHostFixture>
             Assert.Equal(HttpStatusCode.Forbidden, viewer.GetAsync("/web/api/systemsettings").Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, admin.GetAsync("/web/api/systemsettings").Result.StatusCode);
         }
+    }
+
+    [Fact]
+    public void ARenameToATakenNameIsRefusedAndLeavesTheUsersAsTheyWere()
+    {
+        _host.AddUser("renamed", "Renamed-Password-1", false);
+        using (var admin = _host.LoggedInClient())
+        {
+            var before = WebHostFixture.GetJson(admin, "/web/api/formsusers")["users"];
+            var renamed = before.Single(u => (string)u["userName"] == "renamed");
+            var user = new JObject
+            {
+                ["guid"] = renamed["guid"], ["userName"] = WebHostFixture.AdminUser, ["password"] = "Renamed-Password-1",
+                ["token"] = renamed["token"], ["isAdmin"] = false
+            };
+            // The route passes the name; the user list's check refuses it as not unique.
+            Assert.NotEqual(HttpStatusCode.OK, WebHostFixture.PostJson(admin, "/web/api/formsuser/save", user.ToString()).StatusCode);
+
+            var after = WebHostFixture.GetJson(admin, "/web/api/formsusers")["users"];
+            Assert.Equal(before.Select(u => (string)u["userName"]), after.Select(u => (string)u["userName"]));
+        }
+        // Both still log in under their own names.
+        _host.LoggedInClient().Dispose();
+        _host.LoggedInClient("renamed", "Renamed-Password-1").Dispose();
     }
 
     [Fact]
