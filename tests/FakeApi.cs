@@ -27,6 +27,10 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         public eHTTPMethod Method;
         public string Url;
         public string Body;
+        /// <summary>
+        /// The state object HttpHelper hands to the connector's request configuration (e.g. the headers to add).
+        /// </summary>
+        public object State;
     }
 
     public const string Collection = FakeApiCollection.Name;
@@ -81,7 +85,8 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         {
             Method = method,
             Url = url,
-            Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string
+            Body = postData is byte[] bytes ? Encoding.UTF8.GetString(bytes) : postData as string,
+            State = state
         };
         Calls.Enqueue(call);
         var request = ToServer(call);
@@ -100,6 +105,9 @@ public sealed class FakeApi : IHTTPRequestInterceptor, IDisposable
         _pending[id] = call;
         var request = (HttpWebRequest)WebRequest.CreateDefault(new Uri(_server.Url + "/"));
         request.Proxy = null;
+        // A redirected request whose body is written but which the interceptor then answers keeps its connection
+        // (its response is never read), so the server's connection limit is lifted.
+        request.ServicePoint.ConnectionLimit = int.MaxValue;
         request.Headers["X-Fake-Call"] = id;
         return request;
     }

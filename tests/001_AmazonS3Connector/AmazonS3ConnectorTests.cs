@@ -43,7 +43,7 @@ public class AmazonS3ConnectorTests
     }
 
     [Fact]
-    public void AMissingBucketGivesS3sErrorAndABucketNameIsNeededAndAFailedUploadGivesAnErrorRow()
+    public void AMissingBucketGivesS3sErrorAndABucketNameIsNeededAndAFailedUploadGivesAnErrorRowAndAnEmptyFileUploadsAsOneEmptyPart()
     {
         using (var api = new FakeApi(call => call.Url.EndsWith("?uploads") ? FakeApi.Reply("busy", contentType: "text/plain")
             : FakeApi.Reply("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Error><Code>NoSuchBucket</Code><Message>The specified bucket does not exist</Message></Error>", 404, "application/xml")))
@@ -58,6 +58,20 @@ public class AmazonS3ConnectorTests
             File.WriteAllText(file, "id\n1\n");
             var upload = ConnectorFactoryTests.RunTable("AmazonS3Connector", "table=Upload&region=eu-west-1&bucketName=b1&objectKey=a.csv&uploadFile=" + Web.UrlEncode(file) + "&" + Keys, cfg: MailAndFileServers.Cfg).GetRowsThreadSafe(0).Single();
             Assert.Equal(new[] { "error", "Data at the root level is invalid. Line 1, position 1." }, new[] { upload["status"], upload["error_message"] });
+        }
+
+        // The bucket's requests reach FakeApi, so the bodies written to them are seen; every answer carries an upload id and an ETag.
+        var reply = FakeApi.Reply("<?xml version=\"1.0\" encoding=\"UTF-8\"?><InitiateMultipartUploadResult xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\"><UploadId>U1</UploadId></InitiateMultipartUploadResult>", contentType: "application/xml");
+        reply.Headers["ETag"] = "\"e1\"";
+        using (var api = new FakeApi(call => reply, "b1.s3.eu-west-1.amazonaws.com"))
+        {
+            var empty = Path.Combine(MailAndFileServers.NewLocalFolder(), "empty.csv");
+            File.WriteAllText(empty, "");
+            var upload = ConnectorFactoryTests.RunTable("AmazonS3Connector", "table=Upload&region=eu-west-1&bucketName=b1&objectKey=empty.csv&uploadFile=" + Web.UrlEncode(empty) + "&" + Keys, cfg: MailAndFileServers.Cfg).GetRowsThreadSafe(0).Single();
+
+            Assert.Equal(new[] { "OK", "" }, new[] { upload["status"], upload["error_message"] });
+            Assert.Equal("<CompleteMultipartUpload><Part><PartNumber>1</PartNumber><ETag>\"e1\"</ETag></Part></CompleteMultipartUpload>",
+                api.Calls.Single(c => c.Url == "https://b1.s3.eu-west-1.amazonaws.com/empty.csv?uploadId=U1").Body);
         }
     }
 

@@ -14,7 +14,7 @@ using Xunit;
 public class BitlyConnectorTests
 {
     [Fact]
-    public void LinkHistoryPagesByOffsetUntilResultCountIsReached()
+    public void LinkHistoryPagesByOffsetUntilResultCountIsReachedOrAPageIsEmpty()
     {
         var connector = new BitlyConnector.BitlyConnector();
         connector.Initialise(new APIConnectorServices(connector as IRequireACache, ConnectorCfgBuilder.StandaloneTestServices));
@@ -30,6 +30,20 @@ public class BitlyConnectorTests
             Assert.Equal(new[] { "One", "Two", "Three" }, writer.GetRowsThreadSafe(0).Select(r => r["title"].ToString()));
             Assert.Equal(new[] { "https://api-ssl.bitly.com/v3/user/link_history?limit=2&access_token=v3-token", "https://api-ssl.bitly.com/v3/user/link_history?offset=2&limit=2&access_token=v3-token" },
                 api.Calls.Select(c => c.Url));
+        }
+
+        // An empty page ends the paging though result_count is not reached; a fourth request is refused.
+        var shortWriter = new DummyTableWriter();
+        int requests = 0;
+        using (var api = new FakeApi(call => FakeApi.Reply(++requests > 3 ? "{\"status_code\":500,\"status_txt\":\"TOO_MANY_REQUESTS\"}"
+            : call.Url.Contains("offset=2")
+                ? "{\"status_code\":200,\"status_txt\":\"OK\",\"data\":{\"result_count\":5,\"link_history\":[]}}"
+                : "{\"status_code\":200,\"status_txt\":\"OK\",\"data\":{\"result_count\":5,\"link_history\":[{\"title\":\"One\",\"link\":\"http://bit.ly/1\"},{\"title\":\"Two\",\"link\":\"http://bit.ly/2\"}]}}")))
+        {
+            connector.OnRequestTable(new RequestPackage("LinkHistory", eEnvironment.DataRequest, false, shortWriter, new DummyProgress(), null) { QueryParams = query });
+
+            Assert.Equal(new[] { "One", "Two" }, shortWriter.GetRowsThreadSafe(0).Select(r => r["title"].ToString()));
+            Assert.Equal(2, api.Calls.Count);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using APIConnectorEngine.Dalnebex;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
+using APIConnectorInterfaces.GrpcSupport;
 using Xunit;
 
 /// <summary>
@@ -32,6 +33,28 @@ public class DropboxConnectorTests
             Assert.Contains("\"path\":\"/Docs\"", calls[0].Body);
             Assert.Equal("https://api.dropboxapi.com/2/files/list_folder/continue", calls[1].Url);
             Assert.Contains("\"cursor\":\"C1\"", calls[1].Body);
+        }
+    }
+
+    [Fact]
+    public void StoringAnEmptyFileStartsASessionThatTheFinishCommits()
+    {
+        using (var api = new FakeApi(call => FakeApi.Reply(call.Url.EndsWith("/start") ? "{\"session_id\":\"S1\"}" : "{\"name\":\"a.csv\"}")))
+        {
+            var cfg = MailAndFileServers.Cfg;
+            cfg.IsRunningIntegratedInSense = true;
+            var upload = (IGrpcUploadHandler)ConnectorFactoryTests.RunTable("DropboxConnector", "table=Store&dropboxUploadPath=/a.csv&" + Token, cfg: cfg)
+                .GetRowsThreadSafe(0).Single()[CONSTS.RAW_Table_Column_Name];
+
+            // The host streams an empty file: one empty range, then the end.
+            Assert.True(upload.WriteByteRange(new byte[0]));
+            Assert.False(upload.WriteByteRange(new byte[0]));
+            upload.Complete();
+
+            var calls = api.Calls.ToList();
+            Assert.Equal(new[] { "https://content.dropboxapi.com/2/files/upload_session/start", "https://content.dropboxapi.com/2/files/upload_session/finish" }, calls.Select(c => c.Url));
+            var finishArg = (string)calls[1].State.GetType().GetProperty("Header").GetValue(calls[1].State);
+            Assert.Contains("\"session_id\":\"S1\"", finishArg);
         }
     }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -31,9 +32,9 @@ public class QualtricsConnectorTests
     }
 
     [Fact]
-    public void ResponsesAreExportedPolledAndReadFromTheZippedCsvUnderTheChosenHeaderLine()
+    public void ResponsesAreExportedPolledAndReadFromTheZippedCsvUnderTheChosenHeaderLineAndQuotedLineBreaksStayInTheirCell()
     {
-        const string csv = "StartDate,Q1\nStart Date,How happy are you?\n{\"ImportId\":\"startDate\"},{\"ImportId\":\"QID1\"}\n2024-01-02 10:00:00,5\n2024-01-03 11:00:00,3\n";
+        var csv = "StartDate,Q1\nStart Date,How happy are you?\n{\"ImportId\":\"startDate\"},{\"ImportId\":\"QID1\"}\n2024-01-02 10:00:00,5\n2024-01-03 11:00:00,3\n";
         using (var api = new FakeApi(call =>
                    call.Method == eHTTPMethod.POST ? FakeApi.Reply("{\"result\":{\"percentComplete\":0,\"status\":\"inProgress\",\"progressId\":\"ES_1\"}}")
                    : call.Url.EndsWith("/ES_1") ? FakeApi.Reply("{\"result\":{\"percentComplete\":100,\"status\":\"complete\",\"fileId\":\"F_1\"}}")
@@ -45,6 +46,12 @@ public class QualtricsConnectorTests
             var calls = api.Calls.ToList();
             Assert.Equal(new[] { Exports, Exports + "/ES_1", Exports + "/F_1/file" }, calls.Select(c => c.Url));
             Assert.Contains("\"limit\":10", calls[0].Body);
+
+            // A quoted cell may hold a line break, in a header line as in an answer.
+            csv = "StartDate,Q1\nStart Date,\"How happy\nare you?\"\n{\"ImportId\":\"startDate\"},{\"ImportId\":\"QID1\"}\n2024-01-04 12:00:00,\"Very\nhappy\"\n";
+            var quoted = ConnectorFactoryTests.RunTable("QualtricsConnector", Query("Responses") + "&surveyId=" + Survey + "&csvHeaderRow=3").GetRowsThreadSafe(0);
+
+            Assert.Equal("Very" + Environment.NewLine + "happy", quoted.Single()["QID1"].ToString());
         }
     }
 

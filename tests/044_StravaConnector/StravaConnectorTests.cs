@@ -1,15 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using APIConnectorEngine.Dalnebex;
 using APIConnectorInterfaces;
 using APIConnectorInterfaces.Exceptions;
+using APIConnectorInterfaces.Tables_and_Data.Parameters;
 using Xunit;
 
 [Collection(FakeApi.Collection)]
 public class StravaConnectorTests
 {
     [Fact]
-    public void ActivitiesRefreshTheAccessTokenAndPageUntilAnEmptyPage()
+    public void ActivitiesRefreshTheAccessTokenAndPageUntilAnEmptyPageAndTheCodeExchangeKeepsTheAccessToken()
     {
         long expiresAt = (long)(DateTime.UtcNow.AddHours(6) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         using (var api = new FakeApi(call =>
@@ -30,6 +32,15 @@ public class StravaConnectorTests
             Assert.Contains("grant_type=refresh_token", refresh.Body);
             Assert.Contains("refresh_token=strava-r1", refresh.Body);
             Assert.Equal(new[] { 1, 2, 3 }, api.Calls.Skip(1).Select(c => int.Parse(Web.ParseQueryString(new Uri(c.Url).Query, true)["page"])));
+
+            // The code from the login screen is exchanged as the OAuth2 module does it: through the token parameter's implementation.
+            var oauth2 = new ConnectorFactory(new StandaloneFilter(new List<string>())).CreateConnectorWrapper("StravaConnector", ConnectorCfgBuilder.StandaloneTestServices)
+                .Connector.GetTableSet().GetAllParameters().OfType<ParameterOAuth2Token>().Single().OAuth2Implementation;
+            var token = oauth2.ConvertCodeToToken("code-1");
+
+            Assert.Equal("strava-a1", token.access_token);
+            Assert.Equal("strava-r1", token.refresh_token);
+            Assert.Contains("code=code-1", api.Calls.Last().Body);
         }
     }
 

@@ -10,7 +10,7 @@ using Xunit;
 public class WebConnectorTests
 {
     [Fact]
-    public void JsonToTableTurnsAJsonArrayIntoRowsAndAnXPathPicksTheRows()
+    public void JsonToTableTurnsAJsonArrayIntoRowsAndAnXPathPicksTheRowsAndAnEmptyCookieEntryIsSkipped()
     {
         const string json = "[{\"id\":1,\"name\":\"Oslo\"},{\"id\":2,\"name\":\"Bergen\"}]";
         using (var api = new FakeApi(call => FakeApi.Reply(json)))
@@ -21,12 +21,18 @@ public class WebConnectorTests
 
             Assert.Equal(new[] { "Oslo", "Bergen" }, all.GetRowsThreadSafe(0).Select(r => r["name"].ToString()));
             Assert.Equal("Bergen", picked.GetRowsThreadSafe(0).Single()["name"].ToString());
+
+            // A trailing separator leaves an entry without '=', which is skipped.
+            var withCookies = ConnectorFactoryTests.RunTable("WebConnector", "table=JsonToTable&cookies=" + Web.UrlEncode("a=1, ")
+                + "&url=" + Web.UrlEncode("https://api.example.com/cities"));
+
+            Assert.Equal(new[] { "Oslo", "Bergen" }, withCookies.GetRowsThreadSafe(0).Select(r => r["name"].ToString()));
             Assert.All(api.Calls, c => Assert.Equal(eHTTPMethod.GET, c.Method));
         }
     }
 
     [Fact]
-    public void RawXmlToTableSelectsTheXPathsNodesAndPostSendsTheBody()
+    public void RawXmlToTableSelectsTheXPathsNodesAndPostSendsTheBodyAndAPrefixedXPathReadsXmlWithSixNamespaces()
     {
         const string xml = "<feed><item><title>A</title></item><item><title>B</title></item></feed>";
         using (var api = new FakeApi(call => FakeApi.Reply(xml, contentType: "application/xml")))
@@ -38,6 +44,17 @@ public class WebConnectorTests
             var call = api.Calls.Single();
             Assert.Equal(eHTTPMethod.POST, call.Method);
             Assert.Equal("q=1", call.Body);
+        }
+
+        // Prefixes a to e go to the first five declared namespaces; a sixth gets none.
+        const string namespaced = "<feed xmlns:n1=\"urn:1\" xmlns:n2=\"urn:2\" xmlns:n3=\"urn:3\" xmlns:n4=\"urn:4\" xmlns:n5=\"urn:5\" xmlns:n6=\"urn:6\">"
+            + "<n1:item><title>A</title></n1:item><n1:item><title>B</title></n1:item></feed>";
+        using (new FakeApi(call => FakeApi.Reply(namespaced, contentType: "application/xml")))
+        {
+            var writer = ConnectorFactoryTests.RunTable("WebConnector", "table=RawXmlToTable&xpath=" + Web.UrlEncode("/feed/a:item")
+                + "&url=" + Web.UrlEncode("https://api.example.com/feed"));
+
+            Assert.Equal(new[] { "A", "B" }, writer.GetRowsThreadSafe(0).Select(r => r["title"].ToString()));
         }
     }
 
