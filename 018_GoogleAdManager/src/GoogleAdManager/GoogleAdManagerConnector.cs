@@ -94,10 +94,10 @@ namespace GoogleAdManager
             binding.Security.Mode = BasicHttpSecurityMode.Transport;
             // Allows very large SOAP responses, such as big PQL result sets, without a size fault.
             binding.MaxReceivedMessageSize = int.MaxValue - 1;
-            // The 120-minute send and receive timeouts match MAX_MINUTES, so a call is not cut off
+            // The send and receive timeouts are MAX_MINUTES, so a call is not cut off
             // before the polling limit.
-            binding.SendTimeout = TimeSpan.FromMinutes(120);
-            binding.ReceiveTimeout = TimeSpan.FromMinutes(120); // matching MAX_MINUTES 
+            binding.SendTimeout = TimeSpan.FromMinutes(MAX_MINUTES);
+            binding.ReceiveTimeout = TimeSpan.FromMinutes(MAX_MINUTES);
             #endregion
         }
 
@@ -553,11 +553,7 @@ namespace GoogleAdManager
                 // On cancellation this returns without downloading, and nothing is written to r.
                 if (r.Progress.Cancelled)
                     return;
-#pragma warning disable
-                // The literal 120 is the same value as MAX_MINUTES and binding's timeouts. Keep
-                // all three in step.
-                if (sw.Elapsed.TotalMinutes > 120)
-#pragma warning restore
+                if (sw.Elapsed.TotalMinutes > MAX_MINUTES)
                     throw new APIConnectorException("Report has exceeded "+MAX_MINUTES+" minutes execution time. This is a "+CONSTS.ProductName+ " defined setting - please contact us if you believe you require a longer threshold.", this);
 
             }
