@@ -1,5 +1,5 @@
 // STAND-IN, not the real library. Microsoft.Xrm.Tooling.Connector (CrmServiceClient) is served by no package
-// feed here, and Dynamics CRM is a server that cannot be had. This file holds only what 032_MSCRMConnector
+// feed here, and Dynamics CRM is a server that cannot be had. This file holds only what MSCRMConnector
 // calls: the connection-string constructor, OrganizationWebProxyClient, OrganizationServiceProxy and
 // LastCrmError. The organisation service it hands out is a plain stand-in over records kept in a JSON file:
 // it GETs {Url}/XRMServices/2011/Organization.svc (through the process's proxy, so the API stand-in answers
