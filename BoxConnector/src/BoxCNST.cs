@@ -24,7 +24,7 @@ namespace BoxConnector
     }
 
     /// <summary>
-    /// The table names under which SELS.cs's field initializers key its map; SELS.2.cs's static
+    /// The table names under which SELS.cs's field initializers key its map; SELS.StaticConstructor.cs's static
     /// constructor then builds the current map under the same names.
     /// </summary>
     internal static class Globals

@@ -1,367 +1,353 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Xml;
+
+using APIConnectorInterfaces.Tables_and_Data;
+using APIConnectorInterfaces.Tables_and_Data.Parameters;
+using APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules;
+using APIConnectorInterfaces.Tables_and_Data.Sels;
 using APIConnectorInterfaces;
-using APIConnectorInterfaces.Exceptions;
 using APIConnectorInterfaces.Helpers;
 using APIConnectorInterfaces.HTTP_and_Authorisation;
-using APIConnectorInterfaces.HTTP_and_Authorisation.OAuth2;
+using APIConnectorInterfaces.Interfaces.Connector_Interfaces;
 using APIConnectorInterfaces.Interfaces.Connector_Services;
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
-using System.Net;
-using System.Xml;
 
 namespace SugarCRMConnector
 {
-    public class SugarCRMAPI
+    public class SugarCRMConnector : APIConnectorBase
     {
-        private readonly IHttpHelper _httpHelper;
-        private readonly IAPIUsageTracker _tracker;
-        private readonly string _baseUrl;
-        private readonly string _apiUrl;
-        private readonly IDataHelper _dataHelper;
-        private readonly IOAuth2AccessTokenCachingService _tokenCacher;
+		private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pCustomRequest;
+		private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pCustomRequestXml;
+		private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pUserName;
+		private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pPwd;
+	    private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pPlatform;
+		private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pBaseUrl;
+	    private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pModuleName;
+        private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple pXPath;
+		/// <summary>
+		/// Each name here becomes a table, and it is also the module name sent to the API, so the
+		/// spelling must match the API.
+		/// </summary>
+		private readonly List<string> MODULES = new List<string> {
+		"Accounts",
+		"Contacts",
+		"Leads",
+		"Opportunities",
+		"Forecasts",
+		"Meetings",
+		"Calls",
+		"Tasks",
+		"Products",
+		"Reports",
+		"Notes",
+		"Contracts",
+		};
+		
+		private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple _pMaxNum;
+	    private APIConnectorInterfaces.Tables_and_Data.Parameters.ParameterSimple _pOrderBy;
+		
+	    public override string Name { get { return "Garvovex SugarCRM Connector"; } } 
+		public override string HelpUrl { get { return APIConnectorInterfaces.APIConnectorBase.ConvertHelpIdToURL("helpid:SugarCRM_connector"); } }
 
-        private readonly string _apiVersion = "v11";
-
-        public readonly ILogger Logger;
-        private string _userName;
-        private string _pwd;
-        private string _platform;
-
-        public SugarCRMAPI(IDataHelper dataHelper, IHttpHelper httpHelper, IAPIUsageTracker tracker, ILogger logger, string baseUrl, IOAuth2AccessTokenCachingService tokenCacher)
+        
+        public override string APIVersion { get { return "v11"; } }
+        
+		/// <summary>
+		/// A new API object is built for each request from the copied inputs, with credentials set
+		/// before any call.
+		/// </summary>
+		private SugarCRMAPI GetSugarCrmConn(Inputs i)
         {
-            _dataHelper = dataHelper;
-            _httpHelper = httpHelper;
-            _tracker = tracker;
-            _tokenCacher = tokenCacher;
-            Logger = logger;
+            var conn = new SugarCRMAPI(DataHelper, this.HostServices.GetHttpHelper(false), this.HostServices.APICallTracker, this.Logger, i.baseUrl, this.HostServices.OAuth2AccessTokenCachingService);
+		    conn.SetCreds(i.userName, i.pwd, i.platform);
+		    return conn;
+		}
 
-            httpHelper.ConfigureRequest += delegate (object _, HttpHelperBeforeRequestEventArgs req)
+        protected override void PopulateTableSet(TableSet ts)
+        {
+			// Columns come from the first page only, so fields that appear only in later pages are
+			// not included.
+			var noteAboutColumns = "Note - the columns will be based on the first page of data returned from the API only.";
+
+			
+		    pBaseUrl = new ParameterSimple("baseUrl") { Label = "Base Url", Notes = @"e.g. https://demo.sugaropencloud.eu/xxxx/yyyy/zzzz", ParameterMode = eInputParameterMode.OPTIONAL, Type = eInputParameterType.STRING, AdditionalUrlParameterMode = eIncludeInAdditionalUrlParametersMode.INCLUDE_IN_QUERYSTRING_AND_IN_CACHING_SERVICE, IsConnectionParam = true };
+			
+			pBaseUrl.AddValidationRule(new HttpHttpsValidationRule(this.HostServices.Environment.IsRunningIntegratedInSense));
+            // Localhost is blocked when running inside Sense, or when the environment does not
+            // allow localhost access.
+            pBaseUrl.AddValidationRule(new BlockLocalhostUrlValidationRule(this.HostServices.Environment.IsRunningIntegratedInSense || !this.HostServices.Environment.AllowLocalHostAccess));
+		    pUserName = new ParameterSimple("userName") { Label = "Username", ParameterMode = eInputParameterMode.OPTIONAL, Type = eInputParameterType.STRING, AdditionalUrlParameterMode = eIncludeInAdditionalUrlParametersMode.INCLUDE_IN_QUERYSTRING_AND_IN_CACHING_SERVICE, IsConnectionParam = true};
+		    
+            // Stored encrypted and shown masked. It is still part of the query string and caching
+            // key, so it is part of the connection identity.
+            pPwd = new ParameterSimple("passwordEncrypted") { Label = "Password", ParameterMode = eInputParameterMode.OPTIONAL, Type = eInputParameterType.STRING, UiType = eParameterExUIType.PASSWORD_WITH_EYE, Encrypted = true, AdditionalUrlParameterMode = eIncludeInAdditionalUrlParametersMode.INCLUDE_IN_QUERYSTRING_AND_IN_CACHING_SERVICE, IsConnectionParam = true };
+
+			// The platform value is part of the connection and caching identity. Two connections
+			// on one platform share one server session, so a changing value would start new
+			// sessions.
+			pPlatform = new ParameterSimple("platform") { Label = "Platform", ParameterMode = eInputParameterMode.OPTIONAL, DefaultValue = "base", Notes = @"For a given platform, the REST API only allows a single session at a time. You can use this if needed to isolate this connection. Do not use random or changing values.", AdditionalUrlParameterMode = eIncludeInAdditionalUrlParametersMode.INCLUDE_IN_QUERYSTRING_AND_IN_CACHING_SERVICE, IsConnectionParam = true };
+
+			pModuleName = new ParameterSimple("moduleName") { Label = "Custom Module Name", Notes = @"This may be case sensitive.", ParameterMode = eInputParameterMode.REQUIRED, Type = eInputParameterType.STRING };
+
+			pCustomRequest = new ParameterSimple("customRequest") { Label = "Custom Request", Notes = @"You should only enter the part after the base URL you set in the connection. E.g. if you want to make a request to http://www.YOUR_BASE_URL.com/customodule?param=value, you should enter only 'customodule?param=value' for the Custom Request. Note that the value may be case sensitive.", ParameterMode = eInputParameterMode.REQUIRED, Type = eInputParameterType.STRING };
+
+		    // This uses the same URL parameter name as pCustomRequest but a separate id, so
+		    // CustomRequestAsXml keeps its own value and notes.
+		    pCustomRequestXml = new ParameterSimple("customRequest","customRequestForAsXML") { Label = "Custom Request", Notes = @"e.g. 'Contacts/count'. Note - this may be case sensitive.", ParameterMode = eInputParameterMode.REQUIRED, Type = eInputParameterType.STRING };
+
+            pXPath = new ParameterSimple("xPath") { Label = "XPath", Notes = @"Used to select a particular table from an XML document. e.g. DATA/modules/*. Run CustomRequestAsXml first and inspect the result to find what you need to use this input. Note this table will only filter out duplicates if the default XPath is not changed." , DefaultValue = "DATA/records", ParameterMode = eInputParameterMode.REQUIRED};
+
+		    _pMaxNum = new ParameterSimple("max_num"){Label = "Maximum Results", ParameterMode = eInputParameterMode.REQUIRED, Type = eInputParameterType.INTEGER, Minimum = 1};
+            _pOrderBy = new ParameterSimple("order_by") { Label = "Order By", Notes = @"Example: name:DESC,account_type:DESC,date_modified:ASC", ParameterMode = eInputParameterMode.REQUIRED, Type = eInputParameterType.STRING, UiType = eParameterExUIType.DEFAULT, DefaultValue = "", AdditionalUrlParameterMode = eIncludeInAdditionalUrlParametersMode.BODY };
+
+            // A connection check table only needs credentials and the base URL; platform stays
+            // optional.
+            tableSet.AddTableDefinition("CanAuthenticate").SetIsConnectionCheckTable("Status", "OK", "Status").AsRequired(pUserName, pPwd, pBaseUrl).AsOptional(pPlatform).SetNotes(CONSTS.BUILD_CAN_AUTH_DESCRIPTION_MULTIPLE_REVOKE_URLS(GetRevokeAccessUrlList()));
+            MODULES.ForEach(m =>
             {
-                // Requests made without a token in State get neither the JSON content type nor the
-                // OAuth-Token header.
-                if (req.State == null) { return; }
-                req.WebRequest.ContentType = "application/json";
-                req.WebRequest.Headers["OAuth-Token"] = req.State.ToString();
-            };
+                tableSet.AddTableDefinition(m).SetNotes($"Retrieves records from the {m} module. <br/><br/> " + noteAboutColumns).AsRequired(pUserName, pPwd, pBaseUrl).AsOptional(pPlatform, _pMaxNum, _pOrderBy);
+            });
+            tableSet.AddTableDefinition("CustomModule").AsRequired(pUserName, pPwd, pBaseUrl, pModuleName).AsOptional(pPlatform, _pMaxNum, _pOrderBy).SetNotes("Allows you to retrieve a custom module - specify the custom module's name and the connector will attempt to retrieve all the records. <br/><br/> " + noteAboutColumns);
+            tableSet.AddTableDefinition("CustomRequest").AsRequired(pUserName, pPwd, pBaseUrl).AsOptional(pPlatform).AsRequired(pCustomRequest).AsOptional(pXPath, _pMaxNum).SetNotes($"Allows you to retrieve, for example <a href='{HelpUrl}' target='_blank'>related records</a>, for a module.<br /><br />This table will attempt to page through any records elements in the returned XML, including automatically paging through result sets.<br /><br />" + noteAboutColumns);
+            tableSet.AddTableDefinition("CustomRequestAsXml").SetIsRaw(TableDefinition.eRawDataType.XML).AsRequired(pUserName, pPwd, pBaseUrl, pCustomRequestXml).AsOptional(pPlatform).SetNotes(@"Allows you to run a custom request and receive the results as XML.<br /><br />For example you could run 'Contacts/count' to get a count of all the Contacts.<br /><br />" + noteAboutColumns);
 
-            if (!baseUrl.EndsWith("/")) { baseUrl = baseUrl + "/"; }
-            _baseUrl = baseUrl;
-            _apiUrl = baseUrl + "rest/" + _apiVersion;
         }
 
+        static readonly string DefaultDateTimeFormat = CONSTS.FormatStrings.DATE_TIME_FORMAT_STRING_WITH_TIMEZONE_K;
+        static readonly string DefaultDateFormat = "yyyy-MM-dd";
         /// <summary>
-        /// Sets required access data
+        /// Known date columns get fixed types so they are not left to automatic detection.
+        /// date_closed_timestamp is kept as a string on purpose. Keys must match API field names
+        /// exactly.
         /// </summary>
-        /// <param name="userName"></param>
-        /// <param name="pwd"></param>
-        /// <param name="platform"></param>
-        public void SetCreds(string userName, string pwd, string platform)
+        static readonly Dictionary<string, DataTypeInfo> ColumnNameToDataTypeInfo = new Dictionary<string, DataTypeInfo>
         {
-            _userName = userName;
-            _pwd = pwd;
-            _platform = platform;
-        }
+            ["date_entered"] = new DataTypeInfo { DataType = eDataType.DateTime, DateFormat = DefaultDateTimeFormat },
+            ["date_modified"] = new DataTypeInfo { DataType = eDataType.DateTime, DateFormat = DefaultDateTimeFormat },
+            ["date_start"] = new DataTypeInfo { DataType = eDataType.DateTime, DateFormat = DefaultDateTimeFormat },
+            ["date_end"] = new DataTypeInfo { DataType = eDataType.DateTime, DateFormat = DefaultDateTimeFormat },
+            ["date_due"] = new DataTypeInfo { DataType = eDataType.DateTime, DateFormat = DefaultDateTimeFormat },
+            ["date_closed"] = new DataTypeInfo { DataType = eDataType.Date, DateFormat = DefaultDateFormat },
+            ["date_closed_timestamp"] = new DataTypeInfo { DataType = eDataType.String },
+        };
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("StyleCop.CSharp.ReadabilityRules", "SA1134:Attributes should not share line", Justification = "Reviewed.")]
+        class Inputs { internal string userName; internal string pwd; internal string platform; internal string baseUrl; internal string moduleName; internal string customRequest;
+            internal string customRequestForAsXml; internal string xPath; internal int? max_num; internal string orderBy; }
 
-        public void ListModule(string name, Func<List<XmlNode>, bool> xmlNodeListFunc, string orderBy, int? maxNum, string xPath, string tableName)
+        protected override void onRequestTable(RequestPackage r)
         {
-            var urlFriendlyQuestionMarkSeparator = name.Contains("?") ? "&" : "?";
-            // The {0} placeholder is filled with the offset on each page by string.Format. Any
-            // brace in name would make that format call throw.
-            var url = name + urlFriendlyQuestionMarkSeparator + "offset={0}";
-
-            int sugarMaxNumPerPage = 100, 
-                desiredMaxNum = maxNum ?? Int32.MaxValue,
-                offset = 0, 
-                page = 1,
-                currentDesiredResultSetCount = 0;
-            var dupeTrack = new DuplicateXmlNodeTracker("id");
-
-            // The page size is never larger than the wanted total. For example, maxNum 25 requests
-            // max_num=25 rather than 100.
-            if (maxNum != null && maxNum < sugarMaxNumPerPage) { sugarMaxNumPerPage = maxNum.Value; }
-            url += string.Format("&max_num={0}", sugarMaxNumPerPage); // test: sets page size
-            if (!string.IsNullOrEmpty(orderBy)) { url += "&order_by=" + Web.UrlEncode(orderBy); }
-            
-            while (true)
+            // Take snapshot of bound variables used for filtering. (only a few in this case, but could be many in more complicated cases).
+            Inputs i = new Inputs();
+            // The parameter values are copied inside the thread-safe callback, so later requests
+            // that change the shared parameters cannot alter this request's inputs.
+            tableSet.ValidateAndUpdateParameterCurrentValuesThreadSafe(r, () => 
+			{
+			    i.userName = pUserName.CurrentValue;
+                i.pwd = pPwd.CurrentValue; 
+				i.baseUrl = pBaseUrl.CurrentValue;
+				i.platform = pPlatform.CurrentValue;
+				i.moduleName = pModuleName.CurrentValue;
+				i.customRequest = pCustomRequest.CurrentValue;
+                i.xPath = pXPath.CurrentValue;
+				i.customRequestForAsXml = pCustomRequestXml.CurrentValue;
+				i.max_num = _pMaxNum.CurrentValueAsInt();
+                i.orderBy = _pOrderBy.CurrentValue;
+			});
+			
+            // The connection check never throws. A failure is written as the Status row, with the
+            // HTTP response body added when there is one, so the host sees a value other than
+            // "OK".
+            if (r.TableName == "CanAuthenticate")
             {
-                try
+
+                using (var t = DataHelper.CreateEmptyDataTable("Status"))
                 {
-                    var theURL = string.Format(url, offset);
-                    var drillInfo = TrackingInfo.TableAndPage(tableName, page);
-                    var resp = MakeRequest(theURL, drillInfo).ReadString();
-                    // Use the standard document name of "DATA".
-                    var doc = this._dataHelper.ConvertJsonToXml(resp, key => string.IsNullOrEmpty(key) ? "_blank_" : key, "DATA");
-
-                    if (xmlNodeListFunc != null)
+                    try
                     {
-                        var list = new List<XmlNode>();
-                        if (string.IsNullOrEmpty(xPath)) { xPath = "DATA/records"; }
-                        var results = doc.SafeSelectNodes(xPath);
-                        // An empty result is an error only for a custom XPath. The default records
-                        // path may legitimately return no rows.
-                        if(results.Count == 0 && xPath != "DATA/records") { throw new APIConnectorException("No results returned, invalid XPath", this); }
-                        // only return up to the number of nodes that are required, even if the set is bigger
-                        foreach (XmlNode node in results)
+                        var conn = GetSugarCrmConn(i);
+                        // Auth(true) signs in again even when a login is already held, so the
+                        // check tests the current credentials and not a stored session.
+                        conn.Auth(true);
+                        t.Rows.Add("OK");
+                    }
+                    catch (System.Exception ex)
+                    {
+                        var msg = ex.Message;
+                        var webexd = WebExceptionDetails.FindAndParseWebException(ex);
+                        if (webexd != null)
                         {
-                            // If its not a record, add all the data.
-                            if (xPath != "DATA/records") {
-                                // Nodes from a custom XPath are neither de-duplicated nor counted
-                                // by the tracker. Only this local counter limits them, and the
-                                // break leaves just the node loop.
-                                list.Add(node);
-                                currentDesiredResultSetCount++;
-                                if (currentDesiredResultSetCount < desiredMaxNum) {
-                                    continue;
-                                } else {
-                                    break;
-                                }
-                            }
-
-                            // Track returns true for an id already seen, so each id is added only
-                            // once across all pages.
-                            if (!dupeTrack.Track(node)) { //avoid duplicate rows getting into the data set!
-                                list.Add(node);
-                                if (dupeTrack.UniqueCount >= desiredMaxNum) { break; }
+                            var body = webexd.ResponseBody;
+                            if (!string.IsNullOrEmpty(body))
+                            {
+                                msg = msg + " " + body;
                             }
                         }
-
-                        // The callback returning true stops paging after this page, even if the
-                        // service offers more.
-                        if (xmlNodeListFunc(list)) { break; }
+                        t.Rows.Add(msg);
                     }
-                    var nextOffset = doc.SelectSingleNode("DATA/next_offset").EXT_ParseInnerTextAsInt();
-                    // Paging continues only while next_offset is present, non-negative, different
-                    // from the current offset, and fewer unique records than wanted have been
-                    // collected. Any other case ends the loop.
-                    if (nextOffset.HasValue && offset != nextOffset.Value && nextOffset.Value > -1 && dupeTrack.UniqueCount < desiredMaxNum) //next offset set to same as current/-1 when no more records
-                    {
-                        offset = nextOffset.Value;
-                    }
-                    else { break; }
-                    // This is reached only after the offset has moved. UniqueCount stays 0 when a
-                    // custom XPath is used, so paging then stops once next_offset reaches the
-                    // wanted count.
-                    if (dupeTrack.UniqueCount == 0 && nextOffset >= desiredMaxNum) { break; }
+                    r.Write(t);
                 }
-                catch (Exception ex)
+                return;
+            }
+
+            if (r.TableName == "CustomRequestAsXml")
+            {   
+                var conn = GetSugarCrmConn(i);
+                // AuthIfNecessary(false) reuses an existing session when it can and signs in only
+                // when it must.
+                conn.AuthIfNecessary(false);
+                    
+                var customRequest = i.customRequestForAsXml;
+				var json = conn.MakeRequest(customRequest, TrackingInfo.Table(r.TableName, ExtraInfo.Create(customRequest))).ReadString();
+                // A top-level JSON array is wrapped in an object so the XML gets a single DATA
+                // root, e.g. "[1,2]" becomes "{DATA: [1,2]}".
+                if (json.StartsWith("["))
                 {
-                    // Failures from the request, the conversion and the callback are all wrapped
-                    // here with the page number and table name.
-                    throw new APIConnectorException(string.Format("There was an error processing page {0} of {1} ({2}).", page, tableName, ex.Message), this, ex);
+                    json = "{DATA: " + json + "}";
                 }
-                page++;
-            }
-
-            // Duplicates have already been dropped from the results; the warning only records how
-            // many were seen.
-            if (dupeTrack.DuplicateCount > 0)
-            {
-                Logger.Warn(this, string.Format("{0} duplicates found in {1} - these should have been removed in the results set.", dupeTrack.DuplicateCount, name));
-            }
-        }
-
-        public string Ping()
-        {
-            string opName = @"/ping";
-            return MakeRequest(opName, TrackingInfo.Operation(opName)).ReadString();
-        }
-
-        public IHttpHelperBasicResponse MakeRequest(string method, TrackingInfo trackingInfo)
-        {
-            try
-            {
-                var token = AuthIfNecessary();
-                // Callers may pass "ping" or "/ping"; both produce the same path under the API
-                // URL.
-                if (!method.StartsWith("/")) { method = "/" + method; }
-                var requestStarted = DateTime.Now;
-                var r = _httpHelper.MakeRequest(eHTTPMethod.GET, _apiUrl + method, null, token);
-                // Only a call that completes without throwing is tracked. A failed first attempt
-                // leaves no usage record.
-                _tracker.TrackAPICall(requestStarted, trackingInfo.AddAttempt("Attempt 1"));
-                return r;
-            }
-            catch (Exception ex)
-            {
-                var webEx = WebExceptionDetails.FindAndParseWebException(ex);
-                if (webEx != null)
+                
+                var wereAnyBlankReplacementsMade = false;
+                // JSON keys become XML element names, and an empty name is not allowed, so empty
+                // keys are renamed "_blank_".
+                var xml = Json.JsonToXml(json, "DATA", (key) =>
                 {
-                    // A 401 gets one retry with a freshly requested token, which also overwrites
-                    // the cached one. If the retry fails, that exception leaves the method
-                    // unwrapped.
-                    if (webEx.HttpStatusCode == System.Net.HttpStatusCode.Unauthorized)
+                    if (string.IsNullOrEmpty(key))
                     {
-                        //back-off and try again
-                        Logger.Trace(this, string.Format("Error on first attempt to request {0}, will attempt to re-authenticate and retry. Exception: {1}", method, ex));
-                        var token = Auth(false);
-                        var requestStarted = DateTime.Now;
-                        var r = _httpHelper.MakeRequest(eHTTPMethod.GET, _apiUrl + method, null, token);
-                        _tracker.TrackAPICall(requestStarted, trackingInfo.AddAttempt("Attempt 2"));
-                        return r;
+                        wereAnyBlankReplacementsMade = true;
+                        return "_blank_";
                     }
-                    // Other HTTP failures report only the status code; the original exception is
-                    // kept as the inner exception.
-                    throw new APIConnectorException(string.Format("There was an error making a request ({0}).", webEx.HttpStatusCode), this, ex);
+                    else
+                    {
+                        return key;
+                    }
+                });
+                
+                r.WriteRawXml(xml.OuterXml);
+                return;
+            }
+            if (this.HostServices.Environment.IsRunningIntegratedInSense &&  r.Environment == eEnvironment.TableEditor_PreviewRows)
+            {
+                // Preview is capped at the host's preview row limit. A missing max_num, or one
+                // above the limit, becomes the limit; a smaller value is kept.
+                i.max_num = (i.max_num.HasValue && i.max_num <= CONSTS.SENSE_PREVIEW_ROW_LIMIT) ? i.max_num : CONSTS.SENSE_PREVIEW_ROW_LIMIT;
+			
+			}
+		 
+            var conn1 = GetSugarCrmConn(i);
+            conn1.AuthIfNecessary(false);
+            
+            // CustomModule and CustomRequest go through the same listing path. Only the module or
+            // request text passed on changes.
+            if (MODULES.Contains(r.TableName) || r.TableName == "CustomModule" || r.TableName == "CustomRequest")
+            {
+                string moduleName = r.TableName;
+                if (r.TableName == "CustomModule")
+                {
+                    moduleName = i.moduleName;
+                } else if (r.TableName == "CustomRequest")
+                {
+                    moduleName = i.customRequest;
                 }
-                throw new APIConnectorException("There was an error making a request (" + ex.Message + ").", this, ex);
+                var count = 0;
+                // Write handler - called for each chunk of rows as they arrive.
+                Func<List<XmlNode>, bool> writeHandler = (nodes) =>
+                {
+                    using (var t = DataHelper.AutoConvertToDataTable(nodes))
+                    {
+                        // Types are set for each chunk because each chunk is built into its own
+                        // table.
+                        DataHelper.SetKnownColumnTypes(t, ColumnNameToDataTypeInfo);
+                        
+                        r.Write(t);
+					}
+					
+					
+					// The running count goes back to 0 once it reaches 1000, so the progress value
+					// stays within the 1000 total passed to Progress.Set.
+					count += nodes.Count;
+					// Must report on progress to allow the user to cancel.
+					if (count >= 1000)
+					{
+						count = 0;
+					}
+					r.Progress.Set(1000, count, count.ToString() + " items extracted.");
+					// Returning true stops ListModule from fetching further pages, which is how a
+					// user cancel takes effect.
+					return r.Progress.Cancelled;
+                };
+                // xPath is only set for CustomRequest; the other tables pass whatever the
+                // parameter currently holds, and its default is DATA/records.
+                conn1.ListModule(moduleName, writeHandler, i.orderBy, i.max_num, i.xPath, r.TableName);
             }
         }
 
-        /// <summary>
-        /// Requests the export of a module. The response is not processed and null is returned.
-        /// </summary>
-        public DataTable ExportCSV(string moduleName)
+
+        public override string[] GetAdditionalFields(string tableName, string columnName, string qualifier)
         {
-            var opName = String.Format(@"{0}/export", moduleName);
-            MakeRequest(opName, TrackingInfo.Operation(opName));
-            // The export is only triggered; the response is discarded and callers always receive
-            // null.
+            
+            if (ColumnNameToDataTypeInfo.ContainsKey(columnName))
+            {
+                var dt = ColumnNameToDataTypeInfo[columnName];
+                if (dt.DataType == eDataType.DateTime)
+                {
+                    // The column holds text of the form YYYY-MM-DDThh:mm:ss plus a zone. left(,10)
+                    // takes the date part, and mid(,12,8) skips the separator at position 11 and
+                    // takes the eight characters of hh:mm:ss.
+                    return new string[] { 
+                    GetAdditionalFieldsHelper.Timestamp($"left({columnName}, 10) & ' ' & mid({columnName}, 12, 8)", "YYYY-MM-DD hh:mm:ss", qualifier, columnName),
+                    GetAdditionalFieldsHelper.Date($"left({columnName}, 10)", "YYYY-MM-DD", qualifier, columnName), 
+                    GetAdditionalFieldsHelper.Time($"mid({columnName}, 12, 8)", "hh:mm:ss", qualifier, columnName)
+
+                    };
+                }
+                else if (dt.DataType == eDataType.Date)
+                {
+                    // Date-only columns already use YYYY-MM-DD, so the whole value is used with no
+                    // slicing.
+                    return new string[] { 
+                    GetAdditionalFieldsHelper.Date($"{columnName}", "YYYY-MM-DD", qualifier, columnName)
+                    
+                    };
+                }
+            }
+            // Null means no additional fields for this column.
             return null;
         }
+       
+       
+        
+        public override IEnumerable<UsefulLink> GetAPIDocs() { return UsefulLink.Single("REST API v11 Docs", "https://support.sugarcrm.com/Documentation/Sugar_Developer/Sugar_Developer_Guide_9.3/Integration/Web_Services/REST_API/", ""); }
 
-        /// <summary>
-        /// Gets the cache key to use for the access token
-        /// </summary>
-        /// <returns></returns>
-        private string GetTokenCacheKey()
+		public override APIConnectorInterfaces.Interfaces.Connector_Interfaces.IRequiredPermissions 
+        GetRequiredPermissions()
         {
-            // Every credential (the password only as a hash) and the base URL are part of the key,
-            // so changing any of them misses the cache and forces a new sign-in.
-            return this._userName + "_" + Util.Sha1HashNotSecure(this._pwd) + "_" + this._platform + "_" + this._baseUrl;
+            // When a base URL is saved, only that URL is declared as a needed permission.
+            // Otherwise the base class decides.
+            var u = Settings.GetSetting("baseUrl", "").ToString();
+            if (!string.IsNullOrEmpty(u)) {
+                return new SimpleRequiredPermissionsList(new string[] { u });
+
+            }
+            return base.GetRequiredPermissions();
+        }
+       
+	    public override APIConnectorInterfaces.Interfaces.Connector_Interfaces.ePriceBand GetPriceBand()
+        {
+            return APIConnectorInterfaces.Interfaces.Connector_Interfaces.ePriceBand.A;
+        }
+	    public override string LefAttributeName
+        {
+            get
+            {
+                return "SUGARCRM";
+                
+            }
         }
 
-        /// <summary>
-        /// Gets called on every API request to check if the authentication token is still valid.  If not, 
-        /// it will request a new one and store it in the cache.
-        /// </summary>
-        /// <param name="forceAuth">Set to true to force an auth request</param>
-        /// <returns></returns>
-        public string AuthIfNecessary(bool forceAuth = false)
+	    public override IEnumerable<UsefulLink> GetAPITermsOfUse()
         {
-            if (forceAuth)
-            {
-                return Auth(false);
-            }
-
-            CachedOAuth2AccessToken authObj = null;
-
-            try
-            {
-                // A failure to read the cache is treated the same as an empty cache.
-                authObj = this._tokenCacher.Get(this.GetTokenCacheKey());
-            } 
-            catch (Exception ex)
-            {
-                // Can't get the access token, log it and continue.
-                this.Logger.Warn(this, ex, "Could not get access token!");
-            }
-
-            // If we don't have a cached token, auth.
-            if (authObj == null)
-            {
-                return this.Auth(false);
-            }
-
-            // If the access token has expired, reauth.
-            if (!authObj.Expires.HasValue)
-            {
-                // A cached entry with no expiry is an error rather than a trigger to sign in
-                // again.
-                throw new APIConnectorException("Cached token for SugarCRM had null expiry.", this);
-            }
-
-            // Expires already includes the 60-second margin set in SugarCRMAuthResp.
-            if (DateTime.Now > authObj.Expires.Value)
-            {
-                return this.Auth(false);
-            }
-
-            return authObj.AccessToken;
-        }
-
-        /// <summary>
-        /// Gets an auth token.  It's basically the same as a password at this point and should be treated with the same
-        /// level of care.
-        /// </summary>
-        /// <returns>A new auth token.</returns>
-        public string Auth(bool isCanAuthenticateTableCall)
-        {
-            // Credentials are escaped only for backslash and quote before being placed in the JSON
-            // string. A null value becomes an empty string inside the quotes.
-            var authData = "{\"grant_type\" : \"password\",\"username\" : \"" + JsonEscape(_userName) + "\",\"password\" : \"" + JsonEscape(_pwd) + "\",\"client_id\" : \"sugar\",\"client_secret\" : \"\",\"platform\": \"" + JsonEscape(_platform) + "\"}";
-            // The CanAuthenticate table tag lets credential checks be counted apart from ordinary
-            // sign-ins.
-            var drillInfo = isCanAuthenticateTableCall ? TrackingInfo.Table("CanAuthenticate") : TrackingInfo.Operation("Authenticate");
-
-            /* example result 
-            {
-              "access_token": "<access_token>",
-              "expires_in": 3600,
-              "token_type": "bearer",
-              "scope": "",
-              "refresh_token": "<refresh_token>",
-              "refresh_expires_in": 12900,
-              "download_token": "<download_token>"...
-            }*/
-
-            var requestStart = DateTime.Now;
-            string resp = _httpHelper.Post(_baseUrl + "rest/" + _apiVersion + "/oauth2/token", authData);
-            _tracker.TrackAPICall(requestStart, drillInfo);
-            SugarCRMAuthResp auth = Json.FromJson<SugarCRMAuthResp>(resp);
-
-            // Cache the token for next time.
-            try
-            {
-                // A failed save does not fail the sign-in; the token is still returned, and the
-                // next call simply signs in again.
-                this._tokenCacher.Save(this.GetTokenCacheKey(), new CachedOAuth2AccessToken {
-                    AccessToken = auth.access_token,
-                    Expires = auth.Expires,
-                    Notes = "Created " + DateTime.Now.EXT_ToStringInvariant(APIConnectorInterfaces.CONSTS.FormatStrings.DATE_TIME_FORMAT_STRING)
-                });
-            }
-            catch(Exception ex)
-            {
-                // Can't save the access token, log it and continue.
-                this.Logger.Warn(this, ex, "Could not save access token!");
-            }
-
-            Logger.Trace(this, string.Format("Authenticated at {0}, Expires {1}s", auth.AuthenticatedAt.EXT_ToStringInvariant(APIConnectorInterfaces.CONSTS.FormatStrings.DATE_TIME_FORMAT_STRING), auth.Expires));
-            return auth.access_token;
-        }
-
-        private static string JsonEscape(string value)
-        {
-            // Null is passed through unchanged so the concatenation in Auth still works.
-            if (value == null) { return null; }
-            return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
+			return Enumerable.Empty<UsefulLink>();
         }
     }
-
-    public class SugarCRMAuthResp
-    {
-        public string access_token;
-        public int expires_in;
-        public string token_type;
-        public string scope;
-        public string refresh_token;
-        public int refresh_expires_in;
-        public string download_token;
-        public readonly DateTime AuthenticatedAt;
-
-        public SugarCRMAuthResp()
-        {
-            this.AuthenticatedAt = DateTime.Now;
-        }
-
-        /// <summary>
-        /// Expiry is set 60 seconds early so a token is replaced before the service rejects it. For
-        /// example, expires_in 3600 gives AuthenticatedAt plus 3540 seconds. AuthenticatedAt is
-        /// taken when the object is constructed during deserialisation, so the response is already
-        /// in hand.
-        /// </summary>
-        public DateTime Expires { get { return this.AuthenticatedAt.AddSeconds(this.expires_in - 60); } }
-    }
+	
 }
