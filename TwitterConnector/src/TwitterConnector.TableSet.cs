@@ -243,18 +243,18 @@ namespace TwitterConnector
                 AsRequired(pRequestStamp).
                 SetNotes($"Returns info about the call made to FollowerIds with the {this.pRequestStamp.Key} parameter, for example whether the call was rate limited and the cursor to retrieve the next set of results.<br /><br />This should be called after the FollowerIds table with the same request stamp parameter.").
                 SetTags("Common Tables");
-            // Both info tables are marked with weak-reference requirements, while their parents
-            // are marked as Peekaboo database tables. The flags are set before the tables are
+            // Both info tables are marked as needing the data their parents store, and the parents
+            // as storing state for them. The flags are set before the tables are
             // linked and registered below, so the settings are in place when the parents are added
             // to the table set.
-            postFollowerIdsInfo.AddSpecialTableRequirements(eSpecialTableRequirement.WeakReferenceTables);
-            postFriendIdsInfo.AddSpecialTableRequirements(eSpecialTableRequirement.WeakReferenceTables);
+            postFollowerIdsInfo.AddSpecialTableRequirements(eSpecialTableRequirement.RequiresStoredDataFromRelatedTable);
+            postFriendIdsInfo.AddSpecialTableRequirements(eSpecialTableRequirement.RequiresStoredDataFromRelatedTable);
 
             friendIds.AddLinkedTable(postFriendIdsInfo);
             followerIds.AddLinkedTable(postFollowerIdsInfo);
 
-            friendIds.AddSpecialTableRequirements(eSpecialTableRequirement.PeekabooDatabaseTable);
-            followerIds.AddSpecialTableRequirements(eSpecialTableRequirement.PeekabooDatabaseTable);
+            friendIds.AddSpecialTableRequirements(eSpecialTableRequirement.CanStoreStateForRelatedTable);
+            followerIds.AddSpecialTableRequirements(eSpecialTableRequirement.CanStoreStateForRelatedTable);
 
             // The FollowerIds and FriendIds parents are only now added to the set, after linking
             // and flagging are complete. Their linked info tables travel with them.

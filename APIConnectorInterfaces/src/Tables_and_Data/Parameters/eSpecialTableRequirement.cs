@@ -42,8 +42,6 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
         RAW_FILE_SYSTEM_ACCESS = WritesDataToDisk,
         ApplicationTypeLocal = WritesDataToDisk,
         CanWriteNotInBackground = WritesDataToDisk,
-        RequiresLocalFileSystemAccessForDataLoad = ReadsDataFromDisk,
-        PeekabooDatabaseTable = CanStoreStateForRelatedTable,
-        WeakReferenceTables = RequiresStoredDataFromRelatedTable
+        RequiresLocalFileSystemAccessForDataLoad = ReadsDataFromDisk
     }
 }
