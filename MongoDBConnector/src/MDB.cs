@@ -290,15 +290,15 @@ namespace MongoDBConnector
 
                             if (isRaw)
                             {
-                                // Raw mode writes each document straight out and never adds rows
-                                // to dt.
+                                // Raw mode writes each document straight out, in the sending pass
+                                // only, and never adds rows to dt.
+                                if (!sendData) continue;
                                 var jsDoc = (item as BsonDocument).ToJson(MONGO_JSON_SERIALIZER_SETTINGS);
                                 // Each raw document is wrapped under a single DATA key before
                                 // conversion, so the XML always has one root element even when the
                                 // document has many top-level fields.
                                 string xml = Json.JsonToXml("{DATA: " + jsDoc + "}").OuterXml;
-                                if (sendData)
-                                    rp.WriteRAW(xml, "text/plain", false);
+                                rp.WriteRAW(xml, "text/plain", false);
                                 if (noOfDocumentsProcessed > maxNoDocsToProcess) break;
 
 
