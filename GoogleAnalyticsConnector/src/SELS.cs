@@ -300,7 +300,7 @@ internal class SELS
         },
         new SelectorXPath(){XPath="value",
                 Name="value",
-                Type=eDataType.integer
+                Type=eDataType.Decimal
         },
         new SelectorXPath(){XPath="active",
                 Name="active",

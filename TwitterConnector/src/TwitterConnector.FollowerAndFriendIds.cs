@@ -115,13 +115,16 @@ namespace TwitterConnector
                     outputTable.Rows.Add(nd.InnerText);
                 }
 
+                // Read before the cancel check, so a cancelled load stores the cursor after the
+                // ids it kept.
+                var nxtCurNd = xml.SelectSingleNode("DATA/DATA/next_cursor");
+                nextCursor = nxtCurNd?.InnerText ?? "";
+
                 r.Progress.Set(0, 0, string.Format("Downloading page {0} of data", pageCount));
                 if (r.Progress.Cancelled) break;
 
                 // A next_cursor of "0" marks the last page. A missing node also ends paging, so a
                 // response without a cursor cannot loop forever.
-                var nxtCurNd = xml.SelectSingleNode("DATA/DATA/next_cursor");
-                nextCursor = nxtCurNd?.InnerText ?? "";
                 if (nxtCurNd != null && nxtCurNd.InnerText != "0")
                 {
                     parameters["cursor"] = nxtCurNd.InnerText;

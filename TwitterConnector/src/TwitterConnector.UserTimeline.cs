@@ -195,11 +195,11 @@ namespace TwitterConnector {
 					  Tag = "Advanced"
 				  },
 				new SelectorXPath {
-					  XPath = xPathRootAndPathSep + "geo/coordinates[2]", Name = xPathRootUnderscore + "geo_latitude",
+					  XPath = xPathRootAndPathSep + "geo/coordinates[1]", Name = xPathRootUnderscore + "geo_latitude",
 					  Tag = "Advanced"
 				  },
 				new SelectorXPath {
-					  XPath = xPathRootAndPathSep + "geo/coordinates[1]",
+					  XPath = xPathRootAndPathSep + "geo/coordinates[2]",
 					  Name = xPathRootUnderscore + "geo_longitude",
 					  Tag = "Advanced"
 				  }

@@ -36,6 +36,20 @@ public class GoogleAnalyticsConnectorTests
     }
 
     [Fact]
+    public void GoalsListsEachGoalWithItsValue()
+    {
+        using (var api = new FakeApi(call => Google(call, url => "{\"items\":[{\"id\":\"1\",\"profileId\":\"12345\",\"name\":\"Signup\",\"value\":12.5,\"active\":true},"
+            + "{\"id\":\"2\",\"profileId\":\"12345\",\"name\":\"Order\",\"value\":40,\"active\":false}]}")))
+        {
+            var rows = ConnectorFactoryTests.RunTable("GoogleAnalyticsConnector", "table=Goals&format=csv&" + ConnectorFactoryTests.RefreshToken("rt-ga-3")).GetRowsThreadSafe(0);
+
+            Assert.Equal(new[] { "Signup", "Order" }, rows.Select(r => r["name"].ToString()));
+            Assert.Equal(new[] { 12.5m, 40m }, rows.Select(r => (decimal)r["value"]));
+            Assert.Contains("/management/accounts/~all/webproperties/~all/profiles/~all/goals/", api.Calls.Last().Url);
+        }
+    }
+
+    [Fact]
     public void DataFromTemplateQueryRefusesAnEndBeforeTheStartAndAQueryUriWithoutProfile()
     {
         using (var api = new FakeApi(call => Google(call, url => "{}")))

@@ -45,10 +45,20 @@ public class TwitterConnectorTests
         => "{\"id\":" + id + ",\"created_at\":\"Tue Nov 19 11:04:00 +0000 2013\",\"full_text\":\"" + text + "\",\"lang\":\"en\","
          + "\"entities\":{\"hashtags\":[{\"text\":\"cats\"},{\"text\":\"pets\"}]},\"user\":{\"id\":7,\"screen_name\":\"" + user + "\"}}";
 
-    [Fact]
-    public void SearchWritesOneRowPerStatus()
+    private static LocalHttpServer.Reply RateLimited()
     {
-        using (var api = new FakeApi(call => FakeApi.Reply("{\"statuses\":[" + Status(11, "cats are great") + "," + Status(12, "so are dogs", "bob") + "],\"search_metadata\":{\"count\":100}}")))
+        var reply = FakeApi.Reply("{\"errors\":[{\"code\":88,\"message\":\"Rate limit exceeded\"}]}", 429);
+        reply.Headers["x-rate-limit-reset"] = APIConnectorInterfaces.Helpers.UnixTime.ConvertToUnixTime(DateTime.UtcNow.AddMinutes(15)).ToString();
+        return reply;
+    }
+
+    [Fact]
+    public void SearchWritesOneRowPerStatusWithItsGeoPoint()
+    {
+        // The legacy geo point lists latitude first; the GeoJSON coordinates list longitude first.
+        var located = Status(11, "cats are great").Replace("\"lang\"",
+            "\"geo\":{\"type\":\"Point\",\"coordinates\":[59.91,10.75]},\"coordinates\":{\"type\":\"Point\",\"coordinates\":[10.75,59.91]},\"lang\"");
+        using (var api = new FakeApi(call => FakeApi.Reply("{\"statuses\":[" + located + "," + Status(12, "so are dogs", "bob") + "],\"search_metadata\":{\"count\":100}}")))
         {
             var rows = Run("Search", "&searchTerm=cats").GetRowsThreadSafe(0);
 
@@ -60,11 +70,15 @@ public class TwitterConnectorTests
             var url = api.Calls.Single().Url;
             Assert.StartsWith("https://api.twitter.com/1.1/search/tweets.json?", url);
             Assert.Contains("q=cats", url);
+
+            var all = Run("SearchAdvanced", "&searchTerm=cats").GetRowsThreadSafe(0);
+            Assert.Equal(new[] { "59.91", "10.75" }, new[] { all[0]["geo_latitude"].ToString(), all[0]["geo_longitude"].ToString() });
+            Assert.Equal(new[] { "59.91", "10.75" }, new[] { all[0]["coordinates_latitude"].ToString(), all[0]["coordinates_longitude"].ToString() });
         }
     }
 
     [Fact]
-    public void SearchFollowsNextResultsAfterAFullPageAndATimelinePagesBelowTheOldestIdAndFollowerIdsStartAtTheCursor()
+    public void SearchFollowsNextResultsAfterAFullPageAndATimelinePagesBelowTheOldestIdAndFollowerIdsStartAtTheCursorAndKeepTheirPlaceWhenRateLimited()
     {
         var fullPage = "{\"statuses\":[" + string.Join(",", Enumerable.Range(0, 90).Select(n => Status(1000 + n))) + "],"
             + "\"search_metadata\":{\"next_results\":\"?max_id=999&q=cats&count=100&include_entities=1&result_type=mixed\"}}";
@@ -96,6 +110,37 @@ public class TwitterConnectorTests
             Assert.Contains("cursor=1500", api.Calls.Single().Url);
             var info = Run("Post_FollowerIds_Info", "&requestStamp=s1").GetRowsThreadSafe(0).Single();
             Assert.Equal(new[] { "0", "false" }, new[] { info["next_cursor"], info["was_rate_limited"] });
+        }
+
+        using (var api = new FakeApi(call => call.Url.Contains("cursor=1600")
+            ? RateLimited() : FakeApi.Reply("{\"ids\":[3,4],\"next_cursor\":1600}")))
+        {
+            var rows = Run("FollowerIds", "&userName=alice&requestStamp=s2").GetRowsThreadSafe(0);
+
+            Assert.Equal(new[] { "3", "4" }, rows.Select(r => r["id"].ToString()));
+            var info = Run("Post_FollowerIds_Info", "&requestStamp=s2").GetRowsThreadSafe(0).Single();
+            Assert.Equal(new[] { "1600", "true" }, new[] { info["next_cursor"], info["was_rate_limited"] });
+        }
+    }
+
+    [Fact]
+    public void TrendsNearLocationSendsTheLatitudeAsTypedWhereACommaIsTheDecimalMark()
+    {
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            using (var api = new FakeApi(call => FakeApi.Reply("[{\"name\":\"Oslo\",\"woeid\":862592}]")))
+            {
+                var rows = Run("TrendsNearLocation", "&lat=59.5&long=10,75").GetRowsThreadSafe(0);
+
+                Assert.Equal("Oslo", rows.Single()["name"].ToString());
+                Assert.Contains("lat=59.5&long=10.75", api.Calls.Single().Url);
+            }
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
         }
     }
 

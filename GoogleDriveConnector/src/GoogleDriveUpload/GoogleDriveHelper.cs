@@ -365,7 +365,7 @@ namespace GoogleDriveConnector.GoogleDriveUpload
             public string kind;
             public string id;
             public string name;
-            public int size; //This is provided as a string in JSON, but json deserialiser handles it anyway
+            public long size; //This is provided as a string in JSON, but json deserialiser handles it anyway
             public string mimeType;
             public string md5Checksum;
         }

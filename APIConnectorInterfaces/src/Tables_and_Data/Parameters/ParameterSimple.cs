@@ -462,13 +462,14 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters
 		{
 			try
 			{
-				// Tries the current culture first, then a fixed "." decimal separator with no
-				// group separator, so "1.5" still parses where "," is the decimal mark.
-				return double.Parse(s);
+				// Tries a fixed "." decimal separator with no group separator first, so "1.5" is
+				// not read as 15 where "," is the decimal mark and "." groups digits; then the
+				// current culture.
+				return double.Parse(s, _nfi);
 			}
 			catch (FormatException)
 			{
-				return double.Parse(s, _nfi);
+				return double.Parse(s);
 			}
 		}
 

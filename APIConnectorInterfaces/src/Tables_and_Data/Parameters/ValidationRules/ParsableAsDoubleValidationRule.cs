@@ -4,7 +4,7 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules
 {
     /// <summary>
     /// A finite number within inclusive bounds. Parsed as ParameterSimple.CurrentValueAsDouble
-    /// does: current culture first, then "." as decimal separator.
+    /// does: "." as decimal separator first, then the current culture.
     /// </summary>
     public class ParsableAsDoubleValidationRule : IValidationRule
     {
@@ -25,7 +25,7 @@ namespace APIConnectorInterfaces.Tables_and_Data.Parameters.ValidationRules
         {
             const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands;
             double n;
-            if ((!double.TryParse(value, styles, NumberFormatInfo.CurrentInfo, out n) && !double.TryParse(value, styles, _nfi, out n))
+            if ((!double.TryParse(value, styles, _nfi, out n) && !double.TryParse(value, styles, NumberFormatInfo.CurrentInfo, out n))
                 || double.IsNaN(n) || double.IsInfinity(n))
             {
                 ValidationRuleHelper.ThrowUnparsableParameterException(key, value, label, "number", null);
