@@ -160,7 +160,7 @@ public class TwitterConnectorTests
     [Fact]
     public void ARateLimitedTimelineGivesNoRowsOnlyWhenRateLimitErrorsAreIgnored()
     {
-        using (var api = new FakeApi(call => FakeApi.Reply("{\"errors\":[{\"code\":88,\"message\":\"Rate limit exceeded\"}]}", 429)))
+        using (var api = new FakeApi(call => RateLimited()))
         {
             var writer = Run("UserTimeline", "&userName=alice");
 
